@@ -1,0 +1,357 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+
+using ICSharpCode.SharpZipLib.Zip;
+
+using CALTADEX.CALVORIX.VersionControl.Comms;
+
+namespace CALTADEX.CALVORIX.VersionControl
+{
+    static class CALVORIXEventOperations
+    {
+        public static string mostRecentRevisionID(IEnumerable<CALVORIXOperation> log)
+        {
+            return log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.CHECKED_IN || x.operation == CALVORIXProjectEvent.CREATED)
+                ?.payloadID;
+        }
+
+        public async static Task<System.IO.DirectoryInfo> getLocalCopy(ClientAPI c, string user, string projectID, string payloadID, bool readOnly)
+        {
+            DateTime timestamp = DateTime.Now;
+            byte[] payload = await c.payloadContent(payloadID);
+            var defs = DefVC.user(user);
+
+            var x = new System.IO.DirectoryInfo(System.IO.Path.Combine(defs.workingFolder.FullName, projectID + timestamp.Ticks.ToString()));
+            if (x.Exists)
+            {
+                throw new NotSupportedException("Directory Exists? Impossible.");
+            }
+            x.Create();
+
+            var fastZip = new FastZip();
+            fastZip.ExtractZip(new System.IO.MemoryStream(payload), x.FullName,
+                FastZip.Overwrite.Always,
+                null, null, null,
+                true,
+                false
+            );
+            if (readOnly)
+            {
+                foreach (var file in System.IO.Directory.EnumerateFiles(x.FullName))
+                {
+                    var attributes = System.IO.File.GetAttributes(file);
+                    attributes |= System.IO.FileAttributes.ReadOnly;
+                    System.IO.File.SetAttributes(file, attributes);
+                }
+            }
+            defs.user_addLocalPayload(payloadID, x);
+            return x;
+        }
+
+        public static void deleteDir(string folder)
+        {
+            foreach (var file in System.IO.Directory.EnumerateFiles(folder))
+            {
+                System.IO.File.SetAttributes(file, System.IO.FileAttributes.Normal);
+            }
+            System.IO.Directory.Delete(folder, true);
+        }
+
+        public static CALVORIXOperation currentCheckout(CALVORIXProjectLog p)
+        {
+            return f.fp.let(p.log.Last(), e =>
+                {
+                    if (e.operation != CALVORIXProjectEvent.CHECKED_OUT && e.operation != CALVORIXProjectEvent.READONLY_CHECKED_OUT) return null;
+                    return e;
+                });
+        }
+
+        struct PasswordResult
+        {
+            public bool cancelled { get; set; }
+            public string notes { get; set; }
+            public bool emergency { get; set; }
+            public string password1 { get; set; }
+            public string password2  { get; set; }
+        }
+
+        static PasswordResult ConfirmPassword(string error, System.Windows.Window parent, string notes, CALVORIXUser user, CALVORIXUser alt1, CALVORIXUser alt2)
+        {
+            bool emergency = alt1 != null && alt2 != null;
+            var primaryUser = emergency ? alt1 : user;
+
+            var popup = new PasswordConfirm(error, true, notes, primaryUser.name, alt2?.name)
+            {
+                Owner = parent,
+            };
+            if (popup.ShowDialog()??false)
+            {
+                return new PasswordResult
+                {
+                    notes = popup.Notes,
+                    cancelled = false,
+                    emergency = emergency,
+                    password1 = popup.Password1, 
+                    password2 = popup.Password2
+                };
+            }
+            else
+            {
+                return new PasswordResult
+                {
+                    cancelled = true,
+                    notes = notes,
+                };
+            }
+        }
+
+        public async static Task<System.IO.DirectoryInfo> checkout_generic(ClientAPI c, CALVORIXUser u, CALVORIXProjectLog p,
+            CALVORIXProjectEvent checkoutEvent,
+            bool readOnly,
+            string payloadID)
+        {
+            if (payloadID == null)
+            {
+                throw new NotSupportedException("Nothing to check out");
+            }
+
+            await c.transition(u.name, p.project.id, payloadID, "", checkoutEvent);
+            return await getLocalCopy(c, u.name, p.project.id, payloadID, readOnly);
+        }
+
+        public static IDictionary<CALVORIXProjectEvent, Func<CALVORIXProjectLog, Task>> make(Window parentWindow, ClientAPI c, CALVORIXUser u, CALVORIXUser alt1, CALVORIXUser alt2)
+        {
+            var defs = DefVC.user(u.name);
+            return new Dictionary<CALVORIXProjectEvent, Func<CALVORIXProjectLog, Task>>
+            {
+                { CALVORIXProjectEvent.CHECKOUT_CANCELLED, async (p) =>
+                    {
+                        await checkout_cancel(p, CALVORIXProjectEvent.CHECKOUT_CANCELLED);
+                    }
+                },
+                { CALVORIXProjectEvent.READONLY_CHECKOUT_CANCELLED, async (p) =>
+                    {
+                        await checkout_cancel(p, CALVORIXProjectEvent.READONLY_CHECKOUT_CANCELLED);
+                    }
+                },
+                { CALVORIXProjectEvent.CHECKED_IN, async (p) =>
+                    {
+                        await checkout_checkinWithNotes(p, CALVORIXProjectEvent.CHECKED_IN, CALVORIXProjectEvent.CHECKOUT_CANCELLED);
+                    }
+                },
+                { CALVORIXProjectEvent.CHECKED_OUT, (p) => 
+                    {
+                        return checkout_generic(c, u, p,
+                            CALVORIXProjectEvent.CHECKED_OUT,
+                            false,
+                            mostRecentRevisionID(p.log)
+                        );
+                    }
+                    
+                },
+                { CALVORIXProjectEvent.READONLY_CHECKED_OUT, (p) => 
+                    {
+                        return checkout_generic(c, u, p,
+                            CALVORIXProjectEvent.READONLY_CHECKED_OUT,
+                            true,
+                            mostRecentRevisionID(p.log)
+                        );
+                    }
+                },
+                { CALVORIXProjectEvent.QUALIFIED, async (p) =>
+                    {
+                        await checkout_thirdParty(p, CALVORIXProjectEvent.QUALIFIED);
+                    }
+                },
+                { CALVORIXProjectEvent.COMMITTED, async (p) =>
+                    {
+                        await checkout_thirdParty(p,CALVORIXProjectEvent.COMMITTED);
+                    }
+                },
+                { CALVORIXProjectEvent.QUALITY_CONTROLLED, async (p) =>
+                    {
+                        await checkout_thirdParty(p,CALVORIXProjectEvent.QUALITY_CONTROLLED);
+                    }
+                },
+                { CALVORIXProjectEvent.AUDITED, async (p) =>
+                    {
+                        await checkout_thirdParty(p,CALVORIXProjectEvent.AUDITED);
+                    }
+                },
+                { CALVORIXProjectEvent.ARCHIVED, async (p) =>
+                    {
+                        await checkout_notate(p, CALVORIXProjectEvent.ARCHIVED);
+                    }
+                },
+                { CALVORIXProjectEvent.REJECTED, async (p) =>
+                    {
+                        await checkout_notate(p, CALVORIXProjectEvent.REJECTED);
+                    }
+                },
+            };
+
+            async Task checkout_cancel(CALVORIXProjectLog p, CALVORIXProjectEvent cancelEvent)
+            {
+                var activePayloadID = currentCheckout(p);
+                if (activePayloadID == null)
+                {
+                    throw new NotSupportedException("Cannot determine active checkout");
+                }
+                if (activePayloadID.user != u.name)
+                {
+                    throw new NotSupportedException("User violation - checkout belongs to " + activePayloadID.user);
+                }
+                
+                var dir = defs.user_localPayload(activePayloadID.payloadID);
+                if (dir != null)
+                {
+                    deleteDir(dir.FullName);
+                }
+                defs.user_removeLocalPayload(activePayloadID.payloadID);
+                await c.transition(u.name, p.project.id, activePayloadID.payloadID, "", cancelEvent);
+            }
+
+            async Task checkout_checkinWithNotes(CALVORIXProjectLog p, CALVORIXProjectEvent checkinEvent, CALVORIXProjectEvent cancelEvent)
+            {
+                var activePayloadID = currentCheckout(p);
+                if (activePayloadID == null)
+                {
+                    throw new NotSupportedException("Nothing to check in");
+                }
+                if (activePayloadID.user != u.name)
+                {
+                    throw new NotSupportedException("User violation - checkout belongs to " + activePayloadID.user);
+                }
+                var dir = defs.user_localPayload(activePayloadID.payloadID);
+                if (dir == null)
+                {
+                    await checkout_cancel(p, cancelEvent);
+                    throw new NotSupportedException("Checkout Corrupted - cancelling checkout (working directory not present)");
+                }
+
+                await f.ui.showWindow<NotesWindow, Task>(new NotesWindow { Owner = parentWindow },
+                    async (w, result) =>
+                    {
+                        if (result ?? false)
+                        {
+                            var newPayload = await c.pushNewPayload(u.name, dir.FullName);
+                            deleteDir(dir.FullName);
+                            defs.user_removeLocalPayload(activePayloadID.payloadID);
+                            await c.transition(u.name, p.project.id, newPayload.id, w.Notes, checkinEvent);
+                        }
+                    });
+            }
+
+            async Task doTransition(CALVORIXProject p, PasswordResult password, string notes, string payloadID, CALVORIXProjectEvent transitionTo)
+            {
+                if (password.emergency)
+                {
+                    await c.transition(u.name, alt1.name, password.password1, alt2.name, password.password2, p, payloadID, notes, transitionTo);
+                }
+                else
+                {
+                    await c.transition(u.name, password.password1, p.id, payloadID, notes, transitionTo);
+                }
+            }
+
+            async Task checkout_thirdParty(CALVORIXProjectLog p, CALVORIXProjectEvent qcEvent)
+            {
+                var mostRecentPayload = mostRecentRevisionID(p.log);
+                var activePayloadID = currentCheckout(p);
+
+                if (mostRecentPayload == null)
+                {
+                    throw new NotSupportedException("No data to sign");
+                }
+                if (activePayloadID != null && mostRecentPayload != activePayloadID.payloadID)
+                {
+                    throw new NotSupportedException("Cannot stamp historical entries");
+                }
+
+                string notes = "";
+                string error = null;
+                while (true)
+                {
+                    var password = ConfirmPassword(error, parentWindow, notes, u, alt1, alt2);
+                    error = null;
+                    notes = password.notes;
+
+                    if (password.cancelled)
+                    {
+                        return;
+                    }
+
+                    if (activePayloadID != null)
+                    {
+                        var dir = defs.user_localPayload(activePayloadID.payloadID);
+                        if (dir != null)
+                        {
+                            deleteDir(dir.FullName);
+                        }
+                        defs.user_removeLocalPayload(activePayloadID.payloadID);
+                    }
+
+                    try
+                    {
+                        await doTransition(p.project, password, password.notes, 
+                            mostRecentPayload, qcEvent);
+                        break;
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex.Message;
+                    }
+                }
+            }
+
+            async Task checkout_notate(CALVORIXProjectLog p, CALVORIXProjectEvent ev)
+            {
+                var mostRecentPayload = mostRecentRevisionID(p.log);
+                if (mostRecentPayload == null)
+                {
+                    throw new NotSupportedException("no qualifying checkins");
+                }
+
+                await f.ui.showWindow<NotesWindow, Task>(new NotesWindow { Owner = parentWindow },
+                   async (w, result) =>
+                   {
+                       if (result ?? false)
+                       {
+                           await c.transition(u.name, p.project.id, mostRecentPayload, w.Notes, ev);
+                       }
+                   });
+            }
+        }
+
+        public static async Task resetProject(ClientAPI c, Window parentWindow, string projectID)
+        {
+            string error = null;
+            string notes = "";
+            
+            var users = await c.users();
+            var user = users.FirstOrDefault(u => u.userType == CALVORIXUserType.admin);
+            while(true)
+            {
+                var r = ConfirmPassword(error, parentWindow, notes, user, null, null);
+                if (r.cancelled) return;
+                notes = r.notes;
+
+                try
+                {
+                    await c.transition(user.name, r.password1, projectID, "", notes, CALVORIXProjectEvent.RESET);
+                }
+                catch(Exception ex)
+                {
+                    error = ex.Message;
+                    continue;
+                }
+                break;
+
+            }
+        }
+
+    }
+}

@@ -1,0 +1,6 @@
+namespace CALTADEX.CALVORIX.VersionControl
+{
+    class CyWebHelp
+    {
+    }
+}

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Specialized;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CALTADEX
+{
+    public partial class CalibrateModeImageView : UserControl
+    {
+        private Point _dragStart;
+        private Point _dragEnd;
+        public CalibrateModeImageViewController c { get; private set; }
+        public CalibrateModeImageView(CalibrateModeImageViewController c) 
+        {
+            this.c = c;
+            InitializeComponent();
+            // Resumes a line that already exists from the first and last rect positions.
+            if (c.Rects.Count > 0)
+            {
+                myPath.X1 = c.Rects[0].Left;
+                myPath.Y1 = c.Rects[0].Top;
+                myPath.X2 = c.Rects[c.Rects.Count -1 ].Left;
+                myPath.Y2 = c.Rects[c.Rects.Count - 1].Top;
+            }
+            
+            myGrid.MouseLeftButtonDown += (_, e) =>
+                                          {
+                                              if (!c.CanDrawWedge)
+                                                  return;
+                                              _dragStart = e.GetPosition(this);
+                                              // Capture keeps MouseMove and MouseLeftButtonUp
+                                              // coming to the grid even when the pointer leaves
+                                              // it.
+                                              myGrid.CaptureMouse();
+                                              myPath.X1 = _dragStart.X;
+                                              myPath.Y1 = _dragStart.Y;
+                                              myPath.X2 = _dragStart.X;
+                                              myPath.Y2 = _dragStart.Y;
+
+                                              UpdateRects(); 
+                                          };
+            myGrid.MouseMove += (_, e)=>
+                                {
+                                     if (myGrid.IsMouseCaptured)
+                                         {
+                                             _dragEnd = e.GetPosition(this);
+                                             myPath.X2 = _dragEnd.X;
+                                             myPath.Y2 = _dragEnd.Y;
+                                             UpdateRects();
+                                         }  
+                                };
+
+        myGrid.MouseLeftButtonUp += (_, __) => 
+            {
+                if (myGrid.IsMouseCaptured)
+                {
+                    // If no move happened, _dragEnd still holds the previous drag's end point.
+                    c.__sendfinish_LineDrag(_dragStart, _dragEnd);
+                    myGrid.ReleaseMouseCapture();
+                }   
+            };
+        // Any add or remove in Rects lays the markers out again along the current line.
+        c.Rects.CollectionChanged += RectsCollectionChanged;
+        }
+
+        private void RectsCollectionChanged(
+            object sender, 
+            NotifyCollectionChangedEventArgs e
+            )
+        {
+            UpdateRects();
+        }
+        private void UpdateRects()
+        {
+            if (c.Rects.Count < 2)
+            {
+                // With fewer than two rects there is no spacing to compute, so the line and the
+                // markers are placed off-canvas at -10.
+                myPath.X1 = myPath.X2 = myPath.Y1 = myPath.Y2 = -10;
+                foreach (var cr in c.Rects)
+                {
+                    cr.Top = -10; cr.Left = -10;
+                }
+                return;
+            }
+                // A vertical line gives an infinite slope, or NaN when both ends coincide. NaN is
+                // replaced by 1, but an infinite slope is not.
+                double m = (myPath.Y1 - myPath.Y2) / (myPath.X1 - myPath.X2);
+                if (Double.IsNaN(m))
+                    m = 1;
+                double b = myPath.Y1 - (m * myPath.X1);
+                // Spreads markers evenly in x from end to end; with 5 rects between x 0 and 100
+                // the step is 25.
+                double xStep = (myPath.X2 - myPath.X1) / (c.Rects.Count - 1);
+                for (int i = 0; i < c.Rects.Count; i++)
+                {
+                    double x = myPath.X1 + (i * xStep);
+                    double y = (m * x) + b;
+                    c.Rects[i].Top = y;
+                    c.Rects[i].Left = x;
+                }
+        }
+    }
+}
