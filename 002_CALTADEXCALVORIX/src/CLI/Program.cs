@@ -55,7 +55,7 @@ namespace CALTADEX.CALVORIX.CLI
             var conn = CALVORIXConnect.connect(path, null);
             // Connect first; the store is created only when connecting fails and /init was given,
             // so /init never touches a store that already opens.
-            if (conn.status != CALVORIXBackendConnectStatus.OK)
+            if (conn.status != CALVORIXConnectStatus.OK)
             {
                 if (args.containsKey("init"))
                 {
@@ -67,7 +67,7 @@ namespace CALTADEX.CALVORIX.CLI
                 }
             }
             // This one check covers both a failed init and a failed connect without /init.
-            if (conn.status != CALVORIXBackendConnectStatus.OK)
+            if (conn.status != CALVORIXConnectStatus.OK)
                 throw new NotSupportedException("Database folder error: " + conn.statusString);
 
             string cmd = args.value("command", null)

@@ -39,7 +39,7 @@ namespace CALTADEX.CALVORIX.CLI.Import
         public static void onePointThree(DirectoryInfo secureFolder, DBAPI db)
         {
             var v13File = v13DbFile(secureFolder.FullName);
-            var crypto = new CALVORIXCrypto();
+            var crypto = new v13.CALVORIXCrypto();
             var xdata = crypto.Decrypt(File.ReadAllText(v13File));
             var xroot = XElement.Parse(xdata);
             var existingUsers = DBAPIRead.users(db.connection);
@@ -58,7 +58,7 @@ namespace CALTADEX.CALVORIX.CLI.Import
                         domain = e.Element("domain").Value,
                         name = e.Element("name").Value,
                         permissions = (CALVORIXPermissions)Enum.Parse(typeof(CALVORIXPermissions), e.Element("permissions").Value.Replace("AddImage", "AddProject").Replace("ViewReadOnly", "CheckoutReadOnly")),
-                        userType = (e.Element("type").Value == "Internal") ? CALVORIXUserType.Windows : CALVORIXUserType.Forms
+                        userType = (e.Element("type").Value == "Internal") ? CALVORIXUserType.Windows : CALVORIXUserType.Internal
                     }
                 }).Where(u => !existingUsers.Any(eu => eu.name == u.user.name)).ToArray();
 

@@ -179,8 +179,8 @@ namespace CALTADEX.CALVORIX.SQL
           if (lastOperation.timestamp < DT_modifiedCutoffTime) return false;
 
           // project states
-          CALVORIXProjectState[] pstates = q.projectStates.Where(s => s != CALVORIXProjectState.Unknown).ToArray();
-          // Unknown entries are ignored, so a filter of only Unknown matches every state.
+          CALVORIXProjectState[] pstates = q.projectStates.Where(s => s != CALVORIXProjectState.Unassigned).ToArray();
+          // Unassigned entries are ignored, so a filter of only Unassigned matches every state.
           if (pstates.Length>0 && !pstates.Contains(log.project.state)) return false;
 
           // users
@@ -255,7 +255,7 @@ namespace CALTADEX.CALVORIX.SQL
       return null;
     }
 
-    public static IEnumerable<CALVORIXUser> users(IDbConnection connection)
+    public static IEnumerable<CALVORIXUser> users(this IDbConnection connection)
     {
       return CFRDB.readerSelect(CFRDB.command(connection,
         string.Format(@"SELECT domain, name, permissions, usertype, active FROM {0}", DBInit.user)),
@@ -280,7 +280,7 @@ namespace CALTADEX.CALVORIX.SQL
       read => read.GetString(0));
     }
 
-    public static IEnumerable<KeyValuePair<string, string>> setup(IDbConnection connection)
+    public static IEnumerable<KeyValuePair<string, string>> setup(this IDbConnection connection)
     {
       return CFRDB.readerSelect(CFRDB.command(connection,
         string.Format(@"SELECT skey, sval FROM {0}", DBInit.setup)),

@@ -159,7 +159,7 @@ namespace CALTADEX.CALVORIX.SQL
     }
 
     /// <summary>
-    /// The app column is always written as "X". Every new project also gets a NewProject operation,
+    /// The app column is always written as "X". Every new project also gets a Create operation,
     /// so a project log always starts with that entry.
     /// </summary>
     public static void addProject(DBCommandQueue q, string payloadID, string user, CALVORIXProject project)
@@ -176,7 +176,7 @@ namespace CALTADEX.CALVORIX.SQL
       addOperation(q, new CALVORIXOperation
       {
         notes = project.notes,
-        operation = CALVORIXProjectEvent.NewProject,
+        operation = CALVORIXProjectEvent.Create,
         payloadID = payloadID,
         timestamp = project.createdTimestamp,
         user = user,

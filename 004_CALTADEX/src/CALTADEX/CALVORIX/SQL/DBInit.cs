@@ -62,13 +62,13 @@ namespace CALTADEX.CALVORIX.SQL
 				name = "sys-admin",
 				active = true,
 				permissions = CALVORIXPermissions.None,
-				userType = CALVORIXUserType.ReadWrite
+				userType = CALVORIXUserType.SysAdmin
 			}, 
 			CALVORIXCrypto.hash("tl-admin"));
 
 			//Infer the current states of all projects
 
-			q.enqueue(String.Format("ALTER TABLE {0} ADD COLUMN pstate TEXT NOT NULL DEFAULT {1}", project, CALVORIXProjectState.None));
+			q.enqueue(String.Format("ALTER TABLE {0} ADD COLUMN pstate TEXT NOT NULL DEFAULT {1}", project, CALVORIXProjectState.Unassigned));
 
 			// The new column's default fills every existing row. The loop below then overwrites
 			// each project's value with its inferred state.
@@ -95,7 +95,7 @@ namespace CALTADEX.CALVORIX.SQL
 			).ToArray())
 			{
 				// The Add-to-Create rename is only queued at this point, so this history can still
-				// contain Add. inferState maps both Add and Create to CheckedIn.
+				// contain Add. inferState maps both Add and Create to Active.
 				var state = Update.inferState(connection, projectid);
 
 				// Any of the listed states throws here, before the transaction begins, so the
@@ -103,11 +103,11 @@ namespace CALTADEX.CALVORIX.SQL
 				switch (state)
 				{
 					case CALVORIXProjectState.CheckedOut:
-					case CALVORIXProjectState.CheckedOutExclusive:
-					case CALVORIXProjectState.CheckedOutLocal:
+					case CALVORIXProjectState.QCCheckedOut:
+					case CALVORIXProjectState.QCCheckedOutReadonly:
 					case CALVORIXProjectState.CheckedOutReadonly:
-					case CALVORIXProjectState.CheckedOutApproved:
-					case CALVORIXProjectState.ClosedForever:
+					case CALVORIXProjectState.SignoffCheckedOutReadonly:
+					case CALVORIXProjectState.CompleteCheckedOut:
 						throw new NotSupportedException("Cannot update with active checkouts");
 					default:
 						break;

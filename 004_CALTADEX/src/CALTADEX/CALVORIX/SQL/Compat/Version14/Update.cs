@@ -56,13 +56,13 @@ namespace CALTADEX.CALVORIX.SQL.Compat.Version14
 			{
 				case CALVORIXOperationID.Create:
 				case CALVORIXOperationID.Add:
-					return CALVORIXProjectState.CheckedIn;
+					return CALVORIXProjectState.Active;
 
 				case CALVORIXOperationID.Approve:
-					return CALVORIXProjectState.Approved;
+					return CALVORIXProjectState.Complete;
 
 				case CALVORIXOperationID.Checkin:
-					return CALVORIXProjectState.CheckedIn;
+					return CALVORIXProjectState.Active;
 
 				case CALVORIXOperationID.Checkout:
 					return CALVORIXProjectState.CheckedOut;
@@ -71,12 +71,12 @@ namespace CALTADEX.CALVORIX.SQL.Compat.Version14
 				// exclusive.
 				case CALVORIXOperationID.CheckoutReadonly:
 					if(trimmed.Any(x => x == CALVORIXOperationID.Approve))
-						return CALVORIXProjectState.CheckedOutLocal;
+						return CALVORIXProjectState.CompleteCheckedOut;
 					else
-						return CALVORIXProjectState.CheckedOutExclusive;
+						return CALVORIXProjectState.CheckedOutReadonly;
 
 				default:
-					return CALVORIXProjectState.None;
+					return CALVORIXProjectState.Unassigned;
 			}
 		}
 

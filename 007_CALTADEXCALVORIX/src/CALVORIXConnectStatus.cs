@@ -1,0 +1,11 @@
+using System;
+
+namespace CALTADEX.CALVORIX {
+  public enum CALVORIXConnectStatus {
+    OK = 0,
+    FailCalvorixFolderNotFound,
+    FailNoSqlFile,
+    FailInvalidDbVersion,
+    FailOther,
+  }
+}

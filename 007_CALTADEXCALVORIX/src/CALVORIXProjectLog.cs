@@ -1,0 +1,16 @@
+using System;
+
+namespace CALTADEX.CALVORIX {
+  public class CALVORIXProjectLog {
+    public CALVORIXProjectLog(CALVORIXProject project, CALVORIXOperation[] log) {
+      this.project = project;
+      this.log = log;
+    }
+
+    public CALVORIXProject project { get; private set; }
+    /// <summary>
+    /// Operations in time order, oldest first.
+    /// </summary>
+    public CALVORIXOperation[] log { get; private set; }
+  }
+}
