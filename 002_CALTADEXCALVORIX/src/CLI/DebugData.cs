@@ -33,9 +33,7 @@ namespace CALTADEX.CALVORIX.CLI
     }
     
     /// <summary>
-    /// Rows are written in transactions of 1000 projects each. Because of the integer division, the
-    /// last n % 1000 projects are never written. For example, n = 2500 writes 2000 projects, and
-    /// any n below 1000 writes none.
+    /// Rows are written in transactions of up to 1000 projects each, n projects in all.
     /// </summary>
     public static void debug_genRows(IDbConnection c, int n, Func<string> word)
     {
@@ -77,12 +75,12 @@ namespace CALTADEX.CALVORIX.CLI
         return startDate.Add(TimeSpan.FromDays(i)).Add(TimeSpan.FromHours(hours));
       }
 
-			int iterations = n / 1000;
+			int iterations = (n + 999) / 1000;
 
 			for(int majorLoop = 0;majorLoop < iterations;majorLoop++)
 				CFRDB.transaction(c, q =>
 				{
-					for (int minorLoop = 0; minorLoop < 1000; minorLoop++)
+					for (int minorLoop = 0; minorLoop < 1000 && majorLoop * 1000 + minorLoop < n; minorLoop++)
 					{
 						var i = majorLoop * 1000 + minorLoop;
 

@@ -225,11 +225,13 @@ namespace CALTADEX.CALVORIX.CLI
                 state = CALVORIXProjectState.Active
             };
 
-            // The project row is written in its own transaction, separate from the payload push.
+            // The payload row and the project row are written in their own transaction, separate
+            // from the payload push.
             CFRDB.openRunClose(api.connection, () =>
             {
                 CFRDB.transaction(api.connection, (DBCommandQueue q) =>
                 {
+                    DBAPIWrite.addPayload(q, payload);
                     DBAPIWrite.addProject(q, payload.id, Environment.UserName, proj);
                 });
             });

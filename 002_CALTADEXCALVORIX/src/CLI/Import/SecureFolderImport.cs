@@ -83,9 +83,9 @@ namespace CALTADEX.CALVORIX.CLI.Import
 
         private static void importFolder(DirectoryInfo secureFolder, DBAPI db, DBCommandQueue q)
         {
-            var xmlFiles = new HashSet<String>(Directory.EnumerateFiles(secureFolder.FullName, "*.xml").Select(x => x.ToLower()));
+            var xmlFiles = new HashSet<String>(Directory.EnumerateFiles(secureFolder.FullName, "*.xml"), StringComparer.OrdinalIgnoreCase);
             var imageFiles = Directory.EnumerateFiles(secureFolder.FullName, "*.tif").Concat(Directory.EnumerateFiles(secureFolder.FullName, "*.gel")).
-                             Select(x => x.ToLower()).Where(x => xmlFiles.Contains(x2xml(x))).ToArray();
+                             Where(x => xmlFiles.Contains(x2xml(x))).ToArray();
             foreach (var f in imageFiles)
             {
                 Console.Write(f + "...");
