@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using CALTADEX.CALVORIX;
+using Xunit;
+using S = CALTADEX.CALVORIX.CALVORIXProjectState;
+using E = CALTADEX.CALVORIX.CALVORIXProjectEvent;
+
+namespace VcTests.Backend
+{
+    public class ModelTests
+    {
+        [Theory]
+        [InlineData(S.Active, E.Checkout, S.CheckedOut)]
+        [InlineData(S.CheckedOut, E.Checkin, S.Active)]
+        [InlineData(S.Active, E.RequestSignoff, S.AwaitingSignoff)]
+        [InlineData(S.SignoffCheckedOutReadonly, E.Signoff, S.Complete)]
+        [InlineData(S.AwaitingSignoff, E.Reject, S.Active)]
+        [InlineData(S.QCCheckedOutReadonly, E.QCPass, S.Active)]
+        [InlineData(S.QCCheckedOutReadonly, E.QCFail, S.AwaitingQC)]
+        [InlineData(S.QCCheckedOut, E.Checkin, S.AwaitingQC)]
+        [InlineData(S.CompleteCheckedOut, E.CancelCheckoutReadonly, S.Complete)]
+        public void transitionTable(S before, E ev, S after)
+        {
+            Assert.Contains(ev, CALVORIXProjectTransition.possibleEventsForProjectState(before));
+            Assert.Equal(after, CALVORIXProjectTransition.projectStateTransitions.Single(t => t.before == before && t.@event == ev).after);
+        }
+
+        [Fact]
+        public void eventsOutsideTheTableAreNotPossible()
+        {
+            Assert.Equal(new[] { E.Checkout, E.CheckoutReadonly, E.RequestSignoff }, CALVORIXProjectTransition.possibleEventsForProjectState(S.Active).OrderBy(e => e));
+            Assert.Equal(new[] { E.CheckoutReadonly }, CALVORIXProjectTransition.possibleEventsForProjectState(S.Complete));
+            Assert.Empty(CALVORIXProjectTransition.possibleEventsForProjectState(S.Unassigned));
+            Assert.DoesNotContain(CALVORIXProjectTransition.projectStateTransitions, t => t.@event == E.AdminReset || t.@event == E.Create);
+        }
+
+        [Theory]
+        [InlineData(E.Create, CALVORIXPermissions.AddProject)]
+        [InlineData(E.CancelSignoffRequest, CALVORIXPermissions.Checkout)]
+        [InlineData(E.CancelCheckoutReadonly, CALVORIXPermissions.CheckoutReadOnly)]
+        [InlineData(E.QCFail, CALVORIXPermissions.QC)]
+        [InlineData(E.Reject, CALVORIXPermissions.Approve)]
+        [InlineData(E.AdminReset, CALVORIXPermissions.None)]
+        public void requiredPermissions(E ev, CALVORIXPermissions p)
+        {
+            Assert.Equal(p, CALVORIXOperation.requiredPermission(ev));
+        }
+
+        [Fact]
+        public void xmlRoundTrips()
+        {
+            var u = CFRXML.user(CFRXML.user(new CALVORIXUser { domain = "d", name = "ann", active = false, permissions = CALVORIXPermissions.QC | CALVORIXPermissions.Approve, userType = CALVORIXUserType.Windows }));
+            Assert.Equal(("d", "ann", false, CALVORIXPermissions.QC | CALVORIXPermissions.Approve, CALVORIXUserType.Windows), (u.domain, u.name, u.active, u.permissions, u.userType));
+
+            var t = new DateTime(2021, 2, 3, 4, 5, 6);
+            var p = new CALVORIXProject { id = "i", name = "n", notes = "<b>&", createdTimestamp = t, state = S.AwaitingQC };
+            var op = new CALVORIXOperation { operation_raw = "Add", payloadID = "pl", projectID = "i", timestamp = t, user = "u", notes = "x" };
+            var log = CFRXML.projectLog(XElement.Parse(CFRXML.projectLog(new CALVORIXProjectLog(p, new[] { op })).ToString()));
+            Assert.Equal(("i", "n", "<b>&", t, S.AwaitingQC), (log.project.id, log.project.name, log.project.notes, log.project.createdTimestamp, log.project.state));
+            Assert.Equal(("Add", E.Unknown, "pl", t), (log.log[0].operation_raw, log.log[0].operation, log.log[0].payloadID, log.log[0].timestamp));
+
+            var q = CFRXML.projectQuery(CFRXML.projectQuery(new CALVORIXProjectQuery { modificationPeriod = TimeSpan.FromDays(7), projectStates = new[] { S.Active, S.Complete }, operationUser = "ann" }));
+            Assert.Equal((DateTime.MinValue, DateTime.MaxValue, 7.0, "ann", ""), (q.modifiedAfter, q.modifiedBefore, q.modificationPeriod.TotalDays, q.operationUser, q.projectName));
+            Assert.Equal(new[] { S.Active, S.Complete }, q.projectStates);
+            Assert.Empty(CFRXML.projectQuery(CFRXML.projectQuery(new CALVORIXProjectQuery())).projectStates);
+
+            var pl = CFRXML.payload(CFRXML.payload(new CALVORIXPayload { hash = "h", id = "i", timestamp = t, user = "u" }));
+            Assert.Equal(("h", "i", t, "u"), (pl.hash, pl.id, pl.timestamp, pl.user));
+            var tr = CFRXML.transition(CFRXML.transition(new CALVORIXProjectTransition { before = S.Active, after = S.CheckedOut, @event = E.Checkout }));
+            Assert.Equal((S.Active, S.CheckedOut, E.Checkout), (tr.before, tr.after, tr.@event));
+            var pv = CFRXML.passwordValidationResult(CFRXML.passwordValidationResult(new CALVORIXPasswordValidationResult { validated = true, reason = "OK" }));
+            Assert.Equal((true, "OK"), (pv.validated, pv.reason));
+            var ev = CFRXML.logEvent(CFRXML.logEvent(new CALVORIXLogEvent { logaction = "a", logcontent = "c]]>", machine = "m", timestamp = t, vcuser = "v", winuser = "w" }));
+            Assert.Equal(("a", "c]]>", "m", t, "w"), (ev.logaction, ev.logcontent, ev.machine, ev.timestamp, ev.winuser));
+        }
+    }
+}
