@@ -928,7 +928,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
             // Unapproved data shows a fixed "Not Approved" instead of a user and date.
             if (_args.approved)
             {
-                ReportSection.AddGridRow(summaryGrid, "Approved By:", _args.user);
+                ReportSection.AddGridRow(summaryGrid, "Approved By:", _args.approveUser);
                 ReportSection.AddGridRow(summaryGrid, "Approval Date:", string.Format(CultureInfo.InvariantCulture,
                     "{0} {1}", approvalTime.ToShortDateString(), approvalTime.ToString("HH:mm")));
             }

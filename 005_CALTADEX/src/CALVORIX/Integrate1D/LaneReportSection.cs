@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Xml;
 
-using Siberix.Report.Common;
 using Siberix.Report.Grid;
 using Siberix.Report.Section;
 using Siberix.Report.Text;

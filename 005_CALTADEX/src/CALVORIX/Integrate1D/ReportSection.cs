@@ -305,7 +305,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
     /// </summary>
     /// <returns>this returns the coordinates as "x,y", or as "y,x" when
     /// swapped.</returns>
-    protected static string GetCoordinateValues(XmlTextReader reader, bool swap)
+    protected static string GetCoordinateValues(XmlTextReader reader, bool swap = false)
     {
       string x = reader.GetAttribute("X");
       string y = reader.GetAttribute("Y");

@@ -1,7 +1,6 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using System;
-using static CALTADEX.f;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
@@ -40,11 +39,12 @@ namespace CALTADEX.CALVORIX.VersionControl
 					projectNames.Add(lg.project.id, lg.project.name);
 				}
 
+				DejaVuFontResolver.install();
 				var normalFontName = "Arial Unicode MS";
-				var footerFont = new XFont(normalFontName, 6, XFontStyle.Regular);
-				var headerFont = new XFont(normalFontName, 14, XFontStyle.Regular);
-				var normalFont = new XFont(normalFontName, 7, XFontStyle.Regular);
-				var columnHeaderFont = new XFont(normalFontName, 9, XFontStyle.Bold);
+				var footerFont = new XFont(normalFontName, 6, XFontStyleEx.Regular);
+				var headerFont = new XFont(normalFontName, 14, XFontStyleEx.Regular);
+				var normalFont = new XFont(normalFontName, 7, XFontStyleEx.Regular);
+				var columnHeaderFont = new XFont(normalFontName, 9, XFontStyleEx.Bold);
 				var columnHeaders = new[] { "project", "rev", "user", "operation", "timestamp", "notes" };
 				// Fractions of the client-area width; they sum to 1.0, so the six columns fill the
 				// row exactly.
@@ -78,7 +78,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 					// PdfRectangle takes corner coordinates, not a size: Y2 stops above the
 					// footer, so body rows never overlap it.
-					pag.clientArea = new PdfRectangle(marginSize, marginSize, pag.page.Width - marginSize, pag.page.Height - (marginSize + footerHeight));
+					pag.clientArea = new PdfRectangle(new XPoint(marginSize, marginSize), new XPoint(pag.page.Width - marginSize, pag.page.Height - (marginSize + footerHeight)));
 					pag.ctx.DrawString(generatorUser, footerFont, XBrushes.Black, new XPoint(marginSize, pag.page.Height - marginSize));
 					// Page number centred in the client area; the date is right-aligned by
 					// subtracting its measured width.

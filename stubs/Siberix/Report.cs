@@ -1,0 +1,118 @@
+// Stand-in for the Siberix report writer (outside, commercial, not served): its Siberix.Report
+// types as the Integrate1D reports call them. Publish lays the sections out and writes the PDF
+// through PDFsharp (see Layout.cs).
+using Siberix.Graphics;
+
+namespace Siberix.Report
+{
+  public enum FileFormat { PDF }
+
+  public enum PageNumberAlignment { Right }
+
+  public enum Alignment { Float, Fill }
+
+  public class DocumentInfo
+  {
+    public string Title { get; set; }
+    public string Author { get; set; }
+    public string Copyright { get; set; }
+  }
+
+  public class PageSize
+  {
+    public PageSize(float width, float height) { Width = width; Height = height; }
+    public float Width { get; }
+    public float Height { get; }
+  }
+
+  public static class PageSizes
+  {
+    public static readonly PageSize A4 = new PageSize(595f, 842f);
+  }
+
+  public class Spacings
+  {
+    public float All { set { Left = Top = Right = Bottom = value; } }
+    public float Left { get; private set; }
+    public float Top { get; private set; }
+    public float Right { get; private set; }
+    public float Bottom { get; private set; }
+  }
+
+  public abstract class Height
+  {
+    internal readonly float value;
+    protected Height(float value) { this.value = value; }
+  }
+
+  public class FixedHeight : Height
+  {
+    public FixedHeight(float height) : base(height) { }
+  }
+
+  public abstract class Width
+  {
+    internal readonly float value;
+    protected Width(float value) { this.value = value; }
+  }
+
+  public class FixedWidth : Width
+  {
+    public FixedWidth(float width) : base(width) { }
+  }
+
+  /// <summary>Columns with relative widths share the width the fixed ones leave, in the ratio of their values.</summary>
+  public class RelativeWidth : Width
+  {
+    public RelativeWidth(float percent) : base(percent) { }
+  }
+
+  public interface IGap
+  {
+    Height Height { set; }
+  }
+
+  public class Borders
+  {
+    internal readonly Pen leftRight;
+    internal readonly Pen topBottom;
+
+    public Borders(Pen all) : this(all, all) { }
+
+    public Borders(Pen leftRight, Pen topBottom)
+    {
+      this.leftRight = leftRight;
+      this.topBottom = topBottom;
+    }
+  }
+
+  /// <summary>Fill stretches the cell's box to the row height; Float keeps it to its content.</summary>
+  public class CellAlignment
+  {
+    public Alignment Vertical { get; set; }
+  }
+
+  public class Background
+  {
+    public Brush Brush { get; set; }
+  }
+
+  public class Report
+  {
+    private readonly System.Collections.Generic.List<Layout.SectionBlock> sections = new System.Collections.Generic.List<Layout.SectionBlock>();
+
+    public DocumentInfo Info { get; } = new DocumentInfo();
+
+    public Section.ISection AddSection()
+    {
+      var s = new Layout.SectionBlock();
+      sections.Add(s);
+      return s;
+    }
+
+    public void Publish(string file, FileFormat format)
+    {
+      Layout.Pager.publish(this, sections, file);
+    }
+  }
+}
