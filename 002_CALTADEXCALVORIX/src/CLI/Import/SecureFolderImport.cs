@@ -39,7 +39,7 @@ namespace CALTADEX.CALVORIX.CLI.Import
         public static void onePointThree(DirectoryInfo secureFolder, DBAPI db)
         {
             var v13File = v13DbFile(secureFolder.FullName);
-            var crypto = new CALVORIXCrypto();
+            var crypto = new v13.CALVORIXCrypto();
             var xdata = crypto.Decrypt(File.ReadAllText(v13File));
             var xroot = XElement.Parse(xdata);
             var existingUsers = DBAPIRead.users(db.connection);
@@ -58,7 +58,7 @@ namespace CALTADEX.CALVORIX.CLI.Import
                         domain = e.Element("domain").Value,
                         name = e.Element("name").Value,
                         permissions = (CALVORIXPermissions)Enum.Parse(typeof(CALVORIXPermissions), e.Element("permissions").Value.Replace("AddImage", "AddProject").Replace("ViewReadOnly", "CheckoutReadOnly")),
-                        userType = (e.Element("type").Value == "Internal") ? CALVORIXUserType.Windows : CALVORIXUserType.Forms
+                        userType = (e.Element("type").Value == "Internal") ? CALVORIXUserType.Windows : CALVORIXUserType.Internal
                     }
                 }).Where(u => !existingUsers.Any(eu => eu.name == u.user.name)).ToArray();
 
@@ -83,9 +83,9 @@ namespace CALTADEX.CALVORIX.CLI.Import
 
         private static void importFolder(DirectoryInfo secureFolder, DBAPI db, DBCommandQueue q)
         {
-            var xmlFiles = new HashSet<String>(Directory.EnumerateFiles(secureFolder.FullName, "*.xml").Select(x => x.ToLower()));
+            var xmlFiles = new HashSet<String>(Directory.EnumerateFiles(secureFolder.FullName, "*.xml"), StringComparer.OrdinalIgnoreCase);
             var imageFiles = Directory.EnumerateFiles(secureFolder.FullName, "*.tif").Concat(Directory.EnumerateFiles(secureFolder.FullName, "*.gel")).
-                             Select(x => x.ToLower()).Where(x => xmlFiles.Contains(x2xml(x))).ToArray();
+                             Where(x => xmlFiles.Contains(x2xml(x))).ToArray();
             foreach (var f in imageFiles)
             {
                 Console.Write(f + "...");
