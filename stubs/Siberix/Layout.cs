@@ -210,16 +210,15 @@ namespace Siberix.Report.Layout
       for (int i = 0; i < row.cells.Count && i < widths.Length; ++i) {
         var c = row.cells[i];
         var w = widths[i];
-        var ch = c.Alignment.Vertical == Alignment.Fill ? h : c.height(g, w);
-        if (c.Background.Brush != null) g.DrawRectangle(c.Background.Brush.x, x, y, w, ch);
-        var ty = y + c.Paddings.Top;
+        if (c.Background.Brush != null) g.DrawRectangle(c.Background.Brush.x, x, y, w, h);
+        var ty = y + c.Paddings.Top + (c.Alignment.Vertical == Alignment.Float ? (h - c.height(g, w)) / 2 : 0);
         foreach (var t in c.texts) ty += t.draw(g, x + c.Paddings.Left, ty, w - c.Paddings.Left - c.Paddings.Right);
         var b = c.borders ?? borders;
         if (b != null) {
           g.DrawLine(b.topBottom.x, x, y, x + w, y);
-          g.DrawLine(b.topBottom.x, x, y + ch, x + w, y + ch);
-          g.DrawLine(b.leftRight.x, x, y, x, y + ch);
-          g.DrawLine(b.leftRight.x, x + w, y, x + w, y + ch);
+          g.DrawLine(b.topBottom.x, x, y + h, x + w, y + h);
+          g.DrawLine(b.leftRight.x, x, y, x, y + h);
+          g.DrawLine(b.leftRight.x, x + w, y, x + w, y + h);
         }
         x += w;
       }

@@ -22,7 +22,7 @@ namespace Siberix.Report
   {
     public PageSize(float width, float height) { Width = width; Height = height; }
     public float Width { get; }
-    public float Height { get; }
+    internal float Height { get; }
   }
 
   public static class PageSizes
@@ -33,10 +33,10 @@ namespace Siberix.Report
   public class Spacings
   {
     public float All { set { Left = Top = Right = Bottom = value; } }
-    public float Left { get; private set; }
-    public float Top { get; private set; }
+    internal float Left { get; private set; }
+    internal float Top { get; private set; }
     public float Right { get; private set; }
-    public float Bottom { get; private set; }
+    internal float Bottom { get; private set; }
   }
 
   public abstract class Height
@@ -72,6 +72,7 @@ namespace Siberix.Report
     Height Height { set; }
   }
 
+  /// <summary>Cell border pens: one for all sides, or one for the left and right and one for the top and bottom.</summary>
   public class Borders
   {
     internal readonly Pen leftRight;
@@ -86,7 +87,7 @@ namespace Siberix.Report
     }
   }
 
-  /// <summary>Fill stretches the cell's box to the row height; Float keeps it to its content.</summary>
+  /// <summary>Vertical place of a cell's text in its row: Fill from the top, Float centred in the space the row leaves.</summary>
   public class CellAlignment
   {
     public Alignment Vertical { get; set; }
