@@ -12,10 +12,8 @@ using System.Xml.XPath;
 using CALTADEX.ImageLib;
 using CALTADEX.ImageLib.TIFF;
 using CALTADEX.ImageLib.FUJI;
-using CALTADEX.ImageLib.Metadata;
 using CALTADEX.f;
 using CALTADEX.ImageLib.Work;
-using VL = CALTADEX.ImageLib.Headers.VendorLibrary;
 using System.Threading.Tasks.Dataflow;
 using CALTADEX.ImageLib.Mimera;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using static System.Math;
-using static System.Int32;
 using System.Diagnostics.CodeAnalysis;
 
 // Stores base primitive types and structures

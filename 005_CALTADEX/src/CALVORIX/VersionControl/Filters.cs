@@ -1,5 +1,5 @@
 using System.Xml.Linq;
-using static CALTADEX.f;
+using CALTADEX.f;
 
 namespace CALTADEX.CALVORIX.VersionControl
 {

@@ -15,7 +15,7 @@ using CALTADEX.UIKit;
 using System.Windows.Media;
 using CALTADEX.ImageLib.TIFF;
 using CALTADEX.ImageLib.Mimera;
-using static CALTADEX.f;
+using CALTADEX.f;
 
 namespace CALTADEX.CALVORIX.VersionControl
 {

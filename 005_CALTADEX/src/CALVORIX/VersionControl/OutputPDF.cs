@@ -1,7 +1,7 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using System;
-using static CALTADEX.f;
+using CALTADEX.f;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;

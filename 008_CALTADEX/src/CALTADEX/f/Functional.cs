@@ -126,7 +126,7 @@ namespace CALTADEX.f
         }
 
 
-        public static int int32(string s, int def)
+        public static int int32(this string s, int def)
         {
             if (int.TryParse(s, out var result))
                 return result;

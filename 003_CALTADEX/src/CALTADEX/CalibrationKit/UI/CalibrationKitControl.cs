@@ -6,7 +6,7 @@ using static CALTADEX.CalibrationKit.CalibrationKit;
 using static CALTADEX.CalibrationKit.UI.CalUI;
 using CALTADEX.ImageKit;
 using CALTADEX.UIKit;
-using static CALTADEX.f;
+using CALTADEX.f;
 using static CALTADEX.f.fp;
 
 namespace CALTADEX.CalibrationKit.UI

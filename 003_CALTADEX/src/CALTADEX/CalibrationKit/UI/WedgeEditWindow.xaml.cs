@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using CALTADEX;
 using CALTADEX.Kit;
 using CALTADEX.UIKit;
-using static CALTADEX.f;
+using CALTADEX.f;
 
 namespace CALTADEX.CalibrationKit.UI
 {

@@ -1,5 +1,4 @@
 using System.Drawing;
-using CALTADEX.ImageKit;
 
 namespace Pritelio.Mimelix.Views
 {
