@@ -15,7 +15,11 @@ namespace CALTADEX.ImageLib.Work {
 
         public IEnumerable<ImageChunk> chunks { get; private set; } = new ImageChunk[0];
 
+        /// <summary>
+        /// Reads the part of r inside the first page.
+        /// </summary>
         public async Task seed(IPage[] pages, recti r) {
+            r = recti.intersect(r, new recti(0, 0, (int)pages[0].width, (int)pages[0].height));
             var seeded = new List<ImageChunk>();
             await image.visit(pages, r, (i, c) => { lock (seeded) seeded.Add(c); });
             chunks = seeded;

@@ -104,7 +104,9 @@ namespace CALTADEX.ImageLib.Work {
             var rastpts = rast.points;
 
             var page = vi.image.page[slice.page];
-            await vi.seed(new IPage[] { page }, bounds);
+            // the cut-out reaches (width-1)/2 pixels either side of the line, and bounds' right and
+            // bottom edges are exclusive
+            await vi.seed(new IPage[] { page }, recti.inflate(bounds, (int)width, 1));
             
             var buffer = new byte[4 * width * rastpts.Length];
 
