@@ -76,7 +76,8 @@ namespace CALTADEX.ImageKit
                 return CalibrationKit.IO.calibrationInfo(XElement.Parse(Encoding.UTF8.GetString(c)));
             if (id == CustomTags.LabScanCalibrationInformation && value is byte[] l)
                 return LabScanCalibration.fromXml(XElement.Parse(Encoding.UTF8.GetString(l)), m.BytesPerPixel * 8);
-            return value;
+            // ASCII comes with its terminating NUL, which the writer adds again
+            return value is string s ? s.TrimEnd('\0') : value;
         }
 
         static object toTiff(object value)

@@ -1,0 +1,279 @@
+using System;
+using Rectangle = System.Drawing.Rectangle;
+using Point = System.Drawing.Point;
+using System.IO;
+using System.Linq;
+using CALTADEX.CalibrationKit;
+using CALTADEX.ImageKit;
+using CALTADEX.ImageKit.Internal;
+using CALTADEX.ImageKit.TiffOut;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Formats.Tiff;
+using SixLabors.ImageSharp.Formats.Tiff.Constants;
+using SixLabors.ImageSharp.PixelFormats;
+using Xunit;
+using LS = CALTADEX.ImageKit.Internal.LabScanCalibration;
+
+namespace vc_tests.Kernel
+{
+    public class KernelTests
+    {
+        static string tmp(string ext) => Path.Combine(Path.GetTempPath(), "kernel-" + Guid.NewGuid().ToString("N") + ext);
+
+        static ImageMemory img(int w, int h, int bpp, Func<int, int, int> f)
+        {
+            var m = new ImageMemory(w, h, bpp);
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    m.SetPixelValue(x, y, f(x, y));
+            return m;
+        }
+
+        static int[][] rows(ImageMemory m)
+            => Enumerable.Range(0, m.Height).Select(y => Enumerable.Range(0, m.Width).Select(x => m.GetPixelValueS(x, y)).ToArray()).ToArray();
+
+        static ImageMemory roundTrip(ImageMemory m, params GenericTag[] extra)
+        {
+            var f = tmp(".tif");
+            File.WriteAllBytes(f, ImageIO.write(m, extra));
+            return ImageIO.read(f);
+        }
+
+        /// <summary>
+        /// A big-endian ("MM") uncompressed 16-bit grey TIFF, every tag a LONG.
+        /// </summary>
+        static string bigEndianTiff16(int w, int h, Func<int, int, int> f)
+        {
+            var s = new MemoryStream();
+            void u16(int v) { s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
+            void u32(long v) { u16((int)(v >> 16)); u16((int)v); }
+            var tags = new long[,] { { 256, w }, { 257, h }, { 258, 16 }, { 259, 1 }, { 262, 1 }, { 273, 8 }, { 277, 1 }, { 278, h }, { 279, w * h * 2 } };
+            s.WriteByte((byte)'M'); s.WriteByte((byte)'M'); u16(42); u32(8 + w * h * 2);
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    u16(f(x, y));
+            u16(tags.GetLength(0));
+            for (int i = 0; i < tags.GetLength(0); i++) { u16((int)tags[i, 0]); u16(4); u32(1); u32(tags[i, 1]); }
+            u32(0);
+            var path = tmp(".tif");
+            File.WriteAllBytes(path, s.ToArray());
+            return path;
+        }
+
+        static string lzwTiff8(int w, int h, Func<int, int, int> f)
+        {
+            var path = tmp(".tif");
+            using (var im = new Image<L8>(w, h))
+            {
+                for (int y = 0; y < h; y++)
+                    for (int x = 0; x < w; x++)
+                        im[x, y] = new L8((byte)f(x, y));
+                im.Save(path, new TiffEncoder { BitsPerPixel = TiffBitsPerPixel.Bit8, Compression = TiffCompression.Lzw, HorizontalPredictor = TiffPredictor.Horizontal });
+            }
+            return path;
+        }
+
+        static CalibrationInfo calibration(int entries) => new CalibrationInfo
+        {
+            wedge = new StepWedge { name = "w", steps = new[] { 0.1, 0.5, 1.0 }, unitName = "Diffuse Density", unitSymbol = "D" },
+            curveType = CurveType.RODBARD, imageHash = "h", imageFile = "scan.tif", pc = "pc", timestamp = "t",
+            lookupTable = Enumerable.Range(0, entries).Select(i => i / 100.0).ToArray(),
+        };
+
+        [Theory] // job 1, as apply-calibration does it: read, write with tag 50500, read back
+        [InlineData(8)]
+        [InlineData(16)]
+        public void ReadWrite_KeepsPixelsAndCalibrationTag(int bits)
+        {
+            Func<int, int, int> f = (x, y) => bits == 8 ? x * 40 + y * 3 : x * 9000 + y * 300 + 0x1234;
+            var path = bits == 8 ? lzwTiff8(7, 5, f) : bigEndianTiff16(7, 5, f);
+            var m = ImageIO.read(path);
+            Assert.Equal(bits / 8, m.BytesPerPixel);
+            Assert.Equal(rows(img(7, 5, bits / 8, f)), rows(m));
+
+            var cal = calibration(1 << bits);
+            var outFile = tmp(".tif");
+            File.WriteAllBytes(outFile, ImageIO.write(m, new GenericTag { tagID = 50500, content = CALTADEX.CalibrationKit.IO.serializeCalibrationInfo(cal) }));
+            var back = ImageIO.read(outFile);
+            Assert.Equal(rows(m), rows(back));
+            Assert.Equal(cal.lookupTable, back.Tags.Get<CalibrationInfo>(CustomTags.TLCalibration).lookupTable);
+            // the image library's own reader finds it too and looks values up through it
+            var page = CALTADEX.ImageLib.TIFF.IO.read(outFile).Result.page[0];
+            Assert.Equal(cal.lookupTable[m.GetPixelValueS(3, 2)], page.calibration.lookup(m.GetPixelValueS(3, 2)));
+            // and a plain write keeps it
+            Assert.Equal("Diffuse Density", roundTrip(back).Tags.Get<CalibrationInfo>(CustomTags.TLCalibration).wedge.unitName);
+        }
+
+        [Fact]
+        public void Write16Bit_IsLittleEndian_TagsSurvive_OutsideReadsZero()
+        {
+            var m = img(3, 2, 2, (x, y) => 0x1234 + x);
+            m.Tags.AddOrReplace(270, "scan");
+            m.Tags.AddOrReplace(282, new[] { 72.5 });
+            m.Tags.AddOrReplace(CustomTags.ResolutionUnit, new ushort[] { 2 });
+            m.Tags.AddOrReplace(CustomTags.TLCalibration, calibration(65536));
+            m.Tags.AddOrReplace(254, new uint[] { 0 });
+            var bytes = ImageIO.write(m);
+            Assert.Equal(new byte[] { (byte)'I', (byte)'I', 42, 0, 0x34, 0x12 }, bytes.Take(4).Concat(bytes.Skip(8).Take(2)));
+
+            var back = roundTrip(m);
+            Assert.Equal(0x1236, back.GetPixelValueS(2, 1));
+            Assert.Equal("scan", back.Tags.Get<string>(270));
+            Assert.Equal(new[] { 72.5 }, back.Tags.Get<double[]>(282));
+            Assert.Equal(new ushort[] { 2 }, back.Tags.Get<ushort[]>(CustomTags.ResolutionUnit));
+            Assert.Equal(new uint[] { 0 }, back.Tags.Get<uint[]>(254));
+            Assert.Equal(655.35, back.Tags.Get<CalibrationInfo>(CustomTags.TLCalibration).lookupTable[65535]);
+            Assert.False(back.Tags.Contains(256)); // layout tags are the writer's own
+            foreach (var (x, y) in new[] { (-1, 0), (0, -1), (3, 0), (0, 2), (int.MaxValue, int.MinValue) })
+                Assert.Equal(0, back.GetPixelValueS(x, y));
+
+            var rgb = tmp(".tif");
+            using (var im = new Image<Rgb24>(2, 2)) im.Save(rgb, new TiffEncoder { BitsPerPixel = TiffBitsPerPixel.Bit24 });
+            Assert.Throws<NotSupportedException>(() => ImageIO.read(rgb));
+        }
+
+        [Fact] // job 2
+        public void Nipl_GeometryAndInvert()
+        {
+            var m = img(3, 2, 1, (x, y) => 10 * y + x + 1); // 1 2 3 / 11 12 13
+            m.Tags.AddOrReplace(270, "t");
+            Assert.Equal(new[] { new[] { 254, 253, 252 }, new[] { 244, 243, 242 } }, rows(Nipl.Invert(m)));
+            Assert.Equal(new[] { new[] { 3, 2, 1 }, new[] { 13, 12, 11 } }, rows(Nipl.FlipH(m)));
+            Assert.Equal(new[] { new[] { 11, 12, 13 }, new[] { 1, 2, 3 } }, rows(Nipl.FlipV(m)));
+            Assert.Equal(new[] { new[] { 11, 1 }, new[] { 12, 2 }, new[] { 13, 3 } }, rows(Nipl.Rotate(m, -90)));
+            Assert.Equal(new[] { new[] { 3, 13 }, new[] { 2, 12 }, new[] { 1, 11 } }, rows(Nipl.Rotate(m, 90)));
+            Assert.Equal(rows(Nipl.FlipV(Nipl.FlipH(m))), rows(Nipl.Rotate(m, 180)));
+            Assert.Equal(new[] { new[] { 0, 0, 0 }, new[] { 0, 1, 2 } }, rows(Nipl.Translate(m, 1, 1)));
+            var big = Nipl.Scale(m, 2);
+            Assert.Equal((6, 4, 1, 13), (big.Width, big.Height, big.GetPixelValueS(1, 1), big.GetPixelValueS(5, 3)));
+            var thumb = Nipl.Thumbnail(m, 2);
+            Assert.Equal((2, 1), (thumb.Width, thumb.Height));
+            Assert.Equal(new[] { new[] { 2, 3 }, new[] { 12, 13 } }, rows(Nipl.Crop(m, new Rectangle(1, 0, 5, 5))));
+            var r = m.Resize(new Rectangle(1, 1, 3, 2));
+            Assert.Equal(new[] { new[] { 12, 13, 0 }, new[] { 0, 0, 0 } }, rows(r));
+            Assert.Equal("t", r.Tags.Get<string>(270));
+            var inv = Nipl.Invert(m);
+            Assert.False(inv.Tags.Contains(270));
+            Assert.Same(inv, Nipl.CopyTags(m, inv));
+            Assert.Equal("t", inv.Tags.Get<string>(270));
+            Assert.Equal(65535 - 7, Nipl.Invert(img(1, 1, 2, (x, y) => 7)).GetPixelValueS(0, 0));
+        }
+
+        [Fact] // job 3: the inspector's histogram, auto levels, and an empty image
+        public void Histogram_ReduceAndEmpty()
+        {
+            var m = img(16, 16, 1, (x, y) => 16 * y + x); // each value once
+            var h = new Histogram(m);
+            Assert.Equal((256, 256L, 1L), (h.Size, h.PixelsRecorded, h.GetCountForIndex(200)));
+            var r = new Histogram(m).reduce(100).values;
+            Assert.Equal(100, r.Length);
+            Assert.Equal(256, r.Sum());
+            Assert.Equal(3, r[0]); // values 0,1,2
+            Assert.Throws<HistogramEmptyException>(() => new Histogram(new ImageMemory(0, 0, 1)));
+            Assert.Throws<HistogramEmptyException>(() => HistogramAnalysis.autoLevels(new ImageMemory(0, 3, 2)));
+        }
+
+        [Theory] // auto levels: lo 0.9 x the lowest value, hi where the count first passes 99.5%
+        [InlineData(200, 200, 1000, 180, 200)]   // one value
+        [InlineData(100, 250, 996, 90, 100)]     // 4 bright pixels in 1000 are ignored
+        [InlineData(100, 250, 995, 90, 250)]     // exactly 99.5% does not pass it
+        [InlineData(0, 40000, 999, 0, 0)]        // all black but one bright pixel, 16-bit
+        public void AutoLevels_Edges(int low, int high, int lowCount, int lo, int hi)
+        {
+            var m = img(100, 10, high > 255 ? 2 : 1, (x, y) => y * 100 + x < lowCount ? low : high);
+            var range = HistogramAnalysis.autoLevels(m);
+            Assert.Equal((lo, hi), (range.lo, range.hi));
+        }
+
+        [Fact] // job 4
+        public void Spectra_MapEndsAndBetween()
+        {
+            var red = FalseColorMapper.mapFromDisplaySettings(colorSpectrum_t.simple(Coloris.red));
+            Assert.Equal(Coloris.black, red(0));
+            Assert.Equal(Coloris.red, red(1));
+            Assert.Equal(new Colori(255, 128, 0, 0), red(0.5));
+            Assert.Equal(Coloris.black, red(-3));
+            Assert.Equal(Coloris.red, red(7));
+            Assert.Equal(new Colori(255, 64, 64, 64), FalseColorMapper.mapFromDisplaySettings(colorSpectrum_t.def)(0.25));
+            var top = FalseColorMapper.mapFromDisplaySettings(DisplaySpectrum.spectra["TopEndFocus"]);
+            Assert.Equal((Coloris.black, new Colori(255, 128, 128, 128), Coloris.red), (top(0), top(0.5), top(1)));
+            Assert.Equal(new Colori(255, 0x10, 0x20, 0xa0), Colori.fromHTML("#1020a0"));
+        }
+
+        static LS linear(bool origin, params double[] raw)
+        {
+            var c = new LS(8) { UpdateForceThroughOrigin = origin };
+            c.AddSamplePoints(raw.Select((r, i) => new CIntensityCalibrationSamplePoint
+            {
+                m_rawValue = r, m_calibValue = 0.5 + 0.01 * r,
+                m_tifSampleArea = new CIntensityCalibrationSamplePoint.SamplePointRect { Left = i, Right = i + 2, Top = 5, Bottom = 7 },
+            }).ToList());
+            return c;
+        }
+
+        [Fact] // issue 6 job 3: points in, table out, saved and loaded, carried in an image's tags
+        public void LabScan_TableXmlAndTag()
+        {
+            var c = linear(false, 10, 50, 100, 200);
+            var table = c.CreateCalibrationTable(256);
+            Assert.True(c.IsValid());
+            Assert.Equal(1.5, table[100], 9);
+            Assert.Equal(0.7, c.GetCalibrated(20), 9);
+
+            var file = tmp(".xml");
+            c.UpdateCalibrationUnits = LS.CalibrationUnits.INTEN_CAL_UNITS_TRANSMISSION_DENSITY;
+            c.SaveXmlFile(file);
+            var loaded = new LS(8);
+            loaded.LoadXmlFile(file);
+            Assert.Equal(LS.CalibrationUnits.INTEN_CAL_UNITS_TRANSMISSION_DENSITY, loaded.UpdateCalibrationUnits);
+            Assert.Equal(new[] { 10.0, 50, 100, 200 }, loaded.GetSamplePoints().Select(p => p.m_rawValue));
+            Assert.Equal(new Point(3, 6), loaded.GetSamplePoints()[2].GetCentrePoint());
+            Assert.Equal(table, loaded.CreateCalibrationTable(256));
+
+            var m = img(4, 4, 1, (x, y) => x + y);
+            m.Tags.AddOrReplace<ICalibrateLikeLabScan>(CustomTags.LabScanCalibrationInformation, c);
+            var tag = roundTrip(m).Tags.Get<ICalibrateLikeLabScan>(CustomTags.LabScanCalibrationInformation);
+            var rebuilt = new LS(tag.IntensityCalParametersArray, tag.IntensityCalCurvePointsArray, 8);
+            Assert.Equal(table, rebuilt.CreateCalibrationTable(256));
+            m.Tags.AddOrReplace<ICalibrateLikeLabScan>(CustomTags.LabScanCalibrationInformation, null); // what the editor does to clear it
+            Assert.Null(roundTrip(m).Tags.Get<ICalibrateLikeLabScan>(CustomTags.LabScanCalibrationInformation));
+
+            // a curve given without points (direct method): c0 = 0.5, c1 = 0.01
+            var direct = new LS(new double[] { 0, 0, 1, 0, 0.5, 0.01 }, new double[0], 8);
+            Assert.Equal(1.5, direct.CreateCalibrationTable(256)[100], 9);
+        }
+
+        [Theory] // too few points: linear needs 2 (1 through the origin), quadratic 3, cubic 4 (3)
+        [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_LINEAR, false, 1)]
+        [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_LINEAR, true, 0)]
+        [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_QUADRATIC, false, 2)]
+        [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_CUBIC, true, 2)]
+        public void LabScan_TooFewPoints(LS.CurveTypeUsed type, bool origin, int n)
+        {
+            var c = linear(origin, Enumerable.Range(1, n).Select(i => 20.0 * i).ToArray());
+            c.UpdateCurveTypeUsed = type;
+            Assert.Throws<InvalidOperationException>(() => c.CreateCalibrationTable(256));
+            Assert.False(c.IsValid());
+            Assert.Equal(0, c.GetCalibrated(100));
+            c.AddSamplePoints(linear(origin, Enumerable.Range(1, n + 1).Select(i => 20.0 * i).ToArray()).GetSamplePoints());
+            c.CreateCalibrationTable(256);
+            Assert.True(c.IsValid());
+        }
+
+        [Fact]
+        public void LabScan_OriginForcingAndHighPowers()
+        {
+            var free = linear(false, 10, 100, 200);
+            var forced = linear(true, 10, 100, 200);
+            Assert.Equal(0.5, free.CreateCalibrationTable(256)[0], 9);
+            Assert.Equal(0.0, forced.CreateCalibrationTable(256)[0]);
+            Assert.Equal(200 * 656.0 / 50100, forced.GetCalibrated(200), 9); // least squares through 0: slope = sum(xy)/sum(xx)
+
+            var cubic = new LS(16) { UpdateCurveTypeUsed = LS.CurveTypeUsed.INTEN_CAL_CURVE_CUBIC };
+            cubic.AddSamplePoints(new[] { 1000.0, 9000, 20000, 41000, 65000 }.Select(r => new CIntensityCalibrationSamplePoint { m_rawValue = r, m_calibValue = 2 + 1e-10 * r * r * r }).ToList());
+            var t = cubic.CreateCalibrationTable(65536);
+            Assert.True(cubic.IsValid());
+            Assert.Equal(2 + 1e-10 * 30000.0 * 30000 * 30000, t[30000], 6);
+        }
+    }
+}
