@@ -16,9 +16,11 @@ using LS = CALTADEX.ImageKit.Internal.LabScanCalibration;
 
 namespace vc_tests.Kernel
 {
-    public class KernelTests
+    public class KernelTests : IDisposable
     {
-        static string tmp(string ext) => Path.Combine(Path.GetTempPath(), "kernel-" + Guid.NewGuid().ToString("N") + ext);
+        readonly string dir = Directory.CreateTempSubdirectory("kernel-").FullName;
+        public void Dispose() => Directory.Delete(dir, true);
+        string tmp(string ext) => Path.Combine(dir, Guid.NewGuid().ToString("N") + ext);
 
         static ImageMemory img(int w, int h, int bpp, Func<int, int, int> f)
         {
@@ -32,7 +34,7 @@ namespace vc_tests.Kernel
         static int[][] rows(ImageMemory m)
             => Enumerable.Range(0, m.Height).Select(y => Enumerable.Range(0, m.Width).Select(x => m.GetPixelValueS(x, y)).ToArray()).ToArray();
 
-        static ImageMemory roundTrip(ImageMemory m, params GenericTag[] extra)
+        ImageMemory roundTrip(ImageMemory m, params GenericTag[] extra)
         {
             var f = tmp(".tif");
             File.WriteAllBytes(f, ImageIO.write(m, extra));
@@ -42,7 +44,7 @@ namespace vc_tests.Kernel
         /// <summary>
         /// A big-endian ("MM") uncompressed 16-bit grey TIFF, every tag a LONG.
         /// </summary>
-        static string bigEndianTiff16(int w, int h, Func<int, int, int> f)
+        string bigEndianTiff16(int w, int h, Func<int, int, int> f)
         {
             var s = new MemoryStream();
             void u16(int v) { s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
@@ -60,7 +62,7 @@ namespace vc_tests.Kernel
             return path;
         }
 
-        static string lzwTiff8(int w, int h, Func<int, int, int> f)
+        string lzwTiff8(int w, int h, Func<int, int, int> f)
         {
             var path = tmp(".tif");
             using (var im = new Image<L8>(w, h))
