@@ -105,7 +105,7 @@ namespace CALTADEX.ImageLib.TIFF {
                 var id = byteOrder.ToUInt16(entry, 0);
                 var type = (TiffType)byteOrder.ToUInt16(entry, 2);
                 // For undefined-type entries only the low 16 bits of the count are read.
-                uint count = type == TiffType.undefine ? byteOrder.ToUInt16(entry, 4) : byteOrder.ToUInt32(entry, 4);
+                uint count = type == TiffType.undefine ? byteOrder.ToUInt32(entry, 4) & 0xFFFF : byteOrder.ToUInt32(entry, 4);
                 tagsPending.Add(new TiffTag {
                     id = id,
                     type = type,

@@ -49,7 +49,7 @@ namespace VcTests.Imaging
 				(262, 3, one(spp == 3 ? 2 : 1), null), (273, 4, offs.ToArray(), null), (277, 3, one(spp), null), (278, 4, one(rowsPerStrip), null),
 				(279, 4, counts.ToArray(), null), (317, 3, one(predictor), null),
 			};
-			tags.AddRange(extra.Select(e => ((int)e.id, 1, (long[])null, e.data)));
+			tags.AddRange(extra.Select(e => ((int)e.id, 7, (long[])null, e.data))); // UNDEFINED
 			tags.Sort((a, b) => a.id.CompareTo(b.id));
 			int size(int type) => type == 3 ? 2 : type == 4 ? 4 : 1;
 			void value((int id, int type, long[] vals, byte[] bytes) t) { if (t.bytes != null) o.Write(t.bytes); else foreach (var v in t.vals) num(v, size(t.type)); }

@@ -24,19 +24,19 @@ namespace VcTests.Imaging
 			lookupTable = Enumerable.Range(0, n).Select(i => i / 100.0).ToArray(),
 		};
 
-		[Fact] // job 1: a TIFF, its page, tags and calibration (.cal in tag 50500; .gel counts), streamed into the right values
+		[Fact] // job 1: a TIFF, its page, tags and calibration (.cal in an UNDEFINED tag 50500 of a big-endian file; .gel counts), streamed into the right values
 		public async Task Job1_ReadTiffWithCalibrationAndStreamPixels()
 		{
 			var d = Img.Dir();
 			File.WriteAllBytes(d + "/a.cal", CALTADEX.CalibrationKit.IO.serializeCalibrationInfo(Cal(256)));
-			var img = await ImageLibJobTests.tiff(d, "a.tif", Img.Tiff(false, 9, 5, extra: (50500, File.ReadAllBytes(d + "/a.cal"))));
+			var img = await ImageLibJobTests.tiff(d, "a.tif", Img.Tiff(true, 9, 5, extra: (50500, File.ReadAllBytes(d + "/a.cal"))));
 			var page = (TiffPage)img.page.Single();
 			Assert.Equal(("a", 9u, 5u, 8u, 1u, 1u), (page.name, page.width, page.height, page.bitsPerSample, page.samplesPerPixel, Tag.find(page.tags, TagID.Compression).intValue));
 			Assert.Equal(("Diffuse Density", 2.55), (page.calibration.unit, page.maxValue));
 			var px = await Img.Pixels(img, img.page, new recti(0, 0, 9, 5));
 			Assert.Equal(45, px.Count);
 			Assert.All(px, kv => Assert.Equal(Img.Value(kv.Key.Item2, kv.Key.Item3, 0, 8) / 100.0, kv.Value, 9));
-			var gel = (await ImageLibJobTests.tiff(d, "b.gel", Img.Tiff(true, 4, 4, bits: 16))).page[0].calibration;
+			var gel = (await ImageLibJobTests.tiff(d, "b.gel", Img.Tiff(false, 4, 4, bits: 16))).page[0].calibration;
 			Assert.Equal(("COUNTS", 300.0 * 300 / 42948), (gel.unit, gel.lookup(300)));
 		}
 
