@@ -34,7 +34,7 @@ namespace ImageJ
                     p = Fit.Polynomial(xData, yData, fitType + 1);
                     return;
                 case EXPONENTIAL: case POWER: case LOG: case RODBARD: case EXP_WITH_OFFSET: case EXP_RECOVERY: case INV_RODBARD:
-                    p = minimize(initialParams());
+                    p = initialParams().Select(minimize).OrderBy(sse).First();
                     return;
             }
             throw new NotSupportedException("Unsupported fit type " + fitType);
@@ -59,32 +59,33 @@ namespace ImageJ
 
         /// <summary>
         /// Starting values from the data's ends and, where the curve can be made straight, from a
-        /// line through the transformed points.
+        /// line through the transformed points; the Rodbard curve starts from several slopes and
+        /// midpoints, as its error has more than one valley.
         /// </summary>
-        double[] initialParams()
+        double[][] initialParams()
         {
-            int n = xData.Length;
             double xmin = xData.Min(), xmax = xData.Max(), span = xmax - xmin;
             double firsty = yData[Array.IndexOf(xData, xmin)], lasty = yData[Array.IndexOf(xData, xmax)];
             switch (fitType)
             {
                 case EXPONENTIAL:
                     var le = line(xData, yData.Select(y => Math.Log(Math.Max(y, 1e-10))).ToArray());
-                    return new[] { Math.Exp(le[0]), le[1] };
+                    return new[] { new[] { Math.Exp(le[0]), le[1] } };
                 case POWER:
                     var lp = line(xData.Select(x => Math.Log(Math.Max(x, 1e-10))).ToArray(), yData.Select(y => Math.Log(Math.Max(y, 1e-10))).ToArray());
-                    return new[] { Math.Exp(lp[0]), lp[1] };
+                    return new[] { new[] { Math.Exp(lp[0]), lp[1] } };
                 case LOG:
                     var ll = line(xData.Select(x => Math.Log(Math.Max(x, 1e-10))).ToArray(), yData);
-                    return new[] { ll[1], Math.Exp(ll[0] / ll[1]) };
+                    return new[] { new[] { ll[1], Math.Exp(ll[0] / ll[1]) } };
                 case RODBARD:
-                    return new[] { firsty, 1.0, xData.Average(), lasty };
+                    return (from b in new[] { 0.5, 1, 2, -0.5, -1, -2 } from c in new[] { xmin + 0.1 * span, xData.Average(), xmax }
+                            select b > 0 ? new[] { firsty, b, c, lasty } : new[] { lasty, b, c, firsty }).ToArray();
                 case EXP_WITH_OFFSET:
-                    return new[] { firsty - lasty, 3.0 / span, lasty };
+                    return new[] { new[] { firsty - lasty, 3.0 / span, lasty } };
                 case EXP_RECOVERY:
-                    return new[] { lasty - firsty, 3.0 / span, firsty };
+                    return new[] { new[] { lasty - firsty, 3.0 / span, firsty } };
                 default: // INV_RODBARD
-                    return new[] { xmin - 0.1 * span, 1.0, Math.Abs(yData.Max()), xmax + 0.1 * span };
+                    return new[] { new[] { xmin - 0.1 * span, lasty >= firsty ? 1.0 : -1.0, Math.Abs(yData.Average()), xmax + 0.1 * span } };
             }
         }
 
@@ -98,18 +99,19 @@ namespace ImageJ
         /// Least squares by Levenberg-Marquardt, then by the simplex (as ImageJ fits) where that
         /// leaves less error; points where the curve is undefined count as a large error.
         /// </summary>
+        double sse(double[] q)
+        {
+            double s = 0;
+            for (int i = 0; i < xData.Length; i++)
+            {
+                var d = f(fitType, q, xData[i]) - yData[i];
+                s += double.IsFinite(d) ? d * d : 1e30;
+            }
+            return s;
+        }
+
         double[] minimize(double[] start)
         {
-            Func<double[], double> sse = q =>
-            {
-                double s = 0;
-                for (int i = 0; i < xData.Length; i++)
-                {
-                    var d = f(fitType, q, xData[i]) - yData[i];
-                    s += double.IsFinite(d) ? d * d : 1e30;
-                }
-                return s;
-            };
             var best = start;
             try
             {
