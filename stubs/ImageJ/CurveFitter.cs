@@ -95,10 +95,7 @@ namespace ImageJ
             return new[] { a, b };
         }
 
-        /// <summary>
-        /// Least squares by Levenberg-Marquardt, then by the simplex (as ImageJ fits) where that
-        /// leaves less error; points where the curve is undefined count as a large error.
-        /// </summary>
+        // squared error of the curve with parameters q over the data
         double sse(double[] q)
         {
             double s = 0;
@@ -110,6 +107,10 @@ namespace ImageJ
             return s;
         }
 
+        /// <summary>
+        /// Least squares by Levenberg-Marquardt, then by the simplex (as ImageJ fits) where that
+        /// leaves less error; points where the curve is undefined count as a large error.
+        /// </summary>
         double[] minimize(double[] start)
         {
             var best = start;
