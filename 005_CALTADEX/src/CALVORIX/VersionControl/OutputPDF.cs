@@ -1,7 +1,7 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using System;
-using CALTADEX.f;
+using static CALTADEX.f;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.Generic;
