@@ -12,10 +12,8 @@ using System.Xml.XPath;
 using CALTADEX.ImageLib;
 using CALTADEX.ImageLib.TIFF;
 using CALTADEX.ImageLib.FUJI;
-using CALTADEX.ImageLib.Metadata;
 using CALTADEX.f;
 using CALTADEX.ImageLib.Work;
-using VL = CALTADEX.ImageLib.Headers.VendorLibrary;
 using System.Threading.Tasks.Dataflow;
 using CALTADEX.ImageLib.Mimera;
 
@@ -106,7 +104,9 @@ namespace CALTADEX.ImageLib.Work {
             var rastpts = rast.points;
 
             var page = vi.image.page[slice.page];
-            await vi.seed(new IPage[] { page }, bounds);
+            // the cut-out reaches (width-1)/2 pixels either side of the line, and bounds' right and
+            // bottom edges are exclusive
+            await vi.seed(new IPage[] { page }, recti.inflate(bounds, (int)width, 1));
             
             var buffer = new byte[4 * width * rastpts.Length];
 
