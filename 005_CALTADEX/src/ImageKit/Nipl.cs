@@ -19,6 +19,16 @@ namespace CALTADEX.ImageKit
         }
 
         /// <summary>
+        /// The same pixels in a new image.
+        /// </summary>
+        public static ImageMemory Copy(ImageMemory m)
+        {
+            var r = new ImageMemory(m.Width, m.Height, m.BytesPerPixel);
+            Array.Copy(m.pixels, r.pixels, m.pixels.Length);
+            return r;
+        }
+
+        /// <summary>
         /// Each value v becomes max - v (255 or 65535).
         /// </summary>
         public static ImageMemory Invert(ImageMemory m)

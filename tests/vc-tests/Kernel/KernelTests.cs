@@ -154,6 +154,7 @@ namespace vc_tests.Kernel
             var r = m.Resize(new Rectangle(1, 1, 3, 2));
             Assert.Equal(new[] { new[] { 12, 13, 0 }, new[] { 0, 0, 0 } }, rows(r));
             Assert.Equal("t", r.Tags.Get<string>(270));
+            Assert.Equal(rows(m), rows(Nipl.Copy(m))); // what the editor's recipe starts from
             var inv = Nipl.Invert(m);
             Assert.False(inv.Tags.Contains(270));
             Assert.Same(inv, Nipl.CopyTags(m, inv));
