@@ -48,6 +48,7 @@ namespace CALTADEX.CALVORIX
         DBAPI bapi = new DBAPI(new DBFSPayloads(folder, new string[0]), conn);
 
         Directory.CreateDirectory(Path.Combine(folder, DBFSPayloads.payloadFolder));
+        Service.Config.writeSample(Path.Combine(folder, "server.config"));
 
         return new CALVORIXBackendConnectResult
         {

@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using vc;
 using System.Linq;
 using System.Collections.Generic;
 using System.Net.Http.Headers;

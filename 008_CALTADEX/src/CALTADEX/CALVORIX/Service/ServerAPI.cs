@@ -25,8 +25,15 @@ namespace CALTADEX.CALVORIX.Service {
 
         readonly Dictionary<String, Func<HttpListenerContext, XElement, Task>> _responses ;
 
-        static readonly CALVORIXProjectEvent[] eventsRequiringPasswordVerification;
-        static readonly CALVORIXProjectEvent[] eventsRequiringNotes;
+        // the events the client sends with a password, and those it asks notes for
+        static readonly CALVORIXProjectEvent[] eventsRequiringPasswordVerification = {
+            CALVORIXProjectEvent.QCPass, CALVORIXProjectEvent.QCFail, CALVORIXProjectEvent.Signoff, CALVORIXProjectEvent.Reject, CALVORIXProjectEvent.AdminReset };
+        static readonly CALVORIXProjectEvent[] eventsRequiringNotes = {
+            CALVORIXProjectEvent.Checkin, CALVORIXProjectEvent.QCPass, CALVORIXProjectEvent.QCFail, CALVORIXProjectEvent.Signoff, CALVORIXProjectEvent.Reject,
+            CALVORIXProjectEvent.RequestSignoff, CALVORIXProjectEvent.CancelSignoffRequest, CALVORIXProjectEvent.AdminReset };
+
+        // the program's version (app.ver), handed on by the program that hosts the server
+        public static Func<string> version = () => "N/A";
 
         public ServerAPI(DBAPI db) {
             this.c = db;
@@ -60,7 +67,7 @@ namespace CALTADEX.CALVORIX.Service {
                 var type = xml.Attribute("type")?.Value;
 
                 if (type == null || !_responses.ContainsKey(type)) {
-                    await HttpXml.writeXML(ctx.Response, new XElement("error", "Bad request type: " + type));
+                    await HttpXml.writeXML(ctx.Response, new XElement("ERROR", "Bad request type: " + type));
                     return;
                 }
 
@@ -80,7 +87,7 @@ namespace CALTADEX.CALVORIX.Service {
 
         private Task res_version(HttpListenerContext ctx, XElement a) {
             return HttpXml.writeXML(ctx.Response, new XElement("CALVORIXServer",
-                new XAttribute("appver", Program.version()),
+                new XAttribute("appver", version()),
                 new XAttribute("schema", 3)));
         }
 
@@ -172,7 +179,7 @@ namespace CALTADEX.CALVORIX.Service {
             var user = DBAPIRead.user(c.connection, username);
 
             try {
-                if (user.userType == CALVORIXUserType.windows) throw new NotSupportedException("Cannot set password for windows user: " + username);
+                if (user.userType == CALVORIXUserType.Windows) throw new NotSupportedException("Cannot set password for windows user: " + username);
 
                 var result = DBAPIRead.validatePasswordIgnoringExpiry(c.connection, user.name, oldpass); // <- this both validates oldpass and ensures resetting password allowed    
 
@@ -259,7 +266,7 @@ namespace CALTADEX.CALVORIX.Service {
         // helper
         private static Exception accessDeniedException(string content = null) => new NotSupportedException(content ?? "access denied (permissions)");
         static void testPermission(CALVORIXUser u, CALVORIXPermissions req) {
-            if (req == CALVORIXPermissions.none) return; // no requirements
+            if (req == CALVORIXPermissions.None) return; // no requirements
             if (!u.hasPermission(req)) throw accessDeniedException(null);
         }
 
@@ -276,7 +283,7 @@ namespace CALTADEX.CALVORIX.Service {
 
             var user = DBAPIRead.user(c.connection, cfruser);
 
-            testPermission(user, CALVORIXPermissions.checkin__20);
+            testPermission(user, CALVORIXPermissions.AddProject);
 
             var payload = xml.Element("payload").Value;
             var name = xml.Element("name").Value;
@@ -286,7 +293,7 @@ namespace CALTADEX.CALVORIX.Service {
             if (DBAPIRead.projectExists(c.connection, name)) throw new NotSupportedException($"Project named '{name}' already exists");
 
             // check whether QC is required
-            var endstate = Boolean.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False") ? CALVORIXProjectState.pending1 : CALVORIXProjectState.approve3;
+            var endstate = Boolean.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False") ? CALVORIXProjectState.AwaitingQC : CALVORIXProjectState.Active;
 
             var proj = new CALVORIXProject {
                 createdTimestamp = DateTime.Now,
@@ -335,7 +342,7 @@ namespace CALTADEX.CALVORIX.Service {
             var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
 
             var notes = (xml.Element("notes")?.Value ?? "").Trim();          
-            var notesAreMandatory = Boolean.Parse(DBAPIRead.setupValue(c.connection, "mandatory-approve-comment")) || ev == CALVORIXProjectEvent.adminReset;
+            var notesAreMandatory = Boolean.Parse(DBAPIRead.setupValue(c.connection, "mandatory-approve-comment")) || ev == CALVORIXProjectEvent.AdminReset;
 
             var projectID = xml.Element("projectid").Value;
             var payloadID = xml.Element("payloadid").Value;
@@ -344,10 +351,10 @@ namespace CALTADEX.CALVORIX.Service {
             var project = DBAPIRead.project(c.connection, projectID);
             var log = DBAPIRead.projectLog(c.connection, projectID);
 
-            if (ev == CALVORIXProjectEvent.adminReset) { 
+            if (ev == CALVORIXProjectEvent.AdminReset) { 
                 // copy payloadID 
-                payloadID = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.pending1 || x.operation == CALVORIXProjectEvent.checkin6 || x.operation_raw == "Add")?.payloadID ?? "";
-                if (user.userType != CALVORIXUserType.admin) throw new NotSupportedException("only sys-admin users can perform admin reset");
+                payloadID = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.Create || x.operation == CALVORIXProjectEvent.Checkin || x.operation_raw == "Add")?.payloadID ?? "";
+                if (user.userType != CALVORIXUserType.SysAdmin) throw new NotSupportedException("only sys-admin users can perform admin reset");
             }
             else {
                 var possibleEvents = CALVORIXProjectTransition.possibleEventsForProjectState(project.state);
@@ -355,8 +362,8 @@ namespace CALTADEX.CALVORIX.Service {
             }
 
             // default, unless it's an adminreset
-            var trans = (ev == CALVORIXProjectEvent.adminReset) ?
-                            new CALVORIXProjectTransition { before = project.state, after = CALVORIXProjectState.approve3, @event = CALVORIXProjectEvent.adminReset } :
+            var trans = (ev == CALVORIXProjectEvent.AdminReset) ?
+                            new CALVORIXProjectTransition { before = project.state, after = CALVORIXProjectState.Active, @event = CALVORIXProjectEvent.AdminReset } :
                             CALVORIXProjectTransition.projectStateTransitions.First(x => x.before == project.state && x.@event == ev);
 
 
@@ -373,37 +380,37 @@ namespace CALTADEX.CALVORIX.Service {
             testPermission(user, CALVORIXOperation.requiredPermission(trans.@event));
 
             // extra permissions/auth based required for different types of event
-            if (trans.@event == CALVORIXProjectEvent.sign2) {
+            if (trans.@event == CALVORIXProjectEvent.Signoff) {
                 // test signoff is against a valid checkin:
-                var findCheck = log.FirstOrDefault(x => x.payloadID == payloadID && (x.operation == CALVORIXProjectEvent.checkin6 || x.operation == CALVORIXProjectEvent.pending1));
-                var findLastCheckin = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.checkin6 || x.operation == CALVORIXProjectEvent.pending1);
+                var findCheck = log.FirstOrDefault(x => x.payloadID == payloadID && (x.operation == CALVORIXProjectEvent.Checkin || x.operation == CALVORIXProjectEvent.Create));
+                var findLastCheckin = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.Checkin || x.operation == CALVORIXProjectEvent.Create);
 
                 // validate signoff is on a checkin
                 if (findCheck == null) throw new NotSupportedException("Invalid signoff: no matching checkin found");
                 if (findCheck.timestamp < findLastCheckin.timestamp) throw new NotSupportedException("Cannot sign off superseded checkins");
 
-                if (findCheck.user == user.name) testPermission(user, CALVORIXPermissions.session__40); // we need different permissions for self-approval
+                if (findCheck.user == user.name) testPermission(user, CALVORIXPermissions.SelfApprove); // we need different permissions for self-approval
             }
 
             // test for ownership:
-            if (trans.@event == CALVORIXProjectEvent.rollback  || trans.@event == CALVORIXProjectEvent.checkin6) { 
+            if (trans.@event == CALVORIXProjectEvent.CancelCheckout  || trans.@event == CALVORIXProjectEvent.Checkin) { 
                 // check user is the user who checked out
-                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.checkout4).user, user.name);                
+                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.Checkout).user, user.name);                
             }
 
-            // signoff
-            if (trans.@event == CALVORIXProjectEvent.signoff) { 
-                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.submit).user, user.name);
+            // cancel read-only checkout
+            if (trans.@event == CALVORIXProjectEvent.CancelCheckoutReadonly) { 
+                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.CheckoutReadonly).user, user.name);
             }
 
             // qc
-            if (trans.@event == CALVORIXProjectEvent.qcPass || trans.@event == CALVORIXProjectEvent.qcFail) {
-                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.submit).user, user.name);
+            if (trans.@event == CALVORIXProjectEvent.QCPass || trans.@event == CALVORIXProjectEvent.QCFail) {
+                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.CheckoutReadonly).user, user.name);
             }
 
-            // public
-            if (trans.@event == CALVORIXProjectEvent.@public) {                
-                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.archive2).user, user.name);                
+            // cancel sign-off request
+            if (trans.@event == CALVORIXProjectEvent.CancelSignoffRequest) {                
+                testOwnership(log.LastOrDefault(e => e.operation == CALVORIXProjectEvent.RequestSignoff).user, user.name);                
             }
 
             // watch for tampering

@@ -46,13 +46,14 @@ namespace CALTADEX.CALVORIX.Service
                 // The database connection is made before the server is built, because the Server
                 // constructor takes the connected handle.
                 var calvorixConnecting = CALVORIXConnect.connect(secureFolder, config.archiveVolumes);
-                if (calvorixConnecting.status != CALVORIXConnectStatus.Success)
+                if (calvorixConnecting.status != CALVORIXConnectStatus.OK)
                 {
                     log("Database Connection failed, status: " + calvorixConnecting.status);
                     log(calvorixConnecting.error.ToString());
                     return null;
                 }
 
+                ServerAPI.version = Program.version;
                 server = new Server(calvorixConnecting.calvorix);
                 // A disabled protocol is passed as a null port, so with both http and https off,
                 // no port is given.
