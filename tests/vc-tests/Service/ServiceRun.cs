@@ -56,18 +56,25 @@ namespace VcTests.Service
             return port;
         }
 
-        public static string cli(params string[] args)
+        // runs a built program (vc-cli, vc-service) to its end: exit code and standard output
+        public static (int code, string output) run(string program, params string[] args)
         {
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "vc-cli.dll"));
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
             foreach (var a in args) psi.ArgumentList.Add(a);
             using (var p = Process.Start(psi))
             {
+                var error = p.StandardError.ReadToEndAsync();
                 var output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                Assert.True(p.ExitCode == 0, output);
-                return output;
+                return (p.ExitCode, output);
             }
+        }
+
+        static void cli(params string[] args)
+        {
+            var r = run("vc-cli", args);
+            Assert.True(r.code == 0, r.output);
         }
 
         static string makeTemplate()

@@ -3,8 +3,10 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.SQL;
+using CALTADEX.CALVORIX.VersionControl.Comms;
 using Xunit;
 using static CALTADEX.CALVORIX.CALVORIXProjectEvent;
 using static CALTADEX.CALVORIX.CALVORIXProjectState;
@@ -20,10 +22,30 @@ namespace VcTests.Service
             using (var s = new ServiceRun())
             {
                 Assert.Contains(s.log, l => l.StartsWith("listening on http://127.0.0.1:"));
+                var version = await (await Client.connect(s.api.baseURI)).request(new XElement("request", new XAttribute("type", "version")), r => HttpXml.bodyXML(r));
+                Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "app.ver")).Trim(), version.Attribute("appver").Value);
                 var users = (await s.api.users()).ToDictionary(u => u.name);
                 Assert.Equal(new[] { "sys-admin", "ann", "ben", "cara", "dan", "eve", "super" }, users.Keys);
                 Assert.Equal(CALVORIXUserType.SysAdmin, users["sys-admin"].userType);
                 Assert.Equal(CALVORIXPermissions.CheckoutReadOnly | CALVORIXPermissions.QC | CALVORIXPermissions.EmergencyLogin, users["ben"].permissions);
+            }
+        }
+
+        [Fact]
+        public void withoutSecureFolderOrConfigTheProgramLogsWhyAndEnds()
+        {
+            Assert.Equal((0, "No secure folder specified in args\n"), ServiceRun.run("vc-service", "/log=console"));
+            var dir = Path.Combine(Path.GetTempPath(), "vc-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var log = Path.Combine(dir, "logs", "service.log");
+                Assert.NotEqual(0, ServiceRun.run("vc-service", "/sf=" + dir, "/log=" + log).code);
+                Assert.Contains($"Could not find file '{Path.Combine(dir, "server.config")}'", File.ReadAllText(log));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
 
