@@ -34,7 +34,7 @@ namespace VcTests.Service
         [Fact]
         public void withoutSecureFolderOrConfigTheProgramLogsWhyAndEnds()
         {
-            Assert.Equal((0, "No secure folder specified in args\n"), ServiceRun.run("vc-service", "/log=console"));
+            Assert.Equal((0, "No secure folder specified in args" + Environment.NewLine), ServiceRun.run("vc-service", "/log=console"));
             var dir = Path.Combine(Path.GetTempPath(), "vc-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             try
