@@ -117,7 +117,7 @@ namespace CALTADEX.ImageEditor
                         var newX = start.X + (i * step);
                         var newY = m * newX + b;
                         double value = 0;
-                        toDelegate( d =>
+                        this.toDelegate( d =>
                             {
                                 value = d.calibMode_getRawValue(new Point(newX, newY));
                             });
@@ -364,7 +364,7 @@ namespace CALTADEX.ImageEditor
         }
         public void apply()
         {
-            toDelegate((d) => d.calibMode_setCalibration(_calibrationinfo));
+            this.toDelegate((d) => d.calibMode_setCalibration(_calibrationinfo));
             // This flag is set and never cleared here.
             gotInFlightChanges = true;
         }
@@ -391,7 +391,7 @@ namespace CALTADEX.ImageEditor
             {
                 // With no delegate set, the mode reports itself as empty.
                 Boolean empty = true;
-                toDelegate(d => empty = d.Invalid());
+                this.toDelegate(d => empty = d.Invalid());
                 return empty;
             
             }
@@ -400,7 +400,7 @@ namespace CALTADEX.ImageEditor
         public void mainImageDidResize(int w, int h)
         {
             ICalibrateLikeLabScan calibInfo = null;
-            toDelegate(d => calibInfo = d.calibMode_getCalibration());
+            this.toDelegate(d => calibInfo = d.calibMode_getCalibration());
             if (calibInfo != null)
             {
                 // An existing calibration is rebuilt using the current image's bit depth, which is

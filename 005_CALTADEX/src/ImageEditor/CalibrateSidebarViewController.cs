@@ -42,6 +42,36 @@ namespace CALTADEX.ImageEditor
             // All mouse and keyboard bindings are removed so the plot is display only.
             plot.Controller.UnbindAll();
 
+            // The plot shows the fitted curve and the measured points, redrawn whenever the mode
+            // changes them.
+            System.ComponentModel.PropertyChangedEventHandler onChange = (_, e) =>
+            {
+                if (e.PropertyName == "Points" || e.PropertyName == "CalibPoints" || e.PropertyName == "MaxX" || e.PropertyName == "MaxY")
+                    updatePlot();
+            };
+            c.mode.PropertyChanged += onChange;
+            Unloaded += (_, __) => c.mode.PropertyChanged -= onChange;
+            updatePlot();
+        }
+
+        void updatePlot()
+        {
+            var model = new PlotModel();
+            if (c.mode.FontSize > 0)
+                model.DefaultFontSize = c.mode.FontSize;
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Bottom, Minimum = 0, Maximum = c.mode.MaxX > 0 ? c.mode.MaxX : double.NaN });
+            model.Axes.Add(new LinearAxis { Position = AxisPosition.Left, Minimum = 0, Maximum = c.mode.MaxY > 0 ? c.mode.MaxY : double.NaN });
+            var curve = new LineSeries();
+            if (c.mode.Points != null)
+                curve.Points.AddRange(c.mode.Points);
+            model.Series.Add(curve);
+            if (c.mode.CalibPoints != null)
+            {
+                var measured = new ScatterSeries { MarkerType = MarkerType.Circle };
+                measured.Points.AddRange(c.mode.CalibPoints);
+                model.Series.Add(measured);
+            }
+            plot.Model = model;
         }
 
 

@@ -14,7 +14,7 @@ namespace CALTADEX.Kit
 	{
 		public static IEnumerable<XElement> valueDictXML( TLDict m )
 		{
-			return m.keys.Select( c => TLKeyedValueXML(c, m[c]) );
+			return m.keys.Select( c => TLKeyedValueXML(c, (object)m[c]) );
 		}
 
 		public static IEnumerable<XElement> valueArrayXML( IEnumerable values )

@@ -9,7 +9,7 @@ namespace CALTADEX.f {
 static class ui {
 	/// <summary>This helper will extract the `Tag` value from almost any UI element and cast it to `T`. If the context is not supported
 	/// or if there is no tag, then null instead.</summary>
-	public static void withTag<T>(object sender, Action<T> f) where T : class {
+	public static void withTag<T>(this object sender, Action<T> f) where T : class {
 		T tag = null;
 
 		if (sender is FrameworkElement fe)
@@ -24,7 +24,7 @@ static class ui {
 
 	/// <summary>This helper will extract the `Tag` value from almost any UI element and cast it to `T`. If the context is not supported
 	/// or if there is no tag, then null instead.</summary>
-	public static U withTag<T, U>(object sender, Func<T, U> f) where T : class {
+	public static U withTag<T, U>(this object sender, Func<T, U> f) where T : class {
 		T tag = null;
 
 		if (sender is FrameworkElement fe)
@@ -39,7 +39,7 @@ static class ui {
 
 	/// <summary>This helper will extract the `Tag` value from almost any UI element and cast it to `T`. If the context is not supported,
 	/// a NotSupportedException is thrown.</summary>
-	public static void withTagValue<T>(object sender, Action<T> f) where T : struct {
+	public static void withTagValue<T>(this object sender, Action<T> f) where T : struct {
 		if (sender is FrameworkElement fe)
 			f((T)fe.Tag);
 		else if (sender is FrameworkContentElement fce)
@@ -52,7 +52,7 @@ static class ui {
 
 	/// <summary>This helper will extract the `Tag` value from almost any UI element and cast it to `T`. If the context is not supported,
 	/// a NotSupportedException is thrown.</summary>
-	public static U withTagValue<T, U>(object sender, Func<T, U> f) where T : struct {
+	public static U withTagValue<T, U>(this object sender, Func<T, U> f) where T : struct {
 		if (sender is FrameworkElement fe)
 			return f((T)fe.Tag);
 		else if (sender is FrameworkContentElement fce)
@@ -86,13 +86,13 @@ static class ui {
 
 
 	/// <summary>Find a parent container from any UI element within the chain.</summary>
-	public static T findParent<T>(DependencyObject src) where T : DependencyObject
+	public static T findParent<T>(this DependencyObject src) where T : DependencyObject
 		=> findParent<T>(src, (_) => true);
 
 
 
 	/// <summary>Find a parent container from any UI element within the chain.</summary>
-	public static T findParent<T>(DependencyObject src, Func<DependencyObject, bool> test) where T : DependencyObject {
+	public static T findParent<T>(this DependencyObject src, Func<DependencyObject, bool> test) where T : DependencyObject {
 		if (src is T t && test(src))
 			return t;
 
@@ -104,6 +104,10 @@ static class ui {
 
 		return null;
 		}
+
+
+
+	public static Window findParentWindow(this DependencyObject src) => findParent<Window>(src);
 
 
 

@@ -133,7 +133,7 @@ namespace CALTADEX.Kit
         }
 
         // shims just to put get/set in front of the inner name (for readability, mainly)
-        public Object this[String key] { get { return get(key); } set { set(key, value); } }
+        public dynamic this[String key] { get { return get(key); } set { set(key, value); } }
         /// <summary>
         /// Removing a key raises no notification. A missing key does nothing.
         /// </summary>

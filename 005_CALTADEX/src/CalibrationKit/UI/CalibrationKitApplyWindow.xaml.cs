@@ -11,7 +11,7 @@ using CALTADEX.ImageKit;
 using CALTADEX.ImageKit.TiffOut;
 using CALTADEX.StateKit;
 using CALTADEX.UIKit;
-using static CALTADEX.f;
+using CALTADEX.f;
 
 namespace CALTADEX.CalibrationKit.UI
 {
