@@ -55,12 +55,12 @@ namespace CALTADEX.ImageEditor {
 
             public double lo {
                 get { return _c.range.lo; }
-                set { var r = _c.range; r.lo = value; _c.range = r; emit("lo"); }
+                set { var r = _c.range; r.lo = (int)value; _c.range = r; emit("lo"); }
             }
 
             public double hi {
                 get { return _c.range.hi; }
-                set { var r = _c.range; r.hi = value; _c.range = r; emit("hi"); }
+                set { var r = _c.range; r.hi = (int)value; _c.range = r; emit("hi"); }
             }
 
             public void auto() {
