@@ -225,7 +225,7 @@ namespace CALTADEX.CalibrationKit.UI
         {
           if (calibration.manuallyInverted)
           {
-            image = Nipl.Invert(image);
+            image = Nipl.CopyTags(image, Nipl.Invert(image));
           }
         }
         catch
