@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Drawing;
 using System.Linq;
 using CALTADEX.ImageKit;
 using CALTADEX.Kit;
@@ -47,7 +46,7 @@ namespace CALTADEX.ImageEditor {
         public IDictionary<MultiplexedImageComponent, ImageMemory> bake(MultiplexedImageComponent[] channels) {
             var res = new Dictionary<MultiplexedImageComponent, ImageMemory>();
             foreach(var c in channels) {
-                var m = Nipl.CopyTags(c.imageMemory, Nipl.Crop(c.imageMemory, new Rectangle(0, 0, c.imageMemory.Width, c.imageMemory.Height)));
+                var m = Nipl.CopyTags(c.imageMemory, Nipl.Copy(c.imageMemory));
                 foreach(var mod in _recipe.Where(x => x.targetChannels != null && x.targetChannels.Contains(c)))
                     m = Nipl.CopyTags(m, mod.apply(m));
                 res[c] = m;
