@@ -23,9 +23,13 @@ namespace CALTADEX.CALVORIX
 
             xml.Save(file);
 
-            var sec = System.IO.File.GetAccessControl(file);
-            sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-            System.IO.File.SetAccessControl(file, sec);
+            // File ACLs exist on Windows only; elsewhere the file keeps the permissions it was made with.
+            if (OperatingSystem.IsWindows())
+            {
+                var sec = System.IO.FileSystemAclExtensions.GetAccessControl(new System.IO.FileInfo(file));
+                sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null), System.Security.AccessControl.FileSystemRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+                System.IO.FileSystemAclExtensions.SetAccessControl(new System.IO.FileInfo(file), sec);
+            }
         }
 
         public void writeUserSettings(Func<XElement, XElement> f)

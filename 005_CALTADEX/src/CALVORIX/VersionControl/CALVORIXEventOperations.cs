@@ -14,7 +14,7 @@ namespace CALTADEX.CALVORIX.VersionControl
     {
         public static string mostRecentRevisionID(IEnumerable<CALVORIXOperation> log)
         {
-            return log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.CHECKED_IN || x.operation == CALVORIXProjectEvent.CREATED)
+            return log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.Checkin || x.operation == CALVORIXProjectEvent.Create)
                 ?.payloadID;
         }
 
@@ -64,7 +64,7 @@ namespace CALTADEX.CALVORIX.VersionControl
         {
             return f.fp.let(p.log.Last(), e =>
                 {
-                    if (e.operation != CALVORIXProjectEvent.CHECKED_OUT && e.operation != CALVORIXProjectEvent.READONLY_CHECKED_OUT) return null;
+                    if (e.operation != CALVORIXProjectEvent.Checkout && e.operation != CALVORIXProjectEvent.CheckoutReadonly) return null;
                     return e;
                 });
         }
@@ -127,68 +127,68 @@ namespace CALTADEX.CALVORIX.VersionControl
             var defs = DefVC.user(u.name);
             return new Dictionary<CALVORIXProjectEvent, Func<CALVORIXProjectLog, Task>>
             {
-                { CALVORIXProjectEvent.CHECKOUT_CANCELLED, async (p) =>
+                { CALVORIXProjectEvent.CancelCheckout, async (p) =>
                     {
-                        await checkout_cancel(p, CALVORIXProjectEvent.CHECKOUT_CANCELLED);
+                        await checkout_cancel(p, CALVORIXProjectEvent.CancelCheckout);
                     }
                 },
-                { CALVORIXProjectEvent.READONLY_CHECKOUT_CANCELLED, async (p) =>
+                { CALVORIXProjectEvent.CancelCheckoutReadonly, async (p) =>
                     {
-                        await checkout_cancel(p, CALVORIXProjectEvent.READONLY_CHECKOUT_CANCELLED);
+                        await checkout_cancel(p, CALVORIXProjectEvent.CancelCheckoutReadonly);
                     }
                 },
-                { CALVORIXProjectEvent.CHECKED_IN, async (p) =>
+                { CALVORIXProjectEvent.Checkin, async (p) =>
                     {
-                        await checkout_checkinWithNotes(p, CALVORIXProjectEvent.CHECKED_IN, CALVORIXProjectEvent.CHECKOUT_CANCELLED);
+                        await checkout_checkinWithNotes(p, CALVORIXProjectEvent.Checkin, CALVORIXProjectEvent.CancelCheckout);
                     }
                 },
-                { CALVORIXProjectEvent.CHECKED_OUT, (p) => 
+                { CALVORIXProjectEvent.Checkout, (p) => 
                     {
                         return checkout_generic(c, u, p,
-                            CALVORIXProjectEvent.CHECKED_OUT,
+                            CALVORIXProjectEvent.Checkout,
                             false,
                             mostRecentRevisionID(p.log)
                         );
                     }
                     
                 },
-                { CALVORIXProjectEvent.READONLY_CHECKED_OUT, (p) => 
+                { CALVORIXProjectEvent.CheckoutReadonly, (p) => 
                     {
                         return checkout_generic(c, u, p,
-                            CALVORIXProjectEvent.READONLY_CHECKED_OUT,
+                            CALVORIXProjectEvent.CheckoutReadonly,
                             true,
                             mostRecentRevisionID(p.log)
                         );
                     }
                 },
-                { CALVORIXProjectEvent.QUALIFIED, async (p) =>
+                { CALVORIXProjectEvent.QCPass, async (p) =>
                     {
-                        await checkout_thirdParty(p, CALVORIXProjectEvent.QUALIFIED);
+                        await checkout_thirdParty(p, CALVORIXProjectEvent.QCPass);
                     }
                 },
-                { CALVORIXProjectEvent.COMMITTED, async (p) =>
+                { CALVORIXProjectEvent.Signoff, async (p) =>
                     {
-                        await checkout_thirdParty(p,CALVORIXProjectEvent.COMMITTED);
+                        await checkout_thirdParty(p,CALVORIXProjectEvent.Signoff);
                     }
                 },
-                { CALVORIXProjectEvent.QUALITY_CONTROLLED, async (p) =>
+                { CALVORIXProjectEvent.QCFail, async (p) =>
                     {
-                        await checkout_thirdParty(p,CALVORIXProjectEvent.QUALITY_CONTROLLED);
+                        await checkout_thirdParty(p,CALVORIXProjectEvent.QCFail);
                     }
                 },
-                { CALVORIXProjectEvent.AUDITED, async (p) =>
+                { CALVORIXProjectEvent.Reject, async (p) =>
                     {
-                        await checkout_thirdParty(p,CALVORIXProjectEvent.AUDITED);
+                        await checkout_thirdParty(p,CALVORIXProjectEvent.Reject);
                     }
                 },
-                { CALVORIXProjectEvent.ARCHIVED, async (p) =>
+                { CALVORIXProjectEvent.RequestSignoff, async (p) =>
                     {
-                        await checkout_notate(p, CALVORIXProjectEvent.ARCHIVED);
+                        await checkout_notate(p, CALVORIXProjectEvent.RequestSignoff);
                     }
                 },
-                { CALVORIXProjectEvent.REJECTED, async (p) =>
+                { CALVORIXProjectEvent.CancelSignoffRequest, async (p) =>
                     {
-                        await checkout_notate(p, CALVORIXProjectEvent.REJECTED);
+                        await checkout_notate(p, CALVORIXProjectEvent.CancelSignoffRequest);
                     }
                 },
             };
@@ -332,7 +332,7 @@ namespace CALTADEX.CALVORIX.VersionControl
             string notes = "";
             
             var users = await c.users();
-            var user = users.FirstOrDefault(u => u.userType == CALVORIXUserType.admin);
+            var user = users.FirstOrDefault(u => u.userType == CALVORIXUserType.SysAdmin);
             while(true)
             {
                 var r = ConfirmPassword(error, parentWindow, notes, user, null, null);
@@ -341,7 +341,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
                 try
                 {
-                    await c.transition(user.name, r.password1, projectID, "", notes, CALVORIXProjectEvent.RESET);
+                    await c.transition(user.name, r.password1, projectID, "", notes, CALVORIXProjectEvent.AdminReset);
                 }
                 catch(Exception ex)
                 {

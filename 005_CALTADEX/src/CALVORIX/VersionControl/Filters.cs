@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using static CALTADEX.f;
 
 namespace CALTADEX.CALVORIX.VersionControl
 {
@@ -25,13 +24,13 @@ namespace CALTADEX.CALVORIX.VersionControl
 				new Filter() { displayName = "Last 7 days", query = new CALVORIXProjectQuery() { modificationPeriod = System.TimeSpan.FromDays(7) } },
 				defaultFilter,
 				new Filter() { displayName = "Last 90 days", query = new CALVORIXProjectQuery() { modificationPeriod = System.TimeSpan.FromDays(90) } },
-				new Filter() { displayName = "Active", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.OUTPUTGENERATED } },
-				new Filter() { displayName = "Awaiting QC", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.QUALITYCONTROLPENDING } },
+				new Filter() { displayName = "Active", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.Active } },
+				new Filter() { displayName = "Awaiting QC", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.AwaitingQC } },
 			new Filter() { displayName = "Checked Out", query = new CALVORIXProjectQuery() { projectStates = checkedOutStates } },
 			new Filter() { displayName = "Checked Out (by me)", query = new CALVORIXProjectQuery() { projectStates = checkedOutStates, operationUser = CALVORIXProjectQuery.signedInUser } },
-				new Filter() { displayName = "Awaiting Signoff", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.PENDINGSIGNOFF } },
-				new Filter() { displayName = "Signed Off", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.OPENFORDOWNLOAD } },
-				new Filter() { displayName = "Signed Off (by me)", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.OPENFORDOWNLOAD, operationUser = CALVORIXProjectQuery.signedInUser } },
+				new Filter() { displayName = "Awaiting Signoff", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.AwaitingSignoff } },
+				new Filter() { displayName = "Signed Off", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.Complete } },
+				new Filter() { displayName = "Signed Off (by me)", query = new CALVORIXProjectQuery() { projectState = CALVORIXProjectState.Complete, operationUser = CALVORIXProjectQuery.signedInUser } },
 				new Filter() { displayName = "All", query = new CALVORIXProjectQuery() },
 			};
 		}
@@ -40,7 +39,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 		/// Declared after filters() but still static-initialized before first use, because
 		/// filters() is a method rather than a field initializer.
 		/// </summary>
-		static readonly CALVORIXProjectState[] checkedOutStates =  new[] { CALVORIXProjectState.PENDINGSIGNOFF, CALVORIXProjectState.OUTPUTGENERATED, CALVORIXProjectState.QUALITYCONTROLPENDING, };
+		static readonly CALVORIXProjectState[] checkedOutStates =  new[] { CALVORIXProjectState.CheckedOut, CALVORIXProjectState.CheckedOutReadonly, CALVORIXProjectState.QCCheckedOut, CALVORIXProjectState.QCCheckedOutReadonly, CALVORIXProjectState.SignoffCheckedOutReadonly, CALVORIXProjectState.CompleteCheckedOut, };
 
 		/// <summary>
 		/// Builds a display title that shows the effective date range, with refDate serving as the

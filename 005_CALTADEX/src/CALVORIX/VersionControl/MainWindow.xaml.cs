@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using OxyPlot.Wpf;
-using Siberix.ReportWriter;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CALTADEX.CALVORIX.VersionControl.Comms;
 using CALTADEX.f;
+using static CALTADEX.f.ui;
 using CALTADEX.UIKit;
 
 namespace CALTADEX.CALVORIX.VersionControl
@@ -436,7 +435,7 @@ namespace CALTADEX.CALVORIX.VersionControl
                     return u.userType != CALVORIXUserType.service
                         && u.active
                         && u.name != st.user
-                        && (u.permissions & CALVORIXUserPermissions.emergency_access) == CALVORIXUserPermissions.emergency_access;
+                        && (u.permissions & CALVORIXPermissions.EmergencyLogin) == CALVORIXPermissions.EmergencyLogin;
                 }).ToArray();
                 setState(new MainWindowState.EmergencySignIn
                 {

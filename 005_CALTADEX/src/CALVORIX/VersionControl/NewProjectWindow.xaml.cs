@@ -15,7 +15,6 @@ using CALTADEX.UIKit;
 using System.Windows.Media;
 using CALTADEX.ImageLib.TIFF;
 using CALTADEX.ImageLib.Mimera;
-using static CALTADEX.f;
 
 namespace CALTADEX.CALVORIX.VersionControl
 {
@@ -244,16 +243,16 @@ namespace CALTADEX.CALVORIX.VersionControl
 							for (var fi = 0; fi < ds.numImages; fi++) {
 								ds[fi] = Path.GetFileName(ds[fi]);
 							}
-							// Keyed by the full local path; Dictionary.Add throws on a path that
-							// appears twice in the list, which lands in the catch below.
-							content.Add(file.filename, Encoding.UTF8.GetBytes(ds.ToString()));
+							// Keyed by the bare file name the server stores; Dictionary.Add throws on a
+							// name that appears twice in the list, which lands in the catch below.
+							content.Add(Path.GetFileName(file.filename), Encoding.UTF8.GetBytes(ds.ToString()));
 						}
 						else if (Path.GetExtension(file.filename).ToLower() == ".set") {
 							var ds = string.Join(Environment.NewLine, File.ReadAllLines(file.filename).Select(x=> Path.GetFileName(x)));
-							content.Add(file.filename, Encoding.UTF8.GetBytes(ds.ToString()));
+							content.Add(Path.GetFileName(file.filename), Encoding.UTF8.GetBytes(ds.ToString()));
 						}
 						else {
-							content.Add(file.filename, File.ReadAllBytes(file.filename));
+							content.Add(Path.GetFileName(file.filename), File.ReadAllBytes(file.filename));
 						}
 
 					}
@@ -299,10 +298,12 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void onOverrideYES(object sender, RoutedEventArgs e)
 		{
+			f.ui.withTag(sender, (InputItem i) => { i.verificationFailOvveride = true; });
 		}
 
 		void onOverrideNO(object sender, RoutedEventArgs e)
 		{
+			f.ui.withTag(sender, (InputItem i) => { i.verificationFailOvveride = false; });
 		}
 	}
 }

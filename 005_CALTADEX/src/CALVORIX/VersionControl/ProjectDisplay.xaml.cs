@@ -50,25 +50,26 @@ namespace CALTADEX.CALVORIX.VersionControl
 		public Action<bool,Filter> requestFilterChange { get; set; }
 
 
-		public ProjectsDisplay()
+		public ProjectsDisplay(CALTADEX.CALVORIX.VersionControl.Comms.ClientAPI api, CALVORIXUser user, CALVORIXUser emergencyAlternateUser1, CALVORIXUser emergencyAlternateUser2)
 		{
 			_dc = new CALTADEX.Kit.TLDict();
+			CALVORIX = api;
+			this.user = user;
+			this.emergencyAlternateUser1 = emergencyAlternateUser1;
+			this.emergencyAlternateUser2 = emergencyAlternateUser2;
 
+			// Each row offers the events its state allows this user. Registered before
+			// InitializeComponent, because the XAML looks it up as a StaticResource.
+			Resources.Add("possibleEvents", new TLValueConverter((state, _) => CALVORIXEventChoice.eventsFor((CALVORIXProjectState)state, user), null));
+
+			// The XAML binds _dc[...] and the members of this control.
+			DataContext = this;
 			InitializeComponent();
 
 			// Maps the event stored in a button's Tag to its server operation;
 			// performProjectOperation indexes this directly, so an event with no entry throws
 			// KeyNotFoundException, which the caller shows as "action failed".
-			_actions = new Dictionary<CALVORIXProjectEvent, Func<CALVORIXProjectLog, Task>>
-			{
-				{CALVORIXProjectEvent.excommunicate, (p) => CALVORIXEventOperations.excommunicate_generic(CALVORIX,p) },
-				{CALVORIXProjectEvent.repudiate, (p) => CALVORIXEventOperations.repudiate_generic(CALVORIX,p) },
-				{CALVORIXProjectEvent.restore, (p) => CALVORIXEventOperations.restore_generic(CALVORIX,p) },
-				{CALVORIXProjectEvent.cancel, (p) => CALVORIXEventOperations.cancel_generic(CALVORIX,p) },
-				{CALVORIXProjectEvent.apply, (p) => CALVORIXEventOperations.apply_generic(CALVORIX,p) },
-				{CALVORIXProjectEvent.analyse, (p) => CALVORIXEventOperations.analyze_generic(CALVORIX,user, p) },
-				{CALVORIXProjectEvent.approve, (p) => CALVORIXEventOperations.approve_generic(CALVORIX,p) },
-			};
+			_actions = CALVORIXEventOperations.make(Application.Current.MainWindow, api, user, emergencyAlternateUser1, emergencyAlternateUser2);
 		}
 			
 		public CALTADEX.CALVORIX.VersionControl.Comms.ClientAPI CALVORIX
@@ -140,7 +141,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 			// Evaluated on every refresh so permission changes for the user take effect without
 			// reopening the panel.
-			_addItemsLink.IsEnabled = user.hasPermission(CALVORIXPermissions.canCreateProjects);
+			_addItemsLink.IsEnabled = user.hasPermission(CALVORIXPermissions.AddProject);
 		}
 
 		void onAddItem(object sender, RoutedEventArgs e)
@@ -157,6 +158,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		private void onOpenProjectViaIntegration(object sender, RoutedEventArgs e)
 		{
+			selectRowOf(sender);
 			var proj = selectedItem;
 			// Null when the project has no current checkout, which leads to the "working folder
 			// not found" message.
@@ -165,7 +167,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 			if (myfolder != null)
 			{
 				// Last operation in qualifying  event set ( which will be 'add' after a commit, etc)
-				var last = proj.log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.commit || x.operation == CALVORIXProjectEvent.analyse || x.operation_raw == "Add" );
+				var last = proj.log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.Create || x.operation == CALVORIXProjectEvent.Checkin || x.operation_raw == "Add" );
 
 				// Without a commit, analyse or legacy "Add" entry there is nothing to open, so the
 				// click is silently ignored.
@@ -214,7 +216,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 				//  find and revision no. of the last analysed version
 
-				var last = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.approve || x.operation == CALVORIXProjectEvent.analyse || x.operation_raw == "Approve");
+				var last = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.Signoff || x.operation == CALVORIXProjectEvent.Checkin || x.operation_raw == "Approve");
 
 				if (last == null)
 				{
@@ -230,7 +232,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 				var revNo = RevisionNumberCalculator.revisionNo(log, last);
 
 				var tempFile = Path.Combine(DefVC.user(user.name).workingFolder.FullName,
-												string.Format("AnalysisReport-{0}-{1}-{2}.pdf", proj.name, revNo, DateTime.Now.Ticks).sanitiseFilename());
+												string.Format("AnalysisReport-{0}-{1}-{2}.pdf", proj.name, revNo, DateTime.Now.Ticks).withoutBadPathChars());
 
 				var args = argsFor(selectedItem, folder, last);
 
@@ -238,7 +240,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 				if (await Integrations.app(vc.App.appSpec()).auditReport.Invoke(args) == 0)
 				{
-					Process.Start(tempFile);
+					Process.Start(new ProcessStartInfo(tempFile) { UseShellExecute = true });
 				}
 				else
 				{
@@ -273,8 +275,8 @@ namespace CALTADEX.CALVORIX.VersionControl
 		/// </summary>
 		private static bool isReadOnly(CALVORIXProjectState s)
 		{
-			// Important to let the user know that committing is unavailable in any of the following states
-			return s == CALVORIXProjectState.analysed || s == CALVORIXProjectState.certified || s == CALVORIXProjectState.staged || s == CALVORIXProjectState.pending;
+			// Important to let the user know that committing is unavailable in any state but a writable checkout
+			return !(s == CALVORIXProjectState.CheckedOut || s == CALVORIXProjectState.QCCheckedOut);
 		}
 
 		private IntegrationArgs argsFor(CALVORIXProjectLog plog, DirectoryInfo folder, CALVORIXOperation checkin )
@@ -282,8 +284,8 @@ namespace CALTADEX.CALVORIX.VersionControl
 			var log = plog.log;
 
 			// Handling : if there is no approved operation as the last, then the project is not in the approved state
-			var approve = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.approve);
-			var repudiate = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.repudiate || x.operation == CALVORIXProjectEvent.analyse);
+			var approve = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.Signoff);
+			var repudiate = log.LastOrDefault(x => x.operation == CALVORIXProjectEvent.Reject || x.operation == CALVORIXProjectEvent.Checkin);
 
 			// Approved only when the latest approve is newer than the latest repudiate or analyse;
 			// a later analyse or repudiate cancels an earlier approval.
@@ -313,7 +315,9 @@ namespace CALTADEX.CALVORIX.VersionControl
 				workingFolder = folder,
 
 				analysisUser = checkin?.user ?? user.name,
-				approveUser = approved ? approve.user : "N/A"
+				approveUser = approved ? approve.user : "N/A",
+
+				calvorixVersion = vc.App.version()
 			};
 
 			return args;
@@ -321,7 +325,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void onShowFetchError(object sender, RoutedEventArgs e)
 		{
-			MessageBox.Show(_dc["fetchError"] ?? "Unknwon Error", "Fetch Error", MessageBoxButton.OK, MessageBoxImage.Information);
+			MessageBox.Show((string)_dc["fetchError"] ?? "Unknwon Error", "Fetch Error", MessageBoxButton.OK, MessageBoxImage.Information);
 		}
 
 		async void onHistoryPDF(object sender, RoutedEventArgs e)
@@ -332,7 +336,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 			{
 				Title = "Project History Report",
 				Filter = "PDF Files|*.pdf|All Files|*.*",
-				FileName = (selectedItem.project.name + "-history.pdf").sanitiseFilename(),
+				FileName = (selectedItem.project.name + "-history.pdf").withoutBadPathChars(),
 				RestoreDirectory = true,
 				OverwritePrompt = true
 			};
@@ -346,7 +350,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 					try
 					{
 						doc.Save(dlg.FileName);
-						Process.Start(dlg.FileName);
+						Process.Start(new ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
 					}
 					catch (Exception exc)
 					{
@@ -382,7 +386,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 			{
 				Title = "Combined Audit Report",
 				Filter = "PDF Files|*.pdf|All Files|*.*",
-				FileName = (baseFilename + ".pdf").sanitiseFilename(),
+				FileName = (baseFilename + ".pdf").withoutBadPathChars(),
 				RestoreDirectory = true,
 				OverwritePrompt = true
 			};
@@ -396,7 +400,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 					try
 					{
 						doc.Save(dlg.FileName);
-						Process.Start(dlg.FileName);
+						Process.Start(new ProcessStartInfo(dlg.FileName) { UseShellExecute = true });
 					}
 					catch (Exception x)
 					{
@@ -409,6 +413,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		private void performProjectOperation(object sender, RoutedEventArgs e)
 		{
+			selectRowOf(sender);
 			sender.withTagValue<CALVORIXProjectEvent>(async ev =>
 			{
 				this.IsEnabled = false;
@@ -434,6 +439,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void onView(object sender, RoutedEventArgs e)
 		{
+			selectRowOf(sender);
 			sender.withTag<CALVORIXOperation>( async op =>
 			{
 				this.IsEnabled = false;
@@ -441,7 +447,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 				{
 					// Checks out the specific payload of the clicked history entry in view mode,
 					// not the latest version.
-					await CALVORIXEventOperations.checkout_generic(CALVORIX, user, selectedItem, CALVORIXProjectEvent.save, true, op.payloadID);
+					await CALVORIXEventOperations.checkout_generic(CALVORIX, user, selectedItem, CALVORIXProjectEvent.CheckoutReadonly, true, op.payloadID);
 
 					await refreshList();
 				}
@@ -466,8 +472,39 @@ namespace CALTADEX.CALVORIX.VersionControl
 			return null;
 		}
 
+		/// <summary>
+		/// Row tools act on the row they sit in: that row becomes the selection first. A Hyperlink
+		/// is no Visual, so the search for the row starts at the element holding it.
+		/// </summary>
+		void selectRowOf(object sender)
+		{
+			var start = sender is FrameworkContentElement fce ? fce.Parent : (DependencyObject)sender;
+			var row = ui.findParent<ListViewItem>(start);
+			if (row != null)
+			{
+				selectedItem = (CALVORIXProjectLog)row.DataContext;
+				_itemList.SelectedItem = selectedItem;
+			}
+		}
+
+		/// <summary>
+		/// The working folder of the clicked row's current checkout; without one the user is told
+		/// and null comes back.
+		/// </summary>
+		DirectoryInfo workingFolderOfRow(object sender, string title)
+		{
+			selectRowOf(sender);
+			var folder = workingFolderForCheckedoutProject(selectedItem);
+			if (folder == null)
+			{
+				MessageBox.Show("Project working folder not found.", title, MessageBoxButton.OK, MessageBoxImage.Error);
+			}
+			return folder;
+		}
+
 		void onOpenWorkingFolder(object sender, RoutedEventArgs e)
 		{
+			selectRowOf(sender);
 			var folder = workingFolderForCheckedoutProject(selectedItem);
 
 			if (folder != null)
@@ -486,9 +523,9 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void onCalibrate(object sender, RoutedEventArgs e)
 		{
-			var folder = workingFolderForCheckedoutProject(selectedItem);
+			var folder = workingFolderOfRow(sender, "Calibrate");
+			if (folder == null) return;
 
-			// Assumes a current checkout; folder is null otherwise and this line throws.
 			var tiffs = workingTIFFs(folder.FullName);
 			if (tiffs.Length < 1)
 			{
@@ -541,7 +578,8 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void onEditImage(object sender, RoutedEventArgs e)
 		{
-			var folder = workingFolderForCheckedoutProject(selectedItem);
+			var folder = workingFolderOfRow(sender, "Edit Image");
+			if (folder == null) return;
 
 			var tiffs = workingTIFFs(folder.FullName);
 			if (tiffs.Length < 1)
@@ -619,7 +657,8 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void onInspectImage(object sender, RoutedEventArgs e)
 		{
-			var folder = workingFolderForCheckedoutProject(selectedItem);
+			var folder = workingFolderOfRow(sender, "Inspect Image");
+			if (folder == null) return;
 
 			var tiffs = workingTIFFs(folder.FullName);
 

@@ -94,13 +94,20 @@ namespace CALTADEX.CALVORIX.VersionControl {
       SignOut?.Invoke(this, new EventArgs());
     }
 
+    void onPickFilter(object sender, SelectionChangedEventArgs e) {
+      // Only a pick of another saved filter changes the list; the selection clearing while the
+      // filter list is replaced changes nothing.
+      if(((ComboBox)sender).SelectedItem is Filter f && f != activeFilter)
+        activeFilter = f;
+    }
+
     void onFilterMenu(object sender, RoutedEventArgs e) {
-      ui.showMenu(
+      ui.showMenu(new MenuItem[] {
         ui.menuItem("Restore Default Filters", onRestoreDefaultFilters),
         ui.menuItem("Delete Active Filter", onDeleteActiveFilter),
         ui.menuItem("Export Filters", onExportFilters),
         ui.menuItem("Import Filters", onImportFilters)
-      );
+      });
     }
 
     void onImportFilters() {

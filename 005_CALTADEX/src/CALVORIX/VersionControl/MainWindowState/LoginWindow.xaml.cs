@@ -1,4 +1,3 @@
-using System.Reactive.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using CALTADEX.CALVORIX.VersionControl.Comms;

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Windows;
+using CALTADEX.CALVORIX.VersionControl;
+using CALTADEX.UIKit;
+
+namespace vc
+{
+    /// <summary>
+    /// The version-control client: shows the main window, which connects (or, in a Mimera build, shows the
+    /// EULA and checks the licence first).
+    /// </summary>
+    public partial class App : Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            // The filter button's tooltip: the filter's name and the dates it covers.
+            Resources.Add("findConvert", new TLValueConverter((filter, _) => filter is Filter f ? Filters.contextualTile(DateTime.Now, f) : null));
+            new MainWindow().Show();
+        }
+
+        /// <summary>
+        /// The version text in app.ver beside the program, or "N/A" when it can't be read.
+        /// </summary>
+        public static string version()
+        {
+            try
+            {
+                var assemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                var binFolder = Path.GetDirectoryName(assemblyPath);
+                return System.IO.File.ReadAllText(Path.Combine(binFolder, "app.ver")).Trim(' ', '\r', '\n');
+            }
+            catch
+            {
+                return "N/A";
+            }
+        }
+
+        /// <summary>
+        /// The analysis program the client opens projects in and whose audit report it makes.
+        /// </summary>
+        public static string appSpec()
+        {
+            return "Integrate1D";
+        }
+    }
+}
