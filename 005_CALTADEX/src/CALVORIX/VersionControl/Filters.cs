@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using CALTADEX.f;
 
 namespace CALTADEX.CALVORIX.VersionControl
 {
