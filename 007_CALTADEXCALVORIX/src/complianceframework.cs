@@ -18,6 +18,7 @@ namespace CALTADEX.CALVORIX {
     SysAdmin = 0,
     Internal,
     Windows,
+    Service,
   }
 
   /// <summary>

@@ -153,7 +153,7 @@ static class ui {
 
 
 
-	public static bool? showWindow <T>(T w, Action<T, bool?> completion) where T : Window {
+	public static bool? showWindow <T>(this T w, Action<T, bool?> completion) where T : Window {
 		var r = w.ShowDialog();
 		completion(w, r);
 		return r;
@@ -161,7 +161,7 @@ static class ui {
 
 
 
-	public static R showWindow <T, R>(T w, Func<T, bool?, R> completion) where T : Window {
+	public static R showWindow <T, R>(this T w, Func<T, bool?, R> completion) where T : Window {
 		var r = w.ShowDialog();
 		return completion(w, r);
 		}

@@ -330,7 +330,7 @@ namespace CALTADEX.CALVORIX.VersionControl
         private static async Task<CALVORIXUser[]> signinableUsers(Comms.ClientAPI api)
         {
             // Service accounts are never offered and never accepted, in any sign-in path.
-            return (await api.users()).Where(u => u.userType != CALVORIXUserType.service).ToArray();
+            return (await api.users()).Where(u => u.userType != CALVORIXUserType.Service).ToArray();
         }
 
         /// <summary>
@@ -432,7 +432,7 @@ namespace CALTADEX.CALVORIX.VersionControl
             {
                 var users = (await signinableUsers(st.calvorix)).Where(u =>
                 {
-                    return u.userType != CALVORIXUserType.service
+                    return u.userType != CALVORIXUserType.Service
                         && u.active
                         && u.name != st.user
                         && (u.permissions & CALVORIXPermissions.EmergencyLogin) == CALVORIXPermissions.EmergencyLogin;
