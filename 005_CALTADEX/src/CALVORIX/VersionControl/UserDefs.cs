@@ -42,17 +42,19 @@ namespace CALTADEX.CALVORIX.VersionControl
         }
 
         /// <summary>
-        /// Null when the payload was never unpacked here or its folder is gone.
+        /// The first folder the payload was unpacked into that is still there (a checkout's copy stays
+        /// found while a report's temporary copy of the same payload comes and goes); null when none is.
         /// </summary>
         public DirectoryInfo user_localPayload(string payloadID)
         {
-            var path = localPayloads().FirstOrDefault(x => x.Attribute("id")?.Value == payloadID)?.Value;
-            return path != null && Directory.Exists(path) ? new DirectoryInfo(path) : null;
+            var path = localPayloads().Where(x => x.Attribute("id")?.Value == payloadID).Select(x => x.Value).FirstOrDefault(Directory.Exists);
+            return path != null ? new DirectoryInfo(path) : null;
         }
 
         public void user_addLocalPayload(string payloadID, DirectoryInfo folder)
         {
-            def.set("localPayloads", localPayloads().Where(x => x.Attribute("id")?.Value != payloadID)
+            // Entries whose folder is gone are dropped on the way.
+            def.set("localPayloads", localPayloads().Where(x => Directory.Exists(x.Value))
                 .Append(new XElement("payload", new XAttribute("id", payloadID), folder.FullName)).ToArray());
         }
 
