@@ -121,7 +121,8 @@ namespace CALTADEX.Kit
         {
             willChange?.Invoke(key, val);
             _goddamnItems[key] = val;
-            emit(key);
+            // "Item[]" is what WPF's [key] bindings listen for.
+            emit(key, "Item[]");
         }
 
         /// <summary>
