@@ -642,7 +642,8 @@ namespace CALTADEX.CALVORIX.VersionControl
             }
             try
             {
-                var fastZip = new ICSharpCode.SharpZipLib.Zip.FastZip();
+                // The store's payload folder may be empty and must still be made.
+                var fastZip = new ICSharpCode.SharpZipLib.Zip.FastZip { CreateEmptyDirectories = true };
                 fastZip.ExtractZip(zip, secureFolder, "");
                 // copy tiff image to desktop, if it exists
                 var tiff = Path.Combine(secureFolder, "scanned.tif");
