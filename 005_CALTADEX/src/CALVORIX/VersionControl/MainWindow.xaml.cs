@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using OxyPlot.Wpf;
-using Siberix.ReportWriter;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CALTADEX.CALVORIX.VersionControl.Comms;
 using CALTADEX.f;
+using static CALTADEX.f.ui;
 using CALTADEX.UIKit;
 
 namespace CALTADEX.CALVORIX.VersionControl
@@ -331,7 +330,7 @@ namespace CALTADEX.CALVORIX.VersionControl
         private static async Task<CALVORIXUser[]> signinableUsers(Comms.ClientAPI api)
         {
             // Service accounts are never offered and never accepted, in any sign-in path.
-            return (await api.users()).Where(u => u.userType != CALVORIXUserType.service).ToArray();
+            return (await api.users()).Where(u => u.userType != CALVORIXUserType.Service).ToArray();
         }
 
         /// <summary>
@@ -433,10 +432,10 @@ namespace CALTADEX.CALVORIX.VersionControl
             {
                 var users = (await signinableUsers(st.calvorix)).Where(u =>
                 {
-                    return u.userType != CALVORIXUserType.service
+                    return u.userType != CALVORIXUserType.Service
                         && u.active
                         && u.name != st.user
-                        && (u.permissions & CALVORIXUserPermissions.emergency_access) == CALVORIXUserPermissions.emergency_access;
+                        && (u.permissions & CALVORIXPermissions.EmergencyLogin) == CALVORIXPermissions.EmergencyLogin;
                 }).ToArray();
                 setState(new MainWindowState.EmergencySignIn
                 {
@@ -643,7 +642,8 @@ namespace CALTADEX.CALVORIX.VersionControl
             }
             try
             {
-                var fastZip = new ICSharpCode.SharpZipLib.Zip.FastZip();
+                // The store's payload folder may be empty and must still be made.
+                var fastZip = new ICSharpCode.SharpZipLib.Zip.FastZip { CreateEmptyDirectories = true };
                 fastZip.ExtractZip(zip, secureFolder, "");
                 // copy tiff image to desktop, if it exists
                 var tiff = Path.Combine(secureFolder, "scanned.tif");
