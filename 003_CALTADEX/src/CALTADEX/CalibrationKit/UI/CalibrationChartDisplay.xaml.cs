@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Controls;
-using static CALTADEX.f;
+using CALTADEX.f;
 using static CALTADEX.f.fp;
 
 namespace CALTADEX.CalibrationKit.UI

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static CALTADEX.CalibrationKit.CalibrationKit;
-using static CALTADEX.CalibrationKit.UI.CalUI;
 using CALTADEX.ImageKit;
 using CALTADEX.UIKit;
-using static CALTADEX.f;
+using CALTADEX.f;
 using static CALTADEX.f.fp;
 
 namespace CALTADEX.CalibrationKit.UI

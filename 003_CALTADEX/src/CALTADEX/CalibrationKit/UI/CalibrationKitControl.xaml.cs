@@ -280,8 +280,8 @@ namespace CALTADEX.CalibrationKit.UI
 
         private void onWedgeAdvanced(object sender, MouseButtonEventArgs e)
         {
-            // The menu appears only if there is an active wedge; let is assumed to skip null here.
-            store.state.activeWedge.let(w =>
+            // The menu appears only if there is an active wedge: the Action form of let skips null.
+            store.state.activeWedge.let<StepWedge>(w =>
                f.ui.showMenu(new Control[]
                {
                    new MenuItem { IsEnabled = false, Header = w.name },

@@ -1,4 +1,4 @@
-using static CALTADEX.f;
+using CALTADEX.f;
 
 namespace CALTADEX.CalibrationKit.UI
 {

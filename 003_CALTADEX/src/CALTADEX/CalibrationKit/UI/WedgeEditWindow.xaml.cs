@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using CALTADEX;
 using CALTADEX.Kit;
 using CALTADEX.UIKit;
-using static CALTADEX.f;
+using CALTADEX.f;
 
 namespace CALTADEX.CalibrationKit.UI
 {
@@ -40,7 +40,7 @@ namespace CALTADEX.CalibrationKit.UI
 
         private ObservableCollection<WedgeValue> _values;
 
-        public WedgeEditWindow(StepWedge wedge, Action<WedgeEditWindow> delete)
+        public WedgeEditWindow(StepWedge wedge, Action<WedgeEditWindow> delete = null)
         {
             InitializeComponent();
             _wedgeName.Text = wedge.name;

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace CALTADEX.CalibrationKit
+{
+    /// <summary>
+    /// Starts the calibration kit with its MainWindow (App.xaml).
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
