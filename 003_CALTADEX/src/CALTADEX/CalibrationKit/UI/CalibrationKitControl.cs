@@ -91,7 +91,8 @@ namespace CALTADEX.CalibrationKit.UI
         });
         public static CalAction setWedgeImage(string filename, ImageMemory image) => new CalAction(nameof(setWedgeImage), state =>
         {
-            state.wedgeImage = image;
+            // A new image is inverted when the invert setting is on, so image and flag stay in step.
+            state.wedgeImage = state.invert && image != null ? Nipl.CopyTags(image, Nipl.Invert(image)) : image;
             state.wedgeImageFilename = filename;
             // A placement belongs to one image, so it is cleared when the image changes.
             state.wedgeApplication = null;

@@ -114,7 +114,7 @@ namespace CALTADEX.CalibrationKit.UI
         }
         private void onChooseWedge(object sender, RoutedEventArgs e)
         {
-            f.ui.showMenu(store.state.wedges.Select(w => menuItem(w.name, () => store.dispatch(CalAction.setActiveWedge(w)))));
+            f.ui.showMenu(store.state.wedges.Select(w => menuItem(w.name, () => settings.activeWedge = store.dispatch(CalAction.setActiveWedge(w)).wedges.IndexOf(w))));
         }
 
         /// <summary>
