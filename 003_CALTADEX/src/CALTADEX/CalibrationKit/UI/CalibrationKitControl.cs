@@ -2,8 +2,6 @@ using System;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static CALTADEX.CalibrationKit.CalibrationKit;
-using static CALTADEX.CalibrationKit.UI.CalUI;
 using CALTADEX.ImageKit;
 using CALTADEX.UIKit;
 using CALTADEX.f;
@@ -93,7 +91,8 @@ namespace CALTADEX.CalibrationKit.UI
         });
         public static CalAction setWedgeImage(string filename, ImageMemory image) => new CalAction(nameof(setWedgeImage), state =>
         {
-            state.wedgeImage = image;
+            // A new image is inverted when the invert setting is on, so image and flag stay in step.
+            state.wedgeImage = state.invert && image != null ? Nipl.CopyTags(image, Nipl.Invert(image)) : image;
             state.wedgeImageFilename = filename;
             // A placement belongs to one image, so it is cleared when the image changes.
             state.wedgeApplication = null;

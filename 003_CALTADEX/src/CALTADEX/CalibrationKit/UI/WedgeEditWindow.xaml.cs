@@ -40,7 +40,7 @@ namespace CALTADEX.CalibrationKit.UI
 
         private ObservableCollection<WedgeValue> _values;
 
-        public WedgeEditWindow(StepWedge wedge, Action<WedgeEditWindow> delete)
+        public WedgeEditWindow(StepWedge wedge, Action<WedgeEditWindow> delete = null)
         {
             InitializeComponent();
             _wedgeName.Text = wedge.name;
