@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CALTADEX.CALVORIX.Admin
+{
+    public partial class App : Application
+    {
+    }
+}
