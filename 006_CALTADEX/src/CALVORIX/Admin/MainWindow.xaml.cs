@@ -32,7 +32,8 @@ namespace CALTADEX.CALVORIX.Admin
             }
             try
             {
-                _dc["connected"] = new Connected(r.calvorix, _showInactive.IsChecked == true);
+                var showInactive = _showInactive.IsChecked == true;
+                _dc["connected"] = CFRDB.open(r.connection, () => new Connected(r.calvorix, showInactive));
                 _dc["status"] = "Connected to " + _folder.Text;
             }
             catch (Exception ex)
