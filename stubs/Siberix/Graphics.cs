@@ -4,7 +4,8 @@ using PdfSharp.Drawing;
 
 namespace Siberix.Graphics
 {
-  public enum FontStyle { Regular, Bold, Underline }
+  // 0 is the regular face, which the two-argument Font takes.
+  public enum FontStyle { Bold = 1, Underline }
 
   public class Font
   {
@@ -13,7 +14,7 @@ namespace Siberix.Graphics
     private readonly FontStyle style;
     private XFont xfont;
 
-    public Font(string family, float size) : this(family, size, FontStyle.Regular) { }
+    public Font(string family, float size) : this(family, size, default) { }
 
     public Font(string family, float size, FontStyle style)
     {

@@ -13,14 +13,14 @@ namespace Siberix.Report
 
   public class DocumentInfo
   {
-    public string Title { get; set; }
-    public string Author { get; set; }
-    public string Copyright { get; set; }
+    public string Title { internal get; set; }
+    public string Author { internal get; set; }
+    public string Copyright { internal get; set; }
   }
 
   public class PageSize
   {
-    public PageSize(float width, float height) { Width = width; Height = height; }
+    internal PageSize(float width, float height) { Width = width; Height = height; }
     public float Width { get; }
     internal float Height { get; }
   }
@@ -42,7 +42,7 @@ namespace Siberix.Report
   public abstract class Height
   {
     internal readonly float value;
-    protected Height(float value) { this.value = value; }
+    internal Height(float value) { this.value = value; }
   }
 
   public class FixedHeight : Height
@@ -53,7 +53,7 @@ namespace Siberix.Report
   public abstract class Width
   {
     internal readonly float value;
-    protected Width(float value) { this.value = value; }
+    internal Width(float value) { this.value = value; }
   }
 
   public class FixedWidth : Width
@@ -90,12 +90,12 @@ namespace Siberix.Report
   /// <summary>Vertical place of a cell's text in its row: Fill from the top, Float centred in the space the row leaves.</summary>
   public class CellAlignment
   {
-    public Alignment Vertical { get; set; }
+    public Alignment Vertical { internal get; set; }
   }
 
   public class Background
   {
-    public Brush Brush { get; set; }
+    public Brush Brush { internal get; set; }
   }
 
   public class Report

@@ -30,12 +30,12 @@ namespace Siberix.Report.Section
   /// </summary>
   public class PageNumbering
   {
-    public Text.Style Style { get; set; }
-    public string Template { get; set; }
-    public bool Continue { get; set; }
-    public bool SkipFirst { get; set; }
-    public PageNumberAlignment Alignment { get; set; }
-    public float OffsetX { get; set; }
+    public Text.Style Style { internal get; set; }
+    public string Template { internal get; set; }
+    public bool Continue { internal get; set; }
+    public bool SkipFirst { internal get; set; }
+    public PageNumberAlignment Alignment { internal get; set; }
+    public float OffsetX { internal get; set; }
   }
 }
 
@@ -53,7 +53,8 @@ namespace Siberix.Report.Text
     }
   }
 
-  public enum TextAlignment { Left, Center, Right }
+  // 0 is left, the default.
+  public enum TextAlignment { Center = 1, Right }
 
   public interface IText
   {
