@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.VersionControl;
