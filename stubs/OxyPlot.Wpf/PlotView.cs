@@ -1,5 +1,5 @@
 // Stand-in for OxyPlot.Wpf's PlotView (the OxyPlot WPF package is not served): a plain WPF element
-// with the members this suite sets (Model, Controller, InvalidatePlot). It lays out and draws the
+// with the members this suite sets (Model, Controller). It lays out and draws the
 // model through OxyPlot.Core's own rendering, onto WPF drawing calls (DrawingRenderContext).
 using System.Windows;
 using System.Windows.Media;
@@ -19,11 +19,6 @@ namespace OxyPlot.Wpf
 
         /// <summary>Kept for callers that configure input; this stand-in takes no mouse or key input.</summary>
         public IPlotController Controller { get; set; }
-
-        public void InvalidatePlot(bool updateData = true)
-        {
-            InvalidateVisual();
-        }
 
         protected override void OnRender(DrawingContext dc)
         {

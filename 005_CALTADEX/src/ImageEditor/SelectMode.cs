@@ -4,7 +4,7 @@ namespace CALTADEX.ImageEditor {
     /// <summary>
     /// The default mode: no overlay, no sidebar, nothing pending.
     /// </summary>
-    public sealed class SelectMode : IBMode {
+    public class SelectMode : IBMode {
         public MultiplexedImage image { get; set; }
         public TLViewController viewController { get { return null; } }
         public TLViewController sidebarViewController { get { return null; } }

@@ -92,7 +92,7 @@ static class ui {
 
 
 	/// <summary>Find a parent container from any UI element within the chain.</summary>
-	public static T findParent<T>(this DependencyObject src, Func<DependencyObject, bool> test) where T : DependencyObject {
+	public static T findParent<T>(DependencyObject src, Func<DependencyObject, bool> test) where T : DependencyObject {
 		if (src is T t && test(src))
 			return t;
 
