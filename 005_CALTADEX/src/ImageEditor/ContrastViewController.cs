@@ -17,7 +17,6 @@ namespace CALTADEX.ImageEditor {
         readonly Action<ContrastViewController> _didApply;
 
         public ContrastViewController(IEnumerable<imageComponent_t> components, Action<ContrastViewController> didApply) {
-            header = "Brightness / Contrast";
             channels = components.Select(c => new Channel(c)).ToArray();
             _didApply = didApply;
         }
