@@ -24,7 +24,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 	/// </summary>
 	public partial class ProjectsDisplay : System.Windows.Controls.UserControl
 	{
-		readonly CALTADEX.Kit.TLDict _dc;
+		public CALTADEX.Kit.TLDict _dc { get; }
 		private readonly IDictionary<CALVORIXProjectEvent, Func<CALVORIXProjectLog, Task>> _actions;
 
 		public CALVORIXUser user
@@ -483,7 +483,6 @@ namespace CALTADEX.CALVORIX.VersionControl
 			if (row != null)
 			{
 				selectedItem = (CALVORIXProjectLog)row.DataContext;
-				_itemList.SelectedItem = selectedItem;
 			}
 		}
 
