@@ -38,6 +38,7 @@ namespace CALTADEX.CALVORIX.Admin
             }
             catch (Exception ex)
             {
+                _dc["connected"] = null;
                 _dc["status"] = ex.Message;
             }
         }
@@ -60,6 +61,7 @@ namespace CALTADEX.CALVORIX.Admin
         void onStart(object sender, RoutedEventArgs e) => runService(() => WindowsService.start(serviceName));
         void onStop(object sender, RoutedEventArgs e) => runService(() => WindowsService.stop(serviceName));
         void onUninstall(object sender, RoutedEventArgs e) => runService(() => WindowsService.uninstall(serviceName));
-        void onQuery(object sender, RoutedEventArgs e) => runService(() => _dc["status"] = WindowsService.query(serviceName));
+        // query gives sc's own text, failures included, and throws no WindowsServiceException
+        void onQuery(object sender, RoutedEventArgs e) => _dc["status"] = WindowsService.query(serviceName);
     }
 }
