@@ -34,7 +34,7 @@ namespace CALTADEX.CalibrationKit.UI
             /// Raises index1Based too, so the displayed row number follows renumbering.
             /// </summary>
             public int index { get => this.valueForKey<int>(nameof(index)) ?? -1; set { this[nameof(index)] = value; emit(nameof(index1Based)); } }
-            public System.Windows.Media.Brush color { get; set; }
+            public System.Windows.Media.Brush color { get => this.objectForKey<System.Windows.Media.Brush>(nameof(color)); set => this[nameof(color)] = value; }
             public int index1Based => index + 1;
         }
 
@@ -115,6 +115,8 @@ namespace CALTADEX.CalibrationKit.UI
 
         private void onOK(object sender, RoutedEventArgs e)
         {
+            // OK taken with Enter leaves the focus in the last edited step, so it is checked here too.
+            applyIndexes();
             if (wedgeName.Length < 1)
             {
                 MessageBox.Show("No Name Specified", "Invalid Step Wedge Specification", MessageBoxButton.OK, MessageBoxImage.Error);
