@@ -23,7 +23,7 @@ namespace CALTADEX.CALVORIX.Admin.MainWindowState
             // Materialised to an array so the active filter and the stored list reuse one query
             // result.
             var users = calvorix.connection.users().ToArray();
-            var setup = new TLDict(calvorix.connection.setup().Select(kv => new KeyValuePair<string, object>(kv.Key, kv.Value)));
+            var setup = new TLDict(calvorix.connection.setup());
             if (!showInactiveUsers) // do we filter on active only
                 users = users.Where(u => u.active).ToArray();
 
@@ -31,7 +31,7 @@ namespace CALTADEX.CALVORIX.Admin.MainWindowState
             {
                 // An unparsable value falls back to -1, the same value used when the key is
                 // absent.
-                var days = CALTADEX.f.parse.int64((string)setup["password-expire-days"], -1);
+                var days = CALTADEX.f.parse.int64(setup["password-expire-days"], -1);
                 setup["password-expire-days-str"] = AdminTool.formatDayString(days);
             }
             else
@@ -39,7 +39,7 @@ namespace CALTADEX.CALVORIX.Admin.MainWindowState
 
             if (setup.contains("password-min-length"))
             {
-                var len = CALTADEX.f.parse.int64((string)setup["password-min-length"], -1);
+                var len = CALTADEX.f.parse.int64(setup["password-min-length"], -1);
                 setup["password-min-length-str"] = AdminTool.formatPasswordLengthString(len);
             }
             else
