@@ -143,7 +143,7 @@ namespace CALTADEX.CalibrationKit.UI
 
         /// <summary>
         /// Runs on Loaded, so the handlers attach once per load of the Image. initialApplication is
-        /// captured at that moment, not when the drag starts.
+        /// captured when a drag starts.
         /// </summary>
         private void onAttachImageMouseEvents(object sender, RoutedEventArgs __)
         {
@@ -157,12 +157,13 @@ namespace CALTADEX.CalibrationKit.UI
                         if (s.activeWedge != null && s.wedgeImage != null)
                         {
                             mouseDown = e.GetPosition(imageControl);
+                            initialApplication = s.wedgeApplication;
                             imageControl.CaptureMouse();
                         }
                     });
                 };
                 // A right click during a drag cancels it: capture is released and the application
-                // captured at attach time is restored.
+                // from before the drag is restored.
                 imageControl.MouseRightButtonUp += (_, ___) => {
                     if (imageControl.IsMouseCaptured)
                     {
