@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 
 namespace CALTADEX.ImageKit
@@ -22,14 +21,12 @@ namespace CALTADEX.ImageKit
         public byte b { get; set; }
 
         /// <summary>
-        /// "#rrggbb" (opaque) or "#aarrggbb"; the '#' may be left out.
+        /// "#rrggbb", opaque.
         /// </summary>
         public static Colori fromHTML(string html)
         {
-            var h = html.TrimStart('#');
-            var v = uint.Parse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            var a = h.Length > 6 ? (byte)(v >> 24) : (byte)255;
-            return new Colori(a, (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            var v = uint.Parse(html.TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+            return new Colori(255, (byte)(v >> 16), (byte)(v >> 8), (byte)v);
         }
     }
 }
