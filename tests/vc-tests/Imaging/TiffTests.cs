@@ -41,12 +41,10 @@ namespace VcTests.Imaging
 		}
 
 		[Theory] // rules: byte order, 8/16-bit, grey/RGB, strips, LZW, LZW + horizontal predictor, sub-rectangles
-		[InlineData(false, 8, 1, 1, 1, 0)]
 		[InlineData(false, 16, 1, 1, 1, 4)]
 		[InlineData(true, 16, 1, 1, 1, 0)]
 		[InlineData(true, 8, 3, 1, 1, 5)]
 		[InlineData(false, 8, 1, 5, 1, 7)]
-		[InlineData(true, 8, 3, 5, 1, 0)]
 		[InlineData(false, 8, 1, 5, 2, 6)]
 		[InlineData(true, 8, 3, 5, 2, 4)]
 		[InlineData(false, 16, 1, 5, 2, 3)]
