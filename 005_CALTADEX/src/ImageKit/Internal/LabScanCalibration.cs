@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
+using MathNet.Numerics;
 
 namespace CALTADEX.ImageKit.Internal
 {
@@ -214,47 +215,18 @@ namespace CALTADEX.ImageKit.Internal
                 return _givenCoefficients;
             }
             var degree = (int)UpdateCurveTypeUsed + 1;
-            var first = UpdateForceThroughOrigin ? 1 : 0;
-            var n = degree + 1 - first;
+            var powers = Enumerable.Range(UpdateForceThroughOrigin ? 1 : 0, UpdateForceThroughOrigin ? degree : degree + 1).ToArray();
             var pts = _points ?? new List<CIntensityCalibrationSamplePoint>();
-            if (pts.Count < n)
-                throw new InvalidOperationException($"At least {n} sample points are needed for this curve");
+            if (pts.Count < powers.Length)
+                throw new InvalidOperationException($"At least {powers.Length} sample points are needed for this curve");
             var scale = Math.Max(1, pts.Max(p => Math.Abs(p.m_rawValue)));
-            // normal equations a * d = b, b in column n
-            var a = new double[n, n + 1];
-            foreach (var p in pts)
-            {
-                var u = p.m_rawValue / scale;
-                for (int i = 0; i < n; i++)
-                {
-                    for (int j = 0; j < n; j++)
-                        a[i, j] += Math.Pow(u, i + first) * Math.Pow(u, j + first);
-                    a[i, n] += Math.Pow(u, i + first) * p.m_calibValue;
-                }
-            }
-            var size = a[n - 1, n - 1];
-            for (int col = 0; col < n; col++)
-            {
-                var pivot = Enumerable.Range(col, n - col).OrderByDescending(r => Math.Abs(a[r, col])).First();
-                if (Math.Abs(a[pivot, col]) <= 1e-12 * size)
-                    throw new InvalidOperationException("The sample points don't determine the curve");
-                for (int j = 0; j <= n; j++)
-                    (a[col, j], a[pivot, j]) = (a[pivot, j], a[col, j]);
-                for (int r = col + 1; r < n; r++)
-                {
-                    var f = a[r, col] / a[col, col];
-                    for (int j = col; j <= n; j++)
-                        a[r, j] -= f * a[col, j];
-                }
-            }
+            var d = Fit.LinearCombination(pts.Select(p => p.m_rawValue / scale).ToArray(), pts.Select(p => p.m_calibValue).ToArray(),
+                powers.Select(k => (Func<double, double>)(u => Math.Pow(u, k))).ToArray());
             var c = new double[degree + 1];
-            for (int i = n - 1; i >= 0; i--)
-            {
-                var s = a[i, n];
-                for (int j = i + 1; j < n; j++)
-                    s -= a[i, j] * c[j + first] * Math.Pow(scale, j + first);
-                c[i + first] = s / a[i, i] / Math.Pow(scale, i + first);
-            }
+            for (int i = 0; i < powers.Length; i++)
+                c[powers[i]] = d[i] / Math.Pow(scale, powers[i]);
+            if (!c.All(double.IsFinite))
+                throw new InvalidOperationException("The sample points don't determine the curve");
             return c;
         }
     }
