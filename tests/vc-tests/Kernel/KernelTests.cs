@@ -7,12 +7,9 @@ using CALTADEX.CalibrationKit;
 using CALTADEX.ImageKit;
 using CALTADEX.ImageKit.Internal;
 using CALTADEX.ImageKit.TiffOut;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats.Tiff;
-using SixLabors.ImageSharp.Formats.Tiff.Constants;
-using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 using LS = CALTADEX.ImageKit.Internal.LabScanCalibration;
+using Img = VcTests.Imaging.Img;
 
 namespace vc_tests.Kernel
 {
@@ -41,40 +38,6 @@ namespace vc_tests.Kernel
             return ImageIO.read(f);
         }
 
-        /// <summary>
-        /// A big-endian ("MM") uncompressed 16-bit grey TIFF, every tag a LONG.
-        /// </summary>
-        string bigEndianTiff16(int w, int h, Func<int, int, int> f)
-        {
-            var s = new MemoryStream();
-            void u16(int v) { s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
-            void u32(long v) { u16((int)(v >> 16)); u16((int)v); }
-            var tags = new long[,] { { 256, w }, { 257, h }, { 258, 16 }, { 259, 1 }, { 262, 1 }, { 273, 8 }, { 277, 1 }, { 278, h }, { 279, w * h * 2 } };
-            s.WriteByte((byte)'M'); s.WriteByte((byte)'M'); u16(42); u32(8 + w * h * 2);
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                    u16(f(x, y));
-            u16(tags.GetLength(0));
-            for (int i = 0; i < tags.GetLength(0); i++) { u16((int)tags[i, 0]); u16(4); u32(1); u32(tags[i, 1]); }
-            u32(0);
-            var path = tmp(".tif");
-            File.WriteAllBytes(path, s.ToArray());
-            return path;
-        }
-
-        string lzwTiff8(int w, int h, Func<int, int, int> f)
-        {
-            var path = tmp(".tif");
-            using (var im = new Image<L8>(w, h))
-            {
-                for (int y = 0; y < h; y++)
-                    for (int x = 0; x < w; x++)
-                        im[x, y] = new L8((byte)f(x, y));
-                im.Save(path, new TiffEncoder { BitsPerPixel = TiffBitsPerPixel.Bit8, Compression = TiffCompression.Lzw, HorizontalPredictor = TiffPredictor.Horizontal });
-            }
-            return path;
-        }
-
         static CalibrationInfo calibration(int entries) => new CalibrationInfo
         {
             wedge = new StepWedge { name = "w", steps = new[] { 0.1, 0.5, 1.0 }, unitName = "Diffuse Density", unitSymbol = "D" },
@@ -88,7 +51,8 @@ namespace vc_tests.Kernel
         public void ReadWrite_KeepsPixelsAndCalibrationTag(int bits)
         {
             Func<int, int, int> f = (x, y) => bits == 8 ? x * 40 + y * 3 : x * 9000 + y * 300 + 0x1234;
-            var path = bits == 8 ? lzwTiff8(7, 5, f) : bigEndianTiff16(7, 5, f);
+            var path = tmp(".tif");
+            File.WriteAllBytes(path, bits == 8 ? Img.Tiff(false, 7, 5, compression: 5, predictor: 2, px: (x, y, s) => f(x, y)) : Img.Tiff(true, 7, 5, bits: 16, px: (x, y, s) => f(x, y)));
             var m = ImageIO.read(path);
             Assert.Equal(bits / 8, m.BytesPerPixel);
             Assert.Equal(rows(img(7, 5, bits / 8, f)), rows(m));
@@ -127,7 +91,7 @@ namespace vc_tests.Kernel
                 Assert.Equal(0, back.GetPixelValueS(x, y));
 
             var rgb = tmp(".tif");
-            using (var im = new Image<Rgb24>(2, 2)) im.Save(rgb, new TiffEncoder { BitsPerPixel = TiffBitsPerPixel.Bit24 });
+            File.WriteAllBytes(rgb, Img.Tiff(false, 2, 2, spp: 3));
             Assert.Throws<NotSupportedException>(() => ImageIO.read(rgb));
         }
 
