@@ -34,7 +34,8 @@ namespace ImageJ
                     p = Fit.Polynomial(xData, yData, fitType + 1);
                     return;
                 case EXPONENTIAL: case POWER: case LOG: case RODBARD: case EXP_WITH_OFFSET: case EXP_RECOVERY: case INV_RODBARD:
-                    p = initialParams().Select(minimize).OrderBy(sse).First();
+                    // a short Levenberg-Marquardt run from each start picks the one to minimize from
+                    p = minimize(initialParams().Select(q => levenbergMarquardt(q, 200)).OrderBy(sse).First());
                     return;
             }
             throw new NotSupportedException("Unsupported fit type " + fitType);
@@ -113,17 +114,7 @@ namespace ImageJ
         /// </summary>
         double[] minimize(double[] start)
         {
-            var best = start;
-            try
-            {
-                var model = ObjectiveFunction.NonlinearModel(
-                    (q, x) => Vector<double>.Build.DenseOfEnumerable(x.Select(v => f(fitType, q.ToArray(), v))),
-                    Vector<double>.Build.DenseOfArray(xData), Vector<double>.Build.DenseOfArray(yData));
-                var lm = new LevenbergMarquardtMinimizer(maximumIterations: 2000).FindMinimum(model, Vector<double>.Build.DenseOfArray(start));
-                if (sse(lm.MinimizingPoint.ToArray()) < sse(best))
-                    best = lm.MinimizingPoint.ToArray();
-            }
-            catch (Exception) { }
+            var best = levenbergMarquardt(start, 2000);
             for (int restart = 0; restart < 2; restart++)
             {
                 try
@@ -136,6 +127,19 @@ namespace ImageJ
                 catch (Exception) { }
             }
             return best;
+        }
+
+        double[] levenbergMarquardt(double[] start, int iterations)
+        {
+            try
+            {
+                var model = ObjectiveFunction.NonlinearModel(
+                    (q, x) => Vector<double>.Build.DenseOfEnumerable(x.Select(v => f(fitType, q.ToArray(), v))),
+                    Vector<double>.Build.DenseOfArray(xData), Vector<double>.Build.DenseOfArray(yData));
+                var lm = new LevenbergMarquardtMinimizer(maximumIterations: iterations).FindMinimum(model, Vector<double>.Build.DenseOfArray(start)).MinimizingPoint.ToArray();
+                return sse(lm) < sse(start) ? lm : start;
+            }
+            catch (Exception) { return start; }
         }
     }
 }
