@@ -9,7 +9,7 @@ using CALTADEX.ImageKit.Internal;
 using CALTADEX.ImageKit.TiffOut;
 using Xunit;
 using LS = CALTADEX.ImageKit.Internal.LabScanCalibration;
-using Img = VcTests.Imaging.Img;
+using VcTests.Imaging;
 
 namespace vc_tests.Kernel
 {
@@ -38,13 +38,6 @@ namespace vc_tests.Kernel
             return ImageIO.read(f);
         }
 
-        static CalibrationInfo calibration(int entries) => new CalibrationInfo
-        {
-            wedge = new StepWedge { name = "w", steps = new[] { 0.1, 0.5, 1.0 }, unitName = "Diffuse Density", unitSymbol = "D" },
-            curveType = CurveType.RODBARD, imageHash = "h", imageFile = "scan.tif", pc = "pc", timestamp = "t",
-            lookupTable = Enumerable.Range(0, entries).Select(i => i / 100.0).ToArray(),
-        };
-
         [Theory] // job 1, as apply-calibration does it: read, write with tag 50500, read back
         [InlineData(8)]
         [InlineData(16)]
@@ -57,7 +50,7 @@ namespace vc_tests.Kernel
             Assert.Equal(bits / 8, m.BytesPerPixel);
             Assert.Equal(rows(img(7, 5, bits / 8, f)), rows(m));
 
-            var cal = calibration(1 << bits);
+            var cal = TiffTests.Cal(1 << bits);
             var outFile = tmp(".tif");
             File.WriteAllBytes(outFile, ImageIO.write(m, new GenericTag { tagID = 50500, content = CALTADEX.CalibrationKit.IO.serializeCalibrationInfo(cal) }));
             var back = ImageIO.read(outFile);
@@ -74,7 +67,7 @@ namespace vc_tests.Kernel
             m.Tags.AddOrReplace(270, "scan");
             m.Tags.AddOrReplace(282, new[] { 72.5 });
             m.Tags.AddOrReplace(CustomTags.ResolutionUnit, new ushort[] { 2 });
-            m.Tags.AddOrReplace(CustomTags.TLCalibration, calibration(65536));
+            m.Tags.AddOrReplace(CustomTags.TLCalibration, TiffTests.Cal(65536));
             m.Tags.AddOrReplace(254, new uint[] { 0 });
             var bytes = ImageIO.write(m);
             Assert.Equal(new byte[] { (byte)'I', (byte)'I', 42, 0, 0x34, 0x12 }, bytes.Take(4).Concat(bytes.Skip(8).Take(2)));
