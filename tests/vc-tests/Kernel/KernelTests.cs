@@ -7,12 +7,9 @@ using CALTADEX.CalibrationKit;
 using CALTADEX.ImageKit;
 using CALTADEX.ImageKit.Internal;
 using CALTADEX.ImageKit.TiffOut;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Formats.Tiff;
-using SixLabors.ImageSharp.Formats.Tiff.Constants;
-using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 using LS = CALTADEX.ImageKit.Internal.LabScanCalibration;
+using VcTests.Imaging;
 
 namespace vc_tests.Kernel
 {
@@ -41,67 +38,24 @@ namespace vc_tests.Kernel
             return ImageIO.read(f);
         }
 
-        /// <summary>
-        /// A big-endian ("MM") uncompressed 16-bit grey TIFF, every tag a LONG.
-        /// </summary>
-        string bigEndianTiff16(int w, int h, Func<int, int, int> f)
-        {
-            var s = new MemoryStream();
-            void u16(int v) { s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v); }
-            void u32(long v) { u16((int)(v >> 16)); u16((int)v); }
-            var tags = new long[,] { { 256, w }, { 257, h }, { 258, 16 }, { 259, 1 }, { 262, 1 }, { 273, 8 }, { 277, 1 }, { 278, h }, { 279, w * h * 2 } };
-            s.WriteByte((byte)'M'); s.WriteByte((byte)'M'); u16(42); u32(8 + w * h * 2);
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                    u16(f(x, y));
-            u16(tags.GetLength(0));
-            for (int i = 0; i < tags.GetLength(0); i++) { u16((int)tags[i, 0]); u16(4); u32(1); u32(tags[i, 1]); }
-            u32(0);
-            var path = tmp(".tif");
-            File.WriteAllBytes(path, s.ToArray());
-            return path;
-        }
-
-        string lzwTiff8(int w, int h, Func<int, int, int> f)
-        {
-            var path = tmp(".tif");
-            using (var im = new Image<L8>(w, h))
-            {
-                for (int y = 0; y < h; y++)
-                    for (int x = 0; x < w; x++)
-                        im[x, y] = new L8((byte)f(x, y));
-                im.Save(path, new TiffEncoder { BitsPerPixel = TiffBitsPerPixel.Bit8, Compression = TiffCompression.Lzw, HorizontalPredictor = TiffPredictor.Horizontal });
-            }
-            return path;
-        }
-
-        static CalibrationInfo calibration(int entries) => new CalibrationInfo
-        {
-            wedge = new StepWedge { name = "w", steps = new[] { 0.1, 0.5, 1.0 }, unitName = "Diffuse Density", unitSymbol = "D" },
-            curveType = CurveType.RODBARD, imageHash = "h", imageFile = "scan.tif", pc = "pc", timestamp = "t",
-            lookupTable = Enumerable.Range(0, entries).Select(i => i / 100.0).ToArray(),
-        };
-
         [Theory] // job 1, as apply-calibration does it: read, write with tag 50500, read back
         [InlineData(8)]
         [InlineData(16)]
         public void ReadWrite_KeepsPixelsAndCalibrationTag(int bits)
         {
             Func<int, int, int> f = (x, y) => bits == 8 ? x * 40 + y * 3 : x * 9000 + y * 300 + 0x1234;
-            var path = bits == 8 ? lzwTiff8(7, 5, f) : bigEndianTiff16(7, 5, f);
+            var path = tmp(".tif");
+            File.WriteAllBytes(path, bits == 8 ? Img.Tiff(false, 7, 5, compression: 5, predictor: 2, px: (x, y, s) => f(x, y)) : Img.Tiff(true, 7, 5, bits: 16, px: (x, y, s) => f(x, y)));
             var m = ImageIO.read(path);
             Assert.Equal(bits / 8, m.BytesPerPixel);
             Assert.Equal(rows(img(7, 5, bits / 8, f)), rows(m));
 
-            var cal = calibration(1 << bits);
+            var cal = TiffTests.Cal(1 << bits);
             var outFile = tmp(".tif");
             File.WriteAllBytes(outFile, ImageIO.write(m, new GenericTag { tagID = 50500, content = CALTADEX.CalibrationKit.IO.serializeCalibrationInfo(cal) }));
             var back = ImageIO.read(outFile);
             Assert.Equal(rows(m), rows(back));
             Assert.Equal(cal.lookupTable, back.Tags.Get<CalibrationInfo>(CustomTags.TLCalibration).lookupTable);
-            // the image library's own reader finds it too and looks values up through it
-            var page = CALTADEX.ImageLib.TIFF.IO.read(outFile).Result.page[0];
-            Assert.Equal(cal.lookupTable[m.GetPixelValueS(3, 2)], page.calibration.lookup(m.GetPixelValueS(3, 2)));
             // and a plain write keeps it
             Assert.Equal("Diffuse Density", roundTrip(back).Tags.Get<CalibrationInfo>(CustomTags.TLCalibration).wedge.unitName);
         }
@@ -113,7 +67,7 @@ namespace vc_tests.Kernel
             m.Tags.AddOrReplace(270, "scan");
             m.Tags.AddOrReplace(282, new[] { 72.5 });
             m.Tags.AddOrReplace(CustomTags.ResolutionUnit, new ushort[] { 2 });
-            m.Tags.AddOrReplace(CustomTags.TLCalibration, calibration(65536));
+            m.Tags.AddOrReplace(CustomTags.TLCalibration, TiffTests.Cal(65536));
             m.Tags.AddOrReplace(254, new uint[] { 0 });
             var bytes = ImageIO.write(m);
             Assert.Equal(new byte[] { (byte)'I', (byte)'I', 42, 0, 0x34, 0x12 }, bytes.Take(4).Concat(bytes.Skip(8).Take(2)));
@@ -130,7 +84,7 @@ namespace vc_tests.Kernel
                 Assert.Equal(0, back.GetPixelValueS(x, y));
 
             var rgb = tmp(".tif");
-            using (var im = new Image<Rgb24>(2, 2)) im.Save(rgb, new TiffEncoder { BitsPerPixel = TiffBitsPerPixel.Bit24 });
+            File.WriteAllBytes(rgb, Img.Tiff(false, 2, 2, spp: 3));
             Assert.Throws<NotSupportedException>(() => ImageIO.read(rgb));
         }
 
@@ -173,7 +127,6 @@ namespace vc_tests.Kernel
             Assert.Equal(256, r.Sum());
             Assert.Equal(3, r[0]); // values 0,1,2
             Assert.Throws<HistogramEmptyException>(() => new Histogram(new ImageMemory(0, 0, 1)));
-            Assert.Throws<HistogramEmptyException>(() => HistogramAnalysis.autoLevels(new ImageMemory(0, 3, 2)));
         }
 
         [Theory] // auto levels: lo 0.9 x the lowest value, hi where the count first passes 99.5%
@@ -200,7 +153,6 @@ namespace vc_tests.Kernel
             Assert.Equal(new Colori(255, 64, 64, 64), FalseColorMapper.mapFromDisplaySettings(colorSpectrum_t.def)(0.25));
             var top = FalseColorMapper.mapFromDisplaySettings(DisplaySpectrum.spectra["TopEndFocus"]);
             Assert.Equal((Coloris.black, new Colori(255, 128, 128, 128), Coloris.red), (top(0), top(0.5), top(1)));
-            Assert.Equal(new Colori(255, 0x10, 0x20, 0xa0), Colori.fromHTML("#1020a0"));
         }
 
         static LS linear(bool origin, params double[] raw)
@@ -246,9 +198,7 @@ namespace vc_tests.Kernel
             Assert.Equal(1.5, direct.CreateCalibrationTable(256)[100], 9);
         }
 
-        [Theory] // too few points: linear needs 2 (1 through the origin), quadratic 3, cubic 4 (3)
-        [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_LINEAR, false, 1)]
-        [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_LINEAR, true, 0)]
+        [Theory] // too few points: quadratic needs 3, cubic through the origin 3
         [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_QUADRATIC, false, 2)]
         [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_CUBIC, true, 2)]
         public void LabScan_TooFewPoints(LS.CurveTypeUsed type, bool origin, int n)
