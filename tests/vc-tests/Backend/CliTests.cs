@@ -10,29 +10,28 @@ using Xunit;
 namespace VcTests.Backend
 {
     // vc-cli jobs, run as a process
-    public class CliTests
+    public class CliTests : TempFolders
     {
-        internal static string temp(string name = null)
+        // runs a built program (vc-cli, vc-service) to its end: exit code and standard output
+        internal static (int code, string output) run(string program, string stdin, params string[] args)
         {
-            return Path.Combine(Path.GetTempPath(), "vc-tests-" + Guid.NewGuid().ToString("N"), name ?? "Store");
-        }
-
-        static (int code, string output) cli(string stdin, params string[] args)
-        {
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "vc-cli.dll"));
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
             foreach (var a in args) psi.ArgumentList.Add(a);
             using (var p = Process.Start(psi))
             {
                 if (stdin != null) p.StandardInput.WriteLine(stdin);
                 p.StandardInput.Close();
+                var error = p.StandardError.ReadToEndAsync();
                 var output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
                 return (p.ExitCode, output);
             }
         }
 
-        static string initDemo(out string output)
+        static (int code, string output) cli(string stdin, params string[] args) => run("vc-cli", stdin, args);
+
+        string initDemo(out string output)
         {
             var db = temp();
             var r = cli(null, "/database=" + db, "/init", "/command=init-demo");

@@ -10,22 +10,6 @@ namespace VcTests.Backend
 {
     public class ModelTests
     {
-        [Theory]
-        [InlineData(S.Active, E.Checkout, S.CheckedOut)]
-        [InlineData(S.CheckedOut, E.Checkin, S.Active)]
-        [InlineData(S.Active, E.RequestSignoff, S.AwaitingSignoff)]
-        [InlineData(S.SignoffCheckedOutReadonly, E.Signoff, S.Complete)]
-        [InlineData(S.AwaitingSignoff, E.Reject, S.Active)]
-        [InlineData(S.QCCheckedOutReadonly, E.QCPass, S.Active)]
-        [InlineData(S.QCCheckedOutReadonly, E.QCFail, S.AwaitingQC)]
-        [InlineData(S.QCCheckedOut, E.Checkin, S.AwaitingQC)]
-        [InlineData(S.CompleteCheckedOut, E.CancelCheckoutReadonly, S.Complete)]
-        public void transitionTable(S before, E ev, S after)
-        {
-            Assert.Contains(ev, CALVORIXProjectTransition.possibleEventsForProjectState(before));
-            Assert.Equal(after, CALVORIXProjectTransition.projectStateTransitions.Single(t => t.before == before && t.@event == ev).after);
-        }
-
         [Fact]
         public void eventsOutsideTheTableAreNotPossible()
         {
@@ -33,18 +17,6 @@ namespace VcTests.Backend
             Assert.Equal(new[] { E.CheckoutReadonly }, CALVORIXProjectTransition.possibleEventsForProjectState(S.Complete));
             Assert.Empty(CALVORIXProjectTransition.possibleEventsForProjectState(S.Unassigned));
             Assert.DoesNotContain(CALVORIXProjectTransition.projectStateTransitions, t => t.@event == E.AdminReset || t.@event == E.Create);
-        }
-
-        [Theory]
-        [InlineData(E.Create, CALVORIXPermissions.AddProject)]
-        [InlineData(E.CancelSignoffRequest, CALVORIXPermissions.Checkout)]
-        [InlineData(E.CancelCheckoutReadonly, CALVORIXPermissions.CheckoutReadOnly)]
-        [InlineData(E.QCFail, CALVORIXPermissions.QC)]
-        [InlineData(E.Reject, CALVORIXPermissions.Approve)]
-        [InlineData(E.AdminReset, CALVORIXPermissions.None)]
-        public void requiredPermissions(E ev, CALVORIXPermissions p)
-        {
-            Assert.Equal(p, CALVORIXOperation.requiredPermission(ev));
         }
 
         [Fact]

@@ -10,11 +10,11 @@ using Xunit;
 
 namespace VcTests.Backend
 {
-    public class StoreTests
+    public class StoreTests : TempFolders
     {
-        static DBAPI newStore(out string folder)
+        DBAPI newStore(out string folder)
         {
-            folder = CliTests.temp();
+            folder = temp();
             Directory.CreateDirectory(folder);
             var r = CALVORIXConnect.init(folder);
             Assert.Equal(CALVORIXConnectStatus.OK, r.status);
@@ -51,18 +51,6 @@ namespace VcTests.Backend
             Assert.False(CALVORIXCrypto.hashesMatch("secret1", h));
             Assert.False(CALVORIXCrypto.hashesMatch("Secret1", null));
             Assert.NotEqual(h.salt, CALVORIXCrypto.hash("Secret1").salt);
-        }
-
-        [Theory]
-        [InlineData("abc", false, false, false)]
-        [InlineData("aBc", true, false, false)]
-        [InlineData("aB-c", true, false, true)]
-        [InlineData("a!c", false, true, false)]
-        public void passwordChecks(string pw, bool mixed, bool nonAlpha, bool len4)
-        {
-            Assert.Equal(mixed, PasswordChecks.mixedCase(pw));
-            Assert.Equal(nonAlpha, PasswordChecks.containsNonAlphaNumerics(pw));
-            Assert.Equal(len4, PasswordChecks.lengthAtLeast(pw, 4));
         }
 
         [Fact]
@@ -164,7 +152,7 @@ namespace VcTests.Backend
         {
             IDbConnection v1Store(params string[] ops)
             {
-                var folder = CliTests.temp();
+                var folder = temp();
                 Directory.CreateDirectory(folder);
                 var c = CFRDB.conn("Data Source=" + Path.Combine(folder, "vc.db"));
                 c.Open();

@@ -132,22 +132,6 @@ namespace VcTests.Service
             }
         }
 
-        [Theory]
-        [InlineData("password-min-length", "8", "Short1!", "Password must be at least 8 characters long")]
-        [InlineData("password-require-mixedcase", "true", "lower12!", "Password must contain a mix of uppercase and lowercase characters.")]
-        [InlineData("password-require-nonalpha", "true", "Letters12", "Password must contain non-alphanumeric characters: !@#")]
-        public async Task passwordPolicy(string key, string value, string bad, string message)
-        {
-            using (var s = new ServiceRun())
-            {
-                s.admin(q => DBAPIWrite.setupSetValue(q, key, value));
-                Assert.StartsWith(message, await refused(() => s.api.setPassword("ben", "ben", bad)));
-                Assert.True(await s.api.setPassword("ben", "ben", "Longer12!"));
-                s.admin(q => DBAPIWrite.addUser(q, new CALVORIXUser { domain = "LAB", name = "win", active = true, userType = CALVORIXUserType.Windows }, CALVORIXCrypto.hash("win")));
-                Assert.Equal("Cannot set password for windows user: win", await refused(() => s.api.setPassword("win", "win", "Longer12!")));
-            }
-        }
-
         [Fact]
         public async Task tamperedOrMissingPayloadsAreRefused()
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -10,6 +9,7 @@ using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.Service;
 using CALTADEX.CALVORIX.SQL;
 using CALTADEX.CALVORIX.VersionControl.Comms;
+using VcTests.Backend;
 using Xunit;
 
 namespace VcTests.Service
@@ -18,9 +18,8 @@ namespace VcTests.Service
     // ServiceMain.start on a free loopback port and reached through ClientAPI.
     public sealed class ServiceRun : IDisposable
     {
-        static readonly Lazy<string> template = new Lazy<string>(makeTemplate);
-
-        public readonly string dir = Path.Combine(Path.GetTempPath(), "vc-tests-" + Guid.NewGuid().ToString("N"));
+        readonly string root = Path.Combine(Path.GetTempPath(), "vc-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly string dir;
         public readonly List<string> log = new List<string>();
         readonly ServiceMain main = new ServiceMain();
         readonly Server server;
@@ -28,9 +27,13 @@ namespace VcTests.Service
 
         public ServiceRun()
         {
-            Directory.CreateDirectory(Path.Combine(dir, "payload"));
-            foreach (var f in Directory.EnumerateFiles(template.Value, "*", SearchOption.AllDirectories))
-                File.Copy(f, Path.Combine(dir, Path.GetRelativePath(template.Value, f)));
+            dir = Path.Combine(root, "Store");
+            var files = Directory.CreateDirectory(Path.Combine(root, "files")).FullName;
+            File.WriteAllText(Path.Combine(files, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(files, "b.txt"), "beta");
+            cli("/database=" + dir, "/init", "/command=init-demo");
+            cli("/database=" + dir, "/command=add", "/file=" + Path.Combine(files, "a.txt"), "/file=" + Path.Combine(files, "b.txt"),
+                "/project-name=demo", "/notes=first", "/skip-confirmation=true");
 
             var port = freePort();
             var config = Path.Combine(dir, "server.config");
@@ -44,7 +47,7 @@ namespace VcTests.Service
         {
             server.stop();
             main.Dispose();
-            Directory.Delete(dir, true);
+            Directory.Delete(root, true);
         }
 
         static int freePort()
@@ -56,40 +59,10 @@ namespace VcTests.Service
             return port;
         }
 
-        // runs a built program (vc-cli, vc-service) to its end: exit code and standard output
-        public static (int code, string output) run(string program, params string[] args)
-        {
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
-            foreach (var a in args) psi.ArgumentList.Add(a);
-            using (var p = Process.Start(psi))
-            {
-                var error = p.StandardError.ReadToEndAsync();
-                var output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return (p.ExitCode, output);
-            }
-        }
-
         static void cli(params string[] args)
         {
-            var r = run("vc-cli", args);
+            var r = CliTests.run("vc-cli", null, args);
             Assert.True(r.code == 0, r.output);
-        }
-
-        static string makeTemplate()
-        {
-            var t = Path.Combine(Path.GetTempPath(), "vc-tests-" + Guid.NewGuid().ToString("N"));
-            AppDomain.CurrentDomain.ProcessExit += (_, __) => Directory.Delete(t, true);
-            cli("/database=" + t, "/init", "/command=init-demo");
-            var files = Path.Combine(t, "files");
-            Directory.CreateDirectory(files);
-            File.WriteAllText(Path.Combine(files, "a.txt"), "alpha");
-            File.WriteAllText(Path.Combine(files, "b.txt"), "beta");
-            cli("/database=" + t, "/command=add", "/file=" + Path.Combine(files, "a.txt"), "/file=" + Path.Combine(files, "b.txt"),
-                "/project-name=demo", "/notes=first", "/skip-confirmation=true");
-            Directory.Delete(files, true);
-            return t;
         }
 
         // store changes an admin makes (setup values, users)

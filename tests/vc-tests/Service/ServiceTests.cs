@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.SQL;
 using CALTADEX.CALVORIX.VersionControl.Comms;
+using VcTests.Backend;
 using Xunit;
 using static CALTADEX.CALVORIX.CALVORIXProjectEvent;
 using static CALTADEX.CALVORIX.CALVORIXProjectState;
@@ -14,7 +15,7 @@ using static CALTADEX.CALVORIX.CALVORIXProjectState;
 namespace VcTests.Service
 {
     // One test a job group of vc-service, driven only through ClientAPI.
-    public class ServiceTests
+    public class ServiceTests : TempFolders
     {
         [Fact]
         public async Task versionAndUsers()
@@ -34,19 +35,11 @@ namespace VcTests.Service
         [Fact]
         public void withoutSecureFolderOrConfigTheProgramLogsWhyAndEnds()
         {
-            Assert.Equal((0, "No secure folder specified in args" + Environment.NewLine), ServiceRun.run("vc-service", "/log=console"));
-            var dir = Path.Combine(Path.GetTempPath(), "vc-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            try
-            {
-                var log = Path.Combine(dir, "logs", "service.log");
-                Assert.NotEqual(0, ServiceRun.run("vc-service", "/sf=" + dir, "/log=" + log).code);
-                Assert.Contains($"Could not find file '{Path.Combine(dir, "server.config")}'", File.ReadAllText(log));
-            }
-            finally
-            {
-                Directory.Delete(dir, true);
-            }
+            Assert.Equal((0, "No secure folder specified in args" + Environment.NewLine), CliTests.run("vc-service", null, "/log=console"));
+            var dir = Directory.CreateDirectory(temp()).FullName;
+            var log = Path.Combine(dir, "logs", "service.log");
+            Assert.NotEqual(0, CliTests.run("vc-service", null, "/sf=" + dir, "/log=" + log).code);
+            Assert.Contains($"Could not find file '{Path.Combine(dir, "server.config")}'", File.ReadAllText(log));
         }
 
         [Fact]
@@ -81,12 +74,19 @@ namespace VcTests.Service
         {
             using (var s = new ServiceRun())
             {
-                s.admin(q => DBAPIWrite.setupSetValue(q, "password-prevent-repeats", "true"));
+                s.admin(q =>
+                {
+                    DBAPIWrite.setupSetValue(q, "password-prevent-repeats", "true");
+                    DBAPIWrite.addUser(q, new CALVORIXUser { domain = "LAB", name = "win", active = true, userType = CALVORIXUserType.Windows }, CALVORIXCrypto.hash("win"));
+                });
+                Assert.Equal("Cannot set password for windows user: win", await ServiceRun.refused(() => s.api.setPassword("win", "win", "Longer12!")));
                 Assert.Contains("Failed to verify existing password", await ServiceRun.refused(() => s.api.setPassword("ann", "wrong", "Fresh1")));
                 Assert.True(await s.api.setPassword("ann", "ann", "Fresh1"));
                 Assert.True((await s.api.validatePassword("ann", "Fresh1")).validated);
                 Assert.False((await s.api.validatePassword("ann", "ann")).validated);
                 Assert.Equal("Passwords cannot be re-used", await ServiceRun.refused(() => s.api.setPassword("ann", "Fresh1", "ann")));
+                s.admin(q => DBAPIWrite.setupSetValue(q, "password-min-length", "8"));
+                Assert.Equal("Password must be at least 8 characters long", await ServiceRun.refused(() => s.api.setPassword("ann", "Fresh1", "Fresh12")));
             }
         }
 
