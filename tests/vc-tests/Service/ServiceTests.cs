@@ -40,6 +40,11 @@ namespace VcTests.Service
             var log = Path.Combine(dir, "logs", "service.log");
             Assert.NotEqual(0, CliTests.run("vc-service", null, "/sf=" + dir, "/log=" + log).code);
             Assert.Contains($"Could not find file '{Path.Combine(dir, "server.config")}'", File.ReadAllText(log));
+            // a server.config but no store
+            CALTADEX.CALVORIX.Service.Config.writeSample(Path.Combine(dir, "server.config"));
+            var r = CliTests.run("vc-service", null, "/sf=" + dir, "/log=console");
+            Assert.Equal(0, r.code);
+            Assert.Contains("Database Connection failed, status: FailNoSqlFile", r.output);
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace CALTADEX.CALVORIX.Service
                 if (calvorixConnecting.status != CALVORIXConnectStatus.OK)
                 {
                     log("Database Connection failed, status: " + calvorixConnecting.status);
-                    log(calvorixConnecting.error.ToString());
+                    log(calvorixConnecting.error?.ToString());
                     return null;
                 }
 
