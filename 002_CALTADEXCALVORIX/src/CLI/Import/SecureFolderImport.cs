@@ -17,7 +17,7 @@ namespace CALTADEX.CALVORIX.CLI.Import
         //
         // detect folder version or quit
         //
-        private static String v13DbFile(String secureFolder) => Path.Combine(secureFolder, ".21cfr\\21cfr.cfg");
+        private static String v13DbFile(String secureFolder) => Path.Combine(secureFolder, ".21cfr", "21cfr.cfg");
 
         public static void automatic(DirectoryInfo secureFolder, DBAPI db)
         {
