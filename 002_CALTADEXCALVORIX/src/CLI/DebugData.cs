@@ -9,7 +9,7 @@ namespace CALTADEX.CALVORIX.CLI
   public static class DebugData
   {
     /// <summary>
-    /// Fills the store with about n generated projects inside one open connection.
+    /// Fills the store with n generated projects inside one open connection.
     /// </summary>
     public static void doit(DBAPI calvorix, int n)
     {
