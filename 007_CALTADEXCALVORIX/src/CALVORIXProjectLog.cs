@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace CALTADEX.CALVORIX {
   public class CALVORIXProjectLog {
@@ -12,5 +13,9 @@ namespace CALTADEX.CALVORIX {
     /// Operations in time order, oldest first.
     /// </summary>
     public CALVORIXOperation[] log { get; private set; }
+    /// <summary>
+    /// The newest operation (the list's row shows it).
+    /// </summary>
+    public CALVORIXOperation latest => log?.LastOrDefault();
   }
 }

@@ -46,7 +46,8 @@ namespace CALTADEX.ImageKit
                     for (int x = Math.Max(p.x, 0); x < Math.Min(p.x + p.w, m.Width); x++)
                         m.SetPixelValue(x, y, (int)chunk.pixelXY((uint)(x - p.x), (uint)(y - p.y)));
             })).GetAwaiter().GetResult();
-            foreach (var t in page.tags.Where(t => !TiffWriter.isLayoutTag((int)t.id)))
+            // a tag of a field type the reader doesn't decode comes as a placeholder text, not its bytes: left out
+            foreach (var t in page.tags.Where(t => !TiffWriter.isLayoutTag((int)t.id) && !(t.value is string s && s.StartsWith("[unsupported field data type"))))
                 m.Tags.AddOrReplace((int)t.id, fromTiff((int)t.id, t.value, m));
             return m;
         }

@@ -40,7 +40,7 @@ namespace CALTADEX.CALVORIX.VersionControl
                 operationUser = orNull(_user.Text),
                 projectStates = _states.SelectedItems.Cast<CALVORIXProjectState>().ToArray(),
                 modifiedAfter = _after.SelectedDate ?? DateTime.MinValue,
-                modifiedBefore = _before.SelectedDate?.AddDays(1) ?? DateTime.MaxValue,
+                modifiedBefore = _before.SelectedDate ?? DateTime.MaxValue,
                 modificationPeriod = days > 0 ? TimeSpan.FromDays(days) : TimeSpan.MaxValue,
             };
             DialogResult = true;

@@ -30,7 +30,7 @@ namespace CALTADEX.ImageKit.TiffOut
 
         /// <summary>
         /// tags: values as the image library reads them (byte[], string, ushort[], uint[], double[]);
-        /// null and other values are left out.
+        /// null and other values (such as a parsed XMP) are left out.
         /// </summary>
         internal static byte[] write(ImageMemory m, IEnumerable<KeyValuePair<int, object>> tags)
         {
@@ -99,8 +99,9 @@ namespace CALTADEX.ImageKit.TiffOut
         {
             switch (value)
             {
+                // XMP as UNDEFINED: the reader gives only that one's bytes (a BYTE one comes parsed, and is left out)
                 case byte[] b:
-                    return new Entry { id = id, type = TiffType.@byte, count = b.Length, data = b };
+                    return new Entry { id = id, type = id == 700 ? TiffType.undefine : TiffType.@byte, count = b.Length, data = b };
                 case string str:
                     var a = Encoding.ASCII.GetBytes(str.EndsWith("\0") ? str : str + "\0");
                     return new Entry { id = id, type = TiffType.ascii, count = a.Length, data = a };

@@ -23,9 +23,11 @@ namespace CALTADEX.CALVORIX.Service {
             logic = new HttpListener();
         }
 
-        // a null port leaves that protocol off; without remote only this machine is served
+        // a null port leaves that protocol off; without remote only this machine is served (on Windows through
+        // localhost alone: a literal address needs administrator rights there, and the demo server runs as the user)
         public void start(bool remote, int? httpPort, int? httpsPort) {
-            foreach (var host in remote ? new[] { "+" } : new[] { "127.0.0.1", "localhost" }) {
+            var local = OperatingSystem.IsWindows() ? new[] { "localhost" } : new[] { "127.0.0.1", "localhost" };
+            foreach (var host in remote ? new[] { "+" } : local) {
                 if (httpPort != null) logic.Prefixes.Add($"http://{host}:{httpPort}/");
                 if (httpsPort != null) logic.Prefixes.Add($"https://{host}:{httpsPort}/");
             }
