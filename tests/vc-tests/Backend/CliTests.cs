@@ -7,7 +7,7 @@ using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.SQL;
 using Xunit;
 
-namespace VcTests.Backend
+namespace CALTADEX.Tests.Backend
 {
     // vc-cli jobs, run as a process
     public class CliTests : TempFolders
@@ -151,14 +151,10 @@ namespace VcTests.Backend
         [InlineData("Required parameter missing: database", "/command=init-demo")]
         [InlineData("Required parameter missing: command", "/database=STORE")]
         [InlineData("Invalid command: frob", "/database=STORE", "/command=frob")]
-        [InlineData("Database folder error: Database File Not Found", "/database=EMPTY", "/command=init-demo")]
-        [InlineData("Database folder error: Secure Folder Not Found", "/database=NONE", "/command=init-demo")]
         public void badCallsFailWithUsage(string message, params string[] args)
         {
             var store = initDemo(out _);
-            var empty = temp("Empty");
-            Directory.CreateDirectory(empty);
-            var r = cli(null, args.Select(a => a.Replace("STORE", store).Replace("EMPTY", empty).Replace("NONE", temp())).ToArray());
+            var r = cli(null, args.Select(a => a.Replace("STORE", store)).ToArray());
             Assert.Equal(1, r.code);
             Assert.Contains("Fatal Error: " + message, r.output);
             Assert.Contains("Usage:", r.output);

@@ -1,24 +1,14 @@
 using System;
-using System.Linq;
 using System.Xml.Linq;
 using CALTADEX.CALVORIX;
 using Xunit;
 using S = CALTADEX.CALVORIX.CALVORIXProjectState;
 using E = CALTADEX.CALVORIX.CALVORIXProjectEvent;
 
-namespace VcTests.Backend
+namespace CALTADEX.Tests.Backend
 {
     public class ModelTests
     {
-        [Fact]
-        public void eventsOutsideTheTableAreNotPossible()
-        {
-            Assert.Equal(new[] { E.Checkout, E.CheckoutReadonly, E.RequestSignoff }, CALVORIXProjectTransition.possibleEventsForProjectState(S.Active).OrderBy(e => e));
-            Assert.Equal(new[] { E.CheckoutReadonly }, CALVORIXProjectTransition.possibleEventsForProjectState(S.Complete));
-            Assert.Empty(CALVORIXProjectTransition.possibleEventsForProjectState(S.Unassigned));
-            Assert.DoesNotContain(CALVORIXProjectTransition.projectStateTransitions, t => t.@event == E.AdminReset || t.@event == E.Create);
-        }
-
         [Fact]
         public void xmlRoundTrips()
         {

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace VcTests.Backend
+namespace CALTADEX.Tests.Backend
 {
     // a test's temporary folders, all under one root that is removed when the test ends
     public abstract class TempFolders : IDisposable

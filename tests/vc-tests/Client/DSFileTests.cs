@@ -7,7 +7,7 @@ namespace CALTADEX.Tests.Client
     {
         // New project uploads a DS set with its image paths reduced to bare names; nothing else changes.
         [Fact]
-        public void image_paths_are_rewritten_and_the_rest_kept()
+        public void imagePathsAreRewrittenAndTheRestKept()
         {
             var text = "[DS]\r\nUNSEP_CHANNEL = C:\\scans\\red.tif\r\nGAIN=2\r\nSEP_CHANNEL=  D:\\b\\green.tif \r\nSEP_CHANNEL\r\n";
             var ds = new DSFile(text);

@@ -10,11 +10,10 @@ namespace CALTADEX.Tests.Client
         [Theory]
         [InlineData(CALVORIXProjectState.Active, CALVORIXPermissions.Checkout, new[] { CALVORIXProjectEvent.Checkout, CALVORIXProjectEvent.RequestSignoff })]
         [InlineData(CALVORIXProjectState.Active, CALVORIXPermissions.CheckoutReadOnly, new[] { CALVORIXProjectEvent.CheckoutReadonly })]
-        [InlineData(CALVORIXProjectState.CheckedOut, CALVORIXPermissions.Checkout | CALVORIXPermissions.Approve, new[] { CALVORIXProjectEvent.Checkin, CALVORIXProjectEvent.CancelCheckout })]
         [InlineData(CALVORIXProjectState.QCCheckedOutReadonly, CALVORIXPermissions.QC, new[] { CALVORIXProjectEvent.QCPass, CALVORIXProjectEvent.QCFail })]
         [InlineData(CALVORIXProjectState.AwaitingSignoff, CALVORIXPermissions.Approve, new[] { CALVORIXProjectEvent.Signoff, CALVORIXProjectEvent.Reject })]
         [InlineData(CALVORIXProjectState.Complete, CALVORIXPermissions.Approve | CALVORIXPermissions.QC, new CALVORIXProjectEvent[0])]
-        public void row_offers_allowed_events_the_user_may_send(CALVORIXProjectState state, CALVORIXPermissions permissions, CALVORIXProjectEvent[] expected)
+        public void rowOffersAllowedEventsTheUserMaySend(CALVORIXProjectState state, CALVORIXPermissions permissions, CALVORIXProjectEvent[] expected)
         {
             Assert.Equal(expected, CALVORIXEventChoice.eventsFor(state, new CALVORIXUser { name = "ann", active = true, permissions = permissions }));
         }

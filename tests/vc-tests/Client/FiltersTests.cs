@@ -11,7 +11,7 @@ namespace CALTADEX.Tests.Client
         // The built-in filters as the project list sends them: through the XML a user's saved filters
         // take, then expanded for the signed-in user.
         [Fact]
-        public void built_in_filters_survive_saving_and_expand_to_the_user()
+        public void builtInFiltersSurviveSavingAndExpandToTheUser()
         {
             var fs = Filters.filters().Select(f => Filters.filter(Filters.xml(f))).ToDictionary(f => f.displayName);
 

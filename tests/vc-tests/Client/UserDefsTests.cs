@@ -1,24 +1,30 @@
 using System;
 using System.IO;
 using System.Linq;
-using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.VersionControl;
 using Xunit;
 
 namespace CALTADEX.Tests.Client
 {
+    // UserDefs writes under the application-data folder, on Linux $XDG_CONFIG_HOME: set to a temporary
+    // folder for the whole process while the test runs, so no other test runs beside it.
+    [CollectionDefinition(nameof(UserDefsTests), DisableParallelization = true)]
+    [Collection(nameof(UserDefsTests))]
     public class UserDefsTests
     {
         // Checkout records where a payload was unpacked; a report's temporary copy of the same payload
         // doesn't hide it; cancel forgets it. Saved filters and the active filter come back.
         [Fact]
-        public void local_payloads_filters_and_active_filter_are_kept_per_user()
+        public void localPayloadsFiltersAndActiveFilterAreKeptPerUser()
         {
             var user = "test-" + Guid.NewGuid().ToString("N");
-            var defs = DefVC.user(user);
             var tmp = Directory.CreateTempSubdirectory("vc-userdefs-");
+            var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", tmp.FullName);
             try
             {
+                var defs = DefVC.user(user);
+                Assert.StartsWith(tmp.FullName, defs.def.file);
                 Assert.Null(defs.user_localPayload("p1"));
                 Assert.Null(defs.user_filters());
 
@@ -43,8 +49,8 @@ namespace CALTADEX.Tests.Client
             }
             finally
             {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
                 tmp.Delete(true);
-                File.Delete(defs.def.file);
             }
         }
     }

@@ -9,9 +9,9 @@ using CALTADEX.ImageKit.Internal;
 using CALTADEX.ImageKit.TiffOut;
 using Xunit;
 using LS = CALTADEX.ImageKit.Internal.LabScanCalibration;
-using VcTests.Imaging;
+using CALTADEX.Tests.Imaging;
 
-namespace vc_tests.Kernel
+namespace CALTADEX.Tests.Kernel
 {
     public class KernelTests : IDisposable
     {
@@ -41,16 +41,16 @@ namespace vc_tests.Kernel
         [Theory] // job 1, as apply-calibration does it: read, write with tag 50500, read back
         [InlineData(8)]
         [InlineData(16)]
-        public void ReadWrite_KeepsPixelsAndCalibrationTag(int bits)
+        public void readWriteKeepsPixelsAndCalibrationTag(int bits)
         {
             Func<int, int, int> f = (x, y) => bits == 8 ? x * 40 + y * 3 : x * 9000 + y * 300 + 0x1234;
             var path = tmp(".tif");
-            File.WriteAllBytes(path, bits == 8 ? Img.Tiff(false, 7, 5, compression: 5, predictor: 2, px: (x, y, s) => f(x, y)) : Img.Tiff(true, 7, 5, bits: 16, px: (x, y, s) => f(x, y)));
+            File.WriteAllBytes(path, bits == 8 ? Img.tiff(false, 7, 5, compression: 5, predictor: 2, px: (x, y, s) => f(x, y)) : Img.tiff(true, 7, 5, bits: 16, px: (x, y, s) => f(x, y)));
             var m = ImageIO.read(path);
             Assert.Equal(bits / 8, m.BytesPerPixel);
             Assert.Equal(rows(img(7, 5, bits / 8, f)), rows(m));
 
-            var cal = TiffTests.Cal(1 << bits);
+            var cal = TiffTests.cal(1 << bits);
             var outFile = tmp(".tif");
             File.WriteAllBytes(outFile, ImageIO.write(m, new GenericTag { tagID = 50500, content = CALTADEX.CalibrationKit.IO.serializeCalibrationInfo(cal) }));
             var back = ImageIO.read(outFile);
@@ -61,13 +61,13 @@ namespace vc_tests.Kernel
         }
 
         [Fact]
-        public void Write16Bit_IsLittleEndian_TagsSurvive_OutsideReadsZero()
+        public void write16BitIsLittleEndianTagsSurviveOutsideReadsZero()
         {
             var m = img(3, 2, 2, (x, y) => 0x1234 + x);
             m.Tags.AddOrReplace(270, "scan");
             m.Tags.AddOrReplace(282, new[] { 72.5 });
             m.Tags.AddOrReplace(CustomTags.ResolutionUnit, new ushort[] { 2 });
-            m.Tags.AddOrReplace(CustomTags.TLCalibration, TiffTests.Cal(65536));
+            m.Tags.AddOrReplace(CustomTags.TLCalibration, TiffTests.cal(65536));
             m.Tags.AddOrReplace(254, new uint[] { 0 });
             var bytes = ImageIO.write(m);
             Assert.Equal(new byte[] { (byte)'I', (byte)'I', 42, 0, 0x34, 0x12 }, bytes.Take(4).Concat(bytes.Skip(8).Take(2)));
@@ -84,12 +84,12 @@ namespace vc_tests.Kernel
                 Assert.Equal(0, back.GetPixelValueS(x, y));
 
             var rgb = tmp(".tif");
-            File.WriteAllBytes(rgb, Img.Tiff(false, 2, 2, spp: 3));
+            File.WriteAllBytes(rgb, Img.tiff(false, 2, 2, spp: 3));
             Assert.Throws<NotSupportedException>(() => ImageIO.read(rgb));
         }
 
         [Fact] // job 2
-        public void Nipl_GeometryAndInvert()
+        public void niplGeometryAndInvert()
         {
             var m = img(3, 2, 1, (x, y) => 10 * y + x + 1); // 1 2 3 / 11 12 13
             m.Tags.AddOrReplace(270, "t");
@@ -117,7 +117,7 @@ namespace vc_tests.Kernel
         }
 
         [Fact] // job 3: the inspector's histogram, auto levels, and an empty image
-        public void Histogram_ReduceAndEmpty()
+        public void histogramReduceAndEmpty()
         {
             var m = img(16, 16, 1, (x, y) => 16 * y + x); // each value once
             var h = new Histogram(m);
@@ -134,7 +134,7 @@ namespace vc_tests.Kernel
         [InlineData(100, 250, 996, 90, 100)]     // 4 bright pixels in 1000 are ignored
         [InlineData(100, 250, 995, 90, 250)]     // exactly 99.5% does not pass it
         [InlineData(0, 40000, 999, 0, 0)]        // all black but one bright pixel, 16-bit
-        public void AutoLevels_Edges(int low, int high, int lowCount, int lo, int hi)
+        public void autoLevelsEdges(int low, int high, int lowCount, int lo, int hi)
         {
             var m = img(100, 10, high > 255 ? 2 : 1, (x, y) => y * 100 + x < lowCount ? low : high);
             var range = HistogramAnalysis.autoLevels(m);
@@ -142,7 +142,7 @@ namespace vc_tests.Kernel
         }
 
         [Fact] // job 4
-        public void Spectra_MapEndsAndBetween()
+        public void spectraMapEndsAndBetween()
         {
             var red = FalseColorMapper.mapFromDisplaySettings(colorSpectrum_t.simple(Coloris.red));
             Assert.Equal(Coloris.black, red(0));
@@ -167,7 +167,7 @@ namespace vc_tests.Kernel
         }
 
         [Fact] // issue 6 job 3: points in, table out, saved and loaded, carried in an image's tags
-        public void LabScan_TableXmlAndTag()
+        public void labScanTableXmlAndTag()
         {
             var c = linear(false, 10, 50, 100, 200);
             var table = c.CreateCalibrationTable(256);
@@ -201,7 +201,7 @@ namespace vc_tests.Kernel
         [Theory] // too few points: quadratic needs 3, cubic through the origin 3
         [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_QUADRATIC, false, 2)]
         [InlineData(LS.CurveTypeUsed.INTEN_CAL_CURVE_CUBIC, true, 2)]
-        public void LabScan_TooFewPoints(LS.CurveTypeUsed type, bool origin, int n)
+        public void labScanTooFewPoints(LS.CurveTypeUsed type, bool origin, int n)
         {
             var c = linear(origin, Enumerable.Range(1, n).Select(i => 20.0 * i).ToArray());
             c.UpdateCurveTypeUsed = type;
@@ -214,7 +214,7 @@ namespace vc_tests.Kernel
         }
 
         [Fact]
-        public void LabScan_OriginForcingAndHighPowers()
+        public void labScanOriginForcingAndHighPowers()
         {
             var free = linear(false, 10, 100, 200);
             var forced = linear(true, 10, 100, 200);

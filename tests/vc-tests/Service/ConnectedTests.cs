@@ -3,10 +3,10 @@ using System.Linq;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.Admin.MainWindowState;
 using CALTADEX.CALVORIX.SQL;
-using VcTests.Backend;
+using CALTADEX.Tests.Backend;
 using Xunit;
 
-namespace VcTests.Service
+namespace CALTADEX.Tests.Service
 {
     public class ConnectedTests : TempFolders
     {

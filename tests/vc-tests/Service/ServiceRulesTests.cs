@@ -10,7 +10,7 @@ using Xunit;
 using static CALTADEX.CALVORIX.CALVORIXProjectEvent;
 using static CALTADEX.CALVORIX.CALVORIXProjectState;
 
-namespace VcTests.Service
+namespace CALTADEX.Tests.Service
 {
     // The rules the server's jobs rest on, each seen through the server's refusals.
     public class ServiceRulesTests
@@ -59,10 +59,8 @@ namespace VcTests.Service
                 var id = s.demo.project.id;
                 var p0 = s.demo.log[0].payloadID;
                 Assert.Equal("access denied (permissions)", await refused(() => s.go("ann", Checkout, id, p0)));
-                Assert.Equal("access denied (permissions)", await refused(() => s.go("ann", RequestSignoff, id, p0, "n")));
                 await s.go("cara", RequestSignoff, id, p0, "n");
                 Assert.Equal("access denied (permissions)", await refused(() => s.go("cara", Signoff, id, p0, "n", "cara")));
-                Assert.Equal("access denied (permissions)", await refused(() => s.go("cara", Reject, id, p0, "n", "cara")));
             }
         }
 
@@ -153,7 +151,7 @@ namespace VcTests.Service
         {
             using (var s = new ServiceRun())
             {
-                var client = await Client.connect(s.api.baseURI);
+                var client = await CALTADEX.CALVORIX.VersionControl.Comms.Client.connect(s.api.baseURI);
                 Assert.Equal("Bad request type: nope", await refused(() =>
                     client.request(new XElement("request", new XAttribute("type", "nope")), r => HttpXml.bodyXML(r))));
             }

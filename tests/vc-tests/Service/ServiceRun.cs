@@ -9,10 +9,10 @@ using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.Service;
 using CALTADEX.CALVORIX.SQL;
 using CALTADEX.CALVORIX.VersionControl.Comms;
-using VcTests.Backend;
+using CALTADEX.Tests.Backend;
 using Xunit;
 
-namespace VcTests.Service
+namespace CALTADEX.Tests.Service
 {
     // A store made by vc-cli (init-demo, then add of a.txt and b.txt as project "demo"), served by
     // ServiceMain.start on a free loopback port and reached through ClientAPI.
@@ -40,7 +40,7 @@ namespace VcTests.Service
             File.WriteAllText(config, File.ReadAllText(config).Replace("httpPort=\"17080\"", $"httpPort=\"{port}\""));
 
             server = main.start(dir, s => { lock (log) log.Add(s); });
-            api = new ClientAPI(Client.connect($"http://127.0.0.1:{port}/").Result);
+            api = new ClientAPI(CALTADEX.CALVORIX.VersionControl.Comms.Client.connect($"http://127.0.0.1:{port}/").Result);
         }
 
         public void Dispose()

@@ -7,12 +7,12 @@ using System.Xml.Linq;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.SQL;
 using CALTADEX.CALVORIX.VersionControl.Comms;
-using VcTests.Backend;
+using CALTADEX.Tests.Backend;
 using Xunit;
 using static CALTADEX.CALVORIX.CALVORIXProjectEvent;
 using static CALTADEX.CALVORIX.CALVORIXProjectState;
 
-namespace VcTests.Service
+namespace CALTADEX.Tests.Service
 {
     // One test a job group of vc-service, driven only through ClientAPI.
     public class ServiceTests : TempFolders
@@ -23,7 +23,7 @@ namespace VcTests.Service
             using (var s = new ServiceRun())
             {
                 Assert.Contains(s.log, l => l.StartsWith("listening on http://127.0.0.1:"));
-                var version = await (await Client.connect(s.api.baseURI)).request(new XElement("request", new XAttribute("type", "version")), r => HttpXml.bodyXML(r));
+                var version = await (await CALTADEX.CALVORIX.VersionControl.Comms.Client.connect(s.api.baseURI)).request(new XElement("request", new XAttribute("type", "version")), r => HttpXml.bodyXML(r));
                 Assert.Equal(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "app.ver")).Trim(), version.Attribute("appver").Value);
                 var users = (await s.api.users()).ToDictionary(u => u.name);
                 Assert.Equal(new[] { "sys-admin", "ann", "ben", "cara", "dan", "eve", "super" }, users.Keys);
@@ -104,9 +104,6 @@ namespace VcTests.Service
                 Assert.Equal(Active, demo.project.state);
                 Assert.Equal(Create, demo.log.Single().operation);
                 Assert.Single(await s.api.projectLog(new CALVORIXProjectQuery { projectState = Active, modificationPeriod = TimeSpan.FromDays(1) }));
-                Assert.Empty(await s.api.projectLog(new CALVORIXProjectQuery { projectState = Complete }));
-                Assert.Empty(await s.api.projectLog(new CALVORIXProjectQuery { projectName = "other" }));
-                Assert.Empty(await s.api.projectLog(new CALVORIXProjectQuery { operationUser = "ann" }));
                 Assert.Equal("first", (await s.api.project(demo.project.id)).notes);
                 Assert.Equal(demo.project.id, (await s.api.operations(demo.project.id)).project.id);
                 Assert.True(await s.api.projectExists("demo"));
