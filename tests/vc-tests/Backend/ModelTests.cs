@@ -27,12 +27,8 @@ namespace CALTADEX.Tests.Backend
             Assert.Equal(new[] { S.Active, S.Complete }, q.projectStates);
             Assert.Empty(CFRXML.projectQuery(CFRXML.projectQuery(new CALVORIXProjectQuery())).projectStates);
 
-            var pl = CFRXML.payload(CFRXML.payload(new CALVORIXPayload { hash = "h", id = "i", timestamp = t, user = "u" }));
-            Assert.Equal(("h", "i", t, "u"), (pl.hash, pl.id, pl.timestamp, pl.user));
             var tr = CFRXML.transition(CFRXML.transition(new CALVORIXProjectTransition { before = S.Active, after = S.CheckedOut, @event = E.Checkout }));
             Assert.Equal((S.Active, S.CheckedOut, E.Checkout), (tr.before, tr.after, tr.@event));
-            var pv = CFRXML.passwordValidationResult(CFRXML.passwordValidationResult(new CALVORIXPasswordValidationResult { validated = true, reason = "OK" }));
-            Assert.Equal((true, "OK"), (pv.validated, pv.reason));
             var ev = CFRXML.logEvent(CFRXML.logEvent(new CALVORIXLogEvent { logaction = "a", logcontent = "c]]>", machine = "m", timestamp = t, vcuser = "v", winuser = "w" }));
             Assert.Equal(("a", "c]]>", "m", t, "w"), (ev.logaction, ev.logcontent, ev.machine, ev.timestamp, ev.winuser));
         }

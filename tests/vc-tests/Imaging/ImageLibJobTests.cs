@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -120,11 +119,9 @@ namespace CALTADEX.Tests.Imaging
         {
             var d = Img.dir();
             File.WriteAllBytes(d + "/e.tif", Img.tiff(true, 30, 20, bits: 16, compression: 5, predictor: 2));
-            var exe = Path.Combine(AppContext.BaseDirectory, "imagelib-example.dll");
-            using var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{exe}\" \"{d}/e.tif\" \"{d}/e.png\"") { RedirectStandardOutput = true });
-            var lines = p.StandardOutput.ReadToEnd().Split('\n');
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
+            var (code, output) = CALTADEX.Tests.Backend.CliTests.run("imagelib-example", null, d + "/e.tif", d + "/e.png");
+            Assert.Equal(0, code);
+            var lines = output.Split('\n');
             Assert.Contains("30x20, 16 bit", lines[0]);
             Assert.Equal(600, lines.Skip(3).Where(l => l.Trim().Length > 0).Sum(l => int.Parse(l.Split(' ', StringSplitOptions.RemoveEmptyEntries)[1])));
             using var png = Image.Load<Rgba32>(d + "/e.png");

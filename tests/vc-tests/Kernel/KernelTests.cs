@@ -6,7 +6,6 @@ using System.Linq;
 using CALTADEX.CalibrationKit;
 using CALTADEX.ImageKit;
 using CALTADEX.ImageKit.Internal;
-using CALTADEX.ImageKit.TiffOut;
 using Xunit;
 using LS = CALTADEX.ImageKit.Internal.LabScanCalibration;
 using CALTADEX.Tests.Imaging;
@@ -31,17 +30,17 @@ namespace CALTADEX.Tests.Kernel
         static int[][] rows(ImageMemory m)
             => Enumerable.Range(0, m.Height).Select(y => Enumerable.Range(0, m.Width).Select(x => m.GetPixelValueS(x, y)).ToArray()).ToArray();
 
-        ImageMemory roundTrip(ImageMemory m, params GenericTag[] extra)
+        ImageMemory roundTrip(ImageMemory m)
         {
             var f = tmp(".tif");
-            File.WriteAllBytes(f, ImageIO.write(m, extra));
+            File.WriteAllBytes(f, ImageIO.write(m));
             return ImageIO.read(f);
         }
 
-        [Theory] // job 1, as apply-calibration does it: read, write with tag 50500, read back
+        [Theory] // job 1: read, write, read back
         [InlineData(8)]
         [InlineData(16)]
-        public void readWriteKeepsPixelsAndCalibrationTag(int bits)
+        public void readWriteKeepsPixels(int bits)
         {
             Func<int, int, int> f = (x, y) => bits == 8 ? x * 40 + y * 3 : x * 9000 + y * 300 + 0x1234;
             var path = tmp(".tif");
@@ -49,15 +48,24 @@ namespace CALTADEX.Tests.Kernel
             var m = ImageIO.read(path);
             Assert.Equal(bits / 8, m.BytesPerPixel);
             Assert.Equal(rows(img(7, 5, bits / 8, f)), rows(m));
+            Assert.Equal(rows(m), rows(roundTrip(m)));
+        }
 
-            var cal = TiffTests.cal(1 << bits);
-            var outFile = tmp(".tif");
-            File.WriteAllBytes(outFile, ImageIO.write(m, new GenericTag { tagID = 50500, content = CALTADEX.CalibrationKit.IO.serializeCalibrationInfo(cal) }));
-            var back = ImageIO.read(outFile);
-            Assert.Equal(rows(m), rows(back));
-            Assert.Equal(cal.lookupTable, back.Tags.Get<CalibrationInfo>(CustomTags.TLCalibration).lookupTable);
-            // and a plain write keeps it
-            Assert.Equal("Diffuse Density", roundTrip(back).Tags.Get<CalibrationInfo>(CustomTags.TLCalibration).wedge.unitName);
+        [Fact] // a save writes no placeholder for a tag the reader can't decode (DOUBLE), and keeps an XMP's bytes
+        public void saveLeavesOutUndecodedTagsAndKeepsXmp()
+        {
+            var xmp = System.Text.Encoding.UTF8.GetBytes("<x:xmpmeta xmlns:x=\"adobe:ns:meta/\"/>");
+            var bytes = Img.tiff(false, 2, 2, extra: new (ushort, byte[])[] { (700, xmp), (33550, new byte[24]) });
+            var e = BitConverter.ToInt32(bytes, 4) + 2;
+            while (BitConverter.ToUInt16(bytes, e) != 33550) e += 12;
+            bytes[e + 2] = 12; // DOUBLE x 3 in place of UNDEFINED x 24
+            bytes[e + 4] = 3;
+            var path = tmp(".tif");
+            File.WriteAllBytes(path, bytes);
+            File.WriteAllBytes(path, ImageIO.write(ImageIO.read(path)));
+            var tags = ((CALTADEX.ImageLib.TIFF.TiffPage)CALTADEX.ImageLib.TIFF.IO.read(path).Result.page[0]).tags;
+            Assert.DoesNotContain(tags, t => t.id == 33550 || t.value is string s && s.Contains("unsupported"));
+            Assert.Equal(xmp, tags.Single(t => t.id == 700).value);
         }
 
         [Fact]

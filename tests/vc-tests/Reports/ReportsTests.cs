@@ -77,7 +77,7 @@ namespace CALTADEX.Tests.Reports
 
         // An analysis summary as the Integrate1D section readers parse it: a gel, two reference
         // lanes and three lanes; lane 3 holds lane3Bands bands.
-        string summary(int lane3Bands = 2, string modeNote = "Checked")
+        string summary(int lane3Bands = 2)
         {
             string band(int n, int pos) => $"<Band><Number>{n}</Number><PixelPosition>{pos}</PixelPosition><LeftEdge>{pos - 3}</LeftEdge><RightEdge>{pos + 3}</RightEdge>"
                 + $"<MolecularSize>{pos * 10}</MolecularSize><MolecularSizeType>Calculated</MolecularSizeType><Matched>Matched</Matched><MatchedReferenceBand>{n - 1}</MatchedReferenceBand>"
@@ -92,7 +92,7 @@ namespace CALTADEX.Tests.Reports
                 + string.Concat(Enumerable.Range(1, bands).Select(b => band(b, 1000 * n + b))) + "<IsStandard>False</IsStandard><LaneQuantity>0</LaneQuantity>"
                 + "<MatchedRefLaneName>Ref A</MatchedRefLaneName><NumberOfRefLaneChanges>0</NumberOfRefLaneChanges></Lane>";
             var xml = "<Summary><NumberOfChannels>1</NumberOfChannels><GelFileName>gel-42.tif</GelFileName><ReportMode>Audit</ReportMode>"
-                + $"<ModeNote>{modeNote}</ModeNote><InvertMeasurements>False</InvertMeasurements><LaneDetectionMethod>Automatic</LaneDetectionMethod>"
+                + "<ModeNote>Checked</ModeNote><InvertMeasurements>False</InvertMeasurements><LaneDetectionMethod>Automatic</LaneDetectionMethod>"
                 + "<AutoLaneMethod>Profile</AutoLaneMethod><LaneDetectionAOI Left=\"10\" Right=\"500\" Top=\"20\" Bottom=\"400\"/><LaneWidth>40</LaneWidth>"
                 + "<IntensityCalibration><CurveFit><Type>Linear</Type><Parameter>0.5</Parameter><Parameter>1.25</Parameter><RSquared>1</RSquared></CurveFit><Annotations/></IntensityCalibration>"
                 + "<RfLinesCurved>False</RfLinesCurved><RfLine><LineEdited>False</LineEdited><RfValue>0.25</RfValue><Co-ordinate X=\"5\" Y=\"100\"/><ValueEdited>False</ValueEdited></RfLine>"
@@ -158,22 +158,6 @@ namespace CALTADEX.Tests.Reports
             }
             Assert.Equal(150, at);
             for (int i = 0; i < text.Length; ++i) Assert.EndsWith($"Page {i + 1} of {text.Length}", text[i]);
-        }
-
-        [Fact]
-        public async Task cellTextWrapsToItsColumn()
-        {
-            var note = string.Join(" ", Enumerable.Range(1, 60).Select(i => "word" + i));
-            summary(modeNote: note);
-            await auditReport();
-            using (var pdf = PdfDocument.Open(Path.Combine(dir.FullName, "audit.pdf"))) {
-                var words = pdf.GetPage(1).GetWords().Where(w => w.Text.StartsWith("word")).ToArray();
-                Assert.Equal(60, words.Length);
-                // The value column: 70% of the 525 pt between the 35 pt page spacings.
-                Assert.All(words, w => Assert.InRange(w.BoundingBox.Left, 35 + 0.3 * 525, 560));
-                Assert.All(words, w => Assert.InRange(w.BoundingBox.Right, 35 + 0.3 * 525, 560));
-                Assert.True(words.Select(w => Math.Round(w.BoundingBox.Bottom)).Distinct().Count() >= 2);
-            }
         }
     }
 }

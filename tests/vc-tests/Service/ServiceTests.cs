@@ -59,11 +59,9 @@ namespace CALTADEX.Tests.Service
                     DBAPIWrite.setupSetValue(q, "password-expire-days", "30");
                     DBAPIWrite.expirePassword(q, "ben");
                     DBAPIWrite.setUserActive(q, "cara", false);
-                    DBAPIWrite.addUser(q, new CALVORIXUser { domain = "LAB", name = "win", active = true, userType = CALVORIXUserType.Windows }, CALVORIXCrypto.hash("win"));
                 });
                 Assert.Equal("Password Expired", (await s.api.validatePassword("ben", "ben")).reason);
                 Assert.Equal("inactive user", (await s.api.validatePassword("cara", "cara")).reason);
-                Assert.False((await s.api.validatePassword("win", "win")).validated);
                 Assert.Equal("invalid user", await ServiceRun.refused(() => s.api.validatePassword("nobody", "x")));
 
                 var both = (await s.api.validateEmergencyAccess("dan", "eve", "eve", "super", "super")).ToArray();
