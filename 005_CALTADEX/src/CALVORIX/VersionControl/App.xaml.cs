@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Windows;
 using CALTADEX.CALVORIX.VersionControl;
 using CALTADEX.UIKit;
@@ -21,21 +20,10 @@ namespace vc
         }
 
         /// <summary>
-        /// The version text in app.ver beside the program, or "N/A" when it can't be read.
+        /// The version text in app.ver beside the program, or "N/A" when it can't be read (read by
+        /// vc-service's reader, whose assembly sits beside the client).
         /// </summary>
-        public static string version()
-        {
-            try
-            {
-                var assemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                var binFolder = Path.GetDirectoryName(assemblyPath);
-                return System.IO.File.ReadAllText(Path.Combine(binFolder, "app.ver")).Trim(' ', '\r', '\n');
-            }
-            catch
-            {
-                return "N/A";
-            }
-        }
+        public static string version() => CALTADEX.CALVORIX.Service.Program.version();
 
         /// <summary>
         /// The analysis program the client opens projects in and whose audit report it makes.
