@@ -149,7 +149,8 @@ namespace CALTADEX.Tests.Backend
                 {
                     DBInit.dbinit_v1(q);
                     q.enqueue("INSERT INTO vc_project VALUES('X', 'p', 1, 'P', '')");
-                    for (int i = 0; i < ops.Length; i++)
+                    // stored newest first: the upgrade reads them in time order
+                    for (int i = ops.Length - 1; i >= 0; i--)
                         q.enqueue("INSERT INTO vc_operation VALUES(@op, 'p', 'pl', '', @t, 'ann')", CFRDB.p("@op", ops[i]), CFRDB.p("@t", (long)i));
                 });
                 return c;

@@ -16,7 +16,7 @@ namespace CALTADEX.CALVORIX.SQL.Compat.Version14
 			// member makes Enum.Parse throw.
 			return inferState(
 				CFRDB.readerSelect(
-					CFRDB.command(c, $"SELECT optype FROM vc_operation WHERE project = @pid", CFRDB.p("@pid", pid)),
+					CFRDB.command(c, $"SELECT optype FROM vc_operation WHERE project = @pid ORDER BY timestamp", CFRDB.p("@pid", pid)),
 					r => (CALVORIXOperationID)Enum.Parse(typeof(CALVORIXOperationID), r.GetString(0))
 				).ToArray());
 		}
