@@ -165,6 +165,11 @@ namespace CALTADEX.Tests.Backend
             var busy = v1Store("Create", "Checkout");
             Assert.Throws<NotSupportedException>(() => CFRDB.transaction(busy, q => DBInit.dbinit_v2(busy, q)));
             busy.Close();
+
+            var closed = v1Store("Add", "Approve", "CheckoutReadonly");
+            CFRDB.transaction(closed, q => DBInit.dbinit_v2(closed, q));
+            Assert.Equal(CALVORIXProjectState.CompleteCheckedOut, DBAPIRead.project(closed, "p").state);
+            closed.Close();
         }
     }
 }

@@ -99,7 +99,8 @@ namespace CALTADEX.CALVORIX.SQL
 				var state = Update.inferState(connection, projectid);
 
 				// Any of the listed states throws here, before the transaction begins, so the
-				// whole v2 step is dropped.
+				// whole v2 step is dropped. CompleteCheckedOut is not listed: a readonly checkout made
+				// after an approval is local, so a closed project holds no active checkout.
 				switch (state)
 				{
 					case CALVORIXProjectState.CheckedOut:
@@ -107,7 +108,6 @@ namespace CALTADEX.CALVORIX.SQL
 					case CALVORIXProjectState.QCCheckedOutReadonly:
 					case CALVORIXProjectState.CheckedOutReadonly:
 					case CALVORIXProjectState.SignoffCheckedOutReadonly:
-					case CALVORIXProjectState.CompleteCheckedOut:
 						throw new NotSupportedException("Cannot update with active checkouts");
 					default:
 						break;
