@@ -38,9 +38,8 @@ namespace CALTADEX.CALVORIX
     }
     public Stream writePayload(string payloadID)
     {
-      // File.OpenWrite does not truncate an existing file, so writing fewer bytes than before
-      // leaves the old tail in place.
-      return rethrowIOExceptions(payloadID, () => File.OpenWrite(path(payloadID)));
+      // File.Create truncates an existing file, so no old tail stays behind a shorter payload.
+      return rethrowIOExceptions(payloadID, () => File.Create(path(payloadID)));
     }
     public Stream readPayload(string payloadID)
     {

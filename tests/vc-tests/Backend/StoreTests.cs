@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.SQL;
@@ -41,6 +42,17 @@ namespace CALTADEX.Tests.Backend
             Assert.Equal(CALVORIXConnectStatus.FailInvalidDbVersion, r.status);
             Assert.Equal(2, r.version);
             Assert.Equal("Invalid Database Version", r.statusString);
+        }
+
+        [Fact]
+        public void payloadWrittenAgainHoldsOnlyTheNewFiles()
+        {
+            var db = newStore(out _);
+            DBAPI.FileContent file(string name, int length) => new DBAPI.FileContent { name = name, content = new byte[length], contentLength = length };
+            db.writeFilesToPayload("p", new[] { file("a.tif", 5000), file("b.xml", 100) });
+            db.writeFilesToPayload("p", new[] { file("c.tif", 10) });
+            using (var z = new ZipArchive(db.secureFolder.readPayload("p")))
+                Assert.Equal("c.tif", Assert.Single(z.Entries).Name);
         }
 
         [Fact]
