@@ -119,9 +119,13 @@ namespace CALTADEX.Tests.Backend
             File.WriteAllText(Path.Combine(old, "NoHistory.tif"), "tif");
             File.WriteAllText(Path.Combine(old, "Gel1.xml"), history("AddImage 2015-03-01T10:00 ann", "Checkout 2015-03-02T10:00 cara", "Checkin 2015-03-02T12:00 cara", "Approve 2015-03-03T10:00 dan"));
             File.WriteAllText(Path.Combine(old, "Blot.xml"), history("AddImage 2015-04-01T10:00 ben", "Checkout 2015-04-02T10:00 cara"));
+            // its checkin's revision file is missing: the project is left out whole
+            File.WriteAllText(Path.Combine(old, "Lost.tif"), "tif");
+            File.WriteAllText(Path.Combine(old, "Lost.xml"), history("AddImage 2015-05-01T10:00 ann", "Checkout 2015-05-02T10:00 cara", "Checkin 2015-05-02T12:00 cara"));
 
             var r = cli(null, "/database=" + db, "/command=import", "/source=" + old);
             Assert.Equal(0, r.code);
+            Assert.Contains("Lost.tif...ERROR", r.output);
             var logs = withStore(db, c => DBAPIRead.projectLog(c, new CALVORIXProjectQuery(), DateTime.Now).ToDictionary(l => l.project.name));
             Assert.Equal(new[] { "Blot", "Gel1" }, logs.Keys.OrderBy(k => k).ToArray());
             Assert.Equal(CALVORIXProjectState.Complete, logs["Gel1"].project.state);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -113,8 +114,10 @@ namespace CALTADEX.CALVORIX.CLI.Import
                         user = op.user
                     }).ToArray();
                     project.state = inferState(fullOps);
-                    DBAPIWrite.addProject(q, imagePayload.id, ops.First().user, project);
-                    DBAPIWrite.addPayload(q, imagePayload);
+                    // this file's rows join the import only once all of them are made
+                    var projectQueue = new DBCommandQueue(db.connection);
+                    DBAPIWrite.addProject(projectQueue, imagePayload.id, ops.First().user, project);
+                    DBAPIWrite.addPayload(projectQueue, imagePayload);
                     var currPayload = imagePayload;
                     var rev = 1; //revision 0 for the image payload, which was added w/ addProject
                     foreach (var op in fullOps)
@@ -123,11 +126,13 @@ namespace CALTADEX.CALVORIX.CLI.Import
                         {
                             var dxmlFile = xml2xmlrev(f, rev++);
                             currPayload = makePayload(db, f, dxmlFile, op.timestamp, op.user);
-                            DBAPIWrite.addPayload(q, currPayload);
+                            DBAPIWrite.addPayload(projectQueue, currPayload);
                         }
                         op.payloadID = currPayload.id;
-                        DBAPIWrite.addOperation(q, op);
+                        DBAPIWrite.addOperation(projectQueue, op);
                     }
+                    foreach (var cmd in projectQueue.commands)
+                        q.enqueue(cmd.CommandText, cmd.Parameters.Cast<IDataParameter>().ToArray());
                     Console.WriteLine("DONE");
                 }
                 catch (Exception e)
