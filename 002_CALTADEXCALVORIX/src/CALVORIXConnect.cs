@@ -20,8 +20,9 @@ namespace CALTADEX.CALVORIX
     }
 
     /// <summary>
-    /// Creates or upgrades the store in an existing folder. It touches the database file and runs
-    /// the DBInit script before creating the payload folder. The result reports version 3, matching
+    /// Creates or upgrades the store in an existing folder. It creates the database file when there
+    /// is none (an existing one is never emptied) and runs the DBInit script before creating the
+    /// payload folder. The result reports version 3, matching
     /// the version that connect() accepts. Any failure is returned with FailOther rather than
     /// thrown.
     /// </summary>
@@ -41,7 +42,8 @@ namespace CALTADEX.CALVORIX
       try
       {
         var dbFile = Path.Combine(folder, sqlFilename);
-        CFRDB.touch(dbFile);
+        if (!File.Exists(dbFile))
+          CFRDB.touch(dbFile);
         IDbConnection conn = CFRDB.conn(connectionString(dbFile));
         CFRDB.openRunClose(conn, DBInit.dbinit);
 

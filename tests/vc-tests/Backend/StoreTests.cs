@@ -42,6 +42,9 @@ namespace CALTADEX.Tests.Backend
             Assert.Equal(CALVORIXConnectStatus.FailInvalidDbVersion, r.status);
             Assert.Equal(2, r.version);
             Assert.Equal("Invalid Database Version", r.statusString);
+            // init keeps a store that is there
+            Assert.Equal(CALVORIXConnectStatus.FailOther, CALVORIXConnect.init(folder).status);
+            Assert.Equal(2, CALVORIXConnect.connect(folder, null).version);
         }
 
         [Fact]
