@@ -27,11 +27,16 @@ namespace CALTADEX.CALVORIX.Admin
         static void monitorSC (Process p)
         {
 
-            p.WaitForExit();
-
-            if (p.ExitCode != 0)
+            using (p)
             {
-                throw new WindowsServiceException(p.ExitCode, p.StartInfo.FileName + " " + p.StartInfo.Arguments + "\r\n\r\nExecution Failed, error code: " + p.ExitCode.ToString ());
+
+                p.WaitForExit();
+
+                if (p.ExitCode != 0)
+                {
+                    throw new WindowsServiceException(p.ExitCode, p.StartInfo.FileName + " " + p.StartInfo.Arguments + "\r\n\r\nExecution Failed, error code: " + p.ExitCode.ToString ());
+                }
+
             }
 
         }
