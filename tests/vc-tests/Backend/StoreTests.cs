@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.SQL;
@@ -41,6 +42,20 @@ namespace CALTADEX.Tests.Backend
             Assert.Equal(CALVORIXConnectStatus.FailInvalidDbVersion, r.status);
             Assert.Equal(2, r.version);
             Assert.Equal("Invalid Database Version", r.statusString);
+            // init keeps a store that is there
+            Assert.Equal(CALVORIXConnectStatus.FailOther, CALVORIXConnect.init(folder).status);
+            Assert.Equal(2, CALVORIXConnect.connect(folder, null).version);
+        }
+
+        [Fact]
+        public void payloadWrittenAgainHoldsOnlyTheNewFiles()
+        {
+            var db = newStore(out _);
+            DBAPI.FileContent file(string name, int length) => new DBAPI.FileContent { name = name, content = new byte[length], contentLength = length };
+            db.writeFilesToPayload("p", new[] { file("a.tif", 5000), file("b.xml", 100) });
+            db.writeFilesToPayload("p", new[] { file("c.tif", 10) });
+            using (var z = new ZipArchive(db.secureFolder.readPayload("p")))
+                Assert.Equal("c.tif", Assert.Single(z.Entries).Name);
         }
 
         [Fact]
@@ -149,7 +164,8 @@ namespace CALTADEX.Tests.Backend
                 {
                     DBInit.dbinit_v1(q);
                     q.enqueue("INSERT INTO vc_project VALUES('X', 'p', 1, 'P', '')");
-                    for (int i = 0; i < ops.Length; i++)
+                    // stored newest first: the upgrade reads them in time order
+                    for (int i = ops.Length - 1; i >= 0; i--)
                         q.enqueue("INSERT INTO vc_operation VALUES(@op, 'p', 'pl', '', @t, 'ann')", CFRDB.p("@op", ops[i]), CFRDB.p("@t", (long)i));
                 });
                 return c;
@@ -164,6 +180,11 @@ namespace CALTADEX.Tests.Backend
             var busy = v1Store("Create", "Checkout");
             Assert.Throws<NotSupportedException>(() => CFRDB.transaction(busy, q => DBInit.dbinit_v2(busy, q)));
             busy.Close();
+
+            var closed = v1Store("Add", "Approve", "CheckoutReadonly");
+            CFRDB.transaction(closed, q => DBInit.dbinit_v2(closed, q));
+            Assert.Equal(CALVORIXProjectState.CompleteCheckedOut, DBAPIRead.project(closed, "p").state);
+            closed.Close();
         }
     }
 }
