@@ -108,6 +108,10 @@ namespace CALTADEX.Tests.Service
                 Assert.Equal("Validation Failed. Incorrect Password", await refused(() => s.go("eve", Signoff, id, p1, "n", "wrong")));
                 Assert.StartsWith("Emergency validation failed", await refused(() =>
                     s.api.transition("eve", "ben", "ben", "super", "wrong", new CALVORIXProject { id = id }, p1, "n", Signoff)));
+                Assert.Equal("Emergency validation failed:\nben: OK\nnobody: unknown user", await refused(() =>
+                    s.api.transition("eve", "ben", "ben", "nobody", "x", new CALVORIXProject { id = id }, p1, "n", Signoff)));
+                Assert.Equal("Emergency validation failed: the two stand-ins must be different users", await refused(() =>
+                    s.api.transition("eve", "ben", "ben", "ben", "ben", new CALVORIXProject { id = id }, p1, "n", Signoff)));
                 Assert.Equal("Cannot sign off superseded checkins", await refused(() => s.go("eve", Signoff, id, p0, "n", "eve")));
                 Assert.Equal("Invalid signoff: no matching checkin found", await refused(() => s.go("eve", Signoff, id, "none", "n", "eve")));
                 Assert.Equal("access denied (permissions)", await refused(() => s.go("dan", Signoff, id, p1, "n", "dan")));

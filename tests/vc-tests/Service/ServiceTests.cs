@@ -69,6 +69,7 @@ namespace CALTADEX.Tests.Service
                 var one = (await s.api.validateEmergencyAccess("dan", "eve", "eve", "nobody", "x")).ToArray();
                 Assert.True(one[0].validated);
                 Assert.False(one[1].validated);
+                Assert.Equal(new[] { true, false }, (await s.api.validateEmergencyAccess("dan", "eve", "eve", "eve", "eve")).Select(r => r.validated));
             }
         }
 

@@ -132,7 +132,9 @@ namespace CALTADEX.CALVORIX.Service {
             var impersonator2User = DBAPIRead.user(c.connection, impersonator2);
 
             var result  = await LogOnApi.validateUser(c, impersonatorUser1, xml.Element("password1").Value);
-            var result2 = await LogOnApi.validateUser(c, impersonator2User, xml.Element("password2").Value);
+            var result2 = impersonator1 == impersonator2
+                ? new CALVORIXPasswordValidationResult { validated = false, reason = "same user as user1" }
+                : await LogOnApi.validateUser(c, impersonator2User, xml.Element("password2").Value);
 
 
             CFRDB.transaction(c.connection, q => {
@@ -314,6 +316,7 @@ namespace CALTADEX.CALVORIX.Service {
             if (password == null) {
                 var emergencyStandin1 = xml.Element("emergencyStandinUser1").Value;
                 var emergencyStandin2 = xml.Element("emergencyStandinUser2").Value;
+                if (emergencyStandin1 == emergencyStandin2) throw new NotSupportedException("Emergency validation failed: the two stand-ins must be different users");
 
                 var emergencyUser1 = DBAPIRead.user(c.connection, emergencyStandin1);
                 var emergencyUser2 = DBAPIRead.user(c.connection, emergencyStandin2);
@@ -325,7 +328,7 @@ namespace CALTADEX.CALVORIX.Service {
                 var validation2 = await LogOnApi.validateUser(c, emergencyUser2, emergencyPass2);
 
                 if (!validation1.validated || !validation2.validated) {
-                    throw new NotSupportedException($"Emergency validation failed:\r\n{emergencyUser1.name}: {validation1.reason ?? "OK"}\r\n{emergencyUser2.name}: {validation2.reason ?? "OK"}");
+                    throw new NotSupportedException($"Emergency validation failed:\r\n{emergencyStandin1}: {validation1.reason ?? "OK"}\r\n{emergencyStandin2}: {validation2.reason ?? "OK"}");
                 }
             }
             else {
