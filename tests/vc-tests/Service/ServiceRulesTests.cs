@@ -131,6 +131,9 @@ namespace CALTADEX.Tests.Service
                 Assert.Equal("mandatory notes not provided", await refused(() => s.go("cara", Checkin, id, p0)));
                 Assert.Equal(Active, await s.go("cara", Checkin, id, p0, "done"));
                 Assert.Equal("mandatory notes not provided", await refused(() => s.go("cara", RequestSignoff, id, p0)));
+                // a setup without the entry asks no notes
+                s.admin(q => q.enqueue($"DELETE FROM {DBInit.setup} WHERE skey = @k", CFRDB.p("@k", "mandatory-approve-comment")));
+                Assert.Equal(AwaitingSignoff, await s.go("cara", RequestSignoff, id, p0));
             }
         }
 

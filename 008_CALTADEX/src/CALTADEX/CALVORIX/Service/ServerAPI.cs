@@ -345,7 +345,7 @@ namespace CALTADEX.CALVORIX.Service {
             var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
 
             var notes = (xml.Element("notes")?.Value ?? "").Trim();          
-            var notesAreMandatory = Boolean.Parse(DBAPIRead.setupValue(c.connection, "mandatory-approve-comment")) || ev == CALVORIXProjectEvent.AdminReset;
+            var notesAreMandatory = Boolean.Parse(DBAPIRead.setupValue(c.connection, "mandatory-approve-comment") ?? "False") || ev == CALVORIXProjectEvent.AdminReset;
 
             var projectID = xml.Element("projectid").Value;
             var payloadID = xml.Element("payloadid").Value;
