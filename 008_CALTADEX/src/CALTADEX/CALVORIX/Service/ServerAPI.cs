@@ -247,7 +247,7 @@ namespace CALTADEX.CALVORIX.Service {
             var len = c.secureFolder.payloadLength(payloadID);
             using (var stream = c.secureFolder.readPayload(payloadID)) {
                 ctx.Response.ContentType = "application/octet-stream";
-                ctx.Response.AddHeader("Content-Disposition", "attachment; " + payloadID + ".zip");
+                ctx.Response.AddHeader("Content-Disposition", "attachment; filename=" + payloadID + ".zip");
                 await StreamExtensions.pipeFileToOutputStream(stream, len, ctx.Response);
                 ctx.Response.StatusCode = 200;
                 ctx.Response.StatusDescription = "OK";
