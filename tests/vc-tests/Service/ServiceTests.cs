@@ -45,6 +45,11 @@ namespace CALTADEX.Tests.Service
             var r = CliTests.run("vc-service", null, "/sf=" + dir, "/log=console");
             Assert.Equal(0, r.code);
             Assert.Contains("Database Connection failed, status: FailNoSqlFile", r.output);
+            // a log file named without a folder is written in the working folder
+            var name = "vc-service-" + Guid.NewGuid().ToString("N") + ".log";
+            Assert.Equal(0, CliTests.run("vc-service", null, "/log=" + name).code);
+            Assert.Contains("No secure folder specified in args", File.ReadAllText(name));
+            File.Delete(name);
         }
 
         [Fact]

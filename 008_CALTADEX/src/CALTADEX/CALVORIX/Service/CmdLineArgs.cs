@@ -34,7 +34,7 @@ namespace CALTADEX.CALVORIX.Service
                 return (s) => Console.WriteLine(s);
 
             logPath = logPath ?? defaultLogPath();
-            var logFolder = System.IO.Path.GetDirectoryName(logPath);
+            var logFolder = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(logPath));
             if (!System.IO.Directory.Exists(logFolder))
                 System.IO.Directory.CreateDirectory(logFolder);
             // The lambda captures this counter, so each logger returned keeps its own count. The
@@ -96,11 +96,12 @@ namespace CALTADEX.CALVORIX.Service
                     if (server != null)
                     {
                         var interrupt = false;
-                        // The handler lets Ctrl+C end the process as usual, since e.Cancel is not
-                        // set. The flag only matters if the loop sees it before the process exits.
-                        Console.CancelKeyPress += (_, __) =>
+                        // The handler cancels Ctrl+C's termination, so the loop below sees the flag
+                        // and the service is disposed before the process exits.
+                        Console.CancelKeyPress += (_, e) =>
                         {
                             Console.WriteLine("TERMINATE");
+                            e.Cancel = true;
                             interrupt = true;
                         };
 
