@@ -163,14 +163,14 @@ namespace CALTADEX.ImageLib.TIFF {
         }
 
         /// <summary>
-        /// Every lookup path goes through the Curve element, so a document whose structure differs
-        /// from that shape throws NullReferenceException here.
+        /// Every lookup path starts at the root, the Curve element, so a document whose structure
+        /// differs from that shape throws NullReferenceException here.
         /// </summary>
         private MelanieCalibration(XElement xml) {
-            maxGrayLevel = XmlConvert.ToInt32(xml.Element("Curve").Element("MaxGreyLevel").Value);
-            ca = XmlConvert.ToDouble(xml.Element("Curve").Element("Parameters").Element("Coef1").Value);
-            cb = XmlConvert.ToDouble(xml.Element("Curve").Element("Parameters").Element("Coef2").Value);
-            cc = XmlConvert.ToDouble(xml.Element("Curve").Element("Parameters").Element("Coef3").Value);
+            maxGrayLevel = XmlConvert.ToInt32(xml.Element("MaxGreyLevel").Value);
+            ca = XmlConvert.ToDouble(xml.Element("Parameters").Element("Coef1").Value);
+            cb = XmlConvert.ToDouble(xml.Element("Parameters").Element("Coef2").Value);
+            cc = XmlConvert.ToDouble(xml.Element("Parameters").Element("Coef3").Value);
             var md = new Dictionary<string, string>();
             // An empty starting path keeps the top-level keys free of a leading dot.
             traverse(xml, md, "");
@@ -182,7 +182,7 @@ namespace CALTADEX.ImageLib.TIFF {
         private void traverse(XElement xml, Dictionary<string, string> md, string path) {
             if (xml.HasElements) {
                 foreach (XElement sub in xml.Elements()) {
-                    // Keys are dot-joined element names, e.g. "Curve.Parameters.Coef1".
+                    // Keys are dot-joined element names below the root, e.g. "Parameters.Coef1".
                     traverse(sub, md, path + (path.Length < 1 ? "" : ".") + sub.Name);
                 }
 
@@ -193,7 +193,7 @@ namespace CALTADEX.ImageLib.TIFF {
                 var newname = path;
                 int counter = 1;
                 // Repeated paths get a numeric suffix starting at 1, e.g. the wedge values become
-                // "Curve.StepWedge.Values.double", "...double1", "...double2".
+                // "StepWedge.Values.double", "...double1", "...double2".
                 while (md.ContainsKey(newname))
                     newname = path + (counter++);
                 md.Add(newname, xml.Value);

@@ -24,7 +24,7 @@ namespace CALTADEX.Tests.Imaging
             lookupTable = Enumerable.Range(0, n).Select(i => i / 100.0).ToArray(),
         };
 
-        [Fact] // job 1: a TIFF, its page, tags and calibration (.cal in an UNDEFINED tag 50500 of a big-endian file; .gel counts), streamed into the right values
+        [Fact] // job 1: a TIFF, its page, tags and calibration (.cal in an UNDEFINED tag 50500 of a big-endian file; .gel counts; a Melanie curve in tag 65010), streamed into the right values
         public async Task job1ReadTiffWithCalibrationAndStreamPixels()
         {
             var d = Img.dir();
@@ -38,6 +38,10 @@ namespace CALTADEX.Tests.Imaging
             Assert.All(px, kv => Assert.Equal(Img.value(kv.Key.Item2, kv.Key.Item3, 0, 8) / 100.0, kv.Value, 9));
             var gel = (await ImageLibJobTests.tiff(d, "b.gel", Img.tiff(false, 4, 4, bits: 16))).page[0].calibration;
             Assert.Equal(("COUNTS", 300.0 * 300 / 42948), (gel.unit, gel.lookup(300)));
+            var xml = "<?xml version=\"1.0\" encoding=\"utf-16\"?><Curve><MaxGreyLevel>255</MaxGreyLevel><Parameters><Coef1>0.1</Coef1><Coef2>0.4</Coef2><Coef3>-0.03</Coef3></Parameters></Curve>";
+            var melanie = new byte[] { 0, 0, 0, 0, 7, 0, (byte)xml.Length, 0 }.Concat(Encoding.UTF8.GetBytes(xml)).ToArray(); // type 7, 16-bit length, then the XML
+            var od = (await ImageLibJobTests.tiff(d, "c.tif", Img.tiff(false, 4, 4, extra: (65010, melanie)))).page[0].calibration;
+            Assert.Equal(("OD", -0.03), (od.unit, od.lookup(0)));
         }
 
         [Theory] // rules: byte order, 8/16-bit, grey/RGB, strips, LZW, LZW + horizontal predictor, sub-rectangles
