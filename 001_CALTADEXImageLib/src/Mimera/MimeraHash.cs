@@ -40,6 +40,12 @@ namespace CALTADEX.ImageLib.Mimera {
             }
             public byte[] storedHash { get; private set;}
 
+            protected override void Dispose(bool disposing) {
+                if (disposing)
+                    s.Dispose();
+                base.Dispose(disposing);
+            }
+
             public override int Read(byte[] buffer, int offset, int count) {
                 if (count < 1)
                     return 0;

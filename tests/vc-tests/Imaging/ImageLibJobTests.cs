@@ -111,6 +111,7 @@ namespace CALTADEX.Tests.Imaging
         {
             var d = Img.dir();
             Assert.Equal(MimeraHash.Verification.NotVerified, MimeraHash.verify(await tiff(d, "h.tif", Img.tiff(false, 8, 8, extra: (65280, new byte[32])))));
+            File.Open(d + "/h.tif", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose(); // the check let go of the file
             Assert.Equal(MimeraHash.Verification.NotApplicable, MimeraHash.verify(await tiff(d, "n.tif", Img.tiff(false, 8, 8))));
         }
 
