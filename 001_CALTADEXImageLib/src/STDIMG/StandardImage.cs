@@ -68,7 +68,7 @@ namespace CALTADEX.ImageLib.STDIMG
         public static async Task<IImage> read(string path)
         {
 
-            Image image = await Image.LoadAsync<Rgb24>(path);
+            using Image image = await Image.LoadAsync<Rgb24>(path);
 
             var n = System.IO.Path.GetFileNameWithoutExtension(path);
             if (image is Image<Rgba32> imageRGBA)

@@ -117,7 +117,7 @@ namespace CALTADEX.ImageLib.Work
 
             IPage[] pages = slices.Select(s=>image.image.page[s.page]).ToArray();
             object[][] result = new object[slices.Length][];
-            RasterizedLine[] rasterized = measure.shapes. AsParallel().Select(s => isProfileKind(s.kind)?rasterize(s):null).ToArray();
+            RasterizedLine[] rasterized = measure.shapes. AsParallel().AsOrdered().Select(s => isProfileKind(s.kind)?rasterize(s):null).ToArray();
             for (int i = 0; i < slices.Length; ++i)
             {
                 result[i]=measure.shapes.Select((s,j)=>(isProfileKind(s.kind)?(object)new LineMeasurement(){
@@ -165,6 +165,7 @@ namespace CALTADEX.ImageLib.Work
                         aresult.min = 0;
                         aresult.volumeRaw = 0;
                         aresult.volume = 0;
+                        aresult.background = 0;
                     }
                 }
                 Parallel.For(0, measure.shapes.Length, new ParallelOptions() { MaxDegreeOfParallelism = 1 }, i =>
@@ -473,8 +474,8 @@ namespace CALTADEX.ImageLib.Work
                 uint min_y = (uint)Math.Max(0, shape.points.Min(a => a.y));
                 uint max_y = (uint)Math.Max(0, shape.points.Max(a => a.y));
                 double cx = (max_x + min_x) / 2.0, cy = (max_y + min_y) / 2.0;
-                double a2 = dm((max_x - min_x + 1u) / 2u)/*true radius plus 1/2 pixel*/;
-                double b2 = dm((max_y - min_y + 1u) / 2u)/*true radius plus 1/2 pixel*/;
+                double a2 = dm((max_x - min_x + 1u) / 2.0)/*true radius plus 1/2 pixel*/;
+                double b2 = dm((max_y - min_y + 1u) / 2.0)/*true radius plus 1/2 pixel*/;
                 if (measure.backgroundMethod == "well-surface-min")
                 {
                     bg = double.MaxValue;
