@@ -21,10 +21,10 @@ namespace CALTADEX.CalibrationKit.UI
         public Vec2 b { get; set; }
         /// <summary>
         /// Spreads the steps evenly from a to b, e.g. a=(0,0), b=(100,0), 5 steps gives dx 25 and x
-        /// = 1, 26, 51, 76, 101 after the +0.5 and rounding. Division is integer, so a span shorter
+        /// = 0, 25, 50, 75, 100 after the +0.5 and Floor. Division is integer, so a span shorter
         /// than steps-1 gives zero spacing; steps must be at least 2.
         /// </summary>
-        public static Vec2[] samplePoints(WedgeApplication application, int steps) => let((application.b.x - application.a.x) / (steps - 1), (application.b.y - application.a.y) / (steps - 1), (dx, dy) => Enumerable.Range(0, steps).Select(step => let((int)Math.Round(application.a.x + dx * step + 0.5), (int)Math.Round(application.a.y + dy * step + 0.5), (x, y) => new Vec2 { x = x, y = y })).ToArray());
+        public static Vec2[] samplePoints(WedgeApplication application, int steps) => let((application.b.x - application.a.x) / (steps - 1), (application.b.y - application.a.y) / (steps - 1), (dx, dy) => Enumerable.Range(0, steps).Select(step => let((int)Math.Floor(application.a.x + dx * step + 0.5), (int)Math.Floor(application.a.y + dy * step + 0.5), (x, y) => new Vec2 { x = x, y = y })).ToArray());
     }
 
     /// <summary>

@@ -62,9 +62,10 @@ namespace CALTADEX.CalibrationKit.UI
 
 
             Resources.Add("curveTypes", Enum.GetValues(typeof(CurveType)).Cast<CurveType>().ToArray());
-            // The create button is enabled only when both drag points lie strictly inside the
-            // loaded image; the same check drives the two visibility converters.
-            Resources.Add("canCreateCalibrationFile", new TLValueConverter((obj, _) => ((CalState)obj).let(s => validApplication(s.wedgeApplication, s.wedgeImage))));
+            // The create button is enabled only when a wedge is chosen and both drag points lie
+            // strictly inside the loaded image; the point check alone drives the two visibility
+            // converters.
+            Resources.Add("canCreateCalibrationFile", new TLValueConverter((obj, _) => ((CalState)obj).let(s => s.activeWedge != null && validApplication(s.wedgeApplication, s.wedgeImage))));
             Resources.Add("visibleWhenApplicationIsGood", new TLValueConverter((obj, _) => ((CalState)obj).let(s => validApplication(s.wedgeApplication, s.wedgeImage) ? Visibility.Visible : Visibility.Collapsed)));
             Resources.Add("visibleWhenApplicationIsBad", new TLValueConverter((obj, _) => ((CalState)obj).let(s => validApplication(s.wedgeApplication, s.wedgeImage) ? Visibility.Collapsed : Visibility.Visible)));
             Resources.Add("displayImage", new TLValueConverter((obj, _) => CalUIMemo.displayImage((CalState)obj)));
@@ -299,19 +300,27 @@ namespace CALTADEX.CalibrationKit.UI
         {
             store.state.let(s =>
             {
-                // The filename is hashed again at save time, so the file must still be readable.
+                // The filename is hashed again at save time, so the file must still be readable;
+                // when it is not, a message says so and nothing is saved.
                 // The timestamp uses the local culture's short date format.
-                settings.saveCalibrationFile ( 
-                    new CalibrationInfo { 
-                        wedge = s.activeWedge,
-                        curveType = s.curveType,
-                        imageHash = fileHash(s.wedgeImageFilename),
-                        imageFile = s.wedgeImageFilename,
-                        pc = System.Environment.MachineName,
-                        timestamp = DateTime.Now.ToShortDateString(),
-                        manuallyInverted = s.invert,
-                        lookupTable = CalUIMemo.lookupTable(s).table
-                    });
+                try
+                {
+                    settings.saveCalibrationFile ( 
+                        new CalibrationInfo { 
+                            wedge = s.activeWedge,
+                            curveType = s.curveType,
+                            imageHash = fileHash(s.wedgeImageFilename),
+                            imageFile = s.wedgeImageFilename,
+                            pc = System.Environment.MachineName,
+                            timestamp = DateTime.Now.ToShortDateString(),
+                            manuallyInverted = s.invert,
+                            lookupTable = CalUIMemo.lookupTable(s).table
+                        });
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    MessageBox.Show("Failed to read the scan file\r\n\r\n" + ex.Message, "Calibrate", MessageBoxButton.OK, MessageBoxImage.Hand);
+                }
             });
         }
 
