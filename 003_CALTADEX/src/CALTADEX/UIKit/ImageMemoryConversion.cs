@@ -103,20 +103,22 @@ namespace CALTADEX.UIKit
             try
             {
                 // GDI+ 24bpp stores bytes as B,G,R while the render writes R,G,B, so red and blue
-                // swap in this output.
+                // are swapped first.
+                for (int k = 0; k < o3.rgb_bytes.Length; k += 3)
+                    (o3.rgb_bytes[k], o3.rgb_bytes[k + 2]) = (o3.rgb_bytes[k + 2], o3.rgb_bytes[k]);
                 Bitmap BitmapOut = new Bitmap(outw, outh, PixelFormat.Format24bppRgb);
                 BitmapData bmpData = BitmapOut.LockBits(new Rectangle(0, 0, outw, outh), ImageLockMode.WriteOnly, BitmapOut.PixelFormat);
-                // Copies the buffer as one block, which assumes each row's stride is exactly
-                // outw*3; GDI+ pads 24bpp rows to 4 bytes, so widths not divisible by 4 lay out
-                // differently.
-                System.Runtime.InteropServices.Marshal.Copy(o3.rgb_bytes, 0, bmpData.Scan0, o3.rgb_bytes.Length);
+                // Copies row by row: GDI+ pads 24bpp rows to 4 bytes, so the stride can exceed
+                // outw*3.
+                for (int y = 0; y < outh; y++)
+                    System.Runtime.InteropServices.Marshal.Copy(o3.rgb_bytes, y * outw * 3, bmpData.Scan0 + y * bmpData.Stride, outw * 3);
                 BitmapOut.UnlockBits(bmpData); //unlock the bits.
 
                 return BitmapOut;
             }
             catch(Exception ex){
                 Console.WriteLine(ex.ToString());
-                return null;
+                throw;
             }
         }
 
