@@ -106,7 +106,7 @@ namespace CALTADEX.ImageEditor
                 {
                     
                     // Slope of the drawn line; a perfectly vertical drag gives a zero denominator
-                    // and an infinite or NaN slope.
+                    // and an infinite or NaN slope, and y then steps from end to end as x does.
                     var m = (start.Y - end.Y)/(start.X - end.X);
                     //"y = mx + b"
                     var step = (end.X - start.X) / (_wedgeInfo.Count - 1);
@@ -115,7 +115,7 @@ namespace CALTADEX.ImageEditor
                     for (int i = 0; i < _wedgeInfo.Count;i++ )
                     {
                         var newX = start.X + (i * step);
-                        var newY = m * newX + b;
+                        var newY = double.IsFinite(m) ? m * newX + b : start.Y + i * (end.Y - start.Y) / (_wedgeInfo.Count - 1);
                         double value = 0;
                         this.toDelegate( d =>
                             {
@@ -166,8 +166,8 @@ namespace CALTADEX.ImageEditor
         }
         private void sendNewWedgeValues()
         {
-            // Sample i is paired again with wedge i after an edit; this assumes there are at least
-            // as many wedge entries as stored samples.
+            // Sample i is paired again with wedge i after an edit; samples past the last wedge
+            // entry (one was deleted after sampling) are dropped.
             CalibViewController.WedgeValues = _wedgeInfo;
 
             // Find out if I need to update calibration data
@@ -177,7 +177,7 @@ namespace CALTADEX.ImageEditor
                 if (samplePoints != null)
                 {
                     _calibrationinfo.AddSamplePoints(
-                        samplePoints.Select((t, i) => new CIntensityCalibrationSamplePoint()
+                        samplePoints.Take(_wedgeInfo.Count).Select((t, i) => new CIntensityCalibrationSamplePoint()
                         {
                             m_rawValue = this.@delegate.calibMode_getRawValue(new Point()
                             {
@@ -423,9 +423,10 @@ namespace CALTADEX.ImageEditor
             {
                 _calibrationinfo = new LabScanCalibration(this.image.channelZero.imageMemory.BytesPerPixel * 8);
                 _calibrationinfo.UpdateCalibrationMethod = LabScanCalibration.CalibrationMethod.INTEN_CAL_METHOD_CURVE;
-                _calibrationinfo.UpdateCalibrationUnits = LabScanCalibration.CalibrationUnits.INTEN_CAL_UNITS_DIFFUSE_DENSITY;
-                _calibrationinfo.UpdateCurveTypeUsed = LabScanCalibration.CurveTypeUsed.INTEN_CAL_CURVE_LINEAR;
-                _calibrationinfo.UpdateForceThroughOrigin = false;
+                // The settings loaded from the defaults (unit, curve type, origin) go with it.
+                _calibrationinfo.UpdateCalibrationUnits = (LabScanCalibration.CalibrationUnits)_unit;
+                _calibrationinfo.UpdateCurveTypeUsed = (LabScanCalibration.CurveTypeUsed)_curvetype;
+                _calibrationinfo.UpdateForceThroughOrigin = _origin;
             }
             FontSize = 8;
             emit("Empty", "Origin", "Unit", "CurveType", "WedgeValues", "Points", "CalibPoints", "MaxX", "MaxY", "CalibratedWithNoPoints");
@@ -559,6 +560,9 @@ namespace CALTADEX.ImageEditor
             apply();
             _calibrationinfo = new LabScanCalibration( image.channelZero.imageMemory.BytesPerPixel * 8);
             _calibrationinfo.UpdateCalibrationMethod = LabScanCalibration.CalibrationMethod.INTEN_CAL_METHOD_CURVE;
+            _calibrationinfo.UpdateCalibrationUnits = (LabScanCalibration.CalibrationUnits)_unit;
+            _calibrationinfo.UpdateCurveTypeUsed = (LabScanCalibration.CurveTypeUsed)_curvetype;
+            _calibrationinfo.UpdateForceThroughOrigin = _origin;
             if (CalibPoints != null)
                 CalibPoints.Clear();
             UpdateCalibrationData();

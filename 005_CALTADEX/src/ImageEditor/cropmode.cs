@@ -63,11 +63,11 @@ namespace CALTADEX.ImageEditor {
 
         /// <summary>
         /// True whenever any rectangle exists, which after the default is created is always the
-        /// case.
+        /// case; false while the crop view was never requested.
         /// </summary>
         public bool gotInFlightChanges {
             get {
-                return _viewController.rois.count() > 0;
+                return _viewController != null && _viewController.rois.count() > 0;
             }
         }
 
