@@ -28,6 +28,7 @@ namespace CALTADEX
                                               if (!c.CanDrawWedge)
                                                   return;
                                               _dragStart = e.GetPosition(this);
+                                              _dragEnd = _dragStart;
                                               // Capture keeps MouseMove and MouseLeftButtonUp
                                               // coming to the grid even when the pointer leaves
                                               // it.
@@ -54,7 +55,7 @@ namespace CALTADEX
             {
                 if (myGrid.IsMouseCaptured)
                 {
-                    // If no move happened, _dragEnd still holds the previous drag's end point.
+                    // If no move happened, _dragEnd is the press point.
                     c.__sendfinish_LineDrag(_dragStart, _dragEnd);
                     myGrid.ReleaseMouseCapture();
                 }   
@@ -84,7 +85,7 @@ namespace CALTADEX
                 return;
             }
                 // A vertical line gives an infinite slope, or NaN when both ends coincide. NaN is
-                // replaced by 1, but an infinite slope is not.
+                // replaced by 1; with an infinite slope y steps from end to end as x does.
                 double m = (myPath.Y1 - myPath.Y2) / (myPath.X1 - myPath.X2);
                 if (Double.IsNaN(m))
                     m = 1;
@@ -95,7 +96,7 @@ namespace CALTADEX
                 for (int i = 0; i < c.Rects.Count; i++)
                 {
                     double x = myPath.X1 + (i * xStep);
-                    double y = (m * x) + b;
+                    double y = Double.IsInfinity(m) ? myPath.Y1 + (i * (myPath.Y2 - myPath.Y1) / (c.Rects.Count - 1)) : (m * x) + b;
                     c.Rects[i].Top = y;
                     c.Rects[i].Left = x;
                 }

@@ -29,9 +29,9 @@ namespace CALTADEX
 
                     double dx = p.X - dragStart.X;
                     double dy = p.Y - dragStart.Y;
-                    // The larger offset on an axis decides the scale; dx 50 on width 200 gives
-                    // 1.25. Zero width or height divides by zero.
-                    if (dx > dy)
+                    // The larger offset on an axis (by size, either way) decides the scale; dx 50
+                    // on width 200 gives 1.25. Zero width or height divides by zero.
+                    if (System.Math.Abs(dx) > System.Math.Abs(dy))
                         dragScale = (c.imageWidth + dx) / c.imageWidth;
                     else
                         dragScale = (c.imageHeight + dy) / c.imageHeight;
@@ -41,9 +41,10 @@ namespace CALTADEX
             _resizeHandle.MouseLeftButtonUp += (_, __) =>
             {
                 _resizeHandle.ReleaseMouseCapture();
-                // Commits even without capture or movement, sending the previous drag's scale or
-                // 1.
+                // Commits even without capture or movement, sending 1 then: the scale goes back
+                // to 1 once committed.
                 c.__sendResizeCompleted(dragScale);
+                dragScale = 1;
             };
         }
     }
