@@ -446,9 +446,9 @@ namespace CALTADEX.UIKit
         /// </summary>
         public static TLValueConverter Add = new TLValueConverter((obj, param) =>
         {
-            // The parameter also defaults to 1 here, so a missing parameter adds 1 rather than 0.
+            // A missing or unparseable parameter defaults to 0, which leaves the value unchanged.
             // For example, 12 with the parameter "2" gives 14.
-            var ud = valueAsDouble(param, 1);
+            var ud = valueAsDouble(param, 0);
             var od = valueAsDouble(obj, 0);
             return (ud + od);
         });

@@ -78,6 +78,8 @@ namespace CALTADEX.UIKit
             // hooked so that the matching up-event can be marked handled too.
             _coordinateSystemRootElement.MouseRightButtonDown += onDragCancel;
             _coordinateSystemRootElement.MouseRightButtonUp += onRMBUp;
+            // Capture taken away mid-drag (a window switch with the button held) cancels it.
+            _coordinateSystemRootElement.LostMouseCapture += onLostCapture;
         }
 
         public static void SetDragMask(UIElement element, string value)
@@ -137,8 +139,11 @@ namespace CALTADEX.UIKit
             }
             // The clamps run after every delta is applied, so with both left and right set the
             // width is unchanged and the whole box moves. Position cannot go below 0 and size
-            // cannot go below 1. Clamping happens before the deltas add up, so once an edge hits a
+            // cannot go below 1; a left or top edge moving alone stops there and the opposite edge
+            // stays put. Clamping happens before the deltas add up, so once an edge hits a
             // limit, later moves start from the clamped value.
+            if (_dragMask[0] && !_dragMask[2]) { rx = Math.Min(Math.Max(0, rx), _rect.Right - 1); rw = _rect.Right - rx; }
+            if (_dragMask[1] && !_dragMask[3]) { ry = Math.Min(Math.Max(0, ry), _rect.Bottom - 1); rh = _rect.Bottom - ry; }
             rx = Math.Max(0, rx); ry = Math.Max(0, ry);
             rw = Math.Max(1, rw); rh = Math.Max(1, rh);
             _rect = new Rect(rx, ry, rw, rh);
@@ -175,16 +180,30 @@ namespace CALTADEX.UIKit
                 }
             }
             cleanup();
+            // The up-event of this right click is still to come: onRMBUp stays until it arrives.
+            _coordinateSystemRootElement.MouseRightButtonUp += onRMBUp;
         }
 
         // make sure WPF doesn't post a context menu for the right mouse click.
         private void onRMBUp(object sender, MouseButtonEventArgs e)
         {
             e.Handled = _brokenDeadzone;
+            _coordinateSystemRootElement.MouseRightButtonUp -= onRMBUp;
+        }
+
+        private void onLostCapture(object sender, MouseEventArgs e)
+        {
+            if (_brokenDeadzone && dragDidCancel != null)
+            {
+                dragDidCancel();
+            }
+            cleanup();
         }
 
         private void cleanup()
         {
+            // Unhooked before the release, which raises LostMouseCapture itself.
+            _coordinateSystemRootElement.LostMouseCapture -= onLostCapture;
             _coordinateSystemRootElement.ReleaseMouseCapture();
             _coordinateSystemRootElement.MouseMove -= onDragMove;
             _coordinateSystemRootElement.MouseLeftButtonUp -= onDragComplete;

@@ -26,9 +26,9 @@ namespace CALTADEX.UIKit {
 
         public imageComponent_t imageComponent {
             get => _image;
-            // Also raises imageMemory and displayColor, because both are read through the image
-            // component.
-            set { _image = value; emit("imageComponent", "imageMemory", "displayColor"); }
+            // Also raises imageMemory, displayColor and name, because all are read through the
+            // image component.
+            set { _image = value; emit("imageComponent", "imageMemory", "displayColor", "name"); }
         }
 
         public bool active {

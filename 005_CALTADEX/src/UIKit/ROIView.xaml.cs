@@ -32,9 +32,10 @@ namespace CALTADEX.UIKit
                 }
             );
             gesture.dragDidCancel += () => {
-                // Cancel restores the starting geometry, but valid keeps the value from the last
-                // move.
+                // Cancel restores the starting geometry, and valid with it.
                 rect.position = new Kit.Recti((int)gesture.startingRect.X, (int)gesture.startingRect.Y, (int)gesture.startingRect.Width, (int)gesture.startingRect.Height);
+                rect.valid = new Rect(rect.position.x, rect.position.y, rect.position.width, rect.position.height)
+                             .IntersectsWith(new Rect(c.bounds.x, c.bounds.y, c.bounds.width, c.bounds.height));
             };
             gesture.dragDidComplete += () => {
                 if (c.roiDidFinishMoving != null) c.roiDidFinishMoving();

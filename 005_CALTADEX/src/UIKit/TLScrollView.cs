@@ -241,14 +241,13 @@ namespace CALTADEX.UIKit
 
 		public void zoomIn()
 		{
-			// With the default increment of 0.15 this asks for +60, so the clamp normally jumps
-			// straight to MaximumScale.
-			zoomBy(ScaleIncrement * 400);
+			// One increment: with the default of 0.15, scale 1 becomes 1.15.
+			zoomBy(ScaleIncrement);
 		}
 
 		public void zoomOut()
 		{
-			zoomBy(-ScaleIncrement * 400);
+			zoomBy(-ScaleIncrement);
 		}
 
 		public void zoomToFit()
@@ -408,8 +407,8 @@ namespace CALTADEX.UIKit
 		{
 			if (this.isNavModifierKeyPressed())
 			{
-				// A wheel notch usually has a Delta of 120, so 120 * 0.15 = 18 before clamping.
-				focusingZoom(e.GetPosition(this._zoomableView), Scale + e.Delta * ScaleIncrement);
+				// A wheel notch usually has a Delta of 120 (one line), so it zooms by one increment.
+				focusingZoom(e.GetPosition(this._zoomableView), Scale + e.Delta / (double)Mouse.MouseWheelDeltaForOneLine * ScaleIncrement);
 				e.Handled = true;
 			}
 			// Else: fall through and let the event trigger scrolling.

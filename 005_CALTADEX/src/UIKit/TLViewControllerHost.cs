@@ -47,10 +47,10 @@ namespace CALTADEX.UIKit {
         static void viewControllerGetterDidChange( DependencyObject s, DependencyPropertyChangedEventArgs e ) {
             var host = s as TLViewControllerHost;
 
-            // The old value is a getter delegate, not a controller, so this cast throws
-            // InvalidCastException when one getter replaces another.
+            // The old value is a getter delegate, not a controller: the controller it gives is
+            // the one dismissed.
             if ( e.OldValue != null )
-                ( (TLViewController)e.OldValue ).dismiss();
+                ( (Func<TLViewController>)e.OldValue )().dismiss();
 
             if ( e.NewValue != null )
                 TLViewControllerPresenter.embed( ( (Func<TLViewController>)e.NewValue )(), host );
