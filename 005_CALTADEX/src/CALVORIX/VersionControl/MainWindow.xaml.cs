@@ -166,7 +166,7 @@ namespace CALTADEX.CALVORIX.VersionControl
                 {
                     setState(new MainWindowState.Disconnected
                     {
-                        error = string.Format($"Cannot connect to server {url}"),
+                        error = $"Cannot connect to server {url}",
                         url = url
                     });
                     return;
@@ -192,7 +192,7 @@ namespace CALTADEX.CALVORIX.VersionControl
             {
                 setState(new MainWindowState.Disconnected
                 {
-                    error = string.Format($"Cannot connect to URL ({e.Message})"),
+                    error = $"Cannot connect to URL ({e.Message})",
                     url = url
                 });
             }
@@ -356,20 +356,32 @@ namespace CALTADEX.CALVORIX.VersionControl
         {
             sender.withTag<MainWindowState.LoggedOut>(async st =>
             {
-                chooseUser(await signinableUsers(st.calvorix), user =>
+                try
                 {
-                    setState(new MainWindowState.LoggedOut()
+                    chooseUser(await signinableUsers(st.calvorix), user =>
+                    {
+                        setState(new MainWindowState.LoggedOut()
+                        {
+                            calvorix = st.calvorix,
+                            error = null,
+                            user = user.name
+                        });
+                        var pwd = findChild<PasswordBox>(this, "_pwdbox");
+                        if (pwd != null)
+                        {
+                            pwd.Focus();
+                        }
+                    });
+                }
+                catch (Exception exc)
+                {
+                    setState(new MainWindowState.LoggedOut
                     {
                         calvorix = st.calvorix,
-                        error = null,
-                        user = user.name
+                        user = st.user,
+                        error = exc.Message
                     });
-                    var pwd = findChild<PasswordBox>(this, "_pwdbox");
-                    if (pwd != null)
-                    {
-                        pwd.Focus();
-                    }
-                });
+                }
             });
         }
 
@@ -430,19 +442,31 @@ namespace CALTADEX.CALVORIX.VersionControl
         {
             sender.withTag<MainWindowState.LoggedOut>(async st =>
             {
-                var users = (await signinableUsers(st.calvorix)).Where(u =>
+                try
                 {
-                    return u.userType != CALVORIXUserType.Service
-                        && u.active
-                        && u.name != st.user
-                        && (u.permissions & CALVORIXPermissions.EmergencyLogin) == CALVORIXPermissions.EmergencyLogin;
-                }).ToArray();
-                setState(new MainWindowState.EmergencySignIn
+                    var users = (await signinableUsers(st.calvorix)).Where(u =>
+                    {
+                        return u.userType != CALVORIXUserType.Service
+                            && u.active
+                            && u.name != st.user
+                            && (u.permissions & CALVORIXPermissions.EmergencyLogin) == CALVORIXPermissions.EmergencyLogin;
+                    }).ToArray();
+                    setState(new MainWindowState.EmergencySignIn
+                    {
+                        calvorix = st.calvorix,
+                        user = st.user,
+                        permittedUsers = users,
+                    });
+                }
+                catch (Exception exc)
                 {
-                    calvorix = st.calvorix,
-                    user = st.user,
-                    permittedUsers = users,
-                });
+                    setState(new MainWindowState.LoggedOut
+                    {
+                        calvorix = st.calvorix,
+                        user = st.user,
+                        error = exc.Message
+                    });
+                }
             });
         }
 
@@ -465,65 +489,82 @@ namespace CALTADEX.CALVORIX.VersionControl
                     });
                     return;
                 }
-                // The user list is fetched again so that users removed or renamed since the list
-                // was built are caught.
-                var users = await signinableUsers(st.calvorix);
-                var alt1 = users.FirstOrDefault(u => u.name == st.alternateUser1);
-                var alt2 = users.FirstOrDefault(u => u.name == st.alternateUser2);
-                var targetUser = users.FirstOrDefault(u => u.name == st.user);
-                Action<string> validationFailed = (error) => setState(new MainWindowState.EmergencySignIn()
+                // A failed request or a short reply shows its message on the emergency screen, with
+                // the picks kept, rather than escaping this async handler.
+                try
                 {
-                    calvorix = st.calvorix,
-                    user = st.user,
-                    alternateUser1 = st.alternateUser1,
-                    alternateUser2 = st.alternateUser2,
-                    permittedUsers = st.permittedUsers,
-                    error = error,
-                });
-                if (targetUser==null)
-                {
-                    validationFailed("Target User: Invalid user");
-                    return;
-                }
-                if (alt1 == null)
-                {
-                    validationFailed("User1: Invalid user");
-                    return;
-                }
-                if (alt2 == null)
-                {
-                    validationFailed("User2: Invalid user");
-                    return;
-                }
-                setState(new MainWindowState.LoggingIn()
-                {
-                    calvorix = st.calvorix,
-                    user = targetUser,
-                });
-                var alt1Pwd = findChild<PasswordBox>(this, "_empwdbox1");
-                var alt2Pwd = findChild<PasswordBox>(this, "_empwdbox2");
-                // The code assumes the server returns exactly two results, in the order alt1,
-                // alt2.
-                var results = (await st.calvorix.validateEmergencyAccess(st.user, alt1.name, alt1Pwd.Password, alt2.name, alt2Pwd.Password)).ToArray();
-                if (results[0].validated && results[1].validated)
-                {
-                    setState(new MainWindowState.LoggedIn
+                    // The user list is fetched again so that users removed or renamed since the list
+                    // was built are caught.
+                    var users = await signinableUsers(st.calvorix);
+                    var alt1 = users.FirstOrDefault(u => u.name == st.alternateUser1);
+                    var alt2 = users.FirstOrDefault(u => u.name == st.alternateUser2);
+                    var targetUser = users.FirstOrDefault(u => u.name == st.user);
+                    Action<string> validationFailed = (error) => setState(new MainWindowState.EmergencySignIn()
+                    {
+                        calvorix = st.calvorix,
+                        user = st.user,
+                        alternateUser1 = st.alternateUser1,
+                        alternateUser2 = st.alternateUser2,
+                        permittedUsers = st.permittedUsers,
+                        error = error,
+                    });
+                    if (targetUser==null)
+                    {
+                        validationFailed("Target User: Invalid user");
+                        return;
+                    }
+                    if (alt1 == null)
+                    {
+                        validationFailed("User1: Invalid user");
+                        return;
+                    }
+                    if (alt2 == null)
+                    {
+                        validationFailed("User2: Invalid user");
+                        return;
+                    }
+                    setState(new MainWindowState.LoggingIn()
                     {
                         calvorix = st.calvorix,
                         user = targetUser,
-                        emergencyAlternateUser1 = alt1,
-                        emergencyAlternateUser2 = alt2
                     });
-                    return;
-                }
-                // Only the failing alternates are named. If both fail, the result is "Password
-                // incorrect for A | Password incorrect for B".
-                validationFailed(
-                    String.Join(" | ", new string[]
+                    var alt1Pwd = findChild<PasswordBox>(this, "_empwdbox1");
+                    var alt2Pwd = findChild<PasswordBox>(this, "_empwdbox2");
+                    // The code assumes the server returns exactly two results, in the order alt1,
+                    // alt2.
+                    var results = (await st.calvorix.validateEmergencyAccess(st.user, alt1.name, alt1Pwd.Password, alt2.name, alt2Pwd.Password)).ToArray();
+                    if (results[0].validated && results[1].validated)
                     {
-                        results[0].validated ? null : $"Password incorrect for {st.alternateUser1}",
-                        results[1].validated ? null : $"Password incorrect for {st.alternateUser2}",
-                    }.Where(x=>x!=null)));
+                        setState(new MainWindowState.LoggedIn
+                        {
+                            calvorix = st.calvorix,
+                            user = targetUser,
+                            emergencyAlternateUser1 = alt1,
+                            emergencyAlternateUser2 = alt2
+                        });
+                        return;
+                    }
+                    // Only the failing alternates are named. If both fail, the result is "Password
+                    // incorrect for A | Password incorrect for B".
+                    validationFailed(
+                        String.Join(" | ", new string[]
+                        {
+                            results[0].validated ? null : $"Password incorrect for {st.alternateUser1}",
+                            results[1].validated ? null : $"Password incorrect for {st.alternateUser2}",
+                        }.Where(x=>x!=null)));
+                }
+                catch (Exception exc)
+                {
+                    setState(new MainWindowState.EmergencySignIn
+                    {
+                        calvorix = st.calvorix,
+                        user = st.user,
+                        alternateUser1 = st.alternateUser1,
+                        alternateUser2 = st.alternateUser2,
+                        permittedUsers = st.permittedUsers,
+                        error = exc.Message,
+                    });
+                }
             });
         }
 
