@@ -190,12 +190,19 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		async void onSearchCmd(object sender, ExecutedRoutedEventArgs e)
 		{
-			var searchItems = (await CALVORIX.users()).Select(u => u.name).ToArray();
-			var w = new SearchWindow(searchItems) { Owner = this.findParent<Window>() };
-		
-			if (w.ShowDialog()==true)
+			try
 			{
-				requestFilterChange?.Invoke(w.saveFilter, new Filter() { displayName = w.displayName, query = w.queryFilter });
+				var searchItems = (await CALVORIX.users()).Select(u => u.name).ToArray();
+				var w = new SearchWindow(searchItems) { Owner = this.findParent<Window>() };
+		
+				if (w.ShowDialog()==true)
+				{
+					requestFilterChange?.Invoke(w.saveFilter, new Filter() { displayName = w.displayName, query = w.queryFilter });
+				}
+			}
+			catch (Exception exc)
+			{
+				MessageBox.Show(exc.Message, "Search", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 		}
 
@@ -606,7 +613,17 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void editImage(string file, DirectoryInfo folder)
 		{
-			var image = ImageIO.read(file);
+			// A file the reader refuses (not 8- or 16-bit grey, or no readable TIFF) is reported.
+			ImageMemory image;
+			try
+			{
+				image = ImageIO.read(file);
+			}
+			catch (Exception x)
+			{
+				MessageBox.Show(x.Message, "Edit Image", MessageBoxButton.OK, MessageBoxImage.Error);
+				return;
+			}
 
 			// restores all the last-time settings
 			var def = DefVC.user(user.name);
@@ -677,9 +694,16 @@ namespace CALTADEX.CALVORIX.VersionControl
 				ui.showMenu(new MenuItem[]{
 					ui.menuItem("ADMIN: Reset Project State",async ()=>
 					{
-						// Refreshes afterwards so the reset state shows in the list.
-						await CALVORIXEventOperations.resetProject(CALVORIX, this.findParentWindow(), project.project.id);
-						await refreshList();
+						try
+						{
+							// Refreshes afterwards so the reset state shows in the list.
+							await CALVORIXEventOperations.resetProject(CALVORIX, this.findParentWindow(), project.project.id);
+							await refreshList();
+						}
+						catch (Exception exc)
+						{
+							MessageBox.Show(exc.Message, "action failed", MessageBoxButton.OK, MessageBoxImage.Error);
+						}
 					})	
 				});
 			});
