@@ -47,6 +47,11 @@ namespace CALTADEX.Tools
 
         private readonly GenericStore<STATE, Func<STATE, STATE>> _store;
 
+        /// <summary>
+        /// The file picked last; a slower read of an earlier pick that ends after it is dropped.
+        /// </summary>
+        private string requestedFile;
+
         public InspectorWindow(string[] imageFiles)
         {
             _store = new GenericStore<STATE, Func<STATE, STATE>>
@@ -133,8 +138,19 @@ namespace CALTADEX.Tools
 
 		private async void loadImage(string file)
         {
-            var mem = await Task.Run<ImageMemory>(() => ImageIO.read(file));
-			_store.dispatch(ACTION.acceptImage(file, mem));
+            requestedFile = file;
+            try
+            {
+                var mem = await Task.Run<ImageMemory>(() => ImageIO.read(file));
+                if (file == requestedFile)
+                {
+                    _store.dispatch(ACTION.acceptImage(file, mem));
+                }
+            }
+            catch (Exception exc)
+            {
+                MessageBox.Show(exc.Message, "Inspect Image", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void onChooseImage(object sender, RoutedEventArgs e)
