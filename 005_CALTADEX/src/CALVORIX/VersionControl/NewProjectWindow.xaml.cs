@@ -71,9 +71,9 @@ namespace CALTADEX.CALVORIX.VersionControl
 				return new ACTION() {
 					name = "ADD-FILES",
 					perform = delegate (STATE s) {
-						// Duplicate paths are not filtered, so choosing the same file twice adds
-						// two entries.
-						s.files = s.files.AddRange(files);
+						// A path already listed is not added again, so choosing the same file twice
+						// keeps one entry.
+						s.files = s.files.AddRange(files.Where(f => !s.files.Any(x => x.filename == f.filename)));
 						return s;
 					}
 				};
@@ -189,10 +189,13 @@ namespace CALTADEX.CALVORIX.VersionControl
 				store.dispatch(ACTION.verify(file.filename, verification));
 			}
 			catch (Exception e) {
-				// Only this message maps to NotApplicable; any other failure leaves the item at
-				// None, so onOK keeps reporting verification as pending until the file is removed.
+				// Only this message (no TIFF) maps to NotApplicable; any other failure to read or
+				// hash marks the file NotVerified, which the user must flag to upload it.
 				if (e.Message.StartsWith("Unsupported version")) {
 					store.dispatch(ACTION.verify(file.filename, MimeraHash.Verification.NotApplicable));
+				}
+				else {
+					store.dispatch(ACTION.verify(file.filename, MimeraHash.Verification.NotVerified));
 				}
 			}
 		}
