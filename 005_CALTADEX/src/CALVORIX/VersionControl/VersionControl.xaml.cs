@@ -122,8 +122,8 @@ namespace CALTADEX.CALVORIX.VersionControl {
           var w = new ImportFiltersWindow(xml.Elements("filter").Select(Filters.filter).ToArray(), isNew);
           if (w.ShowDialog() == true) {
             // isNew is re-applied here because the dialog may allow selecting filters that already
-            // exist.
-            foreach (var f in w.selectedFilters.Where(isNew)) {
+            // exist; of several picked filters sharing a new name only the first is added.
+            foreach (var f in w.selectedFilters.Where(isNew).DistinctBy(df => df.displayName)) {
               savedFilters = savedFilters.Add(f);
             }
             filters = savedFilters;
