@@ -203,7 +203,6 @@ namespace CALTADEX.CALVORIX.SQL
           CFRDB.p("@usr", user),
           CFRDB.p("@hsh", Convert.ToBase64String(newHashPair.passwordHash)),
           CFRDB.p("@slt", Convert.ToBase64String(newHashPair.salt)),
-          CFRDB.p("@usr", user),
           CFRDB.p("@pst", timestamp.Ticks));
     }
 
