@@ -74,7 +74,8 @@ namespace CALTADEX.Kit
 				case Kind.Dict:
 					return parseDict( node );
 				case Kind.Integer:
-					return int.Parse( node.Value );
+					if ( int.TryParse( node.Value, out int i ) ) return i;
+					return long.TryParse( node.Value, out long l ) ? (object)l : ulong.Parse( node.Value );
 				case Kind.Null: return null;
 				case Kind.Point:
 					return Pointi.Parse( node.Value );
@@ -142,9 +143,8 @@ namespace CALTADEX.Kit
 			else
 			{
 				// ToString and the Parse calls on load both use the current culture, so writer and
-				// reader must agree on it. Long and ulong values are tagged Integer but read back
-				// with int.Parse, so values outside the int range throw on load. Float values come
-				// back as double.
+				// reader must agree on it. Int, uint, long and ulong values are tagged Integer and read
+				// back as int where they fit, else as long or ulong. Float values come back as double.
 				contents = v.ToString();
 
 				if ( v is int || v is uint || v is long || v is ulong )

@@ -141,7 +141,7 @@ namespace CALTADEX.Kit
 		{
 			int i = 0;
 
-			var e = tis.GetEnumerator();
+			using var e = tis.GetEnumerator();
 
 			while ( e.MoveNext() )
 			{
@@ -169,8 +169,7 @@ namespace CALTADEX.Kit
 		{
 			if ( coll == null )
 				return new U[0];
-			int i = 0;
-			return coll.map( x => f( i++, x ) );
+			return coll.Select( ( x, i ) => f( i, x ) );
 		}
 
 		public static IEnumerable<U> map<T, U>( this IEnumerable<T> coll, Func<T, U> f )

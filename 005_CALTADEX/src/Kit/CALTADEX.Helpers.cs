@@ -21,8 +21,8 @@ namespace CALTADEX.Kit
 	}
 
 	/// <summary>
-	/// A list that raises collection and Count notifications for WPF binding. Insert and the
-	/// indexer setter raise Reset and do not raise Count.
+	/// A list that raises collection and Count notifications for WPF binding. Insert, the indexer
+	/// setter and the range changes raise Reset; the indexer setter does not raise Count.
 	/// </summary>
 	public class TLObservableCollection<T> : IList<T>, INotifyCollectionChanged, INotifyPropertyChanged
 	{
@@ -50,6 +50,7 @@ namespace CALTADEX.Kit
 		{
 			_list.Insert( index, item );
 			emit( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Reset ) );
+			emit( "Count" );
 		}
 		void emit( NotifyCollectionChangedEventArgs e )
 		{
@@ -90,14 +91,15 @@ namespace CALTADEX.Kit
 		{
 			int index = _list.Count;
 			_list.AddRange( items );
-			emit( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Add, items ) );
+			// WPF views take one item to an Add event, so several come as a Reset.
+			emit( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Reset ) );
 			emit( "Count" );
 		}
 
 		public void RemoveRange( IEnumerable<T> todelete )
 		{
 			_list.remove( todelete );
-			emit( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Remove, todelete as IList<T> ) );
+			emit( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Reset ) );
 			emit( "Count" );
 		}
 

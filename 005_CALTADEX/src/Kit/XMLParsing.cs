@@ -39,8 +39,8 @@ public static class XMLParsing
     
     public static double getDouble(XAttribute a, double defaultVal = 0.0)
     {
-        // The default is turned into text and then parsed back; for doubles in a comma-decimal
-        // culture this round trip is not exact.
+        // The default is turned into text and then parsed back; where that text doesn't read back
+        // (a fraction in a comma-decimal culture), the default itself is returned.
         return getDouble(attrstr(a, defaultVal.ToString()), defaultVal);
     }
 
@@ -52,7 +52,7 @@ public static class XMLParsing
     private static double getDouble(string s, double def)
     {
         double i;
-        return (double.TryParse(s, out i)) ? i : def;
+        return (double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out i)) ? i : def;
     }
 
     public static bool getBool(XAttribute a, bool defaultVal = false)

@@ -34,7 +34,7 @@ public static class Geometry {
 				wn--;
 			}
 			
-		return wn > 0;
+		return wn != 0;
 		}
 
 

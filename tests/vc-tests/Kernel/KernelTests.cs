@@ -1,9 +1,15 @@
 using System;
 using Rectangle = System.Drawing.Rectangle;
 using Point = System.Drawing.Point;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using CALTADEX.CalibrationKit;
+using CALTADEX.f;
+using CALTADEX.Kit;
 using CALTADEX.ImageKit;
 using CALTADEX.ImageKit.Internal;
 using Xunit;
@@ -66,6 +72,19 @@ namespace CALTADEX.Tests.Kernel
             var tags = ((CALTADEX.ImageLib.TIFF.TiffPage)CALTADEX.ImageLib.TIFF.IO.read(path).Result.page[0]).tags;
             Assert.DoesNotContain(tags, t => t.id == 33550 || t.value is string s && s.Contains("unsupported"));
             Assert.Equal(xmp, tags.Single(t => t.id == 700).value);
+        }
+
+        [Fact] // a page without BitsPerSample (allowed, bilevel) has the format's default depth of 1
+        public async Task tiffWithoutBitsPerSampleHasDepthOne()
+        {
+            var bytes = Img.tiff(false, 2, 2);
+            var e = BitConverter.ToInt32(bytes, 4) + 2;
+            while (BitConverter.ToUInt16(bytes, e) != 258) e += 12;
+            bytes[e] = 0xE8; bytes[e + 1] = 0xFD; // tag 65000 in its place
+            var path = tmp(".tif");
+            File.WriteAllBytes(path, bytes);
+            var page = (CALTADEX.ImageLib.TIFF.TiffPage)(await CALTADEX.ImageLib.TIFF.IO.read(path)).page[0];
+            Assert.Equal((1u, 1.0), (page.bitsPerSample, page.maxValue));
         }
 
         [Fact]
@@ -235,6 +254,44 @@ namespace CALTADEX.Tests.Kernel
             var t = cubic.CreateCalibrationTable(65536);
             Assert.True(cubic.IsValid());
             Assert.Equal(2 + 1e-10 * 30000.0 * 30000 * 30000, t[30000], 6);
+        }
+
+        [Fact] // the winding rule counts a clockwise polygon's inside points as inside
+        public void windingRuleFindsPointsInsideEitherOrientation()
+        {
+            var square = new[] { new vec2(0, 0), new vec2(0, 10), new vec2(10, 10), new vec2(10, 0), new vec2(0, 0) };
+            Assert.True(Geometry.wn_PnPoly(5, 5, square));
+            Assert.True(Geometry.wn_PnPoly(5, 5, Enumerable.Reverse(square).ToArray()));
+            Assert.False(Geometry.wn_PnPoly(15, 5, square));
+        }
+
+        static IEnumerable<int> counted(Action done)
+        {
+            try { for (int i = 0; ; ++i) yield return i; }
+            finally { done(); }
+        }
+
+        [Fact] // Kit: each pass of mapi numbers from 0; except_index stopped early lets go of its source
+        public void kitEnumerationsIndexEachPassAndReleaseTheirSource()
+        {
+            var m = new[] { "a", "b" }.mapi((i, x) => x + i);
+            Assert.Equal(2, m.Count());
+            Assert.Equal(new[] { "a0", "b1" }, m);
+            var released = false;
+            Assert.Equal(1, counted(() => released = true).except_index(0).First());
+            Assert.True(released);
+        }
+
+        [Fact] // Kit: values read back from XML as written, wide integers and dot-decimal numbers in any culture
+        public void kitXmlValuesReadBackAsWritten()
+        {
+            var dict = TLDictXML.parseDict(new XElement("d", TLDictXML.valueDictXML(new TLDict(new[] {
+                new KeyValuePair<string, object>("small", 7), new KeyValuePair<string, object>("large", 5000000000L), new KeyValuePair<string, object>("unsigned", 4000000000u) }))));
+            Assert.Equal(new object[] { 7, 5000000000L, 4000000000L }, new[] { "small", "large", "unsigned" }.Select(k => dict.values[k]));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal(0.25, XMLParsing.getDouble(new XAttribute("v", "0.25"))); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
     }
 }

@@ -28,8 +28,10 @@ namespace CALTADEX.ImageLib.TIFF
         public uint bitsPerSample {
             get {
                 var bps = Tag.find(tags, TagID.BitsPerSample);
-                // A missing BitsPerSample tag throws NullReferenceException here. Only the first
+                // A missing BitsPerSample tag means the format's default depth of 1. Only the first
                 // sample's depth is reported.
+                if (bps == null)
+                    return 1;
                 if (bps.wordArrayValue != null)
                     return bps.wordArrayValue[0];
                 else

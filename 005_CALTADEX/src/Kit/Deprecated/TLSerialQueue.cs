@@ -34,7 +34,8 @@ public class TLSerialQueue
     void start()
     {
         // Status values above WaitingForChildrenToComplete are the finished ones: RanToCompletion,
-        // Canceled and Faulted.
+        // Canceled and Faulted. The lock lets only one caller see no loop running and start one.
+        lock(_q)
         if(_process == null || _process.Status > TaskStatus.WaitingForChildrenToComplete)
         {
             _process = _thread.DispatchAsync(() =>
@@ -46,7 +47,9 @@ public class TLSerialQueue
                 {
                     op();
                 }
-                _process = null;
+                lock(_q) _process = null;
+                // An action enqueued after the loop found the queue empty saw this loop running.
+                if(!_q.IsEmpty) start();
             }
             );
         }
