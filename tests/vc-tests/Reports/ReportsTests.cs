@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CALTADEX.CALVORIX;
 using CALTADEX.CALVORIX.VersionControl;
@@ -10,6 +11,9 @@ using Xunit;
 
 namespace CALTADEX.Tests.Reports
 {
+    // The header's time is checked under another time zone, set for the whole process: no other test runs beside these.
+    [CollectionDefinition(nameof(ReportsTests), DisableParallelization = true)]
+    [Collection(nameof(ReportsTests))]
     public class ReportsTests : IDisposable
     {
         readonly DirectoryInfo dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vc-reports-" + Guid.NewGuid().ToString("N")));
@@ -76,8 +80,9 @@ namespace CALTADEX.Tests.Reports
         }
 
         // An analysis summary as the Integrate1D section readers parse it: a gel, two reference
-        // lanes and three lanes; lane 3 holds lane3Bands bands.
-        string summary(int lane3Bands = 2)
+        // lanes and three lanes; lane 3 holds lane3Bands bands. With two channels each lane's first
+        // channel has automatic band detection off (minimum slope 65535).
+        string summary(int lane3Bands = 2, int channels = 1)
         {
             string band(int n, int pos) => $"<Band><Number>{n}</Number><PixelPosition>{pos}</PixelPosition><LeftEdge>{pos - 3}</LeftEdge><RightEdge>{pos + 3}</RightEdge>"
                 + $"<MolecularSize>{pos * 10}</MolecularSize><MolecularSizeType>Calculated</MolecularSizeType><Matched>Matched</Matched><MatchedReferenceBand>{n - 1}</MatchedReferenceBand>"
@@ -87,11 +92,12 @@ namespace CALTADEX.Tests.Reports
                 + "<RfLineValues/><NumberOfRefLaneChanges>0</NumberOfRefLaneChanges></Lane></ReferenceLane>";
             string lane(int n, int bands) => $"<Lane><Number>{n}</Number><LaneName>Sample {n}</LaneName><Height>300</Height><Width>{40 + n}</Width><LaneCall>Positive</LaneCall>"
                 + "<Handle><Co-ordinate X=\"10\" Y=\"20\"/><Edited>True</Edited><Corner>False</Corner></Handle><Gaussian>False</Gaussian><AdvancedFit>False</AdvancedFit>"
+                + (channels == 2 ? "<Method>Rolling Disc</Method><MinimumSlope>65535</MinimumSlope><NoiseFactor>2</NoiseFactor>" : "")
                 + "<Method>Rolling Disc</Method><RollingBallRadius>50</RollingBallRadius><MinimumSlope>12</MinimumSlope><NoiseFactor>2</NoiseFactor>"
                 + "<EdgeMethod>Fixed Width</EdgeMethod><EdgeParameter>3</EdgeParameter><BandsEdited>False</BandsEdited><State>Matched</State><ChannelLane/>"
                 + string.Concat(Enumerable.Range(1, bands).Select(b => band(b, 1000 * n + b))) + "<IsStandard>False</IsStandard><LaneQuantity>0</LaneQuantity>"
                 + "<MatchedRefLaneName>Ref A</MatchedRefLaneName><NumberOfRefLaneChanges>0</NumberOfRefLaneChanges></Lane>";
-            var xml = "<Summary><NumberOfChannels>1</NumberOfChannels><GelFileName>gel-42.tif</GelFileName><ReportMode>Audit</ReportMode>"
+            var xml = $"<Summary><NumberOfChannels>{channels}</NumberOfChannels><BaseName>gel-42</BaseName><GelFileName>gel-42.tif</GelFileName><ReportMode>Audit</ReportMode>"
                 + "<ModeNote>Checked</ModeNote><InvertMeasurements>False</InvertMeasurements><LaneDetectionMethod>Automatic</LaneDetectionMethod>"
                 + "<AutoLaneMethod>Profile</AutoLaneMethod><LaneDetectionAOI Left=\"10\" Right=\"500\" Top=\"20\" Bottom=\"400\"/><LaneWidth>40</LaneWidth>"
                 + "<IntensityCalibration><CurveFit><Type>Linear</Type><Parameter>0.5</Parameter><Parameter>1.25</Parameter><RSquared>1</RSquared></CurveFit><Annotations/></IntensityCalibration>"
@@ -121,10 +127,19 @@ namespace CALTADEX.Tests.Reports
         {
             Assert.NotEqual(0, (await auditReport()).result);
             summary();
-            var (result, text) = await auditReport();
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            var start = DateTime.UtcNow.AddSeconds(-1);
+            var report = auditReport();
+            try { await report; }
+            finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
+            var (result, text) = await report;
             Assert.Equal(0, result);
             Assert.Equal(6, text.Length);
             Assert.All(text, t => Assert.StartsWith("CALTADEX CALVORIX 9.8 - carol", t));
+            var stamp = Regex.Match(text[0], @"\w{3}, \d{2} \w{3} \d{4} [\d:]{8} GMT").Value; // the header's time, in UTC whatever the local zone
+            Assert.InRange(DateTime.ParseExact(stamp, "r", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal), start, DateTime.UtcNow);
             Assert.Contains("Gel Audit Report: gel-42.tif", text[0]);
             foreach (var s in new[] { "Software Version: 9.8", "Image Data Version: 4", "Data Creator: bob", "Approved By: dave", "Approval Date: 03/02/2026 15:30", "Audit Checked", "Lane Detection Method: Automatic",
                                       "Area of Interest: Left 10, Right 500, Top 20, Bottom 400", "Parameter b 1.25", "Value: 0.25", "Handles (5,100)", "Standard Ladder-1kb", "Curve Type: Log-linear",
@@ -140,6 +155,14 @@ namespace CALTADEX.Tests.Reports
                 Assert.Contains($"Band Position Left Edge Right Edge Ref Lane Band 1 {1000 * n + 1} {1000 * n - 2} {1000 * n + 4}", text[2 + n]);
             }
             Assert.Contains("Handles(e = edited): (10,20)e", text[3]);
+        }
+
+        [Fact] // a lane's channels each show their own band detection, the later ones after a manual one too
+        public async Task auditReportListsEachChannelsBandDetection()
+        {
+            summary(channels: 2);
+            var text = (await auditReport()).pages;
+            Assert.Contains("Channel 1 Automatic Detection: No Channel 2 Automatic Detection: Yes Minimum Band Slope: 12 Band Noise Factor: 2", text[3]);
         }
 
         [Fact]

@@ -276,9 +276,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
                                     }
                                     break;
                                 case "NumberOfLanes":
-                                    // A non-numeric value throws here. The exception is swallowed
-                                    // by the outer catch, which ends parsing and leaves the
-                                    // section partly filled.
+                                    // A non-numeric value throws here, which fails the report.
                                     numberOfLanes = Convert.ToInt32(ReportSection.GetElementValue(reader), CultureInfo.InvariantCulture);
                                     break;
                                 case "ReferenceLaneName":
@@ -374,7 +372,8 @@ namespace CALTADEX.CALVORIX.Integrate1D
             }
             catch
             {
-                // do nothing
+                // A summary that can't be read fails the report rather than giving a partial one.
+                throw;
             }
 
             return new gelReportSecitonInfo_t

@@ -431,8 +431,8 @@ namespace CALTADEX.CALVORIX.Integrate1D
                             channelIndex++;
                             string minSlope = GetElementValue(reader);
                             // The value 65535 stored as minimum slope means automatic detection is
-                            // off.
-                            if (minSlope == @"65535") coArea = false;
+                            // off, for this channel only.
+                            coArea = minSlope != @"65535";
                             if (coArea)
                             {
                                 AddGridRow(bandDetectGrid, "Automatic Detection:", "Yes");

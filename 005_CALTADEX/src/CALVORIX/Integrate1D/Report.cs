@@ -136,8 +136,8 @@ namespace CALTADEX.CALVORIX.Integrate1D
       string tzn = TimeZone.CurrentTimeZone.StandardName;
       if (TimeZone.CurrentTimeZone.IsDaylightSavingTime(DateTime.Now))
         tzn = TimeZone.CurrentTimeZone.DaylightName;
-      // The "r" format writes RFC1123 text with a GMT suffix, whatever the local time zone is.
-      headerText2.AddContent(DateTime.Now.ToString("r"));
+      // The "r" format writes RFC1123 text with a GMT suffix, so the time is given in UTC.
+      headerText2.AddContent(DateTime.UtcNow.ToString("r"));
     }
 
     protected static Style headerStyle = new Style(

@@ -243,7 +243,9 @@ namespace CALTADEX.CALVORIX.Integrate1D
     protected static string GetElementValue(System.Xml.XmlTextReader reader)
     {
       // Reads forward from the current position to the first text node or end tag. An element
-      // containing only child elements yields the text of its first descendant.
+      // containing only child elements yields the text of its first descendant; an empty element
+      // written as <NAME/> has no end tag and yields null.
+      if (reader.NodeType == XmlNodeType.Element && reader.IsEmptyElement) return null;
       while (reader.Read())
       {
         if (reader.NodeType == XmlNodeType.Text)
