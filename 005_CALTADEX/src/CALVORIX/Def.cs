@@ -45,8 +45,10 @@ namespace CALTADEX.CALVORIX
                    ? XElement.Load(file)
                    : new XElement("settings");
             }
-            catch
+            catch (System.Xml.XmlException)
             {
+                // Only a file that isn't XML reads as no settings; one that can't be read fails, so
+                // set() never saves empty settings over it.
                 return new XElement("settings");
             }
         }

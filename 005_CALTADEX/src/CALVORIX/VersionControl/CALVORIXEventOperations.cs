@@ -40,7 +40,7 @@ namespace CALTADEX.CALVORIX.VersionControl
             );
             if (readOnly)
             {
-                foreach (var file in System.IO.Directory.EnumerateFiles(x.FullName))
+                foreach (var file in System.IO.Directory.EnumerateFiles(x.FullName, "*", System.IO.SearchOption.AllDirectories))
                 {
                     var attributes = System.IO.File.GetAttributes(file);
                     attributes |= System.IO.FileAttributes.ReadOnly;
@@ -53,7 +53,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
         public static void deleteDir(string folder)
         {
-            foreach (var file in System.IO.Directory.EnumerateFiles(folder))
+            foreach (var file in System.IO.Directory.EnumerateFiles(folder, "*", System.IO.SearchOption.AllDirectories))
             {
                 System.IO.File.SetAttributes(file, System.IO.FileAttributes.Normal);
             }
@@ -238,9 +238,9 @@ namespace CALTADEX.CALVORIX.VersionControl
                         if (result ?? false)
                         {
                             var newPayload = await c.pushNewPayload(u.name, dir.FullName);
+                            await c.transition(u.name, p.project.id, newPayload.id, w.Notes, checkinEvent);
                             deleteDir(dir.FullName);
                             defs.user_removeLocalPayload(activePayloadID.payloadID);
-                            await c.transition(u.name, p.project.id, newPayload.id, w.Notes, checkinEvent);
                         }
                     });
             }
@@ -284,16 +284,6 @@ namespace CALTADEX.CALVORIX.VersionControl
                         return;
                     }
 
-                    if (activePayloadID != null)
-                    {
-                        var dir = defs.user_localPayload(activePayloadID.payloadID);
-                        if (dir != null)
-                        {
-                            deleteDir(dir.FullName);
-                        }
-                        defs.user_removeLocalPayload(activePayloadID.payloadID);
-                    }
-
                     try
                     {
                         await doTransition(p.project, password, password.notes, 
@@ -304,6 +294,17 @@ namespace CALTADEX.CALVORIX.VersionControl
                     {
                         error = ex.Message;
                     }
+                }
+
+                // The checkout's local copy goes only once the stamp is made.
+                if (activePayloadID != null)
+                {
+                    var dir = defs.user_localPayload(activePayloadID.payloadID);
+                    if (dir != null)
+                    {
+                        deleteDir(dir.FullName);
+                    }
+                    defs.user_removeLocalPayload(activePayloadID.payloadID);
                 }
             }
 

@@ -28,9 +28,9 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 		{
 			if (query != null && query.Length >= 1)
 			{
-				// Keys and values are joined as given with no escaping, so callers must pass
-				// values that are already URL-safe.
-				return "?" + string.Join("&", query.Select(p => p.Key + "=" + p.Value));
+				// Values are escaped, so a space, '&' or non-ASCII character reaches the server as
+				// given; keys are joined as given.
+				return "?" + string.Join("&", query.Select(p => p.Key + "=" + Uri.EscapeDataString(p.Value)));
 			}
 			return "";
 		}
