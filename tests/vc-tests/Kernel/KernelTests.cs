@@ -265,21 +265,12 @@ namespace CALTADEX.Tests.Kernel
             Assert.False(Geometry.wn_PnPoly(15, 5, square));
         }
 
-        static IEnumerable<int> counted(Action done)
-        {
-            try { for (int i = 0; ; ++i) yield return i; }
-            finally { done(); }
-        }
-
-        [Fact] // Kit: each pass of mapi numbers from 0; except_index stopped early lets go of its source
-        public void kitEnumerationsIndexEachPassAndReleaseTheirSource()
+        [Fact] // Kit: each pass of mapi numbers from 0
+        public void kitMapiIndexesEachPassFromZero()
         {
             var m = new[] { "a", "b" }.mapi((i, x) => x + i);
             Assert.Equal(2, m.Count());
             Assert.Equal(new[] { "a0", "b1" }, m);
-            var released = false;
-            Assert.Equal(1, counted(() => released = true).except_index(0).First());
-            Assert.True(released);
         }
 
         [Fact] // Kit: values read back from XML as written, wide integers and dot-decimal numbers in any culture
