@@ -268,12 +268,11 @@ namespace CALTADEX.CALVORIX.Integrate1D
         /// </summary>
         private void ReadLaneOnly(XmlTextReader reader)
         {
-            // Is the profile calculated automatically
-            bool coArea = true;
+            // Is band detection automatic
+            bool automaticDetection = true;
 
-            string shape = string.Empty;
+            string edgeMethod = string.Empty;
             string position = string.Empty;
-            string element = string.Empty;
             string handles = string.Empty;
             string cornerHandles = string.Empty;
             string edited = string.Empty;
@@ -432,8 +431,8 @@ namespace CALTADEX.CALVORIX.Integrate1D
                             string minSlope = GetElementValue(reader);
                             // The value 65535 stored as minimum slope means automatic detection is
                             // off, for this channel only.
-                            coArea = minSlope != @"65535";
-                            if (coArea)
+                            automaticDetection = minSlope != @"65535";
+                            if (automaticDetection)
                             {
                                 AddGridRow(bandDetectGrid, "Automatic Detection:", "Yes");
                                 AddGridRow(bandDetectGrid, "Minimum Band Slope:", minSlope);
@@ -442,32 +441,32 @@ namespace CALTADEX.CALVORIX.Integrate1D
 
                             break;
                         case "NoiseFactor":
-                            if (!coArea) break;
+                            if (!automaticDetection) break;
 
                             AddGridRow(bandDetectGrid, "Band Noise Factor:", GetElementValue(reader));
                             break;
                         case "PercentMaxPeak":
-                            if (!coArea) break;
+                            if (!automaticDetection) break;
 
                             AddGridRow(bandDetectGrid, "Percentage Maximum Peak:", GetElementValue(reader));
                             break;
                         case "MaxPeakMeasure":
-                            if (!coArea) break;
+                            if (!automaticDetection) break;
 
                             AddGridRow(bandDetectGrid, "Maximum Peak Measure:", GetElementValue(reader));
                             break;
                         case "EdgeMethod":
                             {
-                                shape = GetElementValue(reader);
-                                AddGridRow(bandDetectGrid, "Edge Detection Method:", shape);
+                                edgeMethod = GetElementValue(reader);
+                                AddGridRow(bandDetectGrid, "Edge Detection Method:", edgeMethod);
                                 break;
                             }
                         case "EdgeParameter":
                             {
                                 // EdgeParameter is labelled according to the most recent
                                 // EdgeMethod. For any other method it is not shown.
-                                if (shape == @"Fixed Width") AddGridRow(bandDetectGrid, @"Fixed Width pixels:", GetElementValue(reader));
-                                else if (shape == @"Percentage") AddGridRow(bandDetectGrid, "Percentage:", GetElementValue(reader));
+                                if (edgeMethod == @"Fixed Width") AddGridRow(bandDetectGrid, @"Fixed Width pixels:", GetElementValue(reader));
+                                else if (edgeMethod == @"Percentage") AddGridRow(bandDetectGrid, "Percentage:", GetElementValue(reader));
                                 break;
                             }
                         case "BandsEdited":
