@@ -259,7 +259,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
             IRow row = bandTableGrid.AddRow();
 
             string bandPosition = string.Empty;
-            string matchRef = string.Empty;
+            string rfValue = string.Empty;
             string molecularSize = string.Empty;
 
             bool finished = false;
@@ -294,7 +294,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
                                 ? Convert.ToDouble(strMol, CultureInfo.InvariantCulture).ToString(@"#,#0.000", CultureInfo.CurrentCulture) : @"N/A";
                             break;
                         case "Rf":
-                            matchRef = Convert.ToDouble(GetElementValue(reader), CultureInfo.InvariantCulture).ToString(@"#,#0.000",
+                            rfValue = Convert.ToDouble(GetElementValue(reader), CultureInfo.InvariantCulture).ToString(@"#,#0.000",
                                 CultureInfo.CurrentCulture);
                             break;
                         case "BandManuallyAdded":
@@ -308,7 +308,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
             }
             // Rf and molecular size are appended after the band ends, so they fill the last two
             // columns.
-            AddValue(row, matchRef, false);
+            AddValue(row, rfValue, false);
             AddValue(row, molecularSize, false);
         }
         #endregion
