@@ -386,10 +386,10 @@ namespace CALTADEX.CALVORIX.Integrate1D
         private void ReadRfLine(XmlTextReader reader)
         {
             String rfPositions = String.Empty;
-            Boolean nextLane = false;
+            Boolean end = false;
             // The loop condition reads one more node before testing the flag, so the element after
             // ValueEdited is consumed here; the caller's loop resumes after it.
-            while (reader.Read() && !nextLane)
+            while (reader.Read() && !end)
             {
                 if (reader.NodeType == XmlNodeType.Element)
                 {
@@ -413,7 +413,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
                                                         ReportSection.GetCoordinateValues(reader));
                             break;
                         case "ValueEdited":
-                            nextLane = true;
+                            end = true;
                             break;
                     }
                 }
@@ -446,7 +446,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
 
         private void CalibrationCurveFit(XmlTextReader reader)
         {
-            string output = string.Empty;
+            string position = string.Empty;
             string type = string.Empty;
 
             Boolean end = false;
@@ -461,19 +461,19 @@ namespace CALTADEX.CALVORIX.Integrate1D
                     switch (reader.Name)
                     {
                         case "Position":
-                            output = ReportSection.GetElementValue(reader);
+                            position = ReportSection.GetElementValue(reader);
                             break;
                         case "Output":
                             // Output and ImageRectangle are reported only when the preceding
                             // Position element was "True".
-                            if (output == "True")
+                            if (position == "True")
                             {
                                 ReportSection.AddGridRow(intenCalibGrid, "Curve Point", String.Empty);
                                 ReportSection.AddGridRow(intenCalibGrid, "\tOutput:", ReportSection.GetElementValue(reader));
                             }
                             break;
                         case "ImageRectangle":
-                            if (output == "True")
+                            if (position == "True")
                             {
                                 ReportSection.AddGridRow(intenCalibGrid, "\tGel Position:", ReportSection.GetRectangleValues(reader));
                             }
