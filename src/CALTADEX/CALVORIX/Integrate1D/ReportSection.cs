@@ -94,7 +94,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
     }
 
     /// <summary>
-    /// Method <c>AddGap<c/> adds a gap of 10 points into the section.
+    /// Method <c>AddGap</c> adds a gap of 10 points into the section.
     /// </summary>
     protected void AddGap()
     {
@@ -159,7 +159,7 @@ namespace CALTADEX.CALVORIX.Integrate1D
     }
 
     /// <summary>
-    /// Method <c>AddcChannelGridRow</c> constructs a row with a channel-specific
+    /// Method <c>AddChannelGridRow</c> constructs a row with a channel-specific
     /// style for a specific bandname.
     /// </summary>
     protected static void AddChannelGridRow(IGrid grid, string rowName)
