@@ -76,7 +76,7 @@ namespace CALTADEX.CALVORIX.SQL
     {
       // Keyed by project id. Rows arrive sorted by operation time, so each project's list is in
       // time order and its last entry is the latest operation.
-      Dictionary<string, CALVORIXProject> products = new Dictionary<string, CALVORIXProject>();
+      Dictionary<string, CALVORIXProject> projects = new Dictionary<string, CALVORIXProject>();
       Dictionary<string, List<CALVORIXOperation>> ops = new Dictionary<string, List<CALVORIXOperation>>();
 
       List<IDataParameter> queryValues = new List<IDataParameter>();
@@ -86,12 +86,12 @@ namespace CALTADEX.CALVORIX.SQL
       // The % wrappers turn the name into a substring match.
       if (q.projectName?.Length > 0) queryValues.Add(CFRDB.p("@qpname", "%" + q.projectName + "%"));
 
-      var queryParameters = String.Join(" AND ", new[] {
+      var queryConditions = String.Join(" AND ", new[] {
         q.projectId?.Length>0 ? "pr.id = @qpid" : null, // exact match
         q.projectName?.Length>0 ? "pr.name LIKE @qpname" : null, // partial match
       }.Where(x => x != null));
 
-      var queryClause = queryParameters.Length > 0 ? "WHERE " + queryParameters : "";
+      var queryClause = queryConditions.Length > 0 ? "WHERE " + queryConditions : "";
 
       // INNER JOIN means projects with no operation rows never appear.
       CFRDB.readerSelect(CFRDB.command(connection,
@@ -119,11 +119,11 @@ namespace CALTADEX.CALVORIX.SQL
           List<CALVORIXOperation> operations;
           CALVORIXProject project;
 
-          if (products.ContainsKey(pid))
+          if (projects.ContainsKey(pid))
           {
             // there are past transitions
             operations = ops[pid];
-            project = products[pid];
+            project = projects[pid];
           }
           else
           {
@@ -138,7 +138,7 @@ namespace CALTADEX.CALVORIX.SQL
               state = (CALVORIXProjectState)Enum.Parse(typeof(CALVORIXProjectState), read.GetString(10)),
             };
             ops.Add(pid, operations);
-            products.Add(pid, project);
+            projects.Add(pid, project);
           }
 
           operations.Add(new CALVORIXOperation
@@ -157,16 +157,16 @@ namespace CALTADEX.CALVORIX.SQL
 
       // Widens the bounds to whole days: after starts at 00:00:00, before ends at 23:59:59 of its
       // day.
-      DateTime DT_modifiedAfter = moringOf(q.modifiedAfter);
+      DateTime DT_modifiedAfter = morningOf(q.modifiedAfter);
       DateTime DT_modifiedBefore = midnightOf(q.modifiedBefore);
       // A period over 99999 days turns the cutoff off. Example: referenceTime 10 March 14:00 with
       // a 7-day period gives a cutoff of 3 March 00:00.
       DateTime DT_modifiedCutoffTime = q.modificationPeriod.TotalDays > 99999
         ? DateTime.MinValue
-        : moringOf(referenceTime - q.modificationPeriod);
+        : morningOf(referenceTime - q.modificationPeriod);
 
       // now trim list as needed, by range of:
-      return products.Keys.Select(p => new CALVORIXProjectLog(products[p], ops[p].ToArray()))
+      return projects.Keys.Select(p => new CALVORIXProjectLog(projects[p], ops[p].ToArray()))
         .Where(log =>
         {
           // Filtering is on the most recent operation only, not on any operation in the range.
@@ -194,7 +194,7 @@ namespace CALTADEX.CALVORIX.SQL
     /// as after the bound.
     /// </summary>
     private static DateTime midnightOf(DateTime t) => new DateTime(t.Year, t.Month, t.Day, 23, 59, 59);
-    private static DateTime moringOf(DateTime t) => new DateTime(t.Year, t.Month, t.Day, 0, 0, 0);
+    private static DateTime morningOf(DateTime t) => new DateTime(t.Year, t.Month, t.Day, 0, 0, 0);
 
     /// <summary>
     /// All transitions applied to project withg id = projectID, sorted by timestamp.
@@ -332,12 +332,12 @@ namespace CALTADEX.CALVORIX.SQL
       if (!userIsActive(connection, user))
         return new CALVORIXPasswordValidationResult { validated = false, reason = "inactive user" };
 
-      CALVORIXHashedPassword bd_pass = getPassword(connection, user);
-      if (CALVORIXCrypto.hashesMatch(password, bd_pass))
+      CALVORIXHashedPassword storedPassword = getPassword(connection, user);
+      if (CALVORIXCrypto.hashesMatch(password, storedPassword))
       {
         // check password expiry, "0" means never expire
         long expire_days = long.Parse(setupValue(connection, "password-expire-days"));
-        DateTime passToldSince = CFRDB.readerFirst(DateTime.MinValue,
+        DateTime passwordSetTime = CFRDB.readerFirst(DateTime.MinValue,
           CFRDB.command(connection,
             String.Format(@"SELECT passwordset FROM {0} WHERE name = @usr", DBInit.user),
             CFRDB.p("@usr", user)),
@@ -345,7 +345,7 @@ namespace CALTADEX.CALVORIX.SQL
 
         // Example: set 1 Jan with 90 days means it expires after 1 Apr. A value of 0 or less never
         // expires.
-        bool passExpired = (expire_days > 0) && ((passToldSince.AddDays(expire_days) < DateTime.Now));
+        bool passExpired = (expire_days > 0) && ((passwordSetTime.AddDays(expire_days) < DateTime.Now));
         return passExpired ? new CALVORIXPasswordValidationResult { validated = false, reason = "Password Expired" } : new CALVORIXPasswordValidationResult { validated = true, reason = "OK" };
       }
       else
@@ -360,8 +360,8 @@ namespace CALTADEX.CALVORIX.SQL
     /// </summary>
     public static CALVORIXPasswordValidationResult validatePasswordIgnoringExpiry(IDbConnection connection, string user, string password)
     {
-      CALVORIXHashedPassword bd_pass = getPassword(connection, user);
-      if (CALVORIXCrypto.hashesMatch(password, bd_pass))
+      CALVORIXHashedPassword storedPassword = getPassword(connection, user);
+      if (CALVORIXCrypto.hashesMatch(password, storedPassword))
         return new CALVORIXPasswordValidationResult { validated = true, reason = "OK" };
       else
         return new CALVORIXPasswordValidationResult { validated = false, reason = "Incorrect Password" };

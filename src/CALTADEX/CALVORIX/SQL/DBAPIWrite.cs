@@ -185,7 +185,7 @@ namespace CALTADEX.CALVORIX.SQL
     }
 
     // password related (write)
-    public static void setPassword(DBCommandQueue q, string user, CALVORIXHashedPassword op, string newPassword, DateTime timestamp)
+    public static void setPassword(DBCommandQueue q, string user, CALVORIXHashedPassword oldPassword, string newPassword, DateTime timestamp)
     {
       // no operation logged here as we don't want to the password to get leaked to the report log
       CALVORIXHashedPassword newHashPair = CALVORIXCrypto.hash(newPassword);
@@ -194,8 +194,8 @@ namespace CALTADEX.CALVORIX.SQL
       q.enqueue(
           String.Format(@"INSERT INTO {0} VALUES(@usr, @hsh, @slt, @stp)", DBInit.oldpasswords), // PARAM query
           CFRDB.p("@usr", user),
-          CFRDB.p("@hsh", Convert.ToBase64String(op.passwordHash)),
-          CFRDB.p("@slt", Convert.ToBase64String(op.salt)),
+          CFRDB.p("@hsh", Convert.ToBase64String(oldPassword.passwordHash)),
+          CFRDB.p("@slt", Convert.ToBase64String(oldPassword.salt)),
           CFRDB.p("@stp", timestamp.Ticks));
       // The password-set time is reset to the timestamp given, which restarts the expiry period.
       q.enqueue(

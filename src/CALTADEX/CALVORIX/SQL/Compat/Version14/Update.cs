@@ -31,17 +31,17 @@ namespace CALTADEX.CALVORIX.SQL.Compat.Version14
 			// CheckedOut.
 			bool removePair(CALVORIXOperationID undo, CALVORIXOperationID action)
 			{
-				int beforeUndo = trimmed.LastIndexOf(undo);
-				if (beforeUndo < 0)
+				int undoIndex = trimmed.LastIndexOf(undo);
+				if (undoIndex < 0)
 					return false;
 
-				int beforeAction = trimmed.LastIndexOf(action, beforeUndo);
+				int actionIndex = trimmed.LastIndexOf(action, undoIndex);
 
-				if (beforeAction < 0 || beforeAction > beforeUndo)
+				if (actionIndex < 0 || actionIndex > undoIndex)
 					throw new NotSupportedException("Broken history: found an undo that did not relate to an action");
 
-				trimmed.RemoveAt(beforeUndo);
-				trimmed.RemoveAt(beforeAction);
+				trimmed.RemoveAt(undoIndex);
+				trimmed.RemoveAt(actionIndex);
 				return true;
 			}
 			// Each pass removes one pair. The loop stops once no kind of pair is left.
