@@ -80,8 +80,7 @@ namespace CALTADEX.CALVORIX
     public static DBAPI directConnect(string file, string[] archiveVolumes)
     {
       IDbConnection conn = CFRDB.conn(connectionString(file));
-      var bapi = new DBAPI(new DBFSPayloads(Path.GetDirectoryName(file), archiveVolumes), conn);
-      return bapi;
+      return new DBAPI(new DBFSPayloads(Path.GetDirectoryName(file), archiveVolumes), conn);
     }
 
     /// <summary>
