@@ -11,7 +11,7 @@ namespace CALTADEX.CALVORIX.CLI
     /// <summary>
     /// Fills the store with n generated projects inside one open connection.
     /// </summary>
-    public static void doit(DBAPI calvorix, int n)
+    public static void generate(DBAPI calvorix, int n)
     {
       Random random = new Random();
       CFRDB.openRunClose(calvorix.connection, c =>
@@ -63,7 +63,7 @@ namespace CALTADEX.CALVORIX.CLI
       });
       
       var payloadHash = "$$$";
-      string bw(int i) => "Proj" + i;
+      string projectName(int i) => "Proj" + i;
       
       var rand = new Random();
       // The start date is n + 1 days back, so project i's day, startDate + i days, falls before
@@ -93,7 +93,7 @@ namespace CALTADEX.CALVORIX.CLI
 						{
 							createdTimestamp = timestamp(i, 1),
 							id = Guid.NewGuid().ToString(),
-							name = bw(i),
+							name = projectName(i),
 							notes = note,
 							state = CALVORIXProjectState.Active
 						};
@@ -114,9 +114,9 @@ namespace CALTADEX.CALVORIX.CLI
 						// rejected. From 0.8 up to 0.9 the checkout is cancelled instead. At 0.9
 						// or above the project has no operations. The hour offsets keep the events
 						// in order within each project's day.
-						double a = rand.NextDouble();
+						double draw = rand.NextDouble();
 
-						if (a < .9)
+						if (draw < .9)
 						{
 							DBAPIWrite.addOperation(q, new CALVORIXOperation
 							{
@@ -129,7 +129,7 @@ namespace CALTADEX.CALVORIX.CLI
 							});
 						}
 
-						if (a < .8)
+						if (draw < .8)
 						{
 							var checkinId = Guid.NewGuid().ToString();
 							DBAPIWrite.addPayload(q, new CALVORIXPayload
@@ -150,7 +150,7 @@ namespace CALTADEX.CALVORIX.CLI
 								projectID = p.id
 							});
 
-							if (a < .3)
+							if (draw < .3)
 							{
 								DBAPIWrite.addOperation(q, new CALVORIXOperation
 								{
@@ -162,7 +162,7 @@ namespace CALTADEX.CALVORIX.CLI
 									projectID = p.id
 								});
 
-								if (a < .1)
+								if (draw < .1)
 								{
 									DBAPIWrite.addOperation(q, new CALVORIXOperation
 									{
@@ -176,7 +176,7 @@ namespace CALTADEX.CALVORIX.CLI
 								}
 							}
 						}
-						else if (a < .9)
+						else if (draw < .9)
 						{
 							DBAPIWrite.addOperation(q, new CALVORIXOperation
 							{

@@ -10,7 +10,7 @@ namespace CALTADEX.CALVORIX.CLI
 {
     class Program
     {
-        static int Main(string[] a)
+        static int Main(string[] args)
         {
             // get version
             string version = System.IO.File.ReadAllText(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "app.ver")).Trim();
@@ -153,7 +153,7 @@ namespace CALTADEX.CALVORIX.CLI
         {
             // When /n is not given, 1000 items are generated.
             int n = args.intValue("n", 1000);
-            DebugData.doit(api, n);
+            DebugData.generate(api, n);
         }
 
         private static void commandImport(TLCommandLineParser args, DBAPI api)

@@ -203,14 +203,13 @@ namespace CALTADEX.CALVORIX.CLI.Import
         private static DBAPI.FileContent fileContent(String f, String name)
         {
             var cont = File.ReadAllBytes(f);
-            var fe = new DBAPI.FileContent
+            return new DBAPI.FileContent
             {
                 content = cont,
                 contentLength = cont.Length,
                 contentOffset = 0,
                 name = name
             };
-            return fe;
         }
 
         private static CALVORIXPayload makePayload(DBAPI db, String imageFile, String dataFile, DateTime timestamp, String user)
@@ -221,8 +220,8 @@ namespace CALTADEX.CALVORIX.CLI.Import
             if (dataFile != null)
             {
                 //annoyingly, the xml names are TAG_VersionX.1dxml for X > 0
-                var revisionExpMatch = revisionNameExp.Replace(Path.GetFileName(dataFile), "");
-                files.Add(fileContent(dataFile, revisionExpMatch));
+                var unversionedName = revisionNameExp.Replace(Path.GetFileName(dataFile), "");
+                files.Add(fileContent(dataFile, unversionedName));
             }
             var hash = db.writeFilesToPayload(payloadid, files);
             return new CALVORIXPayload
