@@ -20,7 +20,7 @@ namespace CALTADEX.CALVORIX.Service {
     }
 
     public class ServerAPI {
-        private DBAPI c { get; set; }
+        private DBAPI db { get; set; }
 
 
         readonly Dictionary<String, Func<HttpListenerContext, XElement, Task>> _responses ;
@@ -36,7 +36,7 @@ namespace CALTADEX.CALVORIX.Service {
         public static Func<string> version = () => "N/A";
 
         public ServerAPI(DBAPI db) {
-            this.c = db;
+            this.db = db;
             
             _responses = new Dictionary<string, Func<HttpListenerContext, XElement, Task>>() {
                 { "version", res_version },
@@ -72,11 +72,11 @@ namespace CALTADEX.CALVORIX.Service {
                 }
 
                 try {
-                    c.connection.Open();
+                    db.connection.Open();
                     await _responses[type](ctx, xml);
                 }
                 finally {
-                    CFRDB.SystemDataSqliteForceCloseFile(c.connection);
+                    CFRDB.SystemDataSqliteForceCloseFile(db.connection);
                 }
             }
         }
@@ -93,7 +93,7 @@ namespace CALTADEX.CALVORIX.Service {
 
 
         private async Task res_users(HttpListenerContext ctx, XElement a) {
-            await HttpXml.writeXML(ctx.Response, new XElement("users", DBAPIRead.users(c.connection).Select(CFRXML.user)));
+            await HttpXml.writeXML(ctx.Response, new XElement("users", DBAPIRead.users(db.connection).Select(CFRXML.user)));
         }
 
 
@@ -101,12 +101,12 @@ namespace CALTADEX.CALVORIX.Service {
             var machine = xml.Element("machine").Value;
             var winuser = xml.Element("winuser").Value;
             var cfruser = xml.Element("user").Value;
-            var user = DBAPIRead.user(c.connection, cfruser) ?? throw new System.ApplicationException("invalid user");
+            var user = DBAPIRead.user(db.connection, cfruser) ?? throw new System.ApplicationException("invalid user");
             var password = xml.Element("password").Value;
 
-            var result = await LogOnApi.validateUser(c, user, password);
+            var result = await LogOnApi.validateUser(db, user, password);
 
-            CFRDB.transaction(c.connection, q => {
+            CFRDB.transaction(db.connection, q => {
                 DBAPIWrite.recordLogEvent(q, new CALVORIXLogEvent {
                     machine = machine,
                     logaction = result.validated ? "LogIn": "LogInFail",
@@ -128,16 +128,16 @@ namespace CALTADEX.CALVORIX.Service {
             var impersonator1 = xml.Element("user1").Value;
             var impersonator2 = xml.Element("user2").Value;
 
-            var impersonatorUser1 = DBAPIRead.user(c.connection, impersonator1);
-            var impersonator2User = DBAPIRead.user(c.connection, impersonator2);
+            var impersonatorUser1 = DBAPIRead.user(db.connection, impersonator1);
+            var impersonator2User = DBAPIRead.user(db.connection, impersonator2);
 
-            var result  = await LogOnApi.validateUser(c, impersonatorUser1, xml.Element("password1").Value);
+            var result  = await LogOnApi.validateUser(db, impersonatorUser1, xml.Element("password1").Value);
             var result2 = impersonator1 == impersonator2
                 ? new CALVORIXPasswordValidationResult { validated = false, reason = "same user as user1" }
-                : await LogOnApi.validateUser(c, impersonator2User, xml.Element("password2").Value);
+                : await LogOnApi.validateUser(db, impersonator2User, xml.Element("password2").Value);
 
 
-            CFRDB.transaction(c.connection, q => {
+            CFRDB.transaction(db.connection, q => {
                 DBAPIWrite.recordLogEvent(q, new CALVORIXLogEvent {
                     machine = machine,
                     logaction = (result.validated && result2.validated) ? "EmergencyLogIn": "EmergencyLogInFail",
@@ -178,20 +178,20 @@ namespace CALTADEX.CALVORIX.Service {
 
             var stamp = DateTime.Now;
 
-            var user = DBAPIRead.user(c.connection, username);
+            var user = DBAPIRead.user(db.connection, username);
 
             try {
                 if (user.userType == CALVORIXUserType.Windows) throw new NotSupportedException("Cannot set password for windows user: " + username);
 
-                var result = DBAPIRead.validatePasswordIgnoringExpiry(c.connection, user.name, oldpass); // <- this both validates oldpass and ensures resetting password allowed    
+                var result = DBAPIRead.validatePasswordIgnoringExpiry(db.connection, user.name, oldpass); // <- this both validates oldpass and ensures resetting password allowed    
 
                 if (!result.validated) throw new NotSupportedException("Failed to verify existing password: " + result.reason);
 
-                var testresult = DBAPIRead.testPassword(c.connection, user, newpass);
+                var testresult = DBAPIRead.testPassword(db.connection, user, newpass);
                 if (testresult != null) throw new NotSupportedException(testresult);
             }
             catch(Exception ex) {
-                CFRDB.transaction(c.connection, q => DBAPIWrite.recordLogEvent(q, requestLog(xml, log => {
+                CFRDB.transaction(db.connection, q => DBAPIWrite.recordLogEvent(q, requestLog(xml, log => {
                     log.logaction = "SetPasswordFail";
                     log.logcontent = ex.Message;
                     log.timestamp = stamp;
@@ -201,9 +201,9 @@ namespace CALTADEX.CALVORIX.Service {
                 throw;
             }
 
-            var salt = DBAPIRead.getPassword(c.connection, user.name);
+            var salt = DBAPIRead.getPassword(db.connection, user.name);
 
-            CFRDB.transaction(c.connection, q => {
+            CFRDB.transaction(db.connection, q => {
                 DBAPIWrite.setPassword(q, user.name, salt, newpass, stamp);
 
                 DBAPIWrite.recordLogEvent(q, requestLog(xml, log => {
@@ -219,7 +219,7 @@ namespace CALTADEX.CALVORIX.Service {
 
         private async Task res_projectLog(HttpListenerContext ctx, XElement xml) {
             var query = CFRXML.projectQuery(xml.Element("projectQuery"));
-            var projects = DBAPIRead.projectLog(c.connection, query, DateTime.Now);
+            var projects = DBAPIRead.projectLog(db.connection, query, DateTime.Now);
 
             await ctx.Response.writeXML(new XElement("projects", projects.Select(CFRXML.projectLog)));
         }
@@ -227,13 +227,13 @@ namespace CALTADEX.CALVORIX.Service {
         private async Task res_payload(HttpListenerContext ctx, XElement xml) {
             var payloadIDFieldID = xml.Element("payloadID").Value;
 
-            await ctx.Response.writeXML(CFRXML.payload(DBAPIRead.payload(c.connection, payloadIDFieldID)));
+            await ctx.Response.writeXML(CFRXML.payload(DBAPIRead.payload(db.connection, payloadIDFieldID)));
         }
 
         private void throwOnBadPayloadHash(string payloadID) {
             if (payloadID?.Length > 0) {
-                var details  = DBAPIRead.payload(c.connection, payloadID);
-                var actual = c.secureFolder.hash(payloadID);
+                var details  = DBAPIRead.payload(db.connection, payloadID);
+                var actual = db.secureFolder.hash(payloadID);
 
                 if (details.hash != actual) throw new ApplicationException($"Tampering Detected. Payload has been modified.\r\nPayload ID: {payloadID}.");
             }
@@ -244,8 +244,8 @@ namespace CALTADEX.CALVORIX.Service {
             
             throwOnBadPayloadHash(payloadID);
 
-            var len = c.secureFolder.payloadLength(payloadID);
-            using (var stream = c.secureFolder.readPayload(payloadID)) {
+            var len = db.secureFolder.payloadLength(payloadID);
+            using (var stream = db.secureFolder.readPayload(payloadID)) {
                 ctx.Response.ContentType = "application/octet-stream";
                 ctx.Response.AddHeader("Content-Disposition", "attachment; filename=" + payloadID + ".zip");
                 await StreamExtensions.pipeFileToOutputStream(stream, len, ctx.Response);
@@ -258,11 +258,11 @@ namespace CALTADEX.CALVORIX.Service {
         
         private async Task res_project(HttpListenerContext ctx, XElement xml) {
             var projectID = xml.Element("projectID").Value;
-            await ctx.Response.writeXML(CFRXML.project(DBAPIRead.project(c.connection, projectID)));
+            await ctx.Response.writeXML(CFRXML.project(DBAPIRead.project(db.connection, projectID)));
         }
         private async Task res_projectExists(HttpListenerContext ctx, XElement xml) {
             var projectName = xml.Element("projectName").Value;
-            await ctx.Response.writeXML(new XElement("exists", DBAPIRead.projectExists(c.connection, projectName)));
+            await ctx.Response.writeXML(new XElement("exists", DBAPIRead.projectExists(db.connection, projectName)));
         }
 
         // helper
@@ -283,7 +283,7 @@ namespace CALTADEX.CALVORIX.Service {
         private async Task res_createProject(HttpListenerContext ctx, XElement xml) {
             var cfruser = xml.Element("user").Value;
 
-            var user = DBAPIRead.user(c.connection, cfruser);
+            var user = DBAPIRead.user(db.connection, cfruser);
 
             testPermission(user, CALVORIXPermissions.AddProject);
 
@@ -292,10 +292,10 @@ namespace CALTADEX.CALVORIX.Service {
             var notes = xml.Element("notes")?.Value ?? "";
 
 
-            if (DBAPIRead.projectExists(c.connection, name)) throw new NotSupportedException($"Project named '{name}' already exists");
+            if (DBAPIRead.projectExists(db.connection, name)) throw new NotSupportedException($"Project named '{name}' already exists");
 
             // check whether QC is required
-            var endstate = Boolean.Parse(DBAPIRead.setupValue(c.connection, "require-qc") ?? "False") ? CALVORIXProjectState.AwaitingQC : CALVORIXProjectState.Active;
+            var endstate = Boolean.Parse(DBAPIRead.setupValue(db.connection, "require-qc") ?? "False") ? CALVORIXProjectState.AwaitingQC : CALVORIXProjectState.Active;
 
             var proj = new CALVORIXProject {
                 createdTimestamp = DateTime.Now,
@@ -305,7 +305,7 @@ namespace CALTADEX.CALVORIX.Service {
                 state = endstate
             };
 
-            CFRDB.transaction(c.connection, q => DBAPIWrite.addProject(q, payload, user.name, proj));
+            CFRDB.transaction(db.connection, q => DBAPIWrite.addProject(q, payload, user.name, proj));
 
             await ctx.Response.writeXML(CFRXML.project(proj));
         }
@@ -318,21 +318,21 @@ namespace CALTADEX.CALVORIX.Service {
                 var emergencyStandin2 = xml.Element("emergencyStandinUser2").Value;
                 if (emergencyStandin1 == emergencyStandin2) throw new NotSupportedException("Emergency validation failed: the two stand-ins must be different users");
 
-                var emergencyUser1 = DBAPIRead.user(c.connection, emergencyStandin1);
-                var emergencyUser2 = DBAPIRead.user(c.connection, emergencyStandin2);
+                var emergencyUser1 = DBAPIRead.user(db.connection, emergencyStandin1);
+                var emergencyUser2 = DBAPIRead.user(db.connection, emergencyStandin2);
 
                 var emergencyPass1 = xml.Element("emergencyStandinPwd1").Value;
                 var emergencyPass2 = xml.Element("emergencyStandinPwd2").Value;
 
-                var validation1 = await LogOnApi.validateUser(c, emergencyUser1, emergencyPass1);
-                var validation2 = await LogOnApi.validateUser(c, emergencyUser2, emergencyPass2);
+                var validation1 = await LogOnApi.validateUser(db, emergencyUser1, emergencyPass1);
+                var validation2 = await LogOnApi.validateUser(db, emergencyUser2, emergencyPass2);
 
                 if (!validation1.validated || !validation2.validated) {
                     throw new NotSupportedException($"Emergency validation failed:\r\n{emergencyStandin1}: {validation1.reason ?? "OK"}\r\n{emergencyStandin2}: {validation2.reason ?? "OK"}");
                 }
             }
             else {
-                var validation = await LogOnApi.validateUser(c, user, password);
+                var validation = await LogOnApi.validateUser(db, user, password);
                 if (!validation.validated) throw new NotSupportedException("Validation Failed. " + validation.reason);
             }
         }
@@ -342,17 +342,17 @@ namespace CALTADEX.CALVORIX.Service {
         private async Task res_transition(HttpListenerContext ctx, XElement xml) {
             var ev = (CALVORIXProjectEvent) Enum.Parse(typeof(CALVORIXProjectEvent), xml.Element("event").Value);
 
-            var user = DBAPIRead.user(c.connection, xml.Element("user").Value);
+            var user = DBAPIRead.user(db.connection, xml.Element("user").Value);
 
             var notes = (xml.Element("notes")?.Value ?? "").Trim();          
-            var notesAreMandatory = Boolean.Parse(DBAPIRead.setupValue(c.connection, "mandatory-approve-comment") ?? "False") || ev == CALVORIXProjectEvent.AdminReset;
+            var notesAreMandatory = Boolean.Parse(DBAPIRead.setupValue(db.connection, "mandatory-approve-comment") ?? "False") || ev == CALVORIXProjectEvent.AdminReset;
 
             var projectID = xml.Element("projectid").Value;
             var payloadID = xml.Element("payloadid").Value;
 
 
-            var project = DBAPIRead.project(c.connection, projectID);
-            var log = DBAPIRead.projectLog(c.connection, projectID);
+            var project = DBAPIRead.project(db.connection, projectID);
+            var log = DBAPIRead.projectLog(db.connection, projectID);
 
             if (ev == CALVORIXProjectEvent.AdminReset) { 
                 // copy payloadID 
@@ -420,7 +420,7 @@ namespace CALTADEX.CALVORIX.Service {
             foreach (var test in log.Select(x => x.payloadID).Distinct()) 
                 throwOnBadPayloadHash(test);
 
-            CFRDB.transaction(c.connection, q => {
+            CFRDB.transaction(db.connection, q => {
                 DBAPIWrite.transition(q, projectID, payloadID, user.name, DateTime.Now, notes, trans.@event, trans.after);
             });
 
