@@ -85,14 +85,14 @@ namespace CALTADEX.CALVORIX.Service {
 
 
 
-        private Task res_version(HttpListenerContext ctx, XElement a) {
+        private Task res_version(HttpListenerContext ctx, XElement xml) {
             return HttpXml.writeXML(ctx.Response, new XElement("CALVORIXServer",
                 new XAttribute("appver", version()),
                 new XAttribute("schema", 3)));
         }
 
 
-        private async Task res_users(HttpListenerContext ctx, XElement a) {
+        private async Task res_users(HttpListenerContext ctx, XElement xml) {
             await HttpXml.writeXML(ctx.Response, new XElement("users", DBAPIRead.users(db.connection).Select(CFRXML.user)));
         }
 
@@ -128,10 +128,10 @@ namespace CALTADEX.CALVORIX.Service {
             var impersonator1 = xml.Element("user1").Value;
             var impersonator2 = xml.Element("user2").Value;
 
-            var impersonatorUser1 = DBAPIRead.user(db.connection, impersonator1);
+            var impersonator1User = DBAPIRead.user(db.connection, impersonator1);
             var impersonator2User = DBAPIRead.user(db.connection, impersonator2);
 
-            var result  = await LogOnApi.validateUser(db, impersonatorUser1, xml.Element("password1").Value);
+            var result  = await LogOnApi.validateUser(db, impersonator1User, xml.Element("password1").Value);
             var result2 = impersonator1 == impersonator2
                 ? new CALVORIXPasswordValidationResult { validated = false, reason = "same user as user1" }
                 : await LogOnApi.validateUser(db, impersonator2User, xml.Element("password2").Value);
@@ -201,10 +201,10 @@ namespace CALTADEX.CALVORIX.Service {
                 throw;
             }
 
-            var salt = DBAPIRead.getPassword(db.connection, user.name);
+            var oldHash = DBAPIRead.getPassword(db.connection, user.name);
 
             CFRDB.transaction(db.connection, q => {
-                DBAPIWrite.setPassword(q, user.name, salt, newpass, stamp);
+                DBAPIWrite.setPassword(q, user.name, oldHash, newpass, stamp);
 
                 DBAPIWrite.recordLogEvent(q, requestLog(xml, log => {
                     log.logaction = "SetPassword";
@@ -225,9 +225,9 @@ namespace CALTADEX.CALVORIX.Service {
         }
 
         private async Task res_payload(HttpListenerContext ctx, XElement xml) {
-            var payloadIDFieldID = xml.Element("payloadID").Value;
+            var payloadID = xml.Element("payloadID").Value;
 
-            await ctx.Response.writeXML(CFRXML.payload(DBAPIRead.payload(db.connection, payloadIDFieldID)));
+            await ctx.Response.writeXML(CFRXML.payload(DBAPIRead.payload(db.connection, payloadID)));
         }
 
         private void throwOnBadPayloadHash(string payloadID) {
@@ -417,8 +417,8 @@ namespace CALTADEX.CALVORIX.Service {
             }
 
             // watch for tampering
-            foreach (var test in log.Select(x => x.payloadID).Distinct()) 
-                throwOnBadPayloadHash(test);
+            foreach (var loggedPayloadID in log.Select(x => x.payloadID).Distinct()) 
+                throwOnBadPayloadHash(loggedPayloadID);
 
             CFRDB.transaction(db.connection, q => {
                 DBAPIWrite.transition(q, projectID, payloadID, user.name, DateTime.Now, notes, trans.@event, trans.after);

@@ -98,9 +98,9 @@ namespace CALTADEX.CALVORIX.Service {
             return parts;
         }
 
-        static int[] findLocations(byte[] bytes, int start, int end, byte[] x) {
+        static int[] findLocations(byte[] bytes, int start, int end, byte[] pattern) {
             bool compare(long pos) {
-                for (int i = 0; i < x.Length; ++i) if (i + pos >= bytes.Length || bytes[i + pos] != x[i]) return false;
+                for (int i = 0; i < pattern.Length; ++i) if (i + pos >= bytes.Length || bytes[i + pos] != pattern[i]) return false;
                 return true;
             }
 
@@ -111,7 +111,7 @@ namespace CALTADEX.CALVORIX.Service {
             while (bodyOffset < end) {
                 if (compare(bodyOffset)) {
                     found.Add(bodyOffset);
-                    bodyOffset += x.Length;
+                    bodyOffset += pattern.Length;
                 } else bodyOffset += 1;
             }
 
