@@ -107,7 +107,7 @@ namespace CALTADEX.CALVORIX.Service
 
                         // Run until termination is requested on the console,
                         // implemented by the code above
-                        while (server.logic.IsListening && !interrupt) Thread.Sleep(500);
+                        while (server.listener.IsListening && !interrupt) Thread.Sleep(500);
                     }
                 }
             }

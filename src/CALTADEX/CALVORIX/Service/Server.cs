@@ -15,12 +15,12 @@ namespace CALTADEX.CALVORIX.Service {
         readonly DBAPI db;
         readonly ServerAPI api;
 
-        public HttpListener logic { get; private set; }
+        public HttpListener listener { get; private set; }
 
         public Server(DBAPI db) {
             this.db = db;
             api = new ServerAPI(db);
-            logic = new HttpListener();
+            listener = new HttpListener();
         }
 
         // a null port leaves that protocol off; without remote only this machine is served (on Windows through
@@ -28,21 +28,21 @@ namespace CALTADEX.CALVORIX.Service {
         public void start(bool remote, int? httpPort, int? httpsPort) {
             var local = OperatingSystem.IsWindows() ? new[] { "localhost" } : new[] { "127.0.0.1", "localhost" };
             foreach (var host in remote ? new[] { "+" } : local) {
-                if (httpPort != null) logic.Prefixes.Add($"http://{host}:{httpPort}/");
-                if (httpsPort != null) logic.Prefixes.Add($"https://{host}:{httpsPort}/");
+                if (httpPort != null) listener.Prefixes.Add($"http://{host}:{httpPort}/");
+                if (httpsPort != null) listener.Prefixes.Add($"https://{host}:{httpsPort}/");
             }
-            logic.Start();
+            listener.Start();
         }
 
         // returns at once, serving in the background until stop
         public void listen(Action<string> log) {
-            foreach (var prefix in logic.Prefixes) log("listening on " + prefix);
+            foreach (var prefix in listener.Prefixes) log("listening on " + prefix);
 
             Task.Run(async () => {
-                while (logic.IsListening) {
+                while (listener.IsListening) {
                     HttpListenerContext ctx;
                     try {
-                        ctx = await logic.GetContextAsync();
+                        ctx = await listener.GetContextAsync();
                     }
                     catch (Exception) {
                         break; // stopped
@@ -53,7 +53,7 @@ namespace CALTADEX.CALVORIX.Service {
         }
 
         public void stop() {
-            logic.Stop();
+            listener.Stop();
         }
 
         async Task handle(HttpListenerContext ctx, Action<string> log) {
