@@ -88,7 +88,7 @@ namespace CALTADEX.CALVORIX.Service {
         private Task res_version(HttpListenerContext ctx, XElement xml) {
             return HttpXml.writeXML(ctx.Response, new XElement("CALVORIXServer",
                 new XAttribute("appver", version()),
-                new XAttribute("schema", 3)));
+                new XAttribute("schema", SCHEMA_VERSION.N)));
         }
 
 
