@@ -36,21 +36,21 @@ namespace CALTADEX.ImageKit.TiffOut
         {
             var pixelBytes = m.pixels.Length * m.BytesPerPixel;
             var entries = new Dictionary<int, Entry>();
-            entries[262] = words(262, 1); // BlackIsZero, unless the tags say otherwise
+            entries[(int)TagID.PhotometricInterpretation] = words((int)TagID.PhotometricInterpretation, 1); // BlackIsZero, unless the tags say otherwise
             foreach (var t in tags)
             {
                 var e = entry(t.Key, t.Value);
                 if (e.HasValue && !isLayoutTag(t.Key))
                     entries[t.Key] = e.Value;
             }
-            entries[256] = longs(256, (uint)m.Width);
-            entries[257] = longs(257, (uint)m.Height);
-            entries[258] = words(258, (ushort)(8 * m.BytesPerPixel));
-            entries[259] = words(259, 1);
-            entries[273] = longs(273, 8);
-            entries[277] = words(277, 1);
-            entries[278] = longs(278, (uint)m.Height);
-            entries[279] = longs(279, (uint)pixelBytes);
+            entries[(int)TagID.ImageWidth] = longs((int)TagID.ImageWidth, (uint)m.Width);
+            entries[(int)TagID.ImageLength] = longs((int)TagID.ImageLength, (uint)m.Height);
+            entries[(int)TagID.BitsPerSample] = words((int)TagID.BitsPerSample, (ushort)(8 * m.BytesPerPixel));
+            entries[(int)TagID.Compression] = words((int)TagID.Compression, 1);
+            entries[(int)TagID.StripOffsets] = longs((int)TagID.StripOffsets, 8);
+            entries[(int)TagID.SamplesPerPixel] = words((int)TagID.SamplesPerPixel, 1);
+            entries[(int)TagID.RowsPerStrip] = longs((int)TagID.RowsPerStrip, (uint)m.Height);
+            entries[(int)TagID.StripByteCounts] = longs((int)TagID.StripByteCounts, (uint)pixelBytes);
             var sorted = entries.Values.OrderBy(e => e.id).ToArray();
 
             var s = new MemoryStream();
@@ -101,7 +101,7 @@ namespace CALTADEX.ImageKit.TiffOut
             {
                 // XMP as UNDEFINED: the reader gives only that one's bytes (a BYTE one comes parsed, and is left out)
                 case byte[] b:
-                    return new Entry { id = id, type = id == 700 ? TiffType.undefine : TiffType.@byte, count = b.Length, data = b };
+                    return new Entry { id = id, type = id == (int)TagID.XMP ? TiffType.undefine : TiffType.@byte, count = b.Length, data = b };
                 case string str:
                     var a = Encoding.ASCII.GetBytes(str.EndsWith("\0") ? str : str + "\0");
                     return new Entry { id = id, type = TiffType.ascii, count = a.Length, data = a };
