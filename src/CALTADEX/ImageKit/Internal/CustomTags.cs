@@ -18,8 +18,8 @@ namespace CALTADEX.ImageKit.Internal
 
         /// <summary>
         /// The image editor's LabScan-style calibration, as the XML of LabScanCalibration's files;
-        /// Tags holds it as an ICalibrateLikeLabScan. The tree gives this tag no number: 65000 is the
-        /// first of the numbers TIFF 6.0 leaves free for private use (65000-65535).
+        /// Tags holds it as an ICalibrateLikeLabScan. 65000 is the first of the numbers TIFF 6.0
+        /// leaves free for private use (65000-65535).
         /// </summary>
         public const int LabScanCalibrationInformation = 65000;
     }
