@@ -20,7 +20,7 @@ namespace Deprecated
 	var ctot = 0L;
             // Threshold at 99.5% of pixels; with 10000 pixels hi becomes the first bin where the
             // running count passes 9950.
-            var i = h.PixelsRecorded * 0.995;
+            var threshold = h.PixelsRecorded * 0.995;
             for (var hi = 0; hi < h.Size; hi++)
             {
                 ctot += h.GetCountForIndex(hi);
@@ -30,7 +30,7 @@ namespace Deprecated
                     v.lo=(int)( hi * 0.9);
                 }
 
-                if (ctot > i)
+                if (ctot > threshold)
                 {
                     v.hi=hi;
                     break;
