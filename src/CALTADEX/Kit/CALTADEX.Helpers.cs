@@ -89,7 +89,6 @@ namespace CALTADEX.Kit
 
 		public void AddRange( IEnumerable<T> items )
 		{
-			int index = _list.Count;
 			_list.AddRange( items );
 			// WPF views take one item to an Add event, so several come as a Reset.
 			emit( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Reset ) );
