@@ -9,7 +9,7 @@ public static class Geometry {
 		for (int i = 0; i < n; ++i)
 			if (((V[i].y <= y) && (V[i+1].y > y)) || ((V[i].y > y) && (V[i+1].y  <= y))) {
 				// Only edges straddling y reach here, so the division never has equal y values.
-				double vt = (double)(y - V[i].y) / (V[i+1].y - V[i].y);
+				double vt = (y - V[i].y) / (V[i+1].y - V[i].y);
 				if (x < V[i].x + vt * (V[i+1].x - V[i].x))
 					++cn;
 				}

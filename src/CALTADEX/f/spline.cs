@@ -33,11 +33,10 @@ public static class Spline {
 				y0 = (int)Math.Round(splinePoints[0].y),
 				y1 = (int)Math.Round(splinePoints[n].y),
 				dx = x1 - x0, dy = y1 - y0,
-				steep = Math.Abs(dx) > Math.Abs(dy) ? 1 : 0,
-				l = Math.Abs(steep == 1 ? dx : dy);
-			var nd = vec2.normalise(new vec2(dy, dx));
-			double sx = steep == 1 ? Math.Sign(dx) : (double)dx/dy;
-			double sy = steep == 1 ? (double)dy/dx : Math.Sign(dy);
+				shallow = Math.Abs(dx) > Math.Abs(dy) ? 1 : 0,
+				l = Math.Abs(shallow == 1 ? dx : dy);
+			double sx = shallow == 1 ? Math.Sign(dx) : (double)dx/dy;
+			double sy = shallow == 1 ? (double)dy/dx : Math.Sign(dy);
 			// l samples from the start, so the last endpoint itself is not included.
 			vec2[] rs = new vec2[l];
 
