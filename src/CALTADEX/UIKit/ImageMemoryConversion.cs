@@ -50,7 +50,7 @@ namespace CALTADEX.UIKit
 
                 var mapper = FalseColorMapper.mapFromDisplaySettings(display);
 
-                var hi = components[comp].range.hi; var lo = components[comp].range.lo; ;
+                var hi = components[comp].range.hi; var lo = components[comp].range.lo;
 
                 for (int y = 0; y < outh; y++)
                 {
@@ -82,7 +82,7 @@ namespace CALTADEX.UIKit
         }
         public static Bitmap bitmap(IEnumerable<imageComponent_t> imageComponents)
         {
-            var ow = imageComponents.Max(x => x.imageMemory.Width); var oh = imageComponents.Max(x => x.imageMemory.Height); ;
+            var ow = imageComponents.Max(x => x.imageMemory.Width); var oh = imageComponents.Max(x => x.imageMemory.Height);
             return bitmap(ow, oh, imageComponents);
         }
         public static Bitmap bitmap(ImageMemory mem)
@@ -98,20 +98,20 @@ namespace CALTADEX.UIKit
         public static Bitmap bitmap(int outw, int outh, IEnumerable<imageComponent_t> imageComponents)
         {
 
-            var o3 = bitmapRender(outw, outh, imageComponents);
+            var render = bitmapRender(outw, outh, imageComponents);
 
             try
             {
                 // GDI+ 24bpp stores bytes as B,G,R while the render writes R,G,B, so red and blue
                 // are swapped first.
-                for (int k = 0; k < o3.rgb_bytes.Length; k += 3)
-                    (o3.rgb_bytes[k], o3.rgb_bytes[k + 2]) = (o3.rgb_bytes[k + 2], o3.rgb_bytes[k]);
+                for (int k = 0; k < render.rgb_bytes.Length; k += 3)
+                    (render.rgb_bytes[k], render.rgb_bytes[k + 2]) = (render.rgb_bytes[k + 2], render.rgb_bytes[k]);
                 Bitmap BitmapOut = new Bitmap(outw, outh, PixelFormat.Format24bppRgb);
                 BitmapData bmpData = BitmapOut.LockBits(new Rectangle(0, 0, outw, outh), ImageLockMode.WriteOnly, BitmapOut.PixelFormat);
                 // Copies row by row: GDI+ pads 24bpp rows to 4 bytes, so the stride can exceed
                 // outw*3.
                 for (int y = 0; y < outh; y++)
-                    System.Runtime.InteropServices.Marshal.Copy(o3.rgb_bytes, y * outw * 3, bmpData.Scan0 + y * bmpData.Stride, outw * 3);
+                    System.Runtime.InteropServices.Marshal.Copy(render.rgb_bytes, y * outw * 3, bmpData.Scan0 + y * bmpData.Stride, outw * 3);
                 BitmapOut.UnlockBits(bmpData); //unlock the bits.
 
                 return BitmapOut;
@@ -191,7 +191,7 @@ namespace CALTADEX.UIKit
             var myEncoder = System.Drawing.Imaging.Encoder.Quality;
 
             EncoderParameters myEncoderParameters =
-                    new EncoderParameters(1) { Param = new EncoderParameter[] { new EncoderParameter(myEncoder, (long)quality) } };
+                    new EncoderParameters(1) { Param = new EncoderParameter[] { new EncoderParameter(myEncoder, quality) } };
 
             bmp.Save(destStream, jpegCodec, myEncoderParameters);
         }
