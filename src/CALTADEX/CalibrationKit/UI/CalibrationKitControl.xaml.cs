@@ -177,7 +177,7 @@ namespace CALTADEX.CalibrationKit.UI
                     var image = state.wedgeImage;
                     // The lookup table is built only once an application exists; without one, the
                     // readout shows just the raw sample.
-                    var thumb = state.wedgeApplication != null ? CalUIMemo.lookupTable(state) : null;
+                    var lut = state.wedgeApplication != null ? CalUIMemo.lookupTable(state) : null;
                     var d = e.GetPosition(imageControl);
                     // Clamping to 0..Width-1 keeps a captured drag that leaves the control from
                     // producing coordinates outside the image. For example, X = -5 becomes 0, and
@@ -186,17 +186,17 @@ namespace CALTADEX.CalibrationKit.UI
                     d.Y = Math.Max(0, Math.Min(image.Height - 1, d.Y));
                     if (imageControl.IsMouseCaptured)
                     {
-                        var newRect = new WedgeApplication
+                        var newApplication = new WedgeApplication
                         {
                             a = new Vec2 { x = (int)mouseDown.X, y = (int)mouseDown.Y },
                             b = new Vec2 { x = (int)d.X, y = (int)d.Y }
                         };
-                        store.dispatch(CalAction.setWedgeApplication(newRect));
+                        store.dispatch(CalAction.setWedgeApplication(newApplication));
                     }
-                    if (thumb == null)
+                    if (lut == null)
                         _mouseSampleDisplay.Text = $"{image.GetPixelValueS((int)d.X, (int)d.Y)}";
                     else
-                        _mouseSampleDisplay.Text = $"{image.GetPixelValueS((int)d.X, (int)d.Y)} : {thumb.table[image.GetPixelValueS((int)d.X, (int)d.Y)]:0.000}";
+                        _mouseSampleDisplay.Text = $"{image.GetPixelValueS((int)d.X, (int)d.Y)} : {lut.table[image.GetPixelValueS((int)d.X, (int)d.Y)]:0.000}";
                     _mouseSampleDisplayCoords.Text = $"x:{(int)d.X}, y:{(int)d.Y}";
                 };
                 imageControl.MouseLeftButtonUp += (_, ___) => {
