@@ -162,9 +162,9 @@ namespace CALTADEX.Kit
         {
             // Only string indexes are applied. With several indexes, each one is set to the same
             // value.
-            foreach (var tmp in indexes)
-                if (tmp is String)
-                    set((String)tmp, value);
+            foreach (var index in indexes)
+                if (index is String)
+                    set((String)index, value);
 
             return true;
         }
@@ -175,13 +175,13 @@ namespace CALTADEX.Kit
         public bool contains<T>(String key) { return _goddamnItems.ContainsKey(key) && _goddamnItems[key] is T; }
 
         // allocates empty subobjects, if they're missing. if they're present, but not a TLDict, returns null.
-        public TLDict sub(String v)
+        public TLDict sub(String key)
         {
             // A missing key is created and notifications are raised. An existing non-TLDict value
             // gives null and is left unchanged.
-            if (!ContainsKey(v))
-                this[v] = new TLDict();
-            return this[v] as TLDict;
+            if (!ContainsKey(key))
+                this[key] = new TLDict();
+            return this[key] as TLDict;
         }
 
         // makes a new T and applies the matching values of this dict to its public settable properties.
