@@ -69,7 +69,7 @@ namespace CALTADEX.CalibrationKit.UI
         public static CalAction setWedge(int index, StepWedge wedge) => new CalAction(nameof(setWedge), state =>
         {
             // Checked by reference before the replace, so the active wedge follows its edit.
-            if ((object)state.activeWedge == state.wedges[index])
+            if (state.activeWedge == state.wedges[index])
                 state.activeWedge = wedge;
             state.wedges = state.wedges.SetItem(index, wedge);
             return state;
