@@ -10,8 +10,7 @@ namespace CALTADEX.ImageLib.FUJI
     {
         internal Fuji(FujiHeader header, object imagedata)
         {
-            IPage[] h = new FujiHeader[] { header };
-            page = h;
+            page = new FujiHeader[] { header };
             this.imagedata = imagedata;
             cyverification = MimeraHash.Verification.NotApplicable; //The file should not have the tag Mimera hash at all
         }

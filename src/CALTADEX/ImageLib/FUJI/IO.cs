@@ -12,13 +12,13 @@ namespace CALTADEX.ImageLib.FUJI
     {
         public static async Task<IImage> readSet(string path)
         {
-            var basename = System.IO.Path.GetDirectoryName(path);
+            var directory = System.IO.Path.GetDirectoryName(path);
             using var r = new StreamReader(path);
-            var firstLine = await r.ReadLineAsync();
+            var line = await r.ReadLineAsync();
             var imgs = new List<IImage>();
-            while (firstLine!=null)
+            while (line!=null)
             {
-                var imgPath = Path.Combine(basename, $"{firstLine}.img");
+                var imgPath = Path.Combine(directory, $"{line}.img");
                 if (System.IO.File.Exists(imgPath))
                 {
                     var img = await read(imgPath);
@@ -26,7 +26,7 @@ namespace CALTADEX.ImageLib.FUJI
                     imgs.Add(img);
                 }
                 
-                firstLine = await r.ReadLineAsync();
+                line = await r.ReadLineAsync();
             }
             return new Compond(imgs.ToArray());
         }
@@ -57,10 +57,9 @@ namespace CALTADEX.ImageLib.FUJI
                     }
                     else
                     {
-                        var len = pixelCount;
-                        var image = new ushort[len];
+                        var image = new ushort[pixelCount];
                         
-                        var buffer = new byte[len * 2];
+                        var buffer = new byte[pixelCount * 2];
                         await imageStream.ReadAsync(buffer, 0, buffer.Length);
 
                         for (var i = 0; i < image.Length; i++)

@@ -17,7 +17,7 @@ namespace CALTADEX.ImageLib.STDIMG
         internal StandardImage(string n, uint w, uint h, byte[] img) { cyverification = MimeraHash.Verification.NotApplicable; //The file should not have the tag Mimera hash at all
             image = img;
 
-            IPage[] p = new SPage[] {
+            page = new SPage[] {
                 new SPage() {
                     name = n,
                     bitsPerSample = 8,
@@ -27,8 +27,6 @@ namespace CALTADEX.ImageLib.STDIMG
                     width = w,
                 }
             };
-
-            page = p;
         }
 
         byte[] image { get; set; }
