@@ -16,7 +16,7 @@ namespace CALTADEX.ImageLib.Mimera {
                 return Verification.NotApplicable;
             var tiff = img as StreamingTiff;
             var p = tiff.page[0] as TiffPage;
-            var h = p.tags.FirstOrDefault(t => t.id == 65280u);
+            var h = p.tags.FirstOrDefault(t => t.id == (uint)TagID.MimeraHash);
             if (h == null)
                 return Verification.NotApplicable;
             var key = Encoding.ASCII.GetBytes("HMAC_KEY_PLACEHOLDER");

@@ -154,9 +154,9 @@ namespace CALTADEX.ImageLib.TIFF {
                 throw new TiffReadException("Tag data inconsistency - unexpected data length");
             switch (t.type) {
                 case TiffType.@byte:
-                    if (t.id == 700)
+                    if (t.id == (uint)XMP)
                         return parseXML(bytes);
-                    if (t.id > 40090 && t.id < 40096)
+                    if (t.id >= (uint)XPTitle && t.id <= (uint)XPSubject)
                         return parseUCS2(bytes);
                     return bytes;
                 case TiffType.ascii:
@@ -218,7 +218,7 @@ namespace CALTADEX.ImageLib.TIFF {
                     throw new TiffReadException("Tag data inconsistency - unexpected data length");
                 // This tag id is read from its offset all the way to end of file, whatever its
                 // count says.
-                if (pt.id == 36864) {
+                if (pt.id == (uint)ExifVersion) {
                     var position = byteOrder.ToUInt32(pt.offset, 0);
                     if (position > stream.Length)
                         throw new TiffReadException("Tag data inconsistency - unexpected data length");
