@@ -35,7 +35,7 @@ namespace CALTADEX.ImageLib.TIFF {
                     throw new TiffReadException("IncompleteHeader");
                 // "MM" (77) marks big-endian order; any other first byte is treated as
                 // little-endian "II" without further checking.
-                IByteConversion byteOrder = header[0] != 77 ? (IByteConversion)new IntelValues() : new MotorolaValues();
+                IByteConversion byteOrder = header[0] != 77 ? new IntelValues() : new MotorolaValues();
                 validateTiffVersion(byteOrder.ToUInt16(header, 2));
                 // The first directory offset sits at byte 4; an offset of zero means there are no
                 // pages.

@@ -217,7 +217,7 @@ namespace CALTADEX.ImageLib.TIFF {
             // At or above the maximum level, 1/maxGrayLevel is used in place of zero to keep the
             // logarithm finite.
             var od = maxGrayLevel > 1 ? (i >= maxGrayLevel ? Math.Log10(1d / maxGrayLevel) : Math.Log10(1d - (i / maxGrayLevel)))
-                            : (i >= maxGrayLevel ? Math.Log10(0d) : Math.Log10((double)((65535 - i) / 65535)));
+                            : (i >= maxGrayLevel ? Math.Log10(0d) : Math.Log10((65535 - i) / 65535));
             return (ca * (od * od)) + (cb * od) + cc;
 
         }

@@ -105,7 +105,7 @@ namespace CALTADEX.ImageLib.TIFF {
                 if (value is uint[] b && b.Length == 1)
                     return b[0];
                 if (value is byte[] c && c.Length == 1)
-                    return (uint)c[0];
+                    return c[0];
                 throw new TiffReadException("Tag value is either not a single integer");
             }
         }

@@ -152,11 +152,11 @@ namespace CALTADEX.ImageLib.TIFF.Internal
             return code == nextCode;
         }
 
-        private void AddCode(byte addIndexInByte, int addIndexOutInt)
+        private void AddCode(byte entryCharacter, int entryCode)
         {
             int index = nextCode - firstCodeInTable;
-            decompressionTable[index].Character = addIndexInByte;
-            decompressionTable[index].Code = addIndexOutInt;
+            decompressionTable[index].Character = entryCharacter;
+            decompressionTable[index].Code = entryCode;
             nextCode++;
             if (nextCode >= codeMask)
                 SetCodeLength(codeLength + 1);
