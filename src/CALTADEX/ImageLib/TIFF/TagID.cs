@@ -34,8 +34,8 @@ namespace CALTADEX.ImageLib.TIFF {
         /// <summary>CalibrationInfo XML written by the calibration kit (apply-calibration writes 50500).</summary>
         TL_CALIBRATION_2019 = 50500,
         /// <summary>
-        /// Melanie OD calibration. The sources give no number for it: 65010 is taken from the private
-        /// range (65000-65535), away from the hash tag.
+        /// Melanie OD calibration, a tag number from the private range (65000-65535), away from the
+        /// hash tag.
         /// </summary>
         MelanieOD = 65010,
         /// <summary>HMAC of the file (see MimeraHash).</summary>
