@@ -28,12 +28,12 @@ namespace CALTADEX.ImageLib.PNG
                 var idatStream = new MemoryStream();
                 var deflater = new Deflater(Deflater.BEST_SPEED, false);
                 var deflaterOutputStream = new DeflaterOutputStream(idatStream, deflater);
-                var data = new byte[1];
+                var filterType = new byte[1];
 
                 // output each scanline to the image data compressor
                 for (var i = 0; i < h; i++)
                 {
-                    deflaterOutputStream.Write(data, 0, 1);
+                    deflaterOutputStream.Write(filterType, 0, 1);
                     deflaterOutputStream.Write(rgbaPixels, (int)(i * w * 4), (int)(w * 4));
                 }
 
