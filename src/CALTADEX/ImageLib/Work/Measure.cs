@@ -14,7 +14,7 @@ namespace CALTADEX.ImageLib.Work
             if (roi == null || roi.Length < 2 || (roi[1] - roi[0]) < 1.0)
                 roi = new[] { 0.0, page.calibration != null ? page.calibration.max : Math.Pow(2,page.bitsPerSample) };
             double rangeD = roi[1] - roi[0];
-            double multD = (double)buckets / rangeD;
+            double multD = buckets / rangeD;
             await image.seed(new[] { page }, new recti(0, 0, (int)page.width, (int)page.height));
             Func<ImageChunk, uint, uint, double> pixel = IntensityProcessing.intensityProcessorNamed(slice.intensity, page.maxValue);
             foreach(ImageChunk chunk in image.chunks)
@@ -40,7 +40,7 @@ namespace CALTADEX.ImageLib.Work
             IPage[] pages = image.image.page;
             if (x < 0 || y < 0 || x >= page.width || y >= page.height)
                 return new double[1];
-            return slices.Select(new Func<ImageSlice, double>(s => {
+            return slices.Select(s => {
                 Func<ImageChunk, uint, uint, double> pixel = IntensityProcessing.intensityProcessorNamed(s.intensity, pages[s.page].maxValue);
                 foreach (ImageChunk chunk in image.chunks)
                 {
@@ -53,11 +53,11 @@ namespace CALTADEX.ImageLib.Work
                     }
                 }
                 return 0.0;
-            })).ToArray();
+            }).ToArray();
         }
 
         
-        private static CALTADEX.f.RasterizedLine rasterize(MeasureShape s) => CALTADEX.f.Spline.rasterizeLine(s.points.Select(p => new CALTADEX.f.vec2(p.x, p.y)).ToArray());
+        private static RasterizedLine rasterize(MeasureShape s) => Spline.rasterizeLine(s.points.Select(p => new vec2(p.x, p.y)).ToArray());
         private static void circlePoints(int cx, int cy, int x, int y, Action<int, int> fn)
         {
             if (x == 0)
@@ -301,7 +301,7 @@ namespace CALTADEX.ImageLib.Work
         }
         private static void rollingBall(LineMeasurement s,int radius)
         {
-            static bool FLOATS_EQUAL(double br,double by) => (Math.Abs((double)br - by) < 0.00001);
+            static bool FLOATS_EQUAL(double br,double by) => (Math.Abs(br - by) < 0.00001);
             if (radius<1)
             {
                 s.bg=new double[s.profileRaw.Length];
@@ -323,7 +323,7 @@ namespace CALTADEX.ImageLib.Work
             var mirrorbmp=new Double[radius + 1];
             for (int i = 0; i <= radius; i++)
             {
-                mirrorbmp[radius-i] = Math.Sqrt((double)(radius * radius - (radius - i) * (radius - i)))*a;
+                mirrorbmp[radius-i] = Math.Sqrt(radius * radius - (radius - i) * (radius - i))*a;
             }
             
             for (int i = 0; i < N; ++i)
@@ -395,7 +395,7 @@ namespace CALTADEX.ImageLib.Work
                 double curVal = s.profileRaw[i];
                 if (minpos == i)
                 {
-                    m1 = (prev - curVal) / ((long)prevPos - i);
+                    m1 = (prev - curVal) / (prevPos - i);
                     yint = prev - (m1 * prevPos);
                     for (long e = prevPos; e <  i+1; ++e)
                         s.bg[e] = m1 * e + yint;
@@ -408,7 +408,7 @@ namespace CALTADEX.ImageLib.Work
                 if (m2 > maxSlope && flipDetected)
                 {
                     double tmpv = s.profileRaw[i - 1];
-                    m1 = (prev - tmpv) / ((long)prevPos - i+1);
+                    m1 = (prev - tmpv) / (prevPos - i+1);
                     yint = prev - (m1 * prevPos);
                     for (long e = prevPos; e < i - 1; ++e)
                         s.bg[e] = m1 * e + yint;
@@ -426,7 +426,7 @@ namespace CALTADEX.ImageLib.Work
                 double curVal = s.profileRaw[i];
                 if (minpos == i)
                 {
-                    m1 = (prev - curVal) / ((long)prevPos - i);
+                    m1 = (prev - curVal) / (prevPos - i);
                     yint = prev - (m1 * prevPos);
                     for (long e = prevPos; e > i-1; --e)
                         s.bg[e] = m1 * e + yint;
@@ -439,7 +439,7 @@ namespace CALTADEX.ImageLib.Work
                 if (m2 > maxSlope && flipDetected)
                 {
                     var tmpv = s.profileRaw[i + 1];
-                    m1 = (prev - tmpv) / ((long)prevPos - i-1);
+                    m1 = (prev - tmpv) / (prevPos - i-1);
                     yint = prev - (m1 * prevPos);
                     for (long e = prevPos; e > i+1; --e)
                         s.bg[e] = m1 * e + yint;
@@ -452,7 +452,7 @@ namespace CALTADEX.ImageLib.Work
         }
 
         
-        internal static double dm(double x) => x * x;
+        internal static double square(double x) => x * x;
         private static void performAreaMeasurement(VirtualImageIterator getter, MeasureShape shape, AreaMeasurement aresult, MeasureProps measure, double bgShapeMin, double bgShapeMax, double bgShapeMed, double bgShapeMean)
         {
             int bgn;
@@ -461,7 +461,7 @@ namespace CALTADEX.ImageLib.Work
             bool shapeEllipse = shape.kind == "ellipse";
             bool shapeCircle = shape.kind == "circle";
             bool shapeRect = shape.kind == "rect";
-            double circleRadiusSq =shapeCircle? dm((shape.points[1].x - shape.points[0].x) / 2.0) : 0.0;
+            double circleRadiusSq =shapeCircle? square((shape.points[1].x - shape.points[0].x) / 2.0) : 0.0;
             double bg = measure.backgroundMethod switch
             {
                 "shape-min" => bgShapeMin,"shape-max" => bgShapeMax,"shape-med" => bgShapeMed,
@@ -474,8 +474,8 @@ namespace CALTADEX.ImageLib.Work
                 uint min_y = (uint)Math.Max(0, shape.points.Min(a => a.y));
                 uint max_y = (uint)Math.Max(0, shape.points.Max(a => a.y));
                 double cx = (max_x + min_x) / 2.0, cy = (max_y + min_y) / 2.0;
-                double a2 = dm((max_x - min_x + 1u) / 2.0)/*true radius plus 1/2 pixel*/;
-                double b2 = dm((max_y - min_y + 1u) / 2.0)/*true radius plus 1/2 pixel*/;
+                double a2 = square((max_x - min_x + 1u) / 2.0)/*true radius plus 1/2 pixel*/;
+                double b2 = square((max_y - min_y + 1u) / 2.0)/*true radius plus 1/2 pixel*/;
                 if (measure.backgroundMethod == "well-surface-min")
                 {
                     bg = double.MaxValue;
@@ -483,10 +483,10 @@ namespace CALTADEX.ImageLib.Work
                         for (uint x = min_x; x <= max_x; ++x)
                         {
                             if (shapeCircle)
-                                if (dm(x - cx) + dm(y - cy) > circleRadiusSq)
+                                if (square(x - cx) + square(y - cy) > circleRadiusSq)
                                     continue;
                             if (shapeEllipse)
-                                if (dm(x - cx) / a2 + dm(y - cy) / b2 > 1)
+                                if (square(x - cx) / a2 + square(y - cy) / b2 > 1)
                                     continue;
                             bg = Math.Min(getter.get(x, y), bg);
                         }
@@ -529,10 +529,10 @@ namespace CALTADEX.ImageLib.Work
                     for (uint x = min_x; x <= max_x; ++x)
                     {
                         if (shapeCircle)
-                            if (dm(x - cx) + dm(y - cy) > circleRadiusSq)
+                            if (square(x - cx) + square(y - cy) > circleRadiusSq)
                                 continue;
                         if (shapeEllipse)
-                            if (dm(x - cx) / a2 + dm(y - cy) / b2 > 1)
+                            if (square(x - cx) / a2 + square(y - cy) / b2 > 1)
                                 continue;
                         ammendMeasurementWithValue(aresult, getter.get(x, y), bg);
                     }

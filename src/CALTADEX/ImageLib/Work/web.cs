@@ -26,8 +26,8 @@ namespace CALTADEX.ImageLib.Work {
         }
 
         public static async Task<byte[]> render(VirtualImage vi, ImageSlice[] slices, recti srcRect, uint outw, string saturationColor) {
-            double scale = (double)outw / (double) srcRect.w;
-            int outh = (int) (scale* (double) srcRect.h);
+            double scale = (double)outw / srcRect.w;
+            int outh = (int) (scale* srcRect.h);
             var pixels = new byte[4 * outw * outh];
 
             var pages = slices.Select(s => vi.image.page[s.page]).ToArray();
@@ -44,9 +44,9 @@ namespace CALTADEX.ImageLib.Work {
 
                 if (slice.falseColor == "rgb") {
                     for (var outy = 0; outy < outh; ++outy) {
-                        uint srcy = (uint) ((double)srcRect.y + (double)outy / scale);
+                        uint srcy = (uint) (srcRect.y + outy / scale);
                         for (var outx = 0; outx < outw; ++outx) {
-                            uint srcx = (uint) ((double)srcRect.x + (double)outx / scale);
+                            uint srcx = (uint) (srcRect.x + outx / scale);
 
                             var o = outy * outw * 4 + outx * 4;
                             pixels[o + 0] = (byte) (255.0 * Math.Min(1, Math.Max(0, (iter.get(srcx, srcy, 0) - histo.lo) / range)));
@@ -57,9 +57,9 @@ namespace CALTADEX.ImageLib.Work {
                     }
                  } else {
                     for (var outy = 0; outy < outh; ++outy) {
-                        uint srcy = (uint) ((double)srcRect.y + (double)outy / scale);
+                        uint srcy = (uint) (srcRect.y + outy / scale);
                         for (var outx = 0; outx < outw; ++outx) {
-                            uint srcx = (uint) ((double)srcRect.x + (double)outx / scale);
+                            uint srcx = (uint) (srcRect.x + outx / scale);
                             
                             var val = Math.Min(1, Math.Max(0, iter.get(srcx, srcy) - histo.lo) / range);
                             var col = falseColor(val);
@@ -78,9 +78,9 @@ namespace CALTADEX.ImageLib.Work {
                 var thresholds = slices.Select(s => vi.image.page[s.page].maxValue - vi.image.page[s.page].maxValue * 0.005).ToArray();
 
                 for (var outy = 0; outy < outh; ++outy) {
-                    var y = (uint) ((double) srcRect.y + (double) outy / scale);
+                    var y = (uint) (srcRect.y + outy / scale);
                     for (var outx = 0; outx < outw; ++outx) {
-                        var x = (uint) ((double) srcRect.x + (double) outx / scale);
+                        var x = (uint) (srcRect.x + outx / scale);
                         if (iters.Any((g, gi) => g.get(x, y) > thresholds[gi])) {
                             var o = outy * outw * 4 + outx * 4;
                             pixels[o + 0] = saturationRgba[0];
@@ -151,9 +151,9 @@ namespace CALTADEX.ImageLib.Work {
 
     public static class MoreLinqs {
         public static bool Any<T>(this IEnumerable<T> list, Func<T, int, bool> fn) {
-            var path = 0;
+            var index = 0;
             foreach (var item in list)
-                if (fn(item, path++))
+                if (fn(item, index++))
                     return true;
             return false;
         }
