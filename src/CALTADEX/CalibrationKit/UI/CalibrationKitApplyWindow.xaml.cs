@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
 using CALTADEX.ImageKit;
+using CALTADEX.ImageKit.Internal;
 using CALTADEX.ImageKit.TiffOut;
 using CALTADEX.StateKit;
 using CALTADEX.UIKit;
@@ -240,8 +241,8 @@ namespace CALTADEX.CalibrationKit.UI
 
         try
         {
-          byte[] o = ImageIO.write(image, new[] { new GenericTag { tagID = 50500, content = IO.serializeCalibrationInfo(calibration) } });
-          acceptCalibrated(filename, o);
+          byte[] calibrated = ImageIO.write(image, new[] { new GenericTag { tagID = CustomTags.TLCalibration, content = IO.serializeCalibrationInfo(calibration) } });
+          acceptCalibrated(filename, calibrated);
         }
         catch (Exception)
         {
@@ -265,10 +266,9 @@ namespace CALTADEX.CalibrationKit.UI
         // or are new.
         if (s.files[i].status != "CALIBRATED")
         {
-          int I = i;
           // Images are written one at a time. Each status is dispatched once its write finishes.
           var status = await write(s.calibrationInfo, s.files[i].filename);
-          store.dispatch(ACTION.setStatus(I, status));
+          store.dispatch(ACTION.setStatus(i, status));
         }
       }
 
