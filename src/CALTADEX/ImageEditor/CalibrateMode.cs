@@ -489,7 +489,7 @@ namespace CALTADEX.ImageEditor
             var points = new List<DataPoint>();
             for (int i = 0; i < MaxX; i++)
             {
-                points.Add(new DataPoint((double)i, _calibrationinfo.GetCalibrated(i)));
+                points.Add(new DataPoint(i, _calibrationinfo.GetCalibrated(i)));
             }
             Points = points;
             // MaxY is taken as the calibrated value of the top code, so the plot assumes the curve

@@ -36,34 +36,34 @@ namespace CALTADEX.ImageEditor {
         }
 
         public sealed class Channel : TLDict {
-            imageComponent_t _c;
+            imageComponent_t _component;
 
-            public Channel(imageComponent_t c) {
-                _c = c;
-                var values = new Histogram(c.imageMemory).reduce(100).values;
+            public Channel(imageComponent_t component) {
+                _component = component;
+                var values = new Histogram(component.imageMemory).reduce(100).values;
                 var geom = new GeometryGroup();
                 for(int i = 0; i < values.Length; i++)
                     geom.Children.Add(new RectangleGeometry(new Rect(i, 0, 1, values[i])));
                 histogram = new GeometryDrawing { Geometry = geom, Brush = Brushes.Black };
             }
 
-            public imageComponent_t imageComponent { get { return _c; } }
-            public string name { get { return _c.name; } }
-            public double max { get { return _c.imageMemory.MaximumPossiblePixelValue; } }
+            public imageComponent_t imageComponent { get { return _component; } }
+            public string name { get { return _component.name; } }
+            public double max { get { return _component.imageMemory.MaximumPossiblePixelValue; } }
             public Drawing histogram { get; private set; }
 
             public double lo {
-                get { return _c.range.lo; }
-                set { var r = _c.range; r.lo = (int)value; _c.range = r; emit("lo"); }
+                get { return _component.range.lo; }
+                set { var r = _component.range; r.lo = (int)value; _component.range = r; emit("lo"); }
             }
 
             public double hi {
-                get { return _c.range.hi; }
-                set { var r = _c.range; r.hi = (int)value; _c.range = r; emit("hi"); }
+                get { return _component.range.hi; }
+                set { var r = _component.range; r.hi = (int)value; _component.range = r; emit("hi"); }
             }
 
             public void auto() {
-                var r = HistogramAnalysis.autoLevels(_c.imageMemory);
+                var r = HistogramAnalysis.autoLevels(_component.imageMemory);
                 lo = r.lo;
                 hi = r.hi;
             }

@@ -459,8 +459,7 @@ namespace CALTADEX.ImageEditor
           var calib = _calibration.CreateCalibrationTable(newImage.channelZero.imageMemory.MaximumPossiblePixelValue + 1);
           foreach (var c in newImage.components)
           {
-            var imc = c.imageComponent;
-            imc.imageMemory.Calibration = calib;
+            c.imageMemory.Calibration = calib;
           }
 
           _calibration.CreateTagCurveParams();
@@ -499,9 +498,9 @@ namespace CALTADEX.ImageEditor
     }
 
 
-    public void displayError(String errror)
+    public void displayError(String message)
     {
-      error = errror;
+      error = message;
       busy = false;
     }
 
@@ -671,11 +670,11 @@ namespace CALTADEX.ImageEditor
         wTarget = (int)(hTarget * aspectratio_src);
       }
 
-      double diff = (double)wTarget / srcimg.width;
+      double scale = (double)wTarget / srcimg.width;
       // Scales within 0.0001 of 1 are skipped, so a match that changes nothing adds no step to the
       // undo stack.
-      if (Math.Abs(diff - 1) > 0.0001)
-        addMod(new BasicImageMods.ImageModScale { scale = diff });
+      if (Math.Abs(scale - 1) > 0.0001)
+        addMod(new BasicImageMods.ImageModScale { scale = scale });
     }
     #endregion
 

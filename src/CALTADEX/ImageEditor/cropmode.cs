@@ -35,8 +35,7 @@ namespace CALTADEX.ImageEditor {
 
         public TLViewController sidebarViewController {
             get {
-                var vc = new CropSidebarViewController(this);
-                return vc;
+                return new CropSidebarViewController(this);
             }
         }
 
