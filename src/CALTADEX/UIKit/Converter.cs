@@ -749,7 +749,7 @@ namespace CALTADEX.UIKit
         public static TLValueConverter NaNVisible = new TLValueConverter((obj, param) =>
         {
             return (obj is double) ? (double.IsNaN((double)obj) ? Visibility.Visible : Visibility.Collapsed) :
-                    (obj is int) ? (float.IsNaN((float)(int)obj) ? Visibility.Visible : Visibility.Collapsed) :
+                    (obj is int) ? (float.IsNaN((int)obj) ? Visibility.Visible : Visibility.Collapsed) :
                     Visibility.Visible;
         });
 
@@ -760,7 +760,7 @@ namespace CALTADEX.UIKit
         public static TLValueConverter NaNInvisible = new TLValueConverter((obj, param) =>
         {
             return (obj is double) ? (double.IsNaN((double)obj) ? Visibility.Collapsed : Visibility.Visible) :
-                    (obj is int) ? (float.IsNaN((float)(int)obj) ? Visibility.Collapsed : Visibility.Visible) :
+                    (obj is int) ? (float.IsNaN((int)obj) ? Visibility.Collapsed : Visibility.Visible) :
                     Visibility.Visible;
         });
     }
@@ -838,11 +838,11 @@ namespace CALTADEX.UIKit
         /// Mutates the converter in the resource dictionary to have the new implementation...Used if an attempt to use StaticResource is made, which forces instances
         /// to be shared...
         /// </summary>
-        public static void Set(ResourceDictionary resouces, string key, Func<object, object, object> f)
+        public static void Set(ResourceDictionary resources, string key, Func<object, object, object> f)
         {
             // The key must exist and hold a TLValueConverter, or the cast throws. Every binding
             // that shares this instance picks up the new function.
-            var r = (TLValueConverter)resouces[key];
+            var r = (TLValueConverter)resources[key];
             r._code = f;
         }
     }

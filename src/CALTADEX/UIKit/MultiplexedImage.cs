@@ -46,10 +46,10 @@ namespace CALTADEX.UIKit {
 
         public Color displayColor {
             get {
-                var e = imageComponent.colorSpectrum.notches;
+                var notches = imageComponent.colorSpectrum.notches;
                 // Takes the colour of the last notch in the spectrum. Falls back to white when
                 // there are no notches (null).
-                Colori c = e?.ElementAt(e.Length - 1).c ?? Coloris.white;
+                Colori c = notches?.ElementAt(notches.Length - 1).c ?? Coloris.white;
                 return Color.FromArgb(255, c.r, c.g, c.b);
             }
         }
@@ -179,7 +179,7 @@ namespace CALTADEX.UIKit {
         public static string roiRectStr(IEnumerable<ROIRect> rects) {
             string ret = "";
             foreach (var rect in rects) {
-                // One line per ROI, for example "ROI Rectangle: 10,20 30x40". rb reads this format
+                // One line per ROI, for example "ROI Rectangle: 10,20 30x40". parseLine reads this format
                 // back.
                 ret += $"ROI {(rect.is_ellipse ? "Ellipse" : "Rectangle")}: {rect.posLeftStr},{rect.posTopStr} {rect.posWidthStr}x{rect.posHeightStr}\n";
             }
@@ -187,11 +187,11 @@ namespace CALTADEX.UIKit {
         }
 
         // parses a string into 1 or more ROIs, useful to copy/paste between MultiplexedImages
-        public static ROIRect[] parse(string s)=> s?.Split('\n')?.Where(x => x.Length > 0)?.Select(x => rb(x))?.Where(x => x != null)?.ToArray() ?? new ROIRect[0];
+        public static ROIRect[] parse(string s)=> s?.Split('\n')?.Where(x => x.Length > 0)?.Select(x => parseLine(x))?.Where(x => x != null)?.ToArray() ?? new ROIRect[0];
 
         // parses a single line produced by roiRectStr, or null if it is malformed
-        internal static ROIRect rb(string rs) {
-            var parts = rs.Split(':');
+        internal static ROIRect parseLine(string line) {
+            var parts = line.Split(':');
             // A line must contain exactly one colon.
             if (parts.Length != 2) return null;
             // Any prefix other than "ROI Ellipse" gives a rectangle.

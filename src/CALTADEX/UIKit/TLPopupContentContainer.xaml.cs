@@ -8,11 +8,11 @@ namespace CALTADEX.UIKit
     /// </summary>
     public partial class TLPopupContentContainerView : UserControl
     {
-        public TLPopupContentContainerView(TLPopupContentContainerViewController cnt)
+        public TLPopupContentContainerView(TLPopupContentContainerViewController controller)
         {
             // DataContext is set before InitializeComponent so bindings in the markup resolve
             // against the controller when it loads.
-            c = cnt;
+            c = controller;
             this.DataContext = c;
             InitializeComponent();
         }

@@ -235,8 +235,8 @@ namespace CALTADEX.UIKit
 
 		private void zoomBy(double delta)
 		{
-			Recti br = this.VisibleArea;
-			focusingZoom(new Point(br.x + br.width / 2, br.y + br.height / 2), Scale + delta);
+			Recti visible = this.VisibleArea;
+			focusingZoom(new Point(visible.x + visible.width / 2, visible.y + visible.height / 2), Scale + delta);
 		}
 
 		public void zoomIn()
@@ -270,12 +270,12 @@ namespace CALTADEX.UIKit
 			// rect width 250 and fit scale 0.5 give 2, before clamping.
 			if (r.Width > r.Height)
 			{
-				var S = (this.ContentSize.width) / r.Width;
-				zoomAtPoint(p, S*cts);
+				var widthRatio = (this.ContentSize.width) / r.Width;
+				zoomAtPoint(p, widthRatio*cts);
 				return;
 			}
-			var T = (this.ContentSize.height) / r.Height;
-			zoomAtPoint(p, T*cts);
+			var heightRatio = (this.ContentSize.height) / r.Height;
+			zoomAtPoint(p, heightRatio*cts);
 		}
 
 

@@ -56,11 +56,11 @@ namespace CALTADEX.UIKit {
         
         static Window makeWindow( TLViewController viewcontroller, Window owner, Dictionary<DependencyProperty, object> additionalParams = null ) {
             Window w;
-            var vc = viewcontroller.view;
+            var view = viewcontroller.view;
             // A loadView that returns a Window is used as the window itself, and the Tag, Owner
             // and Title settings below are not applied.
-            if ( vc is Window )
-                w = (Window)vc;
+            if ( view is Window )
+                w = (Window)view;
             else {
                 w = new Window {
                     Tag = viewcontroller,
@@ -72,15 +72,15 @@ namespace CALTADEX.UIKit {
 
                     Title = viewcontroller.headerString,
                 };
-                w.Content = vc;
+                w.Content = view;
             }
 
             // Size limits are copied from the view so the window cannot be resized past what the
             // content allows.
-            w.MaxWidth = vc.MaxWidth;
-            w.MaxHeight = vc.MaxHeight;
-            w.MinWidth = vc.MinWidth;
-            w.MinHeight = vc.MinHeight;
+            w.MaxWidth = view.MaxWidth;
+            w.MaxHeight = view.MaxHeight;
+            w.MinWidth = view.MinWidth;
+            w.MinHeight = view.MinHeight;
 
             // Presentation options come first and caller parameters second, so caller values win
             // on the same property.
@@ -177,10 +177,10 @@ namespace CALTADEX.UIKit {
     }
 
     public static class TLViewControllerPopupPresenter {
-        public static void popup( TLViewController cd, UIElement placementTarget, PlacementMode placementMode, bool staysOpen = true ) {
+        public static void popup( TLViewController vc, UIElement placementTarget, PlacementMode placementMode, bool staysOpen = true ) {
             // The placement passed here is replaced right after; the caller's staysOpen is set
             // last and overrides the forced false.
-            var popup = TLViewControllerPresenter.popupUnopened( wrap(cd), PlacementMode.Mouse );
+            var popup = TLViewControllerPresenter.popupUnopened( wrap(vc), PlacementMode.Mouse );
             popup.PlacementTarget = placementTarget;
             popup.Placement = placementMode;
             popup.StaysOpen = staysOpen;

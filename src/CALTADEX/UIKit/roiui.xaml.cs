@@ -17,12 +17,12 @@ namespace CALTADEX.UIKit
         private void onMouseDown(object sender, MouseButtonEventArgs e)
         {
             var rect = (ROIRect)(sender as FrameworkElement).Tag;
-            var orig = (UIElement)sender;
+            var source = (UIElement)sender;
             // Handled stops the handle's press from also reaching the enclosing box and starting a
             // second gesture.
             e.Handled = true;
             var gesture = MouseResizeBoxDragGesture.Drag(new Rect(rect.position.x, rect.position.y, rect.position.width, rect.position.height),
-                orig, e, this,
+                source, e, this,
                 nr => {
                     // Rounding toward zero keeps the region on whole pixels. valid turns false
                     // once the box lies entirely outside bounds.
