@@ -17,10 +17,10 @@ namespace CALTADEX
             // Resumes a line that already exists from the first and last rect positions.
             if (c.Rects.Count > 0)
             {
-                myPath.X1 = c.Rects[0].Left;
-                myPath.Y1 = c.Rects[0].Top;
-                myPath.X2 = c.Rects[c.Rects.Count -1 ].Left;
-                myPath.Y2 = c.Rects[c.Rects.Count - 1].Top;
+                myLine.X1 = c.Rects[0].Left;
+                myLine.Y1 = c.Rects[0].Top;
+                myLine.X2 = c.Rects[c.Rects.Count -1 ].Left;
+                myLine.Y2 = c.Rects[c.Rects.Count - 1].Top;
             }
             
             myGrid.MouseLeftButtonDown += (_, e) =>
@@ -33,10 +33,10 @@ namespace CALTADEX
                                               // coming to the grid even when the pointer leaves
                                               // it.
                                               myGrid.CaptureMouse();
-                                              myPath.X1 = _dragStart.X;
-                                              myPath.Y1 = _dragStart.Y;
-                                              myPath.X2 = _dragStart.X;
-                                              myPath.Y2 = _dragStart.Y;
+                                              myLine.X1 = _dragStart.X;
+                                              myLine.Y1 = _dragStart.Y;
+                                              myLine.X2 = _dragStart.X;
+                                              myLine.Y2 = _dragStart.Y;
 
                                               UpdateRects(); 
                                           };
@@ -45,8 +45,8 @@ namespace CALTADEX
                                      if (myGrid.IsMouseCaptured)
                                          {
                                              _dragEnd = e.GetPosition(this);
-                                             myPath.X2 = _dragEnd.X;
-                                             myPath.Y2 = _dragEnd.Y;
+                                             myLine.X2 = _dragEnd.X;
+                                             myLine.Y2 = _dragEnd.Y;
                                              UpdateRects();
                                          }  
                                 };
@@ -77,7 +77,7 @@ namespace CALTADEX
             {
                 // With fewer than two rects there is no spacing to compute, so the line and the
                 // markers are placed off-canvas at -10.
-                myPath.X1 = myPath.X2 = myPath.Y1 = myPath.Y2 = -10;
+                myLine.X1 = myLine.X2 = myLine.Y1 = myLine.Y2 = -10;
                 foreach (var cr in c.Rects)
                 {
                     cr.Top = -10; cr.Left = -10;
@@ -86,17 +86,17 @@ namespace CALTADEX
             }
                 // A vertical line gives an infinite slope, or NaN when both ends coincide. NaN is
                 // replaced by 1; with an infinite slope y steps from end to end as x does.
-                double m = (myPath.Y1 - myPath.Y2) / (myPath.X1 - myPath.X2);
+                double m = (myLine.Y1 - myLine.Y2) / (myLine.X1 - myLine.X2);
                 if (Double.IsNaN(m))
                     m = 1;
-                double b = myPath.Y1 - (m * myPath.X1);
+                double b = myLine.Y1 - (m * myLine.X1);
                 // Spreads markers evenly in x from end to end; with 5 rects between x 0 and 100
                 // the step is 25.
-                double xStep = (myPath.X2 - myPath.X1) / (c.Rects.Count - 1);
+                double xStep = (myLine.X2 - myLine.X1) / (c.Rects.Count - 1);
                 for (int i = 0; i < c.Rects.Count; i++)
                 {
-                    double x = myPath.X1 + (i * xStep);
-                    double y = Double.IsInfinity(m) ? myPath.Y1 + (i * (myPath.Y2 - myPath.Y1) / (c.Rects.Count - 1)) : (m * x) + b;
+                    double x = myLine.X1 + (i * xStep);
+                    double y = Double.IsInfinity(m) ? myLine.Y1 + (i * (myLine.Y2 - myLine.Y1) / (c.Rects.Count - 1)) : (m * x) + b;
                     c.Rects[i].Top = y;
                     c.Rects[i].Left = x;
                 }

@@ -20,19 +20,19 @@ namespace CALTADEX.UIKit
 
             // The twelve dots sit on a circle in a 16x16 box, fading round it, and the circle turns
             // once a second while the spinner is shown.
-            for (int i = 0; i < spinner_1.Children.Count; i++)
+            for (int i = 0; i < spinner.Children.Count; i++)
             {
-                var dot = (Ellipse)spinner_1.Children[i];
-                var a = i * 2 * System.Math.PI / spinner_1.Children.Count;
+                var dot = (Ellipse)spinner.Children[i];
+                var a = i * 2 * System.Math.PI / spinner.Children.Count;
                 dot.Width = dot.Height = 3;
                 Canvas.SetLeft(dot, 6.5 + 6 * System.Math.Cos(a));
                 Canvas.SetTop(dot, 6.5 + 6 * System.Math.Sin(a));
-                dot.Opacity = 1.0 - (double)i / spinner_1.Children.Count;
+                dot.Opacity = 1.0 - (double)i / spinner.Children.Count;
                 dot.SetBinding(Shape.FillProperty, new System.Windows.Data.Binding("Foreground") { Source = this });
             }
             var turn = new RotateTransform(0, 8, 8);
-            spinner_1.RenderTransform = turn;
-            spinner_1.Width = spinner_1.Height = 16;
+            spinner.RenderTransform = turn;
+            spinner.Width = spinner.Height = 16;
             turn.BeginAnimation(RotateTransform.AngleProperty, new DoubleAnimation(0, 360, new Duration(System.TimeSpan.FromSeconds(1))) { RepeatBehavior = RepeatBehavior.Forever });
         }
     }
