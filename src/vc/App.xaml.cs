@@ -15,7 +15,7 @@ namespace vc
         {
             base.OnStartup(e);
             // The filter button's tooltip: the filter's name and the dates it covers.
-            Resources.Add("findConvert", new TLValueConverter((filter, _) => filter is Filter f ? Filters.contextualTile(DateTime.Now, f) : null));
+            Resources.Add("findConvert", new TLValueConverter((filter, _) => filter is Filter f ? Filters.contextualTitle(DateTime.Now, f) : null));
             new MainWindow().Show();
         }
 

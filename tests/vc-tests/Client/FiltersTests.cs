@@ -27,7 +27,7 @@ namespace CALTADEX.Tests.Client
 
             var all = fs["All"];
             Assert.Empty(all.query.projectStates);
-            Assert.Equal("All (All Results)", Filters.contextualTile(new DateTime(2026, 3, 10), all));
+            Assert.Equal("All (All Results)", Filters.contextualTitle(new DateTime(2026, 3, 10), all));
         }
     }
 }

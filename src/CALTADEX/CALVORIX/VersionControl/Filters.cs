@@ -46,7 +46,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 		/// Builds a display title that shows the effective date range, with refDate serving as the
 		/// end of any rolling period.
 		/// </summary>
-		public static string contextualTile(System.DateTime refDate, Filter filter)
+		public static string contextualTitle(System.DateTime refDate, Filter filter)
 		{
 			var hasAfter = filter.query.modifiedAfter > System.DateTime.MinValue;
 			var hasBefore = filter.query.modifiedBefore < System.DateTime.MaxValue;

@@ -387,7 +387,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 				}
 			}
 
-			var baseFilename = Filters.contextualTile(DateTime.Now, filter);
+			var baseFilename = Filters.contextualTitle(DateTime.Now, filter);
 
 			var dlg = new Microsoft.Win32.SaveFileDialog()
 			{
