@@ -24,15 +24,15 @@ namespace CALTADEX.CALVORIX.VersionControl
             byte[] payload = await c.payloadContent(payloadID);
             var defs = DefVC.user(user);
 
-            var x = new System.IO.DirectoryInfo(System.IO.Path.Combine(defs.workingFolder.FullName, projectID + timestamp.Ticks.ToString()));
-            if (x.Exists)
+            var folder = new System.IO.DirectoryInfo(System.IO.Path.Combine(defs.workingFolder.FullName, projectID + timestamp.Ticks.ToString()));
+            if (folder.Exists)
             {
                 throw new NotSupportedException("Directory Exists? Impossible.");
             }
-            x.Create();
+            folder.Create();
 
             var fastZip = new FastZip();
-            fastZip.ExtractZip(new System.IO.MemoryStream(payload), x.FullName,
+            fastZip.ExtractZip(new System.IO.MemoryStream(payload), folder.FullName,
                 FastZip.Overwrite.Always,
                 null, null, null,
                 true,
@@ -40,15 +40,15 @@ namespace CALTADEX.CALVORIX.VersionControl
             );
             if (readOnly)
             {
-                foreach (var file in System.IO.Directory.EnumerateFiles(x.FullName, "*", System.IO.SearchOption.AllDirectories))
+                foreach (var file in System.IO.Directory.EnumerateFiles(folder.FullName, "*", System.IO.SearchOption.AllDirectories))
                 {
                     var attributes = System.IO.File.GetAttributes(file);
                     attributes |= System.IO.FileAttributes.ReadOnly;
                     System.IO.File.SetAttributes(file, attributes);
                 }
             }
-            defs.user_addLocalPayload(payloadID, x);
-            return x;
+            defs.user_addLocalPayload(payloadID, folder);
+            return folder;
         }
 
         public static void deleteDir(string folder)
@@ -195,37 +195,37 @@ namespace CALTADEX.CALVORIX.VersionControl
 
             async Task checkout_cancel(CALVORIXProjectLog p, CALVORIXProjectEvent cancelEvent)
             {
-                var activePayloadID = currentCheckout(p);
-                if (activePayloadID == null)
+                var activeCheckout = currentCheckout(p);
+                if (activeCheckout == null)
                 {
                     throw new NotSupportedException("Cannot determine active checkout");
                 }
-                if (activePayloadID.user != u.name)
+                if (activeCheckout.user != u.name)
                 {
-                    throw new NotSupportedException("User violation - checkout belongs to " + activePayloadID.user);
+                    throw new NotSupportedException("User violation - checkout belongs to " + activeCheckout.user);
                 }
                 
-                var dir = defs.user_localPayload(activePayloadID.payloadID);
+                var dir = defs.user_localPayload(activeCheckout.payloadID);
                 if (dir != null)
                 {
                     deleteDir(dir.FullName);
                 }
-                defs.user_removeLocalPayload(activePayloadID.payloadID);
-                await c.transition(u.name, p.project.id, activePayloadID.payloadID, "", cancelEvent);
+                defs.user_removeLocalPayload(activeCheckout.payloadID);
+                await c.transition(u.name, p.project.id, activeCheckout.payloadID, "", cancelEvent);
             }
 
             async Task checkout_checkinWithNotes(CALVORIXProjectLog p, CALVORIXProjectEvent checkinEvent, CALVORIXProjectEvent cancelEvent)
             {
-                var activePayloadID = currentCheckout(p);
-                if (activePayloadID == null)
+                var activeCheckout = currentCheckout(p);
+                if (activeCheckout == null)
                 {
                     throw new NotSupportedException("Nothing to check in");
                 }
-                if (activePayloadID.user != u.name)
+                if (activeCheckout.user != u.name)
                 {
-                    throw new NotSupportedException("User violation - checkout belongs to " + activePayloadID.user);
+                    throw new NotSupportedException("User violation - checkout belongs to " + activeCheckout.user);
                 }
-                var dir = defs.user_localPayload(activePayloadID.payloadID);
+                var dir = defs.user_localPayload(activeCheckout.payloadID);
                 if (dir == null)
                 {
                     await checkout_cancel(p, cancelEvent);
@@ -240,7 +240,7 @@ namespace CALTADEX.CALVORIX.VersionControl
                             var newPayload = await c.pushNewPayload(u.name, dir.FullName);
                             await c.transition(u.name, p.project.id, newPayload.id, w.Notes, checkinEvent);
                             deleteDir(dir.FullName);
-                            defs.user_removeLocalPayload(activePayloadID.payloadID);
+                            defs.user_removeLocalPayload(activeCheckout.payloadID);
                         }
                     });
             }
@@ -260,13 +260,13 @@ namespace CALTADEX.CALVORIX.VersionControl
             async Task checkout_thirdParty(CALVORIXProjectLog p, CALVORIXProjectEvent qcEvent)
             {
                 var mostRecentPayload = mostRecentRevisionID(p.log);
-                var activePayloadID = currentCheckout(p);
+                var activeCheckout = currentCheckout(p);
 
                 if (mostRecentPayload == null)
                 {
                     throw new NotSupportedException("No data to sign");
                 }
-                if (activePayloadID != null && mostRecentPayload != activePayloadID.payloadID)
+                if (activeCheckout != null && mostRecentPayload != activeCheckout.payloadID)
                 {
                     throw new NotSupportedException("Cannot stamp historical entries");
                 }
@@ -297,14 +297,14 @@ namespace CALTADEX.CALVORIX.VersionControl
                 }
 
                 // The checkout's local copy goes only once the stamp is made.
-                if (activePayloadID != null)
+                if (activeCheckout != null)
                 {
-                    var dir = defs.user_localPayload(activePayloadID.payloadID);
+                    var dir = defs.user_localPayload(activeCheckout.payloadID);
                     if (dir != null)
                     {
                         deleteDir(dir.FullName);
                     }
-                    defs.user_removeLocalPayload(activePayloadID.payloadID);
+                    defs.user_removeLocalPayload(activeCheckout.payloadID);
                 }
             }
 

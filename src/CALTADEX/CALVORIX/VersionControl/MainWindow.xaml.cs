@@ -161,8 +161,8 @@ namespace CALTADEX.CALVORIX.VersionControl
             });
             try
             {
-                var api = await tryConnect(url);
-                if(api==null)
+                var client = await tryConnect(url);
+                if(client==null)
                 {
                     setState(new MainWindowState.Disconnected
                     {
@@ -171,7 +171,7 @@ namespace CALTADEX.CALVORIX.VersionControl
                     });
                     return;
                 }
-                var calvorix = new Comms.ClientAPI(api);
+                var calvorix = new Comms.ClientAPI(client);
                 // The url is saved only after the connect succeeded, so a bad address typed by the
                 // user is never persisted.
                 MachineDefs.url = url;
@@ -273,17 +273,17 @@ namespace CALTADEX.CALVORIX.VersionControl
         /// </summary>
         private void onMainwndSignOut(object sender, EventArgs e)
         {
-            var message = (VersionControl)sender;
+            var mainUI = (VersionControl)sender;
             setState(new MainWindowState.LoggedOut
             {
-                calvorix = message.CALVORIX,
-                user = message.User.name,
+                calvorix = mainUI.CALVORIX,
+                user = mainUI.User.name,
                 error = null
             });
             setState(new MainWindowState.LoggedOut
             {
-                calvorix = message.CALVORIX,
-                user = message.User.name,
+                calvorix = mainUI.CALVORIX,
+                user = mainUI.User.name,
                 error = null
             });
         }
@@ -321,9 +321,9 @@ namespace CALTADEX.CALVORIX.VersionControl
             {
                 // The main UI is built only when the LoggedIn template loads. Normal sign-in
                 // leaves both emergency alternates null; the emergency path sets both.
-                var birs = new VersionControl(st.calvorix, st.user, st.emergencyAlternateUser1, st.emergencyAlternateUser2);
-                birs.SignOut += onMainwndSignOut;
-                ((System.Windows.Controls.Border)sender).Child = birs;
+                var mainUI = new VersionControl(st.calvorix, st.user, st.emergencyAlternateUser1, st.emergencyAlternateUser2);
+                mainUI.SignOut += onMainwndSignOut;
+                ((System.Windows.Controls.Border)sender).Child = mainUI;
             });
         }
 
@@ -337,7 +337,7 @@ namespace CALTADEX.CALVORIX.VersionControl
         /// The callback runs only when the dialog returns true. Cancelling leaves the state
         /// unchanged.
         /// </summary>
-        private void chooseUser(CALVORIXUser[] users, Action<CALVORIXUser> ufn)
+        private void chooseUser(CALVORIXUser[] users, Action<CALVORIXUser> onChosen)
         {
             var wnd = new UserSelectWindow(users)
             {
@@ -347,7 +347,7 @@ namespace CALTADEX.CALVORIX.VersionControl
             {
                 if (result == true)
                 {
-                    ufn?.Invoke(w.selectedUser);
+                    onChosen?.Invoke(w.selectedUser);
                 }
             });
         }

@@ -38,7 +38,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 		/// <summary>
 		/// Only read by onOK; a file that is NotVerified blocks upload unless this is true.
 		/// </summary>
-		public bool verificationFailOvveride { get; set; }
+		public bool verificationFailOverride { get; set; }
 	}
 
 	public partial class NewProjectWindow : Window
@@ -91,7 +91,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 			}
 			/// <summary>
 			/// Matches by filename, so every duplicate entry of the same path gets the result. The
-			/// rebuilt item does not copy verificationFailOvveride, so any override is reset.
+			/// rebuilt item does not copy verificationFailOverride, so any override is reset.
 			/// </summary>
 			public static ACTION verify(string file, MimeraHash.Verification verification) {
 				return new ACTION() {
@@ -232,7 +232,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 					IsEnabled = true;
 					return;
 				}
-				else if (this.store.state.files.Any(f => f.notverified && !f.verificationFailOvveride))  {
+				else if (this.store.state.files.Any(f => f.notverified && !f.verificationFailOverride))  {
 					MessageBox.Show("Some images are not secure - manually flag them as acceptable", "New Project", MessageBoxButton.OK, MessageBoxImage.Hand);
 					IsEnabled = true;
 					return;
@@ -302,12 +302,12 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		void onOverrideYES(object sender, RoutedEventArgs e)
 		{
-			f.ui.withTag(sender, (InputItem i) => { i.verificationFailOvveride = true; });
+			f.ui.withTag(sender, (InputItem i) => { i.verificationFailOverride = true; });
 		}
 
 		void onOverrideNO(object sender, RoutedEventArgs e)
 		{
-			f.ui.withTag(sender, (InputItem i) => { i.verificationFailOvveride = false; });
+			f.ui.withTag(sender, (InputItem i) => { i.verificationFailOverride = false; });
 		}
 	}
 }

@@ -92,9 +92,9 @@ namespace CALTADEX.CALVORIX.VersionControl
 					// Resets the cursor to the top of the current page; it must run after page is
 					// reassigned.
 					y = page.clientArea.Y1;
-					y += pv(page, headerFont, title, page.clientArea.X1, y).Height;
+					y += printText(page, headerFont, title, page.clientArea.X1, y).Height;
 					page.ctx.DrawLine(XPens.Black, page.clientArea.X1, y + 3, page.clientArea.X2, y + 3);
-					y += pz(page, columnHeaderFont, columnHeaders, columnWidths, y).Height + 5;
+					y += printRow(page, columnHeaderFont, columnHeaders, columnWidths, y).Height + 5;
 				}
 
 				/* iterate every operation of every project */
@@ -103,13 +103,13 @@ namespace CALTADEX.CALVORIX.VersionControl
 						var cols = new[] {
 							projectNames[op.projectID],
 							RevisionNumberCalculator.revisionNo(proj.log, op).ToString(),
-							elipsesAt(32, op.user),
+							ellipsisAt(32, op.user),
 							op.operation.ToString(),
 							op.timestamp.ToString("g"),
-							elipsesAt(100, op.notes),
+							ellipsisAt(100, op.notes),
 						};
 						page.ctx.DrawLine(XPens.LightGray, page.clientArea.X1, y + 2, page.clientArea.X2, y + 2);
-						y += pz(page, normalFont, cols, columnWidths, y).Height + 4;
+						y += printRow(page, normalFont, cols, columnWidths, y).Height + 4;
 
 						// The check comes after drawing, so the last row on a page can extend past
 						// Y2 by up to one row height.
@@ -124,22 +124,22 @@ namespace CALTADEX.CALVORIX.VersionControl
 			});
 		}
 
-		static string elipsesAt(int v, string s)
+		static string ellipsisAt(int maxLength, string s)
 		{
-			// Results are v characters plus "...": e.g. v=32 on a 40-character user gives 35
-			// characters. Throws if s is null.
-			if (s.Length <= v) return s;
-			return s.Substring(0, v) + "...";
+			// Results are maxLength characters plus "...": e.g. maxLength=32 on a 40-character user
+			// gives 35 characters. Throws if s is null.
+			if (s.Length <= maxLength) return s;
+			return s.Substring(0, maxLength) + "...";
 		}
 
-		static XSize pv(page_t p, XFont font, string s, double xpos, double ypos)
+		static XSize printText(page_t p, XFont font, string s, double xpos, double ypos)
 		{
 			var measured = p.ctx.MeasureString(s, font);
 			p.ctx.DrawString(s, font, XBrushes.Black, xpos, ypos);
 			return measured;
 		}
 
-		static XSize pz(page_t p, XFont font, string[] cols, double[] colwidths, double ypos)
+		static XSize printRow(page_t p, XFont font, string[] cols, double[] colwidths, double ypos)
 		{
 			// Extra widths are allowed and ignored; fewer widths would index out of range.
 			if (cols.Length > colwidths.Length) throw new ApplicationException("too few column widths supplied");

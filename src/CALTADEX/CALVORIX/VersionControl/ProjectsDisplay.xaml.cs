@@ -192,8 +192,8 @@ namespace CALTADEX.CALVORIX.VersionControl
 		{
 			try
 			{
-				var searchItems = (await CALVORIX.users()).Select(u => u.name).ToArray();
-				var w = new SearchWindow(searchItems) { Owner = this.findParent<Window>() };
+				var userNames = (await CALVORIX.users()).Select(u => u.name).ToArray();
+				var w = new SearchWindow(userNames) { Owner = this.findParent<Window>() };
 		
 				if (w.ShowDialog()==true)
 				{
@@ -300,13 +300,13 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 			var revNo = RevisionNumberCalculator.revisionNo(log, checkin);
 
-			var isLong = isReadOnly(plog.project.state);
+			var readOnly = isReadOnly(plog.project.state);
 
 			var args = new IntegrationArgs()
 			{
 				destinationFile = null,
 
-				readOnly = isLong,
+				readOnly = readOnly,
 
 				project = plog.project,
 
@@ -315,7 +315,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 				analysisDate = checkin?.timestamp ?? DateTime.MaxValue,
 
-				commitRevision = revNo + (isLong ? 0 : 1), 
+				commitRevision = revNo + (readOnly ? 0 : 1), 
 
 				user = user.name,
 
@@ -458,9 +458,9 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 					await refreshList();
 				}
-				catch (Exception eee)
+				catch (Exception exc)
 				{
-					MessageBox.Show("Could not create a local copy\r\n\r\n" + eee.Message, "View Project", MessageBoxButton.OK, MessageBoxImage.Error);
+					MessageBox.Show("Could not create a local copy\r\n\r\n" + exc.Message, "View Project", MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 				finally
 				{
@@ -471,10 +471,10 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 		DirectoryInfo workingFolderForCheckedoutProject(CALVORIXProjectLog p)
 		{
-			var proj = CALVORIXEventOperations.currentCheckout( p);
-			if (proj != null)
+			var checkout = CALVORIXEventOperations.currentCheckout( p);
+			if (checkout != null)
 			{				
-				return DefVC.user(user.name).user_localPayload(proj.payloadID);
+				return DefVC.user(user.name).user_localPayload(checkout.payloadID);
 			}
 			return null;
 		}

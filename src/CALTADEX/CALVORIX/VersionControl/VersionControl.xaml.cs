@@ -36,15 +36,15 @@ namespace CALTADEX.CALVORIX.VersionControl {
         requestFilterChange = (save, q) => {
           activeFilter = q;
           if(save) {
-            var names = filters;
+            var savedFilters = filters;
             int cnt = 1;
-            string tmp = q.displayName;
+            string baseName = q.displayName;
             // Appends " 1", " 2", … to the original name until it is unique among saved filters; a
             // second "Open" becomes "Open 1". Mutates q in place before it is stored.
-            while(names.Any(x => x.displayName == q.displayName)) {
-              q.displayName = tmp + " " + cnt++;
+            while(savedFilters.Any(x => x.displayName == q.displayName)) {
+              q.displayName = baseName + " " + cnt++;
             }
-            filters = names.Add(q);
+            filters = savedFilters.Add(q);
           } else {
             // Unsaved filters take the reserved name so only one search-results entry exists; it
             // is kept at index 0 and replaced rather than accumulated.

@@ -397,11 +397,11 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 			var multi = new MultipartContent();
 			foreach (var file in files)
 			{
-				var c = new ByteArrayContent(contents(file));
+				var part = new ByteArrayContent(contents(file));
 				// Names are escaped so that non-ASCII characters or spaces survive in a header
 				// value.
-				c.Headers.Add("filename",Uri.EscapeDataString(file));
-				multi.Add(c);
+				part.Headers.Add("filename",Uri.EscapeDataString(file));
+				multi.Add(part);
 			}
 			return multi;
 		}
