@@ -30,7 +30,7 @@ namespace vc
         /// </summary>
         public static string appSpec()
         {
-            return "Integrate1D";
+            return Integrations.integrate1D;
         }
     }
 }

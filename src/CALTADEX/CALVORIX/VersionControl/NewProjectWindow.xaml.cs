@@ -253,7 +253,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 						}
 						else if (Path.GetExtension(file.filename).ToLower() == ".set") {
 							var ds = string.Join(Environment.NewLine, File.ReadAllLines(file.filename).Select(x=> Path.GetFileName(x)));
-							content.Add(Path.GetFileName(file.filename), Encoding.UTF8.GetBytes(ds.ToString()));
+							content.Add(Path.GetFileName(file.filename), Encoding.UTF8.GetBytes(ds));
 						}
 						else {
 							content.Add(Path.GetFileName(file.filename), File.ReadAllBytes(file.filename));

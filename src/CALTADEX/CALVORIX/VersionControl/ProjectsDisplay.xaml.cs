@@ -302,7 +302,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 			var readOnly = isReadOnly(plog.project.state);
 
-			var args = new IntegrationArgs()
+			return new IntegrationArgs()
 			{
 				destinationFile = null,
 
@@ -326,8 +326,6 @@ namespace CALTADEX.CALVORIX.VersionControl
 
 				calvorixVersion = vc.App.version()
 			};
-
-			return args;
 		}
 
 		void onShowFetchError(object sender, RoutedEventArgs e)
@@ -381,7 +379,7 @@ namespace CALTADEX.CALVORIX.VersionControl
 			// Above 50 projects the user must confirm, since combined generation can be slow.
 			if ( logsToReport.Length > 50 )
 			{
-				if ( MessageBox.Show("There are over 50 projects marked for export, this may take a while. Continue?",(string)"Combined Audit Report", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No )
+				if ( MessageBox.Show("There are over 50 projects marked for export, this may take a while. Continue?","Combined Audit Report", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No )
 				{
 					return;
 				}

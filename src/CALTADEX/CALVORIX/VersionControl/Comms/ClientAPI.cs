@@ -115,8 +115,7 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 			var bodyString = await res.Content.ReadAsStringAsync();
 			if (bodyString.Length > 0)
 			{
-				var xml = checkForError(XElement.Parse(bodyString));
-				return xml;
+				return checkForError(XElement.Parse(bodyString));
 			}
 			return null;
 		}
@@ -132,11 +131,10 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 
 		public static HttpContent XMLContent(XElement x)
 		{
-			var cont = new ByteArrayContent(Encoding.UTF8.GetBytes(x.ToString()))
+			return new ByteArrayContent(Encoding.UTF8.GetBytes(x.ToString()))
 			{
 				Headers = { ContentType = MediaTypeHeaderValue.Parse("text/xml") }
 			};
-			return cont;
 		}
 	}
 
