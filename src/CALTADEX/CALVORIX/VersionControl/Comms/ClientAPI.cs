@@ -115,8 +115,7 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 			var bodyString = await res.Content.ReadAsStringAsync();
 			if (bodyString.Length > 0)
 			{
-				var xml = checkForError(XElement.Parse(bodyString));
-				return xml;
+				return checkForError(XElement.Parse(bodyString));
 			}
 			return null;
 		}
@@ -132,11 +131,10 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 
 		public static HttpContent XMLContent(XElement x)
 		{
-			var cont = new ByteArrayContent(Encoding.UTF8.GetBytes(x.ToString()))
+			return new ByteArrayContent(Encoding.UTF8.GetBytes(x.ToString()))
 			{
 				Headers = { ContentType = MediaTypeHeaderValue.Parse("text/xml") }
 			};
-			return cont;
 		}
 	}
 
@@ -397,11 +395,11 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 			var multi = new MultipartContent();
 			foreach (var file in files)
 			{
-				var c = new ByteArrayContent(contents(file));
+				var part = new ByteArrayContent(contents(file));
 				// Names are escaped so that non-ASCII characters or spaces survive in a header
 				// value.
-				c.Headers.Add("filename",Uri.EscapeDataString(file));
-				multi.Add(c);
+				part.Headers.Add("filename",Uri.EscapeDataString(file));
+				multi.Add(part);
 			}
 			return multi;
 		}
