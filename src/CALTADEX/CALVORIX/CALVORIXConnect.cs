@@ -58,7 +58,7 @@ namespace CALTADEX.CALVORIX
           connection = conn,
           error = null,
           status = CALVORIXConnectStatus.OK,
-          version = 3
+          version = SCHEMA_VERSION.N
         };
       }
       catch (Exception e)
@@ -121,7 +121,7 @@ namespace CALTADEX.CALVORIX
           int dbVersion = int.Parse(CFRDB.open(conn, () => DBAPIRead.setupValue(bapi.connection, "db-version")) ?? "-1");
           // On a version mismatch the connection is still returned, along with the version that
           // was found.
-          if (dbVersion != 3)
+          if (dbVersion != SCHEMA_VERSION.N)
             return new CALVORIXBackendConnectResult
             {
               calvorix = bapi,

@@ -58,9 +58,9 @@ namespace CALTADEX.CALVORIX.VersionControl.Comms
 					// A missing schema attribute reads as -1 and so fails the check; a non-numeric
 					// value throws FormatException from int.Parse instead.
 					var i = int.Parse(xml.Attribute("schema")?.Value ?? "-1");
-					if (i != 3)
+					if (i != SCHEMA_VERSION.N)
 					{
-						throw new NotSupportedException(String.Format("Incompatible server version (expected {0}, received {1})", 3, i));
+						throw new NotSupportedException(String.Format("Incompatible server version (expected {0}, received {1})", SCHEMA_VERSION.N, i));
 					}
 					return c;
 				});

@@ -12,7 +12,7 @@ namespace CALTADEX.CALVORIX.VersionControl.MainWindowState {
     public class PresentEULA { }
 
     /// <summary>
-    /// errorDetail is bound in the template but never set in the shown code.
+    /// errorDetail is bound in the template; nothing sets it.
     /// </summary>
     public class BadLicense { 
         public string error { get; set; } 
